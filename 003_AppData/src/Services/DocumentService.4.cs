@@ -1,0 +1,124 @@
+using App.Core.Domain;
+using App.Core.Resources;
+using App.Core.Validation;
+using Microsoft.EntityFrameworkCore;
+
+namespace App.Data.Services;
+
+public sealed partial class DocumentService
+{
+    /// <summary>
+    /// Everything that can be answered before a cancellation touches the
+    /// document is answered here. Refused, with a message that says why:
+    ///   • anything but a finalized invoice
+    ///   • an invoice already cancelled
+    ///   • an invoice a live, finalized correction already deducts
+    /// </summary>
+    private static async Task EnsureCorrectableAsync(
+        AppDbContext db, Document invoice, CancellationToken cancellationToken)
+    {
+        // Draft invoices and every other document type are refused here, as is an invoice not yet
+        // finalized.
+        if (invoice.Type != DocumentType.Invoice || !invoice.IsFinalized)
+            throw new DomainValidationException(
+                nameof(Document), Messages.Doc_OnlyInvoicesCorrectable);
+        // Either sign counts as cancelled: a cancelling document is linked, or the status already
+        // says so.
+        if (invoice.CancelledById is not null || invoice.Status == DocumentStatus.Cancelled)
+            throw new DomainValidationException(
+                nameof(Document), Messages.Doc_AlreadyCancelled);
+
+        // An invoice a live correction already deducts is corrected through
+        // that correction, never a second time.
+        var correction = await db.DocumentDeductions.AsNoTracking()
+            .Where(x => x.ReferencedDocumentId == invoice.Id)
+            .Join(db.Documents.AsNoTracking(),
+                  x => x.DocumentId, d => d.Id, (x, d) => d)
+            .FirstOrDefaultAsync(d => d.FinalizedAt != null
+                                   && d.CancelledById == null
+                                   && d.Status != DocumentStatus.Cancelled,
+                                 cancellationToken);
+        // Only a finalized, uncancelled correction blocks. A draft or cancelled correction that
+        // deducts this invoice does not, and its number goes into the message so the user can find
+        // it.
+        if (correction is not null)
+            throw new DomainValidationException(
+                nameof(Document),
+                string.Format(System.Globalization.CultureInfo.CurrentCulture,
+                              Messages.Doc_CorrectionDeducted, correction.Number));
+    }
+
+    /// <summary>
+    /// The customer dossier's figures: how many documents, working drafts
+    /// and invoices the customer has, the gross of the invoices that count
+    /// towards the tax office, and the net invoiced this year.
+    /// </summary>
+    public async Task<CustomerFileSummary> CustomerFileSummaryAsync(
+        Guid customerId, CancellationToken cancellationToken)
+    {
+        await using var db = await _factory.CreateDbContextAsync(cancellationToken);
+
+        // One query loads just these columns, and all the figures below come from this list. A
+        // customer with no documents gets zero for every count and sum.
+        var files = await db.Documents.AsNoTracking()
+            .Where(d => d.CustomerId == customerId)
+            .Select(d => new { d.Type, d.Status, d.Date, d.FinalizedAt, d.NetTotal, d.GrossTotal })
+            .ToListAsync(cancellationToken);
+
+        // The year comes from the local clock and is compared with the document date, not with
+        // when it was finalized.
+        var year = DateTime.Today.Year;
+        // Drafts and cancelled invoices are left out. Only issued, sent and paid invoices count.
+        var invoicedGross = files
+            .Where(r => r.Type == DocumentType.Invoice
+                     && r.Status is DocumentStatus.Issued or DocumentStatus.Sent or DocumentStatus.Paid)
+            .Sum(r => r.GrossTotal);
+        var invoicedNetYear = files
+            .Where(r => r.Type == DocumentType.Invoice
+                     && r.Status is DocumentStatus.Issued or DocumentStatus.Sent or DocumentStatus.Paid
+                     && r.Date.Year == year)
+            .Sum(r => r.NetTotal);
+
+        // The documents count covers every type and status.
+        return new CustomerFileSummary(
+            Documents:          files.Count,
+            WorkingDrafts:      files.Count(r => r.Type == DocumentType.DraftInvoice),
+            Invoices:           files.Count(r => r.Type == DocumentType.Invoice),
+            InvoicedGrossYear:  invoicedGross,
+            InvoicedNetYear:    invoicedNetYear);
+    }
+
+    /// <summary>
+    /// The documents of the given types, optionally of one status, searched
+    /// by number or customer name, newest first.
+    /// </summary>
+    public async Task<IReadOnlyList<DocumentListItem>> ByWorkableTypesAsync(
+        IReadOnlyCollection<DocumentType> types, DocumentStatus? status, string? search,
+        CancellationToken cancellationToken)
+    {
+        await using var db = await _factory.CreateDbContextAsync(cancellationToken);
+        // A null status means every status. An empty type list yields an empty result.
+        var rows = await db.Documents.AsNoTracking()
+            .Where(d => types.Contains(d.Type) && (status == null || d.Status == status))
+            .Select(d => new
+            {
+                d.Id, d.Type, d.InvoiceKind, d.Status, d.Number, d.Date,
+                d.SaleDate, d.CustomerId,
+                CustomerName = d.Customer.Name, d.Currency, d.GrossTotal,
+                d.CreatedAt
+            })
+            .ToListAsync(cancellationToken);
+        // The search runs in memory, ordinal and case-insensitive. A blank or whitespace-only
+        // search applies no filter, and a missing number or customer name never matches.
+        var term = search?.Trim();
+        if (!string.IsNullOrEmpty(term))
+            rows = rows.Where(r => (r.Number?.Contains(term, StringComparison.OrdinalIgnoreCase) ?? false)
+                                || (r.CustomerName?.Contains(term, StringComparison.OrdinalIgnoreCase) ?? false)).ToList();
+        // Newest means by creation time, not by document date.
+        return rows.OrderByDescending(r => r.CreatedAt)
+            .Select(r => new DocumentListItem(r.Id, r.Type, r.InvoiceKind, r.Status,
+                r.Number, r.Date, r.SaleDate, r.CustomerId, r.CustomerName,
+                r.Currency, null, r.GrossTotal))
+            .ToList();
+    }
+}

@@ -1,0 +1,81 @@
+using App.Core.Auth;
+using App.Core.Customers;
+using App.Core.Documents;
+using App.Core.Domain;
+using App.Core.Vat;
+using Microsoft.EntityFrameworkCore;
+
+namespace App.Data.Services;
+
+public sealed partial class DocumentService
+{
+    public async Task<IReadOnlyList<DocumentListItem>> ListAsync(
+        IReadOnlyCollection<DocumentType> types,
+        DocumentStatus? status, string? search,
+        CancellationToken cancellationToken = default)
+    {
+        await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
+        IQueryable<Document> query = db.Documents.AsNoTracking()
+            .Where(d => types.Contains(d.Type));
+        if (status is not null)
+        {
+            query = query.Where(d => (int)d.Status == (int)status);
+        }
+
+        var rows = await query
+            .Select(d => new
+            {
+                d.Id, d.Type, d.Kind, d.Status, d.Number, d.Date,
+                d.PaymentTermDays, d.ValidUntil, d.CustomerId,
+                d.CustomerSnapshotJson, d.Subject, d.GrossTotal, d.CreatedAt
+            })
+            .ToListAsync(cancellationToken);
+
+        // With no linked customers this list is empty and the lookup returns an empty dictionary.
+        var customerIds = rows.Where(r => r.CustomerId != null)
+            .Select(r => r.CustomerId!.Value).Distinct().ToList();
+        // All referenced customers load in one query instead of one query per row.
+        var customers = await db.Customers.AsNoTracking()
+            .Where(c => customerIds.Contains(c.Id))
+            .ToDictionaryAsync(c => c.Id, cancellationToken);
+
+        // Deferred until the final ToList. A row whose customer record is missing falls back to
+        // its stored snapshot, so deleted customers still show a name.
+        IEnumerable<DocumentListItem> items = rows.Select(r => new DocumentListItem
+        {
+            Id = r.Id,
+            Type = r.Type,
+            Kind = r.Kind,
+            Status = r.Status,
+            Number = r.Number,
+            Date = r.Date,
+            PaymentTermDays = r.PaymentTermDays,
+            ValidUntil = r.ValidUntil,
+            CustomerName = r.CustomerId is null
+                ? CustomerSnapshotSerializer.Deserialize(r.CustomerSnapshotJson).Name
+                : customers.TryGetValue(r.CustomerId.Value, out var c) ? c.Name
+                : CustomerSnapshotSerializer.Deserialize(r.CustomerSnapshotJson).Name,
+            Subject = r.Subject,
+            GrossTotal = r.GrossTotal,
+            CreatedAt = r.CreatedAt
+        });
+
+        // The search runs in memory because the customer name may come from the snapshot JSON,
+        // which the database cannot query. A null or whitespace-only search returns every row.
+        if (!string.IsNullOrWhiteSpace(search))
+        {
+            var term = search.Trim();
+            items = items.Where(i =>
+                (i.Number ?? string.Empty).Contains(term, StringComparison.CurrentCultureIgnoreCase)
+                || (i.CustomerName ?? string.Empty).Contains(term, StringComparison.CurrentCultureIgnoreCase)
+                || (i.Subject ?? string.Empty).Contains(term, StringComparison.CurrentCultureIgnoreCase));
+        }
+
+        // Number sorts as a string, so on the same date "9" comes before "10". Type sorts by its
+        // numeric enum value.
+        return items.OrderBy(i => (int)i.Type)
+                    .ThenByDescending(i => i.Date)
+                    .ThenByDescending(i => i.Number)
+                    .ToList();
+    }
+}

@@ -1,0 +1,4 @@
+namespace App.Core.Domain;
+
+/// <summary>Wem ein Foto zugeordnet ist.</summary>
+public enum PhotoOwner { Project, Appointment }

@@ -1,0 +1,13 @@
+using System.Windows;
+using App.Core.Time;
+using App.Core.Users;
+using App.Licensing;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+
+namespace App.Desktop.ViewModels;
+
+/// <summary>
+/// A section heading that introduces a group of cards.
+/// </summary>
+public sealed record DashboardHeadingRow(string Title) : DashboardRow;

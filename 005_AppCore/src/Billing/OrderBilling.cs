@@ -3,40 +3,6 @@ using App.Core.Domain;
 
 namespace App.Core.Billing;
 
-/// <summary>Auftragsposition mit der bereits berechneten Menge.</summary>
-public sealed record BilledPosition(DocumentLine Source, decimal BilledQuantity)
-{
-    /// <summary>
-    /// Can go negative when partial invoices bill more than the ordered quantity; nothing here
-    /// clamps it.
-    /// </summary>
-    public decimal RemainingQuantity => Source.Quantity - BilledQuantity;
-
-    /// <summary>
-    /// Rounded per position, so the sum of BilledNet over positions can differ from the summed
-    /// invoice totals by rounding cents.
-    /// </summary>
-    public decimal BilledNet => Rounding.Round(Source.UnitPrice * BilledQuantity);
-}
-
-/// <summary>Was sich an einem Auftrag bereits berechnen läßt.</summary>
-public sealed record OrderBillingState(
-    decimal OrderNet,
-    decimal Billed,
-    IReadOnlyList<BilledPosition> Positions,
-    bool HasFinalInvoice,
-    bool HasDrafts)
-{
-    /// <summary>
-    /// Clamped at zero so overbilling never shows a negative remainder; e.g. 1000.00 ordered,
-    /// 1050.00 billed gives 0.
-    /// </summary>
-    public decimal Remaining => Rounding.Round(Math.Max(0m, OrderNet - Billed));
-
-    /// <summary>Schlußrechnung ist möglich, sobald noch Restbeträge offen sind.</summary>
-    public bool CanCreateFinal => !HasFinalInvoice && Remaining > 0m;
-}
-
 /// <summary>
 /// Erkennt Teilrechnungen und rechnet nur die noch offenen Positionen ab.
 /// </summary>

@@ -67,12 +67,12 @@ public sealed class BookingBuilder
           Amount:      Math.Abs(amount.Gross),
           DebitCredit: amount.Gross > 0 ? 'S' : 'H',
           Account:     debtor,
-          Against:     revenue,
+          ContraAccount: revenue,
           TaxKey:      null,
           Date:        document.Date,
-          Field1:      DatevText.DocumentField(document.Number),
+          DocumentField1: DatevText.DocumentField(document.Number),
           Text:        DatevText.BookingText(customer?.DisplayName ?? ""),
-          Discount:    default,
+          CashDiscount: default,
           Source:      BookingSource.Invoice,
           SourceId:    document.Id));
     }
@@ -117,7 +117,7 @@ public sealed class BookingBuilder
       string? taxKey = null;
       // A tax key is looked up only in WithKey mode and only for parts that carry tax; other parts
       // are booked with a null key.
-      if (_settings.InputTaxMode == InputTaxMode.WithKey && part.Tax != 0)
+      if (_settings.InputTaxMode == InputTaxMode.TaxKey && part.Tax != 0)
       {
         // Only the 7 and 19 percent rates have a key; any other rate with tax always ends in a
         // missing-key problem.
@@ -138,12 +138,12 @@ public sealed class BookingBuilder
           Amount:      Math.Abs(part.Gross),
           DebitCredit: part.Gross > 0 ? 'S' : 'H',
           Account:     cost,
-          Against:     creditor,
+          ContraAccount: creditor,
           TaxKey:      taxKey,
           Date:        expense.Date,
-          Field1:      DatevText.DocumentField(expense.DocumentNumber),
+          DocumentField1: DatevText.DocumentField(expense.DocumentNumber),
           Text:        DatevText.BookingText(expense.Supplier),
-          Discount:    default,
+          CashDiscount: default,
           Source:      BookingSource.Expense,
           SourceId:    expense.Id));
     }
@@ -172,12 +172,12 @@ public sealed class BookingBuilder
         Amount:      payment.Amount,
         DebitCredit: 'S',
         Account:     money,
-        Against:     debtor,
+        ContraAccount: debtor,
         TaxKey:      null,
         Date:        payment.Date,
-        Field1:      DatevText.DocumentField(invoice.Number),
+        DocumentField1: DatevText.DocumentField(invoice.Number),
         Text:        DatevText.BookingText(customer?.DisplayName ?? ""),
-        Discount:    payment.CashDiscount > 0 ? payment.CashDiscount : null,
+        CashDiscount: payment.CashDiscount > 0 ? payment.CashDiscount : null,
         Source:      BookingSource.Payment,
         SourceId:    payment.Id));
   }
@@ -191,7 +191,7 @@ public sealed class BookingBuilder
     // A customer number is used as its own account only with exactly one digit more than the
     // account length and a leading digit 1 to 6; with length 4, "10023" qualifies and "70023" does
     // not.
-    if (_settings.DebtorMode == DebtorMode.PerCustomer
+    if (_settings.DebtorMode == DebtorMode.Individual
         && customer?.Number is string number
         && number.Length == _accountLength + 1
         && number.All(char.IsAsciiDigit)
@@ -207,7 +207,7 @@ public sealed class BookingBuilder
 
     // A problem is added on every call that fails, so duplicates are expected; Result removes them
     // with Distinct.
-    Problem(_settings.DebtorMode == DebtorMode.PerCustomer
+    Problem(_settings.DebtorMode == DebtorMode.Individual
         ? string.Format(CultureInfo.CurrentCulture, App.Core.Resources.Messages.Datev_DebtorInvalid, customer?.Number ?? "–")
         : App.Core.Resources.Messages.Datev_CollectiveDebtorMissing);
     return null;

@@ -68,7 +68,7 @@ public static class Costing
         var changed = 0;
         // Only priceable line kinds are re-priced; other line kinds are left untouched whatever
         // their item type.
-        foreach (var line in lines.Where(l => l.Kind is LineKind.Work or LineKind.Material or LineKind.Other))
+        foreach (var line in lines.Where(l => l.Kind is LineKind.Normal or LineKind.Optional or LineKind.Alternative))
         {
             // A zero purchase price still counts as recorded, so the line is re-priced to zero.
             if (KindOf(line.ItemType) != kind || line.PurchasePrice is not { } cost || line.IsLumpSum)

@@ -160,7 +160,7 @@ public static class DocumentCalculator
     /// single bucket.
     /// </summary>
     public static decimal EffectiveRate(TaxCase taxCase, decimal lineRate) =>
-        taxCase == TaxCase.Regular ? lineRate : 0;
+        taxCase == TaxCase.Standard ? lineRate : 0;
 
     public static TaxCategory CategoryFor(TaxCase taxCase, decimal rate) =>
         taxCase switch
@@ -168,7 +168,7 @@ public static class DocumentCalculator
             TaxCase.Kleinunternehmer => TaxCategory.Exempt,
             TaxCase.TaxFree => TaxCategory.Exempt,
             TaxCase.ReverseCharge => TaxCategory.ReverseCharge,
-            _ => rate == 0 ? TaxCategory.Zero : TaxCategory.Standard
+            _ => rate == 0 ? TaxCategory.ZeroRated : TaxCategory.Standard
         };
 
     /// <summary>
@@ -199,7 +199,7 @@ public static class DocumentCalculator
             // of -50.00 with a labour amount of 30 gives -30.
             return LineNet(line) < 0 ? -absolute : absolute;
         }
-        return line.ItemType is LineItemType.Work or LineItemType.Travel or LineItemType.FlatFee
+        return line.ItemType is LineItemType.Labor or LineItemType.Travel
             ? LineNet(line)
             : 0;
     }

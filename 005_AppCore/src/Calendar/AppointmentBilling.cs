@@ -30,7 +30,7 @@ public static class AppointmentBilling
     /// </summary>
     public static CatalogItem? HourlyRate(IEnumerable<CatalogItem> catalog) =>
         catalog.Where(i => i.IsActive
-                           && i.ItemType == ArticleType.Standard
+                           && i.ItemType == LineItemType.Labor
                            && i.Unit?.Code == "HUR")
             .OrderBy(i => i.Number, StringComparer.OrdinalIgnoreCase)
             .FirstOrDefault();

@@ -90,7 +90,7 @@ public static class DocumentFactory
         {
             // Alternative and optional lines are only taken over when their id is in the accepted
             // list; with no list none of them are.
-            if (line.Kind is LineKind.Normal or LineKind.Title or LineKind.Component
+            if (line.Kind is LineKind.Normal or LineKind.Title or LineKind.Text
                 || (line.Kind is LineKind.Alternative or LineKind.Optional && accepted.Contains(line.Id)))
             {
                 var copy = CopyLine(line, result.Id, position++);

@@ -35,9 +35,9 @@ public static class OfferFollowUp
     {
         var pending = offer is
         {
-            Type: DocumentType.Angebot,
+            Type: DocumentType.Offer,
             IsFinalized: true,
-            Status: DocumentStatus.Sent or DocumentStatus.Abgeschlossen,
+            Status: DocumentStatus.Sent or DocumentStatus.Finalized,
         };
         // The difference is counted in whole calendar days. For example, a contact on day 1 and
         // today on day 15 gives 14, which is due with the default of 14 days.

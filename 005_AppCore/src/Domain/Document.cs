@@ -125,5 +125,8 @@ public sealed class Document : Entity
     /// <summary>
     /// Reminders, offers and orders are not counted as invoice-like.
     /// </summary>
-    public bool IsInvoiceLike => Type is DocumentType.Invoice or DocumentType.CreditNote;
+    public bool IsInvoiceLike => Type is DocumentType.Invoice or DocumentType.Cancellation;
+
+    /// <summary>Finalised: numbered and locked; every status after the draft.</summary>
+    public bool IsFinalized => Status != DocumentStatus.Draft;
 }

@@ -119,7 +119,7 @@ public static class ProjectRules
         return new ProjectFigures(
             OrderNet: forOrder.Sum(o => o.NetTotal),
             PlannedCostNet: forOrder.Sum(o => o.CostNet),
-            RevenueNet: all.Where(d => d.Type is DocumentType.Invoice or DocumentType.CreditNote && d.IsFinalized)
+            RevenueNet: all.Where(d => d.Type is DocumentType.Invoice or DocumentType.Cancellation && d.IsFinalized)
                            .Sum(d => d.NetTotal),
             CostNet: receiptsNet,
             OpenGross: all.Where(d => d.Type == DocumentType.Invoice && d.IsFinalized

@@ -60,32 +60,31 @@ public static class Analytics
     {
         // The offers are materialized once because they are filtered three times below.
         var all = offers.ToList();
-        var open = all.Where(o => o.Status == DocumentStatus.Accepted).ToList();
-        var won = all.Where(o => o.Status == DocumentStatus.Rejected).ToList();
-        var lost = all.Where(o => o.Status is DocumentStatus.Expired or DocumentStatus.Cancelled).ToList();
-        return new OfferSplit(open.Count, won.Count, lost.Count, open.Sum(o => o.Net), won.Sum(o => o.Net), lost.Sum(o => o.Net));
+        var won = all.Where(o => o.Status == DocumentStatus.Accepted).ToList();
+        var lost = all.Where(o => o.Status is DocumentStatus.Rejected or DocumentStatus.Cancelled).ToList();
+        var open = all.Where(o => o.Status is not (DocumentStatus.Accepted or DocumentStatus.Rejected or DocumentStatus.Cancelled)).ToList();
+        return new OfferSplit(won.Count, lost.Count, open.Count, won.Sum(o => o.Net), lost.Sum(o => o.Net), open.Sum(o => o.Net));
     }
 
-    /// <summary>Offene Posten, aufgeteilt in fällig, überfällig und wiederkehrend.</summary>
+    /// <summary>Offene Posten, aufgeteilt in nicht fällig, überfällig und gemahnt.</summary>
     /// <param name="items">
-    /// Offener Betrag, ob der Posten überfällig ist und ob der Beleg zur festen
-    /// monatlichen Belastung gehört. Wiederkehrende Posten zählen immer zur
-    /// dritten Gruppe, auch wenn sie überfällig sind.
+    /// Offener Betrag, ob der Posten überfällig ist und ob er schon gemahnt wurde.
+    /// Gemahnte Posten zählen immer zur dritten Gruppe, auch wenn sie überfällig sind.
     /// </param>
-    public static OpenItemsSplit SplitOpenItems(IEnumerable<(decimal Open, bool Overdue, bool Recurring)> items)
+    public static OpenItemsSplit SplitOpenItems(IEnumerable<(decimal Open, bool Overdue, bool Reminded)> items)
     {
         decimal due = 0;
         decimal overdue = 0;
-        decimal prepaid = 0;
+        decimal dunning = 0;
         // Items with zero or negative open amounts are skipped and add to no group.
         foreach (var item in items.Where(i => i.Open > 0))
         {
             var amount = item.Open;
-            // Recurring is checked before overdue, so a recurring item that is also overdue lands
+            // Reminded is checked before overdue, so a reminded item that is also overdue lands
             // only in the third total.
-            if (item.Recurring)
+            if (item.Reminded)
             {
-                prepaid += amount;
+                dunning += amount;
             }
             else if (item.Overdue)
             {
@@ -97,7 +96,7 @@ public static class Analytics
             }
         }
 
-        return new OpenItemsSplit(due, overdue, prepaid);
+        return new OpenItemsSplit(due, overdue, dunning);
     }
 
     /// <summary>Vorzeichenbehaftete Veränderung in Prozent; ohne Bezugswert kein Wert.</summary>

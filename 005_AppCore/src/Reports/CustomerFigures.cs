@@ -25,7 +25,7 @@ public sealed record CustomerFigures(
         List<CustomerDocument> finalized = documents.Where(d => d.IsFinalized).ToList();
         // Credit notes stay in the revenue sums; their Net is expected negative and reduces
         // revenue. Cancelled invoices are not filtered here.
-        List<CustomerDocument> issued = finalized.Where(d => d.Type is DocumentType.Invoice or DocumentType.CreditNote).ToList();
+        List<CustomerDocument> issued = finalized.Where(d => d.Type is DocumentType.Invoice or DocumentType.Cancellation).ToList();
         List<CustomerDocument> charged = finalized
             .Where(d => d.Type is DocumentType.Invoice && d.Status != DocumentStatus.Cancelled).ToList();
 
@@ -34,7 +34,7 @@ public sealed record CustomerFigures(
             .Where(d => d.Type == DocumentType.Offer)
             .GroupBy(d => d.RevisionGroup)
             .Select(g => g.MaxBy(d => d.Revision)!)
-            .Where(o => o.Status is DocumentStatus.Awaiting or DocumentStatus.Awarded)
+            .Where(o => o.Status is DocumentStatus.Finalized or DocumentStatus.Sent)
             .ToList();
 
         // Only charged invoices with a recorded payment duration enter the average; unpaid

@@ -10,6 +10,42 @@ namespace App.Core.Validation;
 public static class DocumentValidator
 {
     /// <summary>
+    /// Everything a document must hold before it is finalised: the issuer's and the
+    /// recipient's details, lines, dates, totals and the tax case.
+    /// </summary>
+    public static IReadOnlyList<ValidationError> Validate(Document document, CompanyProfile company, Customer? customer)
+    {
+        var errors = new List<ValidationError>();
+        if (string.IsNullOrWhiteSpace(company.Name)) errors.Add(new("Company", Messages.Doc_CompanyNameMissing));
+        if (string.IsNullOrWhiteSpace(company.Address.Street) || string.IsNullOrWhiteSpace(company.Address.City))
+            errors.Add(new("Company", Messages.Doc_CompanyAddressMissing));
+        if (string.IsNullOrWhiteSpace(company.TaxNumber) && string.IsNullOrWhiteSpace(company.VatId))
+            errors.Add(new("Company", Messages.Doc_TaxNumberMissing));
+        if (customer is null) errors.Add(new("Customer", Messages.Doc_CustomerMissing));
+        else
+        {
+            if (string.IsNullOrWhiteSpace(customer.DisplayName)) errors.Add(new("Customer", Messages.Doc_CustomerNameMissing));
+            if (string.IsNullOrWhiteSpace(customer.BillingAddress.Street) || string.IsNullOrWhiteSpace(customer.BillingAddress.City))
+                errors.Add(new("Customer", Messages.Doc_CustomerAddressMissing));
+        }
+        if (document.Lines.Count == 0) errors.Add(new("Lines", Messages.Doc_NoLines));
+        if (document.IsInvoiceLike && document.ServiceDate is null && document.ServicePeriodStart is null)
+            errors.Add(new(nameof(Document.ServiceDate), Messages.Doc_ServiceDateMissing));
+        if (document.ServicePeriodStart > document.ServicePeriodEnd)
+            errors.Add(new(nameof(Document.ServicePeriodStart), Messages.Doc_ServicePeriodOrder));
+        if (document.DocumentDiscountPercent is < 0m or > 100m)
+            errors.Add(new(nameof(Document.DocumentDiscountPercent), Messages.Doc_DiscountRange));
+        if (document.Type == DocumentType.Offer && document.ValidUntil < document.Date)
+            errors.Add(new(nameof(Document.ValidUntil), Messages.Doc_ValidUntilBeforeDate));
+        var gross = DocumentCalculator.Calculate(document).Gross;
+        if (document.Type == DocumentType.Invoice && gross < 0m) errors.Add(new("Total", Messages.Doc_TotalNegative));
+        if (document.Type == DocumentType.Cancellation && gross > 0m) errors.Add(new("Total", Messages.Doc_CancellationPositive));
+        foreach (var line in document.Lines) ValidateLine(errors, document, customer!, line);
+        ValidateTaxCase(errors, document, company, customer);
+        return errors;
+    }
+
+    /// <summary>
     /// Text and section-head lines need only some text. Billable lines also need quantity, unit,
     /// discount range and, for the standard tax case, a valid VAT rate.
     /// </summary>
@@ -18,7 +54,7 @@ public static class DocumentValidator
         // The invariant culture keeps the position number in the message free of culture-specific
         // formatting.
         var n = line.Position.ToString(global::System.Globalization.CultureInfo.InvariantCulture);
-        if (line.Kind is LineKind.TextLine or LineKind.SectionHead)
+        if (line.Kind is LineKind.Text or LineKind.Title)
         {
             if (string.IsNullOrWhiteSpace(line.ShortText) && string.IsNullOrWhiteSpace(line.LongText))
                 errors.Add(new("Lines", string.Format(Messages.Doc_LineEmptyText, n)));
@@ -34,7 +70,7 @@ public static class DocumentValidator
         if (line.DiscountPercent is < 0m or > 100m) errors.Add(new("Lines", string.Format(Messages.Doc_LineDiscountRange, n)));
         // Positionssätze gibt es nur bei Standardsteuerfall (§ 14 IV Nr. 8 UStG).
         if (document.TaxCase == TaxCase.Standard && !TaxRules.IsValidVatRate(line.VatRate, document.Date))
-            errors.Add(new("Lines", string.Format(Messages.Doc_LineVatInvalid, n)));
+            errors.Add(new("Lines", string.Format(Messages.Doc_LineVatInvalid, n, line.VatRate)));
         // The § 35a labor share is checked only for private customers. A null customer skips this
         // check entirely.
         if (line.IsBillable && line.IsLumpSum && document.ShowLaborCosts35a

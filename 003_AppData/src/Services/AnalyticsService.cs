@@ -27,7 +27,7 @@ public sealed class AnalyticsService(IDbContextFactory<AppDbContext> contextFact
         // Project through an anonymous type, not a value tuple - the provider does not translate those.
         // Only the describing fields arrive; Core works on the pairs.
         var invoicesAsArray = await db.Documents.AsNoTracking()
-            .Where(d => (d.Type == Core.Domain.DocumentType.Invoice || d.Type == Core.Domain.DocumentType.CreditNote)
+            .Where(d => (d.Type == Core.Domain.DocumentType.Invoice || d.Type == Core.Domain.DocumentType.Cancellation)
                         && d.FinalizedAt != null
                         && d.Date >= previous.From && d.Date <= range.To)
             .Select(d => new { d.Date, d.NetTotal })
@@ -43,7 +43,7 @@ public sealed class AnalyticsService(IDbContextFactory<AppDbContext> contextFact
 
         var invoices = await db.Documents.AsNoTracking()
             .Where(d => d.Type == Core.Domain.DocumentType.Invoice && d.FinalizedAt != null
-                        && d.CancelledById == null && d.Status != Core.Domain.DocumentStatus.Voided)
+                        && d.CancelledById == null && d.Status != Core.Domain.DocumentStatus.Cancelled)
             .ToListAsync(cancellationToken);
         // All payments are loaded, not only those of the selected invoices, because every
         // finalized, uncancelled invoice is checked for open amounts regardless of the period.
@@ -54,7 +54,7 @@ public sealed class AnalyticsService(IDbContextFactory<AppDbContext> contextFact
 
         // Invoices for which a finalized follow-up document already exists count as reminded.
         var reminded = (await db.Documents.AsNoTracking()
-            .Where(d => d.Type == Core.Domain.DocumentType.Adjustment
+            .Where(d => d.Type == Core.Domain.DocumentType.Reminder
                         && d.FinalizedAt != null && d.PredecessorId != null)
             .Select(d => d.PredecessorId!.Value)
             .ToListAsync(cancellationToken)).ToHashSet();
@@ -89,9 +89,9 @@ public sealed class AnalyticsService(IDbContextFactory<AppDbContext> contextFact
 
         return new AnalyticsReport(
             range,
-            ByMonth: Analytics.ByMonth(range, payments, expenses),
-            PreviousIncome: Analytics.Sum(previous, payments),
-            PreviousExpense: Analytics.Sum(previous, expenses),
+            Months: Analytics.ByMonth(range, payments, expenses),
+            PreviousRevenue: Analytics.Sum(previous, payments),
+            PreviousExpenses: Analytics.Sum(previous, expenses),
             OpenItems: Analytics.SplitOpenItems(items),
             Offers: Analytics.SplitOffers(offers));
     }
@@ -107,7 +107,7 @@ public sealed class AnalyticsService(IDbContextFactory<AppDbContext> contextFact
 
         var documents = await db.Documents.AsNoTracking()
             .Where(d => d.CustomerId == customerId
-                        && d.Type != Core.Domain.DocumentType.Adjustment)
+                        && d.Type != Core.Domain.DocumentType.Reminder)
             .ToListAsync(cancellationToken);
 
         var ids = documents.Select(d => d.Id).ToList();

@@ -3,8 +3,6 @@ using App.Core.Domain;
 using App.Core.Licensing;
 using App.Core.Resources;
 using App.Core.Validation;
-using App.Data.Files;
-using App.Data.Images;
 using Microsoft.EntityFrameworkCore;
 
 namespace App.Data.Services;
@@ -91,7 +89,7 @@ public sealed class AppointmentService(IDbContextFactory<AppDbContext> contextFa
         {
             // The feature gate only guards inserts; editing an existing appointment goes through
             // even when new ones are blocked.
-            string? reason = features?.BlockedReason(ProductFeature.Appointments);
+            string? reason = features?.BlockedReason(ProductFeature.Calendar);
             if (reason is not null) throw new DomainValidationException("Appointment", reason);
             db.Appointments.Add(appointment);
         }

@@ -30,10 +30,10 @@ public sealed class BankImportService(
 
         var invoices = await db.Documents
             .AsNoTracking()
-            .Where(d => d.Type == DocumentType.Rechnung &&
+            .Where(d => d.Type == DocumentType.Invoice &&
                         d.FinalizedAt != null &&
                         d.CancelledById == null &&
-                        d.Status != DocumentStatus.Storniert)
+                        d.Status != DocumentStatus.Cancelled)
             .ToListAsync(cancellationToken);
 
         var payments = (await db.Payments.AsNoTracking().ToListAsync(cancellationToken))
@@ -98,7 +98,7 @@ public sealed class BankImportService(
                 f.Fingerprint,
                 done.TryGetValue(f.Fingerprint, out var status) ? status : null,
                 matches.GetValueOrDefault(f.Fingerprint) ??
-                    new BankMatch(f.Transaction, [], MatchConfidence.Unmatched)))
+                    new BankMatch(f.Transaction, [], MatchConfidence.None)))
             .OrderByDescending(r => r.Transaction.BookingDate)
             .ToList();
     }
@@ -139,7 +139,7 @@ public sealed class BankImportService(
                 Amount = transaction.Amount,
                 Counterparty = Cut(transaction.Counterparty, 200),
                 Purpose = Cut(transaction.Purpose, 500),
-                Status = decision.Ignore ? BankBookingStatus.Ignoriert : BankBookingStatus.Gebucht
+                Status = decision.Ignore ? BankBookingStatus.Ignored : BankBookingStatus.Assigned
             };
             // Ignored lines are stored too, so the next import treats them as done and does not
             // offer them again.
@@ -168,7 +168,7 @@ public sealed class BankImportService(
                     Date = transaction.BookingDate,
                     Amount = part.Amount,
                     CashDiscount = part.CashDiscount,
-                    Method = PaymentMethod.Ueberweisung,
+                    Method = PaymentMethod.Transfer,
                     BankBookingId = booking.Id,
                     Note = Cut((transaction.Counterparty + ": " + transaction.Purpose).Trim([' ', ':']), 500)
                 }, cancellationToken);

@@ -16,7 +16,7 @@ public sealed record ClosingPreparation(
     /// <summary>
     /// Nur Blockaden sperren — Hinweise allein nicht.
     /// </summary>
-    public bool CanCreatePackage => Checks.All(c => c.Level != CheckLevel.Block);
+    public bool CanCreatePackage => Checks.All(c => c.Level != CheckLevel.Blocking);
 
     /// <summary>Die strengste gefundene Stufe.</summary>
     public CheckLevel Level => Checks.Count == 0 ? CheckLevel.Ok : Checks.Max(c => c.Level);

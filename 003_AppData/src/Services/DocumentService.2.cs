@@ -1,21 +1,23 @@
-using System.Collections.Concurrent;
 using System.Text.Json;
 using App.Core.Calculation;
-using App.Core.Common;
 using App.Core.Documents;
-using App.Core.Documents.Charts;
-using App.Core.Documents.Database;
-using App.Core.Documents.Templates;
 using App.Core.Domain;
-using App.Core.Domain.Workflow;
 using App.Core.Dunning;
 using App.Core.Payments;
-using App.Core.Pdf;
+using App.Core.EInvoicing;
+using App.Core.Licensing;
+using App.Core.Settings;
 using Microsoft.EntityFrameworkCore;
 
 namespace App.Data.Services;
 
-public sealed partial class DocumentService(IDocumentRenderer renderer, IFileSystemProvider files, ISettingsService settings)
+public sealed partial class DocumentService(
+    IDbContextFactory<AppDbContext> dbFactory,
+    IDocumentRenderer renderer,
+    ISettingsStore settings,
+    DataPaths files,
+    ILicenseGate licenseGate,
+    IEInvoiceService eInvoices)
 {
     /// <summary>
     /// Builds the render model for a stored document. Company and customer snapshots taken at
@@ -49,9 +51,9 @@ public sealed partial class DocumentService(IDocumentRenderer renderer, IFileSys
         // A document-level layout key overrides only the template; all other layout settings still
         // come from the stored default.
         var layout = document.LayoutKey is { } key
-            ? (await settings.GetAsync("documents.layout", DocumentLayout.Default, cancellationToken))
+            ? (await settings.GetAsync(SettingKeys.DocumentLayout, DocumentLayout.Default, cancellationToken))
                 with { Template = key }
-            : await settings.GetAsync("documents.layout", DocumentLayout.Default, cancellationToken);
+            : await settings.GetAsync(SettingKeys.DocumentLayout, DocumentLayout.Default, cancellationToken);
 
         byte[]? logo = null;
         // A missing logo file is not an error; the document renders without a logo.
@@ -103,11 +105,11 @@ public sealed partial class DocumentService(IDocumentRenderer renderer, IFileSys
             customer,
             logo,
             layout,
-            isPreview: !document.IsFinalized,
-            predecessorNumber: predecessor?.Number,
-            predecessorDate: predecessor?.Date,
-            labor35aAlreadyBilledGross: laborCosts35aGross,
-            replacedDocumentNumber: replaced?.Number,
-            replacedDocumentDate: replaced?.Date);
+            IsDraft: !document.IsFinalized,
+            PredecessorNumber: predecessor?.Number,
+            PredecessorDate: predecessor?.Date,
+            LaborCosts35aInDeductions: laborCosts35aGross,
+            ReplacesNumber: replaced?.Number,
+            ReplacesDate: replaced?.Date);
     }
 }

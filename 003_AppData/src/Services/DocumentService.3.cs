@@ -7,7 +7,6 @@ using App.Core.Payments;
 using App.Core.Resources;
 using App.Core.Templates;
 using App.Core.Validation;
-using App.Data.SimpleV3;
 
 namespace App.Data.Services;
 
@@ -17,7 +16,7 @@ namespace App.Data.Services;
 /// number circles - stays in App.Core; here we only translate between
 /// Core objects and database rows.
 /// </summary>
-public sealed partial class DocumentService(TenantDbContextFactory factory)
+public sealed partial class DocumentService
 {
     /// <summary>
     /// Creates a reminder for an invoice. <paramref name="dunning"/> is this
@@ -29,7 +28,7 @@ public sealed partial class DocumentService(TenantDbContextFactory factory)
     /// </summary>
     public async Task<Document> CreateReminderAsync(Guid invoiceId, DunningSettings dunning, CancellationToken cancellationToken = default)
     {
-        await using var db = await factory.CreateDbContextAsync(cancellationToken);
+        await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
         var invoice = await db.Documents.AsNoTracking()
             .Include(d => d.Lines).Include(d => d.Deductions)
             .FirstAsync(d => d.Id == invoiceId, cancellationToken);
@@ -42,7 +41,7 @@ public sealed partial class DocumentService(TenantDbContextFactory factory)
             .Include(d => d.Lines)
             .Where(d => d.Type == DocumentType.Reminder && d.PredecessorId == invoiceId)
             .ToListAsync(cancellationToken);
-        if (reminders.Any(Core.Documents.OpenItems.IsOpen))
+        if (reminders.Any(r => !r.IsFinalized))
             throw new DomainValidationException("Reminder", Messages.Reminder_OpenDraftExists);
 
         // The invoice may already be (partly) paid between the last reminder and
@@ -63,13 +62,12 @@ public sealed partial class DocumentService(TenantDbContextFactory factory)
             throw new DomainValidationException("Reminder", Messages.Reminder_NotDue);
 
         // Which party the statutory sums depend on - read from the snapshot the
-        // parties were frozen into on issuance. An unknown type counts as private:
+        // parties were frozen into on issuance. Without a snapshot the type counts as private:
         // there is deliberately no business type without an explicit choice.
         var snapshot = invoice.CustomerSnapshotJson is null
             ? null
             : JsonSerializer.Deserialize<Customer>(invoice.CustomerSnapshotJson);
-        // A missing snapshot is treated the same as an unknown type.
-        var type = snapshot?.Type ?? CustomerType.Unknown;
+        var type = snapshot?.Type ?? CustomerType.Private;
 
         var charges = ReminderCharges.None;
         // A level below 1 carries no charges, so the reminder keeps ReminderCharges.None.
@@ -94,9 +92,9 @@ public sealed partial class DocumentService(TenantDbContextFactory factory)
                     // if there's been none, at the due date plus the level's
                     // grace period.
                     var paid = reminders
-                        .Where(Core.Documents.OpenItems.IsPaid)
-                        .OrderBy(d => d.IssuedOn)
-                        .Select(d => (DateOnly?)d.IssuedOn)
+                        .Where(r => r.IsFinalized)
+                        .OrderBy(d => d.Date)
+                        .Select(d => (DateOnly?)d.Date)
                         .FirstOrDefault();
                     days = DunningRules.InterestDays(
                         DunningRules.DefaultSince(invoice.DueDate, type, paid),
@@ -110,10 +108,10 @@ public sealed partial class DocumentService(TenantDbContextFactory factory)
 
             // The flat fee needs a known customer type - and is charged only
             // once, however many letters there are.
-            var feeAlreadyCharged = reminders.Any(Core.Documents.OpenItems.FeeCharged);
-            // The amount of 40 is fixed here and does not come from the settings. A customer of
-            // unknown type never pays it, even when the procedure enables flat fees.
-            var fee = dunning.ChargeFlatFee && type != CustomerType.Unknown && !feeAlreadyCharged
+            var feeAlreadyCharged = reminders.Any(r => r.Lines.Any(l => l.ShortText == DocumentTexts.Reminder_FlatFee));
+            // The amount of 40 (§ 288 Abs. 5 BGB) is fixed here; DunningSettings holds no amount. A
+            // private customer, or one without a snapshot, never pays it.
+            var fee = dunning.ChargeFlatFee && type != CustomerType.Private && !feeAlreadyCharged
                 ? 40m
                 : 0m;
 
@@ -127,7 +125,7 @@ public sealed partial class DocumentService(TenantDbContextFactory factory)
         var company = await LoadCompanyAsync(db, cancellationToken);
 
         // The note uses the template the dunning procedure names, and otherwise
-        // the standard text for documents. The placeholders are literally those
+        // the standard reminder text. The placeholders are literally those
         // of the documents.
         var template = level.TemplateId is { } templateId
             ? await db.TextTemplates.AsNoTracking().FirstOrDefaultAsync(t => t.Id == templateId, cancellationToken)
@@ -135,7 +133,7 @@ public sealed partial class DocumentService(TenantDbContextFactory factory)
         // Sorting by IsDefault descending puts the default document template first. If there is no
         // template at all, IntroText is left as the factory set it.
         template ??= await db.TextTemplates.AsNoTracking()
-            .Where(t => t.Area == TemplateArea.Document)
+            .Where(t => t.Area == TextTemplateArea.Reminder)
             .OrderByDescending(t => t.IsDefault)
             .FirstOrDefaultAsync(cancellationToken);
 

@@ -1,4 +1,5 @@
 using App.Core.Domain;
+using App.Core.Payments;
 using App.Core.Resources;
 using App.Core.Validation;
 using Microsoft.EntityFrameworkCore;
@@ -49,43 +50,46 @@ public sealed partial class DocumentService
     }
 
     /// <summary>
-    /// The customer dossier's figures: how many documents, working drafts
-    /// and invoices the customer has, the gross of the invoices that count
-    /// towards the tax office, and the net invoiced this year.
+    /// The customer dossier's figures: how many documents, offers and
+    /// invoices the customer has, the gross still open on the invoices that
+    /// count towards the tax office, and the net invoiced this year.
     /// </summary>
     public async Task<CustomerFileSummary> CustomerFileSummaryAsync(
-        Guid customerId, CancellationToken cancellationToken)
+        Guid customerId, CancellationToken cancellationToken = default)
     {
-        await using var db = await _factory.CreateDbContextAsync(cancellationToken);
+        await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
 
-        // One query loads just these columns, and all the figures below come from this list. A
+        // One query loads the documents, and all the figures below come from this list. A
         // customer with no documents gets zero for every count and sum.
         var files = await db.Documents.AsNoTracking()
             .Where(d => d.CustomerId == customerId)
-            .Select(d => new { d.Type, d.Status, d.Date, d.FinalizedAt, d.NetTotal, d.GrossTotal })
+            .ToListAsync(cancellationToken);
+        var ids = files.Select(d => d.Id).ToList();
+        var payments = await db.Payments.AsNoTracking()
+            .Where(p => ids.Contains(p.DocumentId))
             .ToListAsync(cancellationToken);
 
         // The year comes from the local clock and is compared with the document date, not with
         // when it was finalized.
         var year = DateTime.Today.Year;
-        // Drafts and cancelled invoices are left out. Only issued, sent and paid invoices count.
-        var invoicedGross = files
-            .Where(r => r.Type == DocumentType.Invoice
-                     && r.Status is DocumentStatus.Issued or DocumentStatus.Sent or DocumentStatus.Paid)
-            .Sum(r => r.GrossTotal);
-        var invoicedNetYear = files
-            .Where(r => r.Type == DocumentType.Invoice
-                     && r.Status is DocumentStatus.Issued or DocumentStatus.Sent or DocumentStatus.Paid
-                     && r.Date.Year == year)
+        // Drafts and cancelled invoices are left out. Only issued, sent and (partly) paid invoices count.
+        var counted = files
+            .Where(r => r.Type == DocumentType.Invoice && r.CancelledById == null
+                     && r.Status is DocumentStatus.Finalized or DocumentStatus.Sent
+                         or DocumentStatus.PartiallyPaid or DocumentStatus.Paid)
+            .ToList();
+        var openGross = counted.Sum(r => OpenItems.StateOf(r, payments).Open);
+        var invoicedNetYear = counted
+            .Where(r => r.Date.Year == year)
             .Sum(r => r.NetTotal);
 
         // The documents count covers every type and status.
         return new CustomerFileSummary(
             Documents:          files.Count,
-            WorkingDrafts:      files.Count(r => r.Type == DocumentType.DraftInvoice),
+            Offers:             files.Count(r => r.Type == DocumentType.Offer),
             Invoices:           files.Count(r => r.Type == DocumentType.Invoice),
-            InvoicedGrossYear:  invoicedGross,
-            InvoicedNetYear:    invoicedNetYear);
+            OpenGross:          openGross,
+            NetRevenueThisYear: invoicedNetYear);
     }
 
     /// <summary>
@@ -96,29 +100,34 @@ public sealed partial class DocumentService
         IReadOnlyCollection<DocumentType> types, DocumentStatus? status, string? search,
         CancellationToken cancellationToken)
     {
-        await using var db = await _factory.CreateDbContextAsync(cancellationToken);
+        await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
         // A null status means every status. An empty type list yields an empty result.
         var rows = await db.Documents.AsNoTracking()
             .Where(d => types.Contains(d.Type) && (status == null || d.Status == status))
             .Select(d => new
             {
-                d.Id, d.Type, d.InvoiceKind, d.Status, d.Number, d.Date,
-                d.SaleDate, d.CustomerId,
-                CustomerName = d.Customer.Name, d.Currency, d.GrossTotal,
+                d.Id, d.Type, d.Kind, d.Status, d.Number, d.Date,
+                d.PaymentTermDays, d.ValidUntil, d.CustomerId, d.Subject, d.GrossTotal,
                 d.CreatedAt
             })
             .ToListAsync(cancellationToken);
+        var customerIds = rows.Select(r => r.CustomerId).OfType<Guid>().Distinct().ToList();
+        var names = (await db.Customers.AsNoTracking()
+                .Where(c => customerIds.Contains(c.Id))
+                .ToListAsync(cancellationToken))
+            .ToDictionary(c => c.Id, c => c.DisplayName);
         // The search runs in memory, ordinal and case-insensitive. A blank or whitespace-only
         // search applies no filter, and a missing number or customer name never matches.
         var term = search?.Trim();
         if (!string.IsNullOrEmpty(term))
             rows = rows.Where(r => (r.Number?.Contains(term, StringComparison.OrdinalIgnoreCase) ?? false)
-                                || (r.CustomerName?.Contains(term, StringComparison.OrdinalIgnoreCase) ?? false)).ToList();
+                                || (r.CustomerId is { } c && names.TryGetValue(c, out var n)
+                                    && n.Contains(term, StringComparison.OrdinalIgnoreCase))).ToList();
         // Newest means by creation time, not by document date.
         return rows.OrderByDescending(r => r.CreatedAt)
-            .Select(r => new DocumentListItem(r.Id, r.Type, r.InvoiceKind, r.Status,
-                r.Number, r.Date, r.SaleDate, r.CustomerId, r.CustomerName,
-                r.Currency, null, r.GrossTotal))
+            .Select(r => new DocumentListItem(r.Id, r.Type, r.Kind, r.Status,
+                r.Number, r.Date, r.Date.AddDays(r.PaymentTermDays), r.ValidUntil,
+                r.CustomerId is { } c ? names.GetValueOrDefault(c, "") : "", r.Subject, r.GrossTotal))
             .ToList();
     }
 }

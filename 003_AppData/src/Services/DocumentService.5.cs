@@ -1,8 +1,6 @@
-using App.Core.Auth;
 using App.Core.Customers;
 using App.Core.Documents;
 using App.Core.Domain;
-using App.Core.Vat;
 using Microsoft.EntityFrameworkCore;
 
 namespace App.Data.Services;
@@ -11,7 +9,7 @@ public sealed partial class DocumentService
 {
     public async Task<IReadOnlyList<DocumentListItem>> ListAsync(
         IReadOnlyCollection<DocumentType> types,
-        DocumentStatus? status, string? search,
+        string? search = null, DocumentStatus? status = null,
         CancellationToken cancellationToken = default)
     {
         await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
@@ -41,24 +39,21 @@ public sealed partial class DocumentService
 
         // Deferred until the final ToList. A row whose customer record is missing falls back to
         // its stored snapshot, so deleted customers still show a name.
-        IEnumerable<DocumentListItem> items = rows.Select(r => new DocumentListItem
-        {
-            Id = r.Id,
-            Type = r.Type,
-            Kind = r.Kind,
-            Status = r.Status,
-            Number = r.Number,
-            Date = r.Date,
-            PaymentTermDays = r.PaymentTermDays,
-            ValidUntil = r.ValidUntil,
-            CustomerName = r.CustomerId is null
-                ? CustomerSnapshotSerializer.Deserialize(r.CustomerSnapshotJson).Name
-                : customers.TryGetValue(r.CustomerId.Value, out var c) ? c.Name
-                : CustomerSnapshotSerializer.Deserialize(r.CustomerSnapshotJson).Name,
-            Subject = r.Subject,
-            GrossTotal = r.GrossTotal,
-            CreatedAt = r.CreatedAt
-        });
+        IEnumerable<DocumentListItem> items = rows.Select(r => new DocumentListItem(
+            Id: r.Id,
+            Type: r.Type,
+            Kind: r.Kind,
+            Status: r.Status,
+            Number: r.Number,
+            Date: r.Date,
+            DueDate: r.Date.AddDays(r.PaymentTermDays),
+            ValidUntil: r.ValidUntil,
+            CustomerName: r.CustomerId is null
+                ? SnapshotName(r.CustomerSnapshotJson)
+                : customers.TryGetValue(r.CustomerId.Value, out var c) ? c.DisplayName
+                : SnapshotName(r.CustomerSnapshotJson),
+            Subject: r.Subject,
+            GrossTotal: r.GrossTotal));
 
         // The search runs in memory because the customer name may come from the snapshot JSON,
         // which the database cannot query. A null or whitespace-only search returns every row.
@@ -78,4 +73,8 @@ public sealed partial class DocumentService
                     .ThenByDescending(i => i.Number)
                     .ToList();
     }
+
+    /// <summary>The display name in a customer snapshot; empty without one.</summary>
+    private static string SnapshotName(string? json) =>
+        json is null ? "" : System.Text.Json.JsonSerializer.Deserialize<Customer>(json)?.DisplayName ?? "";
 }

@@ -31,11 +31,11 @@ public sealed partial class DocumentService
                 return $"{baseNumber}-{document.Revision}";
         }
 
-        // Any other document type draws from the invoice range.
+        // Invoices and cancellations draw from the invoice range.
         var rangeType = document.Type switch
         {
             DocumentType.Offer => NumberRangeType.Offer,
-            DocumentType.CreditNote => NumberRangeType.CreditNote,
+            DocumentType.OrderConfirmation => NumberRangeType.OrderConfirmation,
             DocumentType.Reminder => NumberRangeType.Reminder,
             _ => NumberRangeType.Invoice,
         };

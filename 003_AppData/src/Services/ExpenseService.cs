@@ -61,7 +61,7 @@ public sealed class ExpenseService {
         e.Id, e.Date, e.Supplier, e.DocumentNumber,
         e.CategoryId is { } c ? categories.GetValueOrDefault(c, "") : "",
         e.NetTotal, e.TaxTotal, e.Gross, e.PaidOn,
-        e.FileName is not null, e.FromEInvoice, e.IsLocked))
+        e.FileName is not null, e.FromEInvoice, e.MonthClosingId != null))
       .ToList();
   }
 
@@ -159,7 +159,7 @@ public sealed class ExpenseService {
     var result = matches.Select(e => new ExpenseListItem(
       e.Id, e.Date, e.Supplier, e.DocumentNumber, "",
       e.NetTotal, e.TaxTotal, e.Gross, e.PaidOn,
-      e.FileName is not null, e.FromEInvoice, e.IsLocked)).ToList();
+      e.FileName is not null, e.FromEInvoice, e.MonthClosingId != null)).ToList();
     return result;
   }
 
@@ -184,7 +184,7 @@ public sealed class ExpenseService {
 
     var existing = await db.Expenses.FirstOrDefaultAsync(e => e.Id == expense.Id, cancellationToken);
     // A locked receipt is rejected before any file is written, so nothing in the archive changes.
-    if (existing?.IsLocked == true)
+    if (existing?.MonthClosingId != null)
       throw new DomainValidationException(nameof(Expense), Messages.Expense_Locked);
 
     // Eine neu geschriebene Datei wird bei einem Fehler wieder gelöscht.
@@ -271,7 +271,7 @@ public sealed class ExpenseService {
     var expense = await db.Expenses.FirstOrDefaultAsync(e => e.Id == id, cancellationToken);
     if (expense is null)
       return;
-    if (expense.IsLocked)
+    if (expense.MonthClosingId != null)
       throw new DomainValidationException(nameof(Expense), Messages.Expense_Locked);
 
     db.Expenses.Remove(expense);

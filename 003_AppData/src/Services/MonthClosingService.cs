@@ -46,7 +46,7 @@ public sealed class MonthClosingService
         DateOnly last = new(year, 12, 31);
         await using AppDbContext db = await _contextFactory.CreateDbContextAsync(cancellationToken);
         List<Document> invoices = await db.Documents.AsNoTracking()
-            .Where(d => (d.Type == DocumentType.Invoice || d.Type == DocumentType.CreditNote) && d.FinalizedAt != null
+            .Where(d => (d.Type == DocumentType.Invoice || d.Type == DocumentType.Cancellation) && d.FinalizedAt != null
                 && d.Date >= first && d.Date <= last)
             .ToListAsync(cancellationToken);
         List<Expense> expenses = await db.Expenses.AsNoTracking().Where(e => e.Date >= first && e.Date <= last)
@@ -120,7 +120,7 @@ public sealed class MonthClosingService
         DateOnly last = previous.AddMonths(1).AddDays(-1);
         // Drafts also count here, because there is no filter on FinalizedAt. This differs from the
         // year report.
-        bool hasAnything = await db.Documents.AnyAsync(d => (d.Type == DocumentType.Invoice || d.Type == DocumentType.CreditNote)
+        bool hasAnything = await db.Documents.AnyAsync(d => (d.Type == DocumentType.Invoice || d.Type == DocumentType.Cancellation)
             && d.Date >= previous && d.Date <= last, cancellationToken)
             || await db.Expenses.AnyAsync(e => e.Date >= previous && e.Date <= last, cancellationToken);
         return hasAnything ? previous : null;
@@ -153,7 +153,7 @@ public sealed class MonthClosingService
         List<Document> allInvoices = await db.Documents.AsNoTracking()
             .Include(d => d.Lines)
             .Include(d => d.Deductions)
-            .Where(d => (d.Type == DocumentType.Invoice || d.Type == DocumentType.CreditNote) && d.FinalizedAt != null)
+            .Where(d => (d.Type == DocumentType.Invoice || d.Type == DocumentType.Cancellation) && d.FinalizedAt != null)
             .ToListAsync(cancellationToken);
         List<Expense> allExpenses = await db.Expenses.AsNoTracking().ToListAsync(cancellationToken);
         Dictionary<Guid, ExpenseCategory> categories = await db.ExpenseCategories.AsNoTracking()
@@ -246,26 +246,26 @@ public sealed class MonthClosingService
         {
             checks.Add(new ClosingCheck(CheckLevel.Warning,
                 string.Format(System.Globalization.CultureInfo.CurrentCulture,
-                    App.Core.Resources.Messages.Closing_Drafts, drafts), CheckAction.Invoices));
+                    App.Core.Resources.Messages.Closing_Drafts, drafts), CheckAction.ShowDrafts));
         }
         int noFile = data.Expenses.Count(e => e.Expense.FileName is null);
         if (noFile > 0)
         {
             checks.Add(new ClosingCheck(CheckLevel.Warning,
                 string.Format(System.Globalization.CultureInfo.CurrentCulture,
-                    App.Core.Resources.Messages.Closing_ExpensesWithoutFile, noFile), CheckAction.ExpenseWithoutFile));
+                    App.Core.Resources.Messages.Closing_ExpensesWithoutFile, noFile), CheckAction.ShowExpenses));
         }
         checks.AddRange(await IntegrityChecksAsync(data, cancellationToken));
         if (string.IsNullOrWhiteSpace(company.TaxAdvisorEmail))
         {
-            checks.Add(new ClosingCheck(CheckLevel.Warning, App.Core.Resources.Messages.Closing_AdvisorEmailMissing, CheckAction.Company));
+            checks.Add(new ClosingCheck(CheckLevel.Warning, App.Core.Resources.Messages.Closing_AdvisorEmailMissing, CheckAction.AdvisorSettings));
         }
         // Ohne gültige DATEV-Kopfdaten wird nur gewarnt; die Buchungen werden erst mit
         // gültigen Kopfdaten geprüft.
         if (!DatevHeaderValues.IsValid(company))
         {
             checks.Add(new ClosingCheck(CheckLevel.Warning, App.Core.Resources.Messages.Closing_DatevNumbersMissing,
-                CheckAction.Company));
+                CheckAction.AdvisorSettings));
         }
         else
         {
@@ -279,14 +279,14 @@ public sealed class MonthClosingService
         // simply part of the stored package.
         if (late > 0 && closings.Count == 0)
         {
-            checks.Add(new ClosingCheck(CheckLevel.Info, string.Format(
+            checks.Add(new ClosingCheck(CheckLevel.Ok, string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
                 App.Core.Resources.Messages.Closing_LateItems, late)));
         }
         // An empty month is only a warning, so an empty month can still be transmitted.
         checks.Add(data.Invoices.Count + data.Expenses.Count == 0
             ? new ClosingCheck(CheckLevel.Warning, App.Core.Resources.Messages.Closing_Empty)
-            : new ClosingCheck(CheckLevel.Info, string.Format(System.Globalization.CultureInfo.CurrentCulture,
+            : new ClosingCheck(CheckLevel.Ok, string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 App.Core.Resources.Messages.Closing_Summary, data.Invoices.Count, data.Expenses.Count)));
 
         // CheckLevel is sorted descending, so higher levels come first. This assumes the enum
@@ -349,7 +349,7 @@ public sealed class MonthClosingService
         CompanyProfile? company = await db.CompanyProfiles.AsNoTracking().FirstOrDefaultAsync(cancellationToken);
         List<Document> finalized = await db.Documents.AsNoTracking()
             .Include(d => d.Lines).Include(d => d.Deductions)
-            .Where(d => (d.Type == DocumentType.Invoice || d.Type == DocumentType.CreditNote) && d.FinalizedAt != null)
+            .Where(d => (d.Type == DocumentType.Invoice || d.Type == DocumentType.Cancellation) && d.FinalizedAt != null)
             .ToListAsync(cancellationToken);
         Dictionary<Guid, ExpenseCategory> categories = await db.ExpenseCategories.AsNoTracking()
             .ToDictionaryAsync(c => c.Id, cancellationToken);
@@ -416,7 +416,7 @@ public sealed class MonthClosingService
         // The OK note appears only when no document, file or log check failed.
         if (checks.Count == 0)
         {
-            checks.Add(new ClosingCheck(CheckLevel.Info, App.Core.Resources.Messages.Closing_IntegrityOk));
+            checks.Add(new ClosingCheck(CheckLevel.Ok, App.Core.Resources.Messages.Closing_IntegrityOk));
         }
         return checks;
     }
@@ -426,7 +426,7 @@ public sealed class MonthClosingService
     {
         // Credit notes are mapped by their own Id, because an invoice points to its cancelling
         // credit note through CancelledById.
-        Dictionary<Guid, DateOnly> cancelled = invoices.Where(d => d.Type == DocumentType.CreditNote)
+        Dictionary<Guid, DateOnly> cancelled = invoices.Where(d => d.Type == DocumentType.Cancellation)
             .ToDictionary(d => d.Id, d => d.Date);
         ILookup<Guid, Payment> byDocument = payments.Where(p => p.Date <= day).ToLookup(p => p.DocumentId);
         List<OpenItemReportRow> rows = new();

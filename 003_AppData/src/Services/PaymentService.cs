@@ -136,8 +136,8 @@ public sealed class PaymentService(IDbContextFactory<AppDbContext> contextFactor
     {
         await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
         var invoices = await db.Documents.AsNoTracking()
-            .Where(d => d.Type == DocumentType.Rechnung && d.FinalizedAt != null
-                && d.CancelledById == null && d.Status != DocumentStatus.Uneinbringlich)
+            .Where(d => d.Type == DocumentType.Invoice && d.FinalizedAt != null
+                && d.CancelledById == null && d.Status != DocumentStatus.Cancelled)
             .ToListAsync(cancellationToken);
         // All payments are loaded once and grouped by invoice; a lookup yields an empty sequence
         // for invoices without payments, so StateOf always gets a list.
@@ -145,7 +145,7 @@ public sealed class PaymentService(IDbContextFactory<AppDbContext> contextFactor
             .ToLookup(p => p.DocumentId);
         // the most recent dunning per invoice, for the dunning interval
         var finalizedDunnings = await db.Documents.AsNoTracking()
-            .Where(d => d.Type == DocumentType.Mahnung && d.FinalizedAt != null)
+            .Where(d => d.Type == DocumentType.Reminder && d.FinalizedAt != null)
             .Select(d => new { d.PredecessorId, d.Sequence, d.Date })
             .ToListAsync(cancellationToken);
         // Keyed by the invoice a dunning follows; an invoice with several dunnings keeps all of
@@ -176,7 +176,7 @@ public sealed class PaymentService(IDbContextFactory<AppDbContext> contextFactor
     {
         await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
         var openDrafts = await db.Documents.AsNoTracking()
-            .Where(d => d.Type == DocumentType.Mahnung && d.FinalizedAt == null)
+            .Where(d => d.Type == DocumentType.Reminder && d.FinalizedAt == null)
             .Select(d => d.PredecessorId)
             .ToListAsync(cancellationToken);
         var result = new List<(OpenItemRow, DunningProposal)>();

@@ -71,7 +71,7 @@ public sealed class ProjectService
         // Status is derived in memory, so closed projects can only be filtered after loading, not
         // in the query.
         if (!includeClosed)
-            items = items.Where(i => i.Status is not (ProjectStatus.Abgerechnet or ProjectStatus.Abgeschlossen));
+            items = items.Where(i => i.Status is not (ProjectStatus.Paid or ProjectStatus.Completed));
 
         if (!string.IsNullOrWhiteSpace(search))
         {
@@ -103,10 +103,10 @@ public sealed class ProjectService
         var documents = await db.Documents.AsNoTracking()
             .Include(d => d.Lines)
             .Where(filter)
-            .Where(d => d.Type != DocumentType.Mahnung)
+            .Where(d => d.Type != DocumentType.Reminder)
             .ToListAsync(cancellationToken);
 
-        var invoiceIds = documents.Where(d => d.Type == DocumentType.Rechnung).Select(d => d.Id).ToList();
+        var invoiceIds = documents.Where(d => d.Type == DocumentType.Invoice).Select(d => d.Id).ToList();
 
         var payments = (await db.Payments.AsNoTracking()
             .Where(p => invoiceIds.Contains(p.DocumentId))
@@ -116,7 +116,7 @@ public sealed class ProjectService
         // Mahnzustand beantwortet sich auch ohne den Mahnlauf: zu welchem Beleg ist schon gemahnt
         // worden?
         var reminded = (await db.Documents.AsNoTracking()
-            .Where(d => d.Type == DocumentType.Mahnung && d.FinalizedAt != null && d.PredecessorId != null && invoiceIds.Contains(d.PredecessorId!.Value))
+            .Where(d => d.Type == DocumentType.Reminder && d.FinalizedAt != null && d.PredecessorId != null && invoiceIds.Contains(d.PredecessorId!.Value))
             .Select(d => d.PredecessorId!.Value)
             .ToListAsync(cancellationToken))
             .ToHashSet();
@@ -204,7 +204,7 @@ public sealed class ProjectService
                 e.NetTotal, e.TaxTotal, e.Gross, e.PaidOn,
                 HasFile: e.FileName != null,
                 e.FromEInvoice,
-                e.IsLocked))
+                e.MonthClosingId != null))
             .ToList();
 
         return new ProjectDetail(
@@ -224,7 +224,7 @@ public sealed class ProjectService
         await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         // FirstAsync throws if no project number range exists; reading with AsNoTracking leaves
         // the counter unchanged.
-        var range = await db.NumberRanges.AsNoTracking().FirstAsync(r => r.Type == NumberRangeType.Projekt, cancellationToken);
+        var range = await db.NumberRanges.AsNoTracking().FirstAsync(r => r.Type == NumberRangeType.Project, cancellationToken);
         return range.Peek(Today);
     }
 
@@ -264,7 +264,7 @@ public sealed class ProjectService
 
         // The feature gate is checked only for new projects; editing an existing project still
         // works when project management is blocked.
-        var reason = _features?.BlockedReason(ProductFeature.ProjectManagement);
+        var reason = _features?.BlockedReason(ProductFeature.Projects);
         if (reason is not null)
             throw new DomainValidationException("Project", reason);
 
@@ -272,7 +272,7 @@ public sealed class ProjectService
         // allocation back and no number is lost from the sequence.
         await using var tx = await db.Database.BeginTransactionAsync(cancellationToken);
 
-        var range = await db.NumberRanges.FirstAsync(r => r.Type == NumberRangeType.Projekt, cancellationToken);
+        var range = await db.NumberRanges.FirstAsync(r => r.Type == NumberRangeType.Project, cancellationToken);
 
         // Schon vergebene Nummern werden übersprungen.
         do
@@ -343,7 +343,7 @@ public sealed class ProjectService
         await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         var docs = await db.Documents.AsNoTracking()
-            .Where(d => d.ProjectId == null && d.Type != DocumentType.Mahnung
+            .Where(d => d.ProjectId == null && d.Type != DocumentType.Reminder
                         && (customerId == null || d.CustomerId == customerId))
             .OrderByDescending(d => d.Date).Take(200)
             .ToListAsync(cancellationToken);
@@ -359,7 +359,7 @@ public sealed class ProjectService
             docs.Select(d => new DocumentListItem(d.Id, d.Type, d.Kind, d.Status, d.Number, d.Date, d.DueDate,
                 d.ValidUntil, d.CustomerId is { } cid ? customers.GetValueOrDefault(cid, "") : "", d.Subject, d.GrossTotal)).ToList(),
             expenses.Select(e => new ExpenseListItem(e.Id, e.Date, e.Supplier, e.DocumentNumber, "", e.NetTotal,
-                e.TaxTotal, e.Gross, e.PaidOn, e.FileName != null, e.FromEInvoice, e.IsLocked)).ToList());
+                e.TaxTotal, e.Gross, e.PaidOn, e.FileName != null, e.FromEInvoice, e.MonthClosingId != null)).ToList());
     }
 
     /// <summary>

@@ -78,7 +78,7 @@ public sealed class RecurringInvoiceService
         // A recurrence copies lines wholesale, which is only sensible when the template bills a fixed
         // amount — only the plain billing kinds qualify.
         if (template is not { Type: DocumentType.Invoice, IsFinalized: true }
-            or { Kind: not (InvoiceKind.Manual or InvoiceKind.Recurring) })
+            or { Kind: not (InvoiceKind.Standard or InvoiceKind.Flat) })
         {
             errors.Add(new ValidationError(nameof(RecurringInvoice.TemplateDocumentId), Messages.Recurring_TemplateInvalid));
         }

@@ -42,11 +42,11 @@ internal static class SeedData
     /// </summary>
     public static readonly TextTemplate[] TextTemplates =
     [
-        T("0b3f4a6e-0002-4000-8000-000000000001", "Standard-Einleitung", TextTemplateArea.Invoice,
+        T("0b3f4a6e-0002-4000-8000-000000000001", "Standard-Einleitung", TextTemplateArea.Introduction,
             "{Kunde.Anrede},\nvielen Dank für Ihren Auftrag. Für unsere Leistungen erlauben wir uns, Ihnen Folgendes in Rechnung zu stellen:", true),
-        T("0b3f4a6e-0002-4000-8000-000000000002", "Einleitung Angebot", TextTemplateArea.Offer,
+        T("0b3f4a6e-0002-4000-8000-000000000002", "Einleitung Angebot", TextTemplateArea.OfferIntroduction,
             "{Kunde.Anrede},\nvielen Dank für Ihre Anfrage. Gerne bieten wir Ihnen folgende Leistungen an:", true),
-        T("0b3f4a6e-0002-4000-8000-000000000003", "Standard-Schluss", TextTemplateArea.InvoiceClosing,
+        T("0b3f4a6e-0002-4000-8000-000000000003", "Standard-Schluss", TextTemplateArea.Closing,
             "Bitte überweisen Sie den Rechnungsbetrag bis zum {Fälligkeit}.\nVielen Dank für Ihr Vertrauen.\n\nMit freundlichen Grüßen\n{Firma.Inhaber}", true),
         T("0b3f4a6e-0002-4000-8000-000000000004", "Schluss Angebot", TextTemplateArea.OfferClosing,
             "Wir würden uns freuen, den Auftrag für Sie ausführen zu dürfen.\n\nMit freundlichen Grüßen\n{Firma.Inhaber}", true),
@@ -90,17 +90,17 @@ internal static class SeedData
 
     /// <summary>
     /// Customer numbers use the plain format and start at 10000, so the first customer is 10000 and
-    /// the five digits are already filled. Booking numbers use four digits, all other ranges five.
+    /// the five digits are already filled. Project numbers use four digits, all other ranges five.
     /// No range is set to reset each year.
     /// </summary>
     public static readonly NumberRange[] NumberRanges =
     [
         N("0b3f4a6e-0003-4000-8000-000000000001", NumberRangeType.Customer,   "{#####}",      10000),
         N("0b3f4a6e-0003-4000-8000-000000000002", NumberRangeType.Offer,      "AN-{YYYY}-{#####}", 1),
-        N("0b3f4a6e-0003-4000-8000-000000000003", NumberRangeType.Order,      "AB-{YYYY}-{#####}", 1),
+        N("0b3f4a6e-0003-4000-8000-000000000003", NumberRangeType.OrderConfirmation, "AB-{YYYY}-{#####}", 1),
         N("0b3f4a6e-0003-4000-8000-000000000004", NumberRangeType.Invoice,    "RE-{YYYY}-{#####}", 1),
-        N("0b3f4a6e-0003-4000-8000-000000000005", NumberRangeType.CreditNote, "MA-{YYYY}-{#####}", 1),
-        N("0b3f4a6e-0003-4000-8000-000000000006", NumberRangeType.Booking,    "PR-{YYYY}-{####}",  1),
+        N("0b3f4a6e-0003-4000-8000-000000000005", NumberRangeType.Reminder,   "MA-{YYYY}-{#####}", 1),
+        N("0b3f4a6e-0003-4000-8000-000000000006", NumberRangeType.Project,    "PR-{YYYY}-{####}",  1),
     ];
 
     private static Unit U(string id, string name, string code, int order) => new()

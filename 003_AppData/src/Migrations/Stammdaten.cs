@@ -23,6 +23,7 @@ namespace App.Data.Migrations
             migrationBuilder.DropTable("CompanyProfile");
             migrationBuilder.DropTable("Customers");
             migrationBuilder.DropTable("NumberRanges");
+            migrationBuilder.DropTable("Settings");
             migrationBuilder.DropTable("TextTemplates");
             migrationBuilder.DropTable("Units");
         }

@@ -457,7 +457,7 @@ public sealed partial class DocumentService
 
     /// <summary>The name of the lump-sum unit (code LS) for generated lines.</summary>
     private static async Task<string> LumpSumUnitNameAsync(AppDbContext db, CancellationToken cancellationToken) =>
-        await db.Units.AsNoTracking().Where(u => u.Code == "LS").Select(u => u.Name)
+        await db.Units.AsNoTracking().Where(u => u.Code == "LS").OrderBy(u => u.SortOrder).Select(u => u.Name)
             .FirstOrDefaultAsync(cancellationToken) ?? "pauschal";
 
     private static async Task<string> DefaultTextAsync(AppDbContext db, TextTemplateArea area, CancellationToken cancellationToken) =>

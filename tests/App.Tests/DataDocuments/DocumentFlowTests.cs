@@ -1,0 +1,135 @@
+using System.Globalization;
+using App.Core.Audit;
+using App.Core.Domain;
+using App.Core.Licensing;
+using App.Core.Resources;
+using App.Core.Validation;
+using Microsoft.EntityFrameworkCore;
+
+namespace App.Tests.DataDocuments;
+
+public class DocumentFlowTests
+{
+    [Fact]
+    public async Task Draft_is_finalised_with_number_lock_hash_audit_entry_and_stored_pdf()
+    {
+        using var books = await Books.CreateAsync();
+        var draft = await books.DraftAsync(DocumentType.Invoice, null, ("Dielen", 2, 100m, LineKind.Normal));
+        Assert.Null(draft.Number);
+        Assert.Equal(238m, draft.GrossTotal);
+
+        var invoice = await books.Documents.FinalizeAsync(draft.Id);
+        Assert.Equal($"RE-{Books.Today.Year}-00001", invoice.Number);
+        Assert.Equal(DocumentStatus.Finalized, invoice.Status);
+        Assert.Contains("Berg GmbH", invoice.CustomerSnapshotJson);
+        Assert.True(File.Exists(books.Documents.PdfPath(invoice)));
+        Assert.True(await books.Documents.VerifyIntegrityAsync(invoice.Id));
+        await using (var db = await books.Folder.Db.CreateDbContextAsync())
+            Assert.Single(await db.AuditLog.Where(e => e.Action == AuditActions.DocumentFinalized && e.EntityId == invoice.Id).ToListAsync());
+        Assert.Equal($"RE-{Books.Today.Year}-00002", (await books.InvoiceAsync(10m)).Number);
+
+        // Refused: finalising twice and editing a finalised document; a changed PDF is detected.
+        var twice = await Assert.ThrowsAsync<DomainValidationException>(() => books.Documents.FinalizeAsync(invoice.Id));
+        Assert.Equal(Messages.Doc_AlreadyFinalized, Books.Message(twice));
+        var stored = (await books.Documents.GetAsync(invoice.Id))!;
+        stored.Lines[0].UnitPrice = 1m;
+        await Assert.ThrowsAsync<DomainValidationException>(() => books.Documents.SaveDraftAsync(stored));
+        Assert.Equal(238m, (await books.Documents.GetAsync(invoice.Id))!.GrossTotal);
+        await File.WriteAllTextAsync(books.Documents.PdfPath(invoice)!, "changed");
+        Assert.False(await books.Documents.VerifyIntegrityAsync(invoice.Id));
+    }
+
+    [Fact]
+    public async Task Finalising_refuses_invalid_documents_and_a_blocking_licence()
+    {
+        using var books = await Books.CreateAsync(new BlockingGate());
+        var draft = await books.DraftAsync(DocumentType.Invoice, null, ("Dielen", 1, 100m, LineKind.Normal));
+        var blocked = await Assert.ThrowsAsync<DomainValidationException>(() => books.Documents.FinalizeAsync(draft.Id));
+        Assert.Equal("Testzeitraum abgelaufen", Books.Message(blocked));
+
+        using var open = await Books.CreateAsync();
+        var empty = await open.DraftAsync(DocumentType.Invoice);
+        var invalid = await Assert.ThrowsAsync<DomainValidationException>(() => open.Documents.FinalizeAsync(empty.Id));
+        Assert.Contains(invalid.Errors, e => e.Message == Messages.Doc_NoLines);
+        Assert.Null((await open.Documents.GetAsync(empty.Id))!.Number);
+    }
+
+    [Fact]
+    public async Task Offer_becomes_an_invoice_with_the_accepted_optional_lines()
+    {
+        using var books = await Books.CreateAsync();
+        var offer = await books.DraftAsync(DocumentType.Offer, null,
+            ("Dach", 1, 1000m, LineKind.Normal), ("Rinne", 1, 200m, LineKind.Optional), ("Fenster", 1, 300m, LineKind.Optional));
+        Assert.Equal(1000m, offer.NetTotal);
+        offer = await books.Documents.FinalizeAsync(offer.Id);
+        Assert.StartsWith("AN-", offer.Number);
+
+        var rinne = offer.Lines.Single(l => l.ShortText == "Rinne").Id;
+        var invoice = await books.Documents.DeriveAsync(offer.Id, DocumentType.Invoice, [rinne]);
+        var stored = (await books.Documents.GetAsync(invoice.Id))!;
+        Assert.Equal(["Dach", "Rinne"], stored.Lines.Select(l => l.ShortText));
+        Assert.All(stored.Lines, l => Assert.Equal(LineKind.Normal, l.Kind));
+        Assert.Equal(offer.Id, stored.PredecessorId);
+        Assert.Equal(1200m, stored.NetTotal);
+        Assert.Empty(await books.Documents.ListOfferFollowUpsAsync(0));
+    }
+
+    [Fact]
+    public async Task Correction_replaces_a_finalised_invoice()
+    {
+        using var books = await Books.CreateAsync();
+        var invoice = await books.InvoiceAsync(100m);
+        var draft = await books.DraftAsync(DocumentType.Invoice, null, ("Arbeit", 1, 5m, LineKind.Normal));
+        var notYet = await Assert.ThrowsAsync<DomainValidationException>(() => books.Documents.CreateCorrectionAsync(draft.Id));
+        Assert.Equal(Messages.Doc_OnlyInvoicesCorrectable, Books.Message(notYet));
+
+        var correction = await books.Documents.CreateCorrectionAsync(invoice.Id);
+        Assert.Equal(invoice.Id, correction.CorrectionOfId);
+        correction.Lines[0].UnitPrice = 90m;
+        await books.Documents.SaveDraftAsync(correction);
+        correction = await books.Documents.FinalizeAsync(correction.Id);
+
+        var original = (await books.Documents.GetAsync(invoice.Id))!;
+        Assert.Equal(DocumentStatus.Cancelled, original.Status);
+        Assert.Equal(correction.Id, original.CancelledById);
+        Assert.Equal(90m, await books.Documents.NetRevenueAsync(Books.Today, Books.Today));
+        var again = await Assert.ThrowsAsync<DomainValidationException>(() => books.Documents.CreateCorrectionAsync(invoice.Id));
+        Assert.Equal(Messages.Doc_AlreadyCancelled, Books.Message(again));
+    }
+
+    [Fact]
+    public async Task Progress_partial_and_final_invoice_against_an_order()
+    {
+        using var books = await Books.CreateAsync();
+        var order = await books.DraftAsync(DocumentType.OrderConfirmation, null, ("Dach", 10, 100m, LineKind.Normal));
+        order = await books.Documents.FinalizeAsync(order.Id);
+        Assert.StartsWith("AB-", order.Number);
+
+        var progress = await books.Documents.CreateProgressInvoiceAsync(order.Id, 30m, null);
+        Assert.Equal(300m, progress.NetTotal);
+        await books.Documents.FinalizeAsync(progress.Id);
+        var exceeds = await Assert.ThrowsAsync<DomainValidationException>(() => books.Documents.CreateProgressInvoiceAsync(order.Id, null, 800m));
+        Assert.Contains(1000m.ToString("#,##0.00 €", CultureInfo.CurrentCulture), Books.Message(exceeds));
+
+        var partial = await books.Documents.CreatePartialInvoiceAsync(order.Id, new Dictionary<Guid, decimal> { [order.Lines[0].Id] = 2m });
+        Assert.Equal(200m, partial.NetTotal);
+        await books.Documents.FinalizeAsync(partial.Id);
+        var (state, invoices) = await books.Documents.GetBillingStateAsync(order.Id);
+        Assert.Equal(500m, state.BilledNet);
+        Assert.Equal(2m, Assert.Single(state.Positions).Billed);
+        Assert.Equal(2, invoices.Count);
+
+        var final = await books.Documents.CreateFinalInvoiceAsync(order.Id);
+        Assert.Equal(InvoiceKind.Final, final.Kind);
+        Assert.Equal(500m, final.Deductions.Sum(d => d.Net));
+        await books.Documents.FinalizeAsync(final.Id);
+        Assert.True((await books.Documents.GetBillingStateAsync(order.Id)).State.HasFinal);
+        var closed = await Assert.ThrowsAsync<DomainValidationException>(() => books.Documents.CreateProgressInvoiceAsync(order.Id, 10m, null));
+        Assert.Equal(Messages.Final_AlreadyExists, Books.Message(closed));
+    }
+
+    private sealed class BlockingGate : ILicenseGate
+    {
+        public string? FinalizeBlockedReason() => "Testzeitraum abgelaufen";
+    }
+}

@@ -86,7 +86,7 @@ public sealed partial class CustomerEditorViewModel : EditorViewModel
         FileSummary = "";
         if (!IsNew)
         {
-            CustomerFileSummary file = await documentService.GetCustomerSummaryAsync(customer.Id);
+            CustomerFileSummary file = await documentService.CustomerFileSummaryAsync(customer.Id);
             // With no documents, a single empty-file text is shown instead of zero counts and
             // amounts.
             FileSummary = file.Documents == 0

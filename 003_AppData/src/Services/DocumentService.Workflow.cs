@@ -185,17 +185,25 @@ public sealed partial class DocumentService
     }
 
     /// <summary>
-    /// A saved draft correcting a finalized invoice (§ 14 Abs. 4 UStG); finalizing it replaces
-    /// the invoice.
+    /// Corrects a finalized invoice (§ 14 Abs. 4 UStG): the invoice is cancelled by a finalized
+    /// cancellation invoice, and a corrected copy referring to it is saved as a draft.
     /// </summary>
     public async Task<Document> CreateCorrectionAsync(Guid invoiceId, CancellationToken cancellationToken = default)
     {
-        await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
-        var invoice = await WithChildren(db.Documents.AsNoTracking()).FirstAsync(d => d.Id == invoiceId, cancellationToken);
-        await EnsureCorrectableAsync(db, invoice, cancellationToken);
+        Document invoice;
+        await using (var db = await dbFactory.CreateDbContextAsync(cancellationToken))
+        {
+            invoice = await WithChildren(db.Documents.AsNoTracking()).FirstAsync(d => d.Id == invoiceId, cancellationToken);
+            await EnsureCorrectableAsync(db, invoice, cancellationToken);
+        }
+        var cancellation = await CancelAsync(invoiceId, cancellationToken);
+
+        await using var context = await dbFactory.CreateDbContextAsync(cancellationToken);
         var correction = DocumentFactory.CreateCorrection(invoice, Today);
-        db.Documents.Add(correction);
-        await db.SaveChangesAsync(cancellationToken);
+        context.Documents.Add(correction);
+        await AuditLog.AppendAsync(context, AuditActions.DocumentCorrected, nameof(Document), invoice.Id,
+            $"{invoice.Number} storniert durch {cancellation.Number}, Korrektur als Entwurf angelegt", cancellationToken);
+        await context.SaveChangesAsync(cancellationToken);
         return correction;
     }
 
@@ -312,7 +320,7 @@ public sealed partial class DocumentService
     /// Finalizes a draft: licence, validation (§ 14 UStG), Kleinunternehmer limit and clock are
     /// checked; then the number is drawn, company and customer are frozen into snapshots, the
     /// hash is taken, PDF and e-invoice are stored in the archive, and the audit log records it.
-    /// Finalizing a cancellation or correction closes the invoice it replaces.
+    /// Finalizing a cancellation closes the invoice it cancels.
     /// </summary>
     public async Task<Document> FinalizeAsync(Guid id, CancellationToken cancellationToken = default)
     {
@@ -396,16 +404,14 @@ public sealed partial class DocumentService
             await AuditLog.AppendAsync(db, AuditActions.DocumentFinalized, nameof(Document), document.Id,
                 $"{document.Type} {document.Number} finalisiert, brutto {gross}, Hash {document.DataSha256[..12]}", cancellationToken);
 
-            // The cancelled or corrected invoice is closed together with its replacement.
-            var replacedId = document.Type == DocumentType.Cancellation ? document.PredecessorId : document.CorrectionOfId;
-            if (replacedId is { } invoiceId)
+            // The cancelled invoice is closed together with its cancellation.
+            if (document.Type == DocumentType.Cancellation && document.PredecessorId is { } invoiceId)
             {
                 var invoice = await db.Documents.FirstAsync(d => d.Id == invoiceId, cancellationToken);
                 invoice.CancelledById = document.Id;
                 invoice.Status = DocumentStatus.Cancelled;
-                await AuditLog.AppendAsync(db,
-                    document.Type == DocumentType.Cancellation ? AuditActions.DocumentCancelled : AuditActions.DocumentCorrected,
-                    nameof(Document), invoice.Id, $"{invoice.Number} ersetzt durch {document.Number}", cancellationToken);
+                await AuditLog.AppendAsync(db, AuditActions.DocumentCancelled, nameof(Document), invoice.Id,
+                    $"{invoice.Number} storniert durch {document.Number}", cancellationToken);
             }
 
             await db.SaveChangesAsync(cancellationToken);

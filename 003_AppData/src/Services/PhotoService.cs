@@ -125,7 +125,7 @@ public sealed class PhotoService
     /// </summary>
     internal static async System.Threading.Tasks.Task DeleteAllAsync(
         AppDbContext db,
-        DataPaths paths,
+        DataPaths? paths,
         PhotoOwner ownerType,
         System.Guid ownerId,
         System.Threading.CancellationToken cancellationToken

@@ -85,13 +85,16 @@ public class DocumentFlowTests
 
         var correction = await books.Documents.CreateCorrectionAsync(invoice.Id);
         Assert.Equal(invoice.Id, correction.CorrectionOfId);
+        var original = (await books.Documents.GetAsync(invoice.Id))!;
+        Assert.Equal(DocumentStatus.Cancelled, original.Status);
+        var cancellation = (await books.Documents.GetAsync(original.CancelledById!.Value))!;
+        Assert.Equal((DocumentType.Cancellation, -119m), (cancellation.Type, cancellation.GrossTotal));
+        Assert.NotNull(cancellation.Number);
+
         correction.Lines[0].UnitPrice = 90m;
         await books.Documents.SaveDraftAsync(correction);
         correction = await books.Documents.FinalizeAsync(correction.Id);
-
-        var original = (await books.Documents.GetAsync(invoice.Id))!;
-        Assert.Equal(DocumentStatus.Cancelled, original.Status);
-        Assert.Equal(correction.Id, original.CancelledById);
+        Assert.Equal(90m, correction.NetTotal);
         Assert.Equal(90m, await books.Documents.NetRevenueAsync(Books.Today, Books.Today));
         var again = await Assert.ThrowsAsync<DomainValidationException>(() => books.Documents.CreateCorrectionAsync(invoice.Id));
         Assert.Equal(Messages.Doc_AlreadyCancelled, Books.Message(again));

@@ -1,3 +1,5 @@
+using App.Core.Resources;
+
 namespace App.Core.Dunning;
 
 /// <summary>One step of the dunning procedure. Level 0 is the payment reminder; its wait counts from the due date.</summary>
@@ -11,9 +13,9 @@ public sealed class DunningSettings
 {
     public List<DunningLevel> Levels { get; set; } =
     [
-        new(0, "Zahlungserinnerung", 7, 0m, 7),
-        new(1, "1. Mahnung", 14, 5m, 7),
-        new(2, "2. Mahnung", 14, 10m, 7),
+        new(0, DocumentTexts.Dunning_Level0, 7, 0m, 7),
+        new(1, DocumentTexts.Dunning_Level1, 14, 5m, 7),
+        new(2, DocumentTexts.Dunning_Level2, 14, 10m, 7),
     ];
 
     /// <summary>Statutory default interest (§ 288 BGB) on reminders.</summary>

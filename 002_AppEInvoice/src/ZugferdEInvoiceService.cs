@@ -100,8 +100,8 @@ public sealed class ZugferdEInvoiceService : IEInvoiceService
         // become a plain invoice, and every other kind is sent as a partial invoice.
         descriptor.Type = document.Type switch
         {
-            DocumentType.CreditMemo => InvoiceType.CreditNote,
-            _ => document.Kind is InvoiceKind.FinalInvoice or InvoiceKind.Invoice ? InvoiceType.Invoice : InvoiceType.PartialInvoice,
+            DocumentType.Cancellation => InvoiceType.CreditNote,
+            _ => document.Kind is InvoiceKind.Final or InvoiceKind.Standard ? InvoiceType.Invoice : InvoiceType.PartialInvoice,
         };
 
         // BT-23 is only written for XRechnung, while the Basic profile leaves it out.
@@ -132,7 +132,7 @@ public sealed class ZugferdEInvoiceService : IEInvoiceService
             descriptor.AddInvoiceReferencedDocument(model.ReplacesNumber, model.ReplacesDate is { } d ? ToDateTime(d) : null);
         // The cancellation note and the reference to the predecessor apply only to credit memos
         // that have a predecessor number.
-        if (document.Type == DocumentType.CreditMemo && model.PredecessorNumber is not null)
+        if (document.Type == DocumentType.Cancellation && model.PredecessorNumber is not null)
         {
             descriptor.AddNote(DocumentTexts.Notice_Cancellation);
             descriptor.AddInvoiceReferencedDocument(model.PredecessorNumber,
@@ -319,7 +319,7 @@ public sealed class ZugferdEInvoiceService : IEInvoiceService
     /// rejects that case for XRechnung.
     /// </summary>
     private static (ElectronicAddressSchemeIdentifiers Scheme, string Address)? BuyerElectronicAddress(Customer customer) =>
-        customer.Type == CustomerType.Government && !string.IsNullOrWhiteSpace(customer.BuyerReference)
+        customer.Type == CustomerType.PublicSector && !string.IsNullOrWhiteSpace(customer.BuyerReference)
             ? (ElectronicAddressSchemeIdentifiers.PublicAuthorityID, customer.BuyerReference.Trim()) // EAS 0204: Leitweg ID
             : !string.IsNullOrWhiteSpace(customer.Email)
                 ? (ElectronicAddressSchemeIdentifiers.EM, customer.Email.Trim())
@@ -327,7 +327,7 @@ public sealed class ZugferdEInvoiceService : IEInvoiceService
 
     private static (TaxExemptionReasonCodes? Code, string Text) Exemption(TaxCase taxCase) => taxCase switch
     {
-        TaxCase.SmallBusiness => (null, EInvoiceTexts.Exemption_Kleinunternehmer),
+        TaxCase.Kleinunternehmer => (null, EInvoiceTexts.Exemption_Kleinunternehmer),
         TaxCase.ReverseCharge => (TaxExemptionReasonCodes.Vatex_EU_AE, EInvoiceTexts.Exemption_ReverseCharge),
         TaxCase.TaxFree => (null, EInvoiceTexts.Exemption_TaxFree),
         _ => (null, null),
@@ -339,9 +339,9 @@ public sealed class ZugferdEInvoiceService : IEInvoiceService
     private static TaxCategoryCodes Category(TaxCategory category) => category switch
     {
         TaxCategory.Standard => TaxCategoryCodes.S,
-        TaxCategory.Reduced => TaxCategoryCodes.AA,
+        TaxCategory.ZeroRated => TaxCategoryCodes.Z,
         TaxCategory.ReverseCharge => TaxCategoryCodes.AE,
-        TaxCategory.NotTaxable => TaxCategoryCodes.E,
+        TaxCategory.Exempt => TaxCategoryCodes.E,
         _ => throw new ArgumentOutOfRangeException(nameof(category)),
     };
 

@@ -60,12 +60,12 @@ public class PaymentTerms
 
 public class Note
 {
-    public string? Content { get; set; }
+    public string Content { get; set; } = "";
 }
 
 public class InvoiceReferencedDocument
 {
-    public string? ID { get; set; }
+    public string ID { get; set; } = "";
     public DateTime? IssueDateTime { get; set; }
 }
 

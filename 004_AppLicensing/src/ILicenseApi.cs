@@ -10,7 +10,7 @@ public interface ILicenseApi
     /// Takes the user-entered key. The later calls take a license id instead.
     /// </summary>
     Task<LicenseApiResult> ActivateAsync(
-        string key, string deviceHash, string deviceName, string appVersion,
+        string key, string deviceHash, string? deviceName, string appVersion,
         CancellationToken cancellationToken = default);
 
     /// <summary>

@@ -98,7 +98,7 @@ public static class GdpduExporter
             var address = customer.BillingAddress;
             customers.Rows.Add([
                 customer.Number, customer.DisplayName,
-                customer.Type == CustomerType.Company ? "Firma" : "Privat",
+                customer.Type == CustomerType.Business ? "Firma" : "Privat",
                 address.Street, address.PostalCode, address.City, address.CountryCode, customer.VatId]);
         }
 
@@ -159,7 +159,7 @@ public static class GdpduExporter
             var tax = amounts.Sum(a => a.Tax);
             invoicesTable.Rows.Add([
                 document.Number,
-                document.Type == DocumentType.CancellationInvoice ? "Stornorechnung" : "Rechnung",
+                document.Type == DocumentType.Cancellation ? "Stornorechnung" : "Rechnung",
                 KindName(document.Kind), document.Date, document.ServiceDate,
                 document.ServicePeriodStart, document.ServicePeriodEnd,
                 entry.Customer?.Number, entry.Customer?.DisplayName,
@@ -392,16 +392,16 @@ public static class GdpduExporter
 
     private static string KindName(InvoiceKind kind) => kind switch
     {
-        InvoiceKind.FlatRate => "Pauschalrechnung",
+        InvoiceKind.Flat => "Pauschalrechnung",
         InvoiceKind.Partial => "Teilrechnung",
-        InvoiceKind.Advance => "Abschlagsrechnung",
+        InvoiceKind.Progress => "Abschlagsrechnung",
         InvoiceKind.Final => "Schlussrechnung",
         _ => "Rechnung"
     };
 
     private static string TaxCaseName(TaxCase taxCase) => taxCase switch
     {
-        TaxCase.SmallBusiness => "Kleinunternehmer (§ 19 UStG)",
+        TaxCase.Kleinunternehmer => "Kleinunternehmer (§ 19 UStG)",
         TaxCase.ReverseCharge => "Steuerschuldnerschaft des Leistungsempfängers (§ 13b UStG)",
         TaxCase.TaxFree => "steuerfrei",
         _ => "Regelbesteuerung"
@@ -421,7 +421,7 @@ public static class GdpduExporter
         LineItemType.Material => "Material",
         LineItemType.Equipment => "Maschinen/Geräte",
         LineItemType.Travel => "Fahrtkosten",
-        LineItemType.External => "Fremdleistung",
+        LineItemType.Subcontract => "Fremdleistung",
         LineItemType.Other => "Sonstiges",
         _ => "Arbeitsleistung"
     };

@@ -145,7 +145,7 @@ public static class CatalogImporter
             _ when key.StartsWith("material", StringComparison.Ordinal) || key.StartsWith("ware", StringComparison.Ordinal) => LineItemType.Material,
             _ when key.StartsWith("geraet", StringComparison.Ordinal) || key.StartsWith("maschine", StringComparison.Ordinal) => LineItemType.Equipment,
             _ when key.StartsWith("fahrt", StringComparison.Ordinal) || key.StartsWith("anfahrt", StringComparison.Ordinal) => LineItemType.Travel,
-            _ when key.StartsWith("fremd", StringComparison.Ordinal) || key.StartsWith("sub", StringComparison.Ordinal) => LineItemType.Subcontractor,
+            _ when key.StartsWith("fremd", StringComparison.Ordinal) || key.StartsWith("sub", StringComparison.Ordinal) => LineItemType.Subcontract,
             _ when key.StartsWith("sonst", StringComparison.Ordinal) => LineItemType.Other,
             _ => null,
         };

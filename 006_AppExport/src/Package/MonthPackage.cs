@@ -67,9 +67,9 @@ public sealed class MonthPackage
         if (withDatev)
         {
             var bookings = MonthBookings.Build(data, datev).Bookings;
-            AddDatev(data, bookings.Where(b => b.Source == BookingSource.Outgoing), "Ausgang",
+            AddDatev(data, bookings.Where(b => b.Source == BookingSource.Invoice), "Ausgang",
                 App.Core.Resources.DocumentTexts.Datev_BatchOutgoing, now, AddBytes, alwaysInFirst: true);
-            AddDatev(data, bookings.Where(b => b.Source == BookingSource.Incoming), "Eingang",
+            AddDatev(data, bookings.Where(b => b.Source == BookingSource.Expense), "Eingang",
                 App.Core.Resources.DocumentTexts.Datev_BatchIncoming, now, AddBytes, alwaysInFirst: true);
             AddDatev(data, bookings.Where(b => b.Source == BookingSource.Payment), "Zahlungen",
                 App.Core.Resources.DocumentTexts.Datev_BatchPayments, now, AddBytes, alwaysInFirst: false);

@@ -1,0 +1,34 @@
+using App.Core.Customers;
+
+namespace App.Tests.Core;
+
+public class AddressParserTests
+{
+    [Fact]
+    public void Block_address_is_split_into_its_fields()
+    {
+        var parsed = AddressParser.Parse(
+            "Müller Haustechnik GmbH\r\nHerrn Dr. Hans Müller\r\nHauptstraße 12a\r\n12345 Berlin\r\nFax 030 999999\r\nTel.: 030 123456\r\ninfo@mueller.de.\r\nDeutschland");
+
+        Assert.Equal(new ParsedAddress("Müller Haustechnik GmbH", "Herr", "Hans", "Müller", "Hauptstraße 12a",
+            "12345", "Berlin", "030 123456", "info@mueller.de"), parsed);
+        Assert.True(parsed.IsBusiness);
+    }
+
+    [Fact]
+    public void One_line_with_commas_reads_last_name_first()
+    {
+        var parsed = AddressParser.Parse("Schulz, Anna, Ringweg 3, D-54321 Köln");
+
+        Assert.Equal(("Anna", "Schulz", "Ringweg 3", "54321", "Köln"),
+            (parsed.FirstName, parsed.LastName, parsed.Street, parsed.PostalCode, parsed.City));
+        Assert.False(parsed.IsBusiness);
+    }
+
+    [Theory]
+    [InlineData(null)]
+    [InlineData("  \n ")]
+    [InlineData("Deutschland\nwww.example.de")]
+    public void Nothing_recognisable_gives_nothing(string? text)
+        => Assert.False(AddressParser.Parse(text).FoundAnything);
+}

@@ -81,6 +81,21 @@ public class BookkeepingTests
     }
 
     [Fact]
+    public void Each_missing_account_is_its_own_problem()
+    {
+        var settings = new DatevSettings { Skr03 = RevenueAccounts.DefaultSkr03 with { Standard7 = "" } };
+        var builder = new BookingBuilder(settings, ChartOfAccounts.Skr03, 4);
+
+        builder.AddInvoice(Invoice("RE-1", TaxCase.Standard, Line(1, 1, 100m, vat: 7), Line(2, 1, 100m, vat: 0)), Customer());
+        builder.AddExpense(Expense("A", (19, 1m, 0.19m)), new ExpenseCategory { Name = "Werkzeug" });
+        builder.AddExpense(Expense("B", (19, 1m, 0.19m)), new ExpenseCategory { Name = "Fahrzeug" });
+
+        Assert.Equal(4, builder.Result.Problems.Count);
+        Assert.Contains("SKR03", builder.Result.Problems[0].Message);
+        Assert.Contains("Werkzeug", builder.Result.Problems[2].Message);
+    }
+
+    [Fact]
     public void Datev_fields_are_cleaned_and_cut()
     {
         Assert.Equal("8400", BookingBuilder.Normalize(" 8400 "));

@@ -83,9 +83,9 @@ public static class Messages
     public static string Catalog_PriceNegative => GetResourceString("Catalog_PriceNegative");
     /// <summary>USt-Satz muss gültig sein oder leer bleiben.</summary>
     public static string Catalog_VatRateInvalid => GetResourceString("Catalog_VatRateInvalid");
-    /// <summary>Diese Artikelnummer wird bereits verwendet.</summary>
+    /// <summary>Die Artikelnummer {0} wird bereits verwendet.</summary>
     public static string Catalog_NumberTaken => GetResourceString("Catalog_NumberTaken");
-    /// <summary>Diese Einheit gibt es schon.</summary>
+    /// <summary>Die Einheit „{0}“ gibt es schon.</summary>
     public static string Unit_NameTaken => GetResourceString("Unit_NameTaken");
     /// <summary>Diese Einheit wird noch in Positionen genutzt.</summary>
     public static string Unit_InUse => GetResourceString("Unit_InUse");
@@ -229,7 +229,7 @@ public static class Messages
     public static string Category_NameMissing => GetResourceString("Category_NameMissing");
     /// <summary>Kategorie wird verwendet und kann nicht gelöscht werden.</summary>
     public static string Category_InUse => GetResourceString("Category_InUse");
-    /// <summary>Das Konto ist keine Erlöse oder Aufwand.</summary>
+    /// <summary>Das Konto {0} ist kein Erlös- oder Aufwandskonto.</summary>
     public static string Category_AccountInvalid => GetResourceString("Category_AccountInvalid");
     /// <summary>{0} entwurf(e) nicht final (GoBD § 146 AO).</summary>
     public static string Closing_Drafts => GetResourceString("Closing_Drafts");
@@ -243,23 +243,23 @@ public static class Messages
     public static string Closing_IntegrityAudit => GetResourceString("Closing_IntegrityAudit");
     /// <summary>Alle Aufzeichnungen unverändert.</summary>
     public static string Closing_IntegrityOk => GetResourceString("Closing_IntegrityOk");
-    /// <summary>Es gleich noch keine E-Mail-Adresse des Steuerberaters — unter Postfach im Monatsabschluss hinterlegen, sonst geht nichts raus.</summary>
+    /// <summary>Es ist noch keine E-Mail-Adresse des Steuerberaters hinterlegt — bitte in den Firmendaten eintragen, sonst geht nichts raus.</summary>
     public static string Closing_AdvisorEmailMissing => GetResourceString("Closing_AdvisorEmailMissing");
     /// <summary>Der Steuerberater verbucht die Beträge an seinem Ende — er braucht deine Berater- und Mandantennummer (das 10-stellige Feld im Export). Bitte unter Dienstleister-Profil hinterlegen.</summary>
     public static string Closing_DatevNumbersMissing => GetResourceString("Closing_DatevNumbersMissing");
-    /// <summary>Der Monat ist noch nicht geschlossen. Ein Übergabepapier für ihn erstellen? (Jeder Monat wird einzeln erfasst und versiegelt.)</summary>
+    /// <summary>Der Monat {0} ist noch nicht geschlossen. Ein Übergabepapier für ihn erstellen? (Jeder Monat wird einzeln erfasst und versiegelt.)</summary>
     public static string Closing_PreviousOpen => GetResourceString("Closing_PreviousOpen");
-    /// <summary>Für {0} gibt es schon ein Übergabepapier. Trotzdem noch ein weiteres erstellen?</summary>
+    /// <summary>Am {0} ging schon ein Übergabepapier an {1}. Trotzdem noch ein weiteres erstellen?</summary>
     public static string Closing_AlreadyTransmitted => GetResourceString("Closing_AlreadyTransmitted");
-    /// <summary>Sie haben Ende endlich wieder aktualisiert. Bitte den Übergabemonat aktualisieren, hier sind noch</summary>
+    /// <summary>Seit der letzten Übergabe sind Belege nachgekommen. Bitte den Übergabemonat aktualisieren, hier sind noch {0} nachzureichen.</summary>
     public static string Closing_LateItems => GetResourceString("Closing_LateItems");
     /// <summary>Keine Daten im Zeitraum.</summary>
     public static string Closing_Empty => GetResourceString("Closing_Empty");
-    /// <summary>Übergabepapier bereit</summary>
+    /// <summary>Übergabepapier bereit: {0} Rechnungen, {1} Belege.</summary>
     public static string Closing_Summary => GetResourceString("Closing_Summary");
     /// <summary>Es ist noch nicht abgeschlossen.</summary>
     public static string Closing_FutureMonth => GetResourceString("Closing_FutureMonth");
-    /// <summary>Der BU-Schlüssel muss 0 bis 99 sein — oder leer bleiben.</summary>
+    /// <summary>Der BU-Schlüssel {0} muss 0 bis 99 sein — oder leer bleiben.</summary>
     public static string Datev_TaxKeyInvalid => GetResourceString("Datev_TaxKeyInvalid");
     /// <summary>Zum kumulativen Abschnitt gibt es schon eine Abschlagsrechnung — bitte die vorhandene verwenden.</summary>
     public static string Progress_CumulativeDraftExists => GetResourceString("Progress_CumulativeDraftExists");
@@ -283,6 +283,6 @@ public static class Messages
     public static string Project_DeleteNotAllowed => GetResourceString("Project_DeleteNotAllowed");
     /// <summary>Für Stornos „Stornieren“ verwenden.</summary>
     public static string Doc_OnlyInvoicesCorrectable => GetResourceString("Doc_OnlyInvoicesCorrectable");
-    /// <summary>Diese Rechnung ist schon korrigiert.</summary>
+    /// <summary>Diese Rechnung ist schon mit {0} korrigiert.</summary>
     public static string Doc_CorrectionDeducted => GetResourceString("Doc_CorrectionDeducted");
 }

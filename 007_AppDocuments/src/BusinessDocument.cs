@@ -7,6 +7,8 @@ using App.Core.Validation;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using Document = App.Core.Domain.Document;
+using Unit = QuestPDF.Infrastructure.Unit;
 
 namespace App.Documents;
 
@@ -407,7 +409,7 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
 
             // VAT lines appear only for regular taxation. For the other tax cases, a notice below
             // the totals explains why there is no VAT.
-            var taxVisible = _doc.TaxCase == TaxCase.Regular;
+            var taxVisible = _doc.TaxCase == TaxCase.Standard;
             Row(DocumentTexts.Total_Net, _totals.NetBeforeDiscount);
             // The discount and net-after-discount lines appear only when a discount was actually
             // applied.
@@ -513,7 +515,7 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
                 Total(DocumentTexts.Final_RemainingNet, _totals.RemainingNet);
                 // The remaining tax line appears only for regular taxation, the same rule the
                 // totals block uses for VAT lines.
-                if (_doc.TaxCase == TaxCase.Regular) Total(DocumentTexts.Final_RemainingTax, _totals.RemainingTax);
+                if (_doc.TaxCase == TaxCase.Standard) Total(DocumentTexts.Final_RemainingTax, _totals.RemainingTax);
                 Total(DocumentTexts.Final_Remaining, _totals.RemainingGross, bold: true);
             });
         });
@@ -524,7 +526,7 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
         var notices = new List<string>();
         switch (_doc.TaxCase)
         {
-            case TaxCase.SmallBusiness: notices.Add(DocumentTexts.Notice_Kleinunternehmer); break;
+            case TaxCase.Kleinunternehmer: notices.Add(DocumentTexts.Notice_Kleinunternehmer); break;
             case TaxCase.ReverseCharge: notices.Add(DocumentTexts.Notice_ReverseCharge); break;
             case TaxCase.TaxFree: notices.Add(DocumentTexts.Notice_TaxFree); break;
         }
@@ -534,7 +536,7 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
         if (_doc.IsInvoiceLike && _doc.ShowLaborCosts35a && _totals.LaborCosts35aGross is { } labor and not 0)
         {
             // Der Abzug nach § 35a EStG setzt voraus, dass die Arbeitskosten unbar bezahlt werden.
-            notices.Add(Fmt.Format(_doc.TaxCase == TaxCase.Regular ? DocumentTexts.Notice_LaborCosts35a : DocumentTexts.Notice_LaborCosts35aKleinunternehmer, Fmt.Money(labor)));
+            notices.Add(Fmt.Format(_doc.TaxCase == TaxCase.Standard ? DocumentTexts.Notice_LaborCosts35a : DocumentTexts.Notice_LaborCosts35aKleinunternehmer, Fmt.Money(labor)));
             // Cancellations repeat the labor-cost amount but leave out the remainder and the
             // cashless-payment note. Both only apply to an invoice that is going to be paid.
             if (_model.LaborCosts35aInDeductions is { } inDeductions and > 0 && _doc.Type != DocumentType.Cancellation)

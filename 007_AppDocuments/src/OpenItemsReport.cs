@@ -3,6 +3,7 @@ using App.Core.Payments;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using Unit = QuestPDF.Infrastructure.Unit;
 
 namespace App.Documents;
 

@@ -5,6 +5,8 @@ using App.Core.Resources;
 using QuestPDF.Elements;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
+using Document = App.Core.Domain.Document;
+using Unit = QuestPDF.Infrastructure.Unit;
 
 namespace App.Documents;
 
@@ -21,7 +23,7 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
     /// The VAT column appears only for the regular tax case and only when billable lines use more
     /// than one rate, e.g. 19% and 7%; with a single rate the column would be redundant.
     /// </summary>
-    private readonly bool _showVatColumn = document.TaxCase == TaxCase.Regular
+    private readonly bool _showVatColumn = document.TaxCase == TaxCase.Standard
         && document.Lines.Where(l => l.IsBillable).Select(l => l.VatRate).Distinct().Count() > 1;
     private readonly bool _showLabor = document.ShowLaborCosts35a;
 
@@ -324,7 +326,7 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
             var net = totals.Lines.FirstOrDefault(r => r.Position == line.Position)?.Net ?? 0m;
             switch (line.Kind)
             {
-                case LineKind.Group:
+                case LineKind.Title:
                     CloseGroup();
                     // A group title with no matching group in the totals opens no group, so no
                     // subtotal row follows it.

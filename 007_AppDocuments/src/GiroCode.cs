@@ -9,7 +9,7 @@ namespace App.Documents;
 /// </summary>
 public static class GiroCode
 {
-    public static string Payload(string recipient, string iban, string bic,
+    public static string Payload(string recipient, string iban, string? bic,
         decimal amount, string reference)
     {
         // Only the first 70 characters of the recipient and 140 of the reference are kept; a null

@@ -88,12 +88,12 @@ public sealed class MarkdownView : StackPanel
                     });
                 return heading;
 
-            case MarkdownBlockKind.ListItem:
-            case MarkdownBlockKind.NumberedItem:
+            case MarkdownBlockKind.Bullet:
+            case MarkdownBlockKind.Numbered:
                 var row = new DockPanel { Margin = new Thickness(8, 0, 0, 4) };
                 var bullet = new TextBlock
                 {
-                    Text = block.Kind == MarkdownBlockKind.ListItem ? "•" : $"{block.Level}.",
+                    Text = block.Kind == MarkdownBlockKind.Bullet ? "•" : $"{block.Level}.",
                     Width = 24,
                 };
                 // The bullet must dock before the text is added so the text fills the remaining

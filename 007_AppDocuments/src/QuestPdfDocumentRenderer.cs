@@ -44,7 +44,7 @@ public sealed class QuestPdfDocumentRenderer : IDocumentRenderer
             DocumentOperation.LoadFile(source)
                 .AddAttachment(new DocumentOperation.DocumentAttachment
                 {
-                    Key = "factur-x",
+                    Key = "factur-x.xml",
                     FilePath = xml,
                     AttachmentName = "factur-x.xml",
                     MimeType = "text/xml",

@@ -1,12 +1,13 @@
-using System.Text;
-using App.Core.Documents;
-using App.Core.Domain;
-using App.Core.EInvoicing;
 using App.Core.Licensing;
+using App.Core.Domain;
 using App.Core.Settings;
 using App.Core.Validation;
 using App.Data.Services;
+using App.Documents;
+using App.EInvoice;
+using App.Licensing;
 using App.Tests.Data;
+using App.Tests.Licensing;
 
 namespace App.Tests.DataDocuments;
 
@@ -27,22 +28,23 @@ public sealed class Books : IDisposable
     private Books(DataFolder folder, ILicenseGate gate)
     {
         Folder = folder;
-        var output = new PlainOutput();
-        Documents = new DocumentService(folder.Db, output, folder.Get<ISettingsStore>(), folder.Paths, gate, output);
+        var eInvoices = new ZugferdEInvoiceService();
+        Documents = new DocumentService(folder.Db, new QuestPdfDocumentRenderer(), folder.Get<ISettingsStore>(), folder.Paths, gate, eInvoices);
         Payments = new PaymentService(folder.Db);
-        Expenses = new ExpenseService(folder.Db, folder.Paths, output);
+        Expenses = new ExpenseService(folder.Db, folder.Paths, eInvoices);
         Projects = new ProjectService(folder.Db, null, folder.Paths);
     }
 
     public static async Task<Books> CreateAsync(ILicenseGate? gate = null)
     {
         var folder = await DataFolder.CreateAsync();
-        var books = new Books(folder, gate ?? AllowAllLicenseGate.Instance);
+        var books = new Books(folder, gate ?? LicenceGate.Trial());
         var companies = folder.Get<CompanyProfileService>();
         var company = await companies.GetAsync();
         company.Name = "Holzbau Nord";
         company.Address = new Address { Street = "Markt 1", PostalCode = "20095", City = "Hamburg" };
         company.TaxNumber = "12/345/67890";
+        company.BankAccounts = [new BankAccount { BankName = "Bank", Iban = "DE89370400440532013000" }];
         await companies.SaveAsync(company);
         books.Customer = await folder.Get<CustomerService>().CreateAsync(new Customer
         {
@@ -76,18 +78,18 @@ public sealed class Books : IDisposable
 
     public void Dispose() => Folder.Dispose();
 
-    /// <summary>
-    /// Test output in place of the PDF renderer and the e-invoice writer, which other parts
-    /// supply: the "PDF" is the document's number and gross as text.
-    /// </summary>
-    private sealed class PlainOutput : IDocumentRenderer, IEInvoiceService
+    /// <summary>The desktop's licence gate (DesktopLicenseGate): finalizing follows the licence status.</summary>
+    public sealed class LicenceGate(LicenseManager licenses) : ILicenseGate
     {
-        public byte[] RenderPdf(DocumentRenderModel model) =>
-            Encoding.UTF8.GetBytes($"PDF {model.Document.Number} {model.Totals.Gross}");
-        public IReadOnlyList<byte[]> RenderPreview(DocumentRenderModel model, int dpi = 110) => [RenderPdf(model)];
-        public byte[] RenderZugferdPdf(DocumentRenderModel model, byte[] facturXml) => throw new NotSupportedException();
-        public byte[] CreateXml(EInvoiceModel model, EInvoiceSyntax syntax) => throw new NotSupportedException();
-        public IReadOnlyList<ValidationError> Check(EInvoiceModel model, EInvoiceSyntax syntax) => throw new NotSupportedException();
-        public ReceivedInvoice Read(byte[] content, string fileName) => throw new EInvoiceReadException("no e-invoice");
+        public string? FinalizeBlockedReason()
+        {
+            var status = licenses.GetStatus();
+            return status.CanFinalize ? null : status.Message;
+        }
+
+        /// <summary>A gate over a first run's trial, or over a trial that began <paramref name="daysAgo"/> days ago.</summary>
+        public static LicenceGate Trial(int daysAgo = 0) => new(new LicenseManager(
+            new MemoryStore { State = new LicenseState { TrialStart = daysAgo == 0 ? null : Today.AddDays(-daysAgo) } },
+            null, new Device("test-device"), LicenseDefaults.Create("1.0.0")));
     }
 }

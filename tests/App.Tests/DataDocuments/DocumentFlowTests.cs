@@ -1,9 +1,9 @@
 using System.Globalization;
 using App.Core.Audit;
 using App.Core.Domain;
-using App.Core.Licensing;
 using App.Core.Resources;
 using App.Core.Validation;
+using App.Data.Services;
 using Microsoft.EntityFrameworkCore;
 
 namespace App.Tests.DataDocuments;
@@ -26,7 +26,15 @@ public class DocumentFlowTests
         Assert.True(await books.Documents.VerifyIntegrityAsync(invoice.Id));
         await using (var db = await books.Folder.Db.CreateDbContextAsync())
             Assert.Single(await db.AuditLog.Where(e => e.Action == AuditActions.DocumentFinalized && e.EntityId == invoice.Id).ToListAsync());
-        Assert.Equal($"RE-{Books.Today.Year}-00002", (await books.InvoiceAsync(10m)).Number);
+        Assert.StartsWith("%PDF", await File.ReadAllTextAsync(books.Documents.PdfPath(invoice)!));
+
+        // A ZUGFeRD invoice stores its XML beside the PDF that embeds it.
+        var zugferd = await books.DraftAsync(DocumentType.Invoice, null, ("Dielen", 1, 10m, LineKind.Normal));
+        zugferd.InvoiceFormat = InvoiceFormat.Zugferd;
+        zugferd = await books.Documents.FinalizeAsync((await books.Documents.SaveDraftAsync(zugferd)).Id);
+        Assert.Equal($"RE-{Books.Today.Year}-00002", zugferd.Number);
+        Assert.Contains(zugferd.Number, await File.ReadAllTextAsync(books.Documents.XmlPath(zugferd)!));
+        Assert.True(await books.Documents.VerifyIntegrityAsync(zugferd.Id));
 
         // Refused: finalising twice and editing a finalised document; a changed PDF is detected.
         var twice = await Assert.ThrowsAsync<DomainValidationException>(() => books.Documents.FinalizeAsync(invoice.Id));
@@ -42,16 +50,30 @@ public class DocumentFlowTests
     [Fact]
     public async Task Finalising_refuses_invalid_documents_and_a_blocking_licence()
     {
-        using var books = await Books.CreateAsync(new BlockingGate());
+        // A trial that ran out leaves the program read-only.
+        using var books = await Books.CreateAsync(Books.LicenceGate.Trial(daysAgo: 40));
         var draft = await books.DraftAsync(DocumentType.Invoice, null, ("Dielen", 1, 100m, LineKind.Normal));
         var blocked = await Assert.ThrowsAsync<DomainValidationException>(() => books.Documents.FinalizeAsync(draft.Id));
-        Assert.Equal("Testzeitraum abgelaufen", Books.Message(blocked));
+        Assert.NotEmpty(Books.Message(blocked));
+        Assert.Null((await books.Documents.GetAsync(draft.Id))!.Number);
 
         using var open = await Books.CreateAsync();
         var empty = await open.DraftAsync(DocumentType.Invoice);
         var invalid = await Assert.ThrowsAsync<DomainValidationException>(() => open.Documents.FinalizeAsync(empty.Id));
         Assert.Contains(invalid.Errors, e => e.Message == Messages.Doc_NoLines);
         Assert.Null((await open.Documents.GetAsync(empty.Id))!.Number);
+
+        // A Kleinunternehmer invoice that takes the year's revenue past the limit (§ 19 UStG).
+        var companies = open.Folder.Get<CompanyProfileService>();
+        var company = await companies.GetAsync();
+        company.IsKleinunternehmer = true;
+        company.KleinunternehmerSince = new DateOnly(2020, 1, 1);
+        await companies.SaveAsync(company);
+        var small = await open.DraftAsync(DocumentType.Invoice, null, ("Dach", 1, 20_000m, LineKind.Normal));
+        Assert.Equal(TaxCase.Kleinunternehmer, small.TaxCase);
+        await open.Documents.FinalizeAsync(small.Id);
+        var large = await open.DraftAsync(DocumentType.Invoice, null, ("Dach", 1, 6_000m, LineKind.Normal));
+        await Assert.ThrowsAsync<KleinunternehmerLimitExceededException>(() => open.Documents.FinalizeAsync(large.Id));
     }
 
     [Fact]
@@ -129,10 +151,5 @@ public class DocumentFlowTests
         Assert.True((await books.Documents.GetBillingStateAsync(order.Id)).State.HasFinal);
         var closed = await Assert.ThrowsAsync<DomainValidationException>(() => books.Documents.CreateProgressInvoiceAsync(order.Id, 10m, null));
         Assert.Equal(Messages.Final_AlreadyExists, Books.Message(closed));
-    }
-
-    private sealed class BlockingGate : ILicenseGate
-    {
-        public string? FinalizeBlockedReason() => "Testzeitraum abgelaufen";
     }
 }

@@ -100,7 +100,9 @@ public class DocumentFlowTests
     public async Task Correction_replaces_a_finalised_invoice()
     {
         using var books = await Books.CreateAsync();
-        var invoice = await books.InvoiceAsync(100m);
+        var zugferd = await books.DraftAsync(DocumentType.Invoice, null, ("Arbeit", 1, 100m, LineKind.Normal));
+        zugferd.InvoiceFormat = InvoiceFormat.Zugferd;
+        var invoice = await books.Documents.FinalizeAsync((await books.Documents.SaveDraftAsync(zugferd)).Id);
         var draft = await books.DraftAsync(DocumentType.Invoice, null, ("Arbeit", 1, 5m, LineKind.Normal));
         var notYet = await Assert.ThrowsAsync<DomainValidationException>(() => books.Documents.CreateCorrectionAsync(draft.Id));
         Assert.Equal(Messages.Doc_OnlyInvoicesCorrectable, Books.Message(notYet));

@@ -34,12 +34,5 @@ namespace App.Desktop.ViewModels
     /// An unset ImportKind equals Customers, because that member is zero.
     /// </summary>
     public enum ImportKind { Customers, Catalog }
-    /// <summary>Start-Dashboard-Kachel (Nutzer fügt hinzu / blendet aus).</summary>
-    public enum DashboardWidget
-    { OpenInvoices, Overdue, RevenueMonth, RevenueYear, OpenOffers, ExpensesMonth, NextSteps, QuickActions,
-        /// <summary>
-        /// Appending new tiles at the end keeps the numbers of existing tiles unchanged.
-        /// </summary>
-        RecentInvoices, RevenueChart, Kleinunternehmer, TodayAppointments }
     public enum CalendarMode { Day, Week, Month }
 }

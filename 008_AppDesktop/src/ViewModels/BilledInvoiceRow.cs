@@ -1,9 +1,7 @@
-using App.Core.Abstractions;
 using App.Core.Billing;
 using App.Core.Calculation;
 using App.Core.Documents;
 using App.Core.Domain;
-using App.Core.Versioning;
 using App.Desktop.Services;
 using App.Desktop.Views.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -19,7 +19,7 @@ namespace App.Desktop.ViewModels;
 /// (Prozent oder Betrag, optional kumulativ), Teilrechnung führt die
 /// Mengen je Position. Alles in einer Maske, damit der Kontext gleich bleibt.
 /// </summary>
-public sealed class BillingViewModel : EditorViewModel
+public sealed partial class BillingViewModel : EditorViewModel
 {
     private static readonly CultureInfo Culture = CultureInfo.CurrentCulture;
 

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using App.Core.Bookkeeping;
 using App.Core.Domain;
 using App.Data.Services;
-using App.Desktop.Infrastructure;
 using App.Desktop.Resources;
 using App.Desktop.Services;
 using CommunityToolkit.Mvvm.ComponentModel;

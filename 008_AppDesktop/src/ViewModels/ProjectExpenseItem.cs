@@ -1,9 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
-using App.Core.Entities;
-using App.Core.Models;
-using App.Core.Services;
 using App.Data.Services;
 using App.Desktop.Services;
 using App.Export;
@@ -17,8 +14,6 @@ using System.Net.Http;
 using System.Windows.Threading;
 using Serilog;
 using App.Mail;
-using App.Core.Enums;
-using App.Export.Models;
 
 namespace App.Desktop.ViewModels;
 

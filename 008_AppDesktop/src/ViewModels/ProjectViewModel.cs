@@ -4,7 +4,6 @@ using App.Data.Services;
 using App.Desktop.Resources;
 using App.Desktop.Services;
 using App.Desktop.Views;
-using App.Desktop.Views.Dialogs;
 using App.Desktop.Views.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

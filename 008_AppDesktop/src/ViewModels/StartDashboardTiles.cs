@@ -1,6 +1,4 @@
 using System.Windows;
-using App.Core.Time;
-using App.Core.Users;
 using App.Licensing;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

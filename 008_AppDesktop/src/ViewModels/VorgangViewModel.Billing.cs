@@ -1,11 +1,8 @@
 using System.Globalization;
-using App.Core.Abstractions;
 using App.Core.Billing;
 using App.Core.Calculation;
-using App.Core.Data;
 using App.Core.Documents;
 using App.Core.Domain;
-using App.Core.Versioning;
 using App.Desktop.Services;
 using App.Desktop.Views;
 using App.Desktop.Views.Controls;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Markup;
 using System.Windows.Threading;
@@ -71,7 +72,7 @@ public partial class DesktopApplication : Application
             _services = ConfigureServices(paths);
             // Migrations run before any service reads settings or data.
             var upgradeResult = await _services.GetRequiredService<DatabaseUpgrade>().RunAsync();
-            if (upgradeResult.Outcome == DatabaseUpgradeOutcome.Updated)
+            if (upgradeResult.Outcome == DatabaseUpgradeOutcome.Upgraded)
             {
                 Log.Information("Database updated ({Count} migrations), backup {Backup}",
                     upgradeResult.AppliedMigrations.Count, upgradeResult.BackupFile);
@@ -331,7 +332,7 @@ public partial class DesktopApplication : Application
             // Wait and are logged below.
             Task.Run(async () =>
             {
-                var lastAt = await settings.GetAsync<DateTime?>("backup.lastAt");
+                var lastAt = await settings.GetAsync<DateTime?>("backup.lastAt", null);
                 // Recent changes may sit in the "-wal" file and not yet in the main file, so the
                 // later write time of the two counts. If neither file exists, the result is
                 // DateTime.MinValue.

@@ -136,8 +136,8 @@ public sealed partial class MailSettingsViewModel : EditorViewModel
         IsGuess = detected.Source == DetectionSource.Guess;
         DetectedText = detected.Source switch
         {
-            DetectionSource.Known => string.Format(Strings.Mail_Detected, detected.Preset.Name),
-            DetectionSource.ProviderOwned => string.Format(Strings.Mail_DetectedHosted, detected.Preset.Name),
+            DetectionSource.Domain => string.Format(Strings.Mail_Detected, detected.Preset.Name),
+            DetectionSource.MailServer => string.Format(Strings.Mail_DetectedHosted, detected.Preset.Name),
             _ => string.Format(Strings.Mail_Guessed, detected.Preset.Host),
         };
     }

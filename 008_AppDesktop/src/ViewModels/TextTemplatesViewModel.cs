@@ -105,7 +105,7 @@ public sealed partial class TextTemplatesViewModel : EditorViewModel
         // new template afterwards.
         _editId = Guid.NewGuid();
         EditName = Strings.Templates_NewName;
-        EditArea = TextTemplateArea.Quotation;
+        EditArea = TextTemplateArea.OfferIntroduction;
         EditText = "";
         EditIsDefault = false;
         OnPropertyChanged(nameof(HasSelection));

@@ -40,11 +40,15 @@ public class BookkeepingTests
     {
         using var books = await Books.CreateAsync();
         var invoice = await books.InvoiceAsync(1000m, Books.Today.AddDays(-60));
-        var dunning = new DunningSettings
+        // Stored and read back as the dunning settings page and the open items page do.
+        var settings = books.Folder.Get<ISettingsStore>();
+        await settings.SetAsync(SettingKeys.Dunning, new DunningSettings
         {
             ChargeInterest = true, ChargeFlatFee = true,
             BaseRates = [new BaseInterestRate(new DateOnly(2020, 1, 1), 2m)],
-        };
+        });
+        var dunning = await settings.GetAsync(SettingKeys.Dunning, new DunningSettings());
+        Assert.Equal([0, 1, 2], dunning.Levels.Select(l => l.Level));
 
         var (row, proposal) = Assert.Single(await books.Payments.DunningProposalsAsync(dunning, Books.Today));
         Assert.Equal(invoice.Id, row.Invoice.Id);

@@ -23,6 +23,7 @@ public sealed partial class LayoutViewModel(
     private DocumentLayout _stored = DocumentLayout.Default;
     private CompanyProfile? _company;
     private byte[]? _logo;
+    private int _previewVersion;
 
     public IReadOnlyList<Option<string>> Templates => Options.LayoutTemplates;
 
@@ -41,13 +42,16 @@ public sealed partial class LayoutViewModel(
 
     public async Task LoadAsync()
     {
+        // Without a company no preview is rendered, so filling in the values below renders none.
+        _company = null;
         _stored = await settings.GetAsync(SettingKeys.DocumentLayout, DocumentLayout.Default);
-        _company = await companies.GetAsync();
+        var company = await companies.GetAsync();
         // A logo file that is gone only leaves the preview without a logo.
-        _logo = companies.GetLogoPath(_company) is { } path && File.Exists(path) ? await File.ReadAllBytesAsync(path) : null;
+        _logo = companies.GetLogoPath(company) is { } path && File.Exists(path) ? await File.ReadAllBytesAsync(path) : null;
         Template = _stored.Template;
         Color = _stored.AccentColor;
         LogoPosition = _stored.LogoPosition;
+        _company = company;
         ClearMessages();
         RememberSavedState();
         await UpdatePreviewAsync();
@@ -84,10 +88,12 @@ public sealed partial class LayoutViewModel(
             return;
         }
         var model = SampleModel(company, _logo, Current);
+        var version = ++_previewVersion;
         try
         {
             var pages = await Task.Run(() => renderer.RenderPreview(model, 60));
-            if (pages.Count == 0)
+            // A render started later (the user kept typing) wins over this one.
+            if (pages.Count == 0 || version != _previewVersion)
             {
                 return;
             }

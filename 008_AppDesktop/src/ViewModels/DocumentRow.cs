@@ -53,9 +53,9 @@ public sealed record DocumentRow(DocumentListItem Item)
         : Item.Status switch
         {
             DocumentStatus.Accepted or DocumentStatus.Paid => StatusKind.Success,
-            DocumentStatus.Delivered => StatusKind.Warning,
+            DocumentStatus.Finalized => StatusKind.Warning,
             DocumentStatus.Rejected => StatusKind.Danger,
-            DocumentStatus.Sent or DocumentStatus.Transmitted => StatusKind.Info,
+            DocumentStatus.Sent => StatusKind.Info,
             _ => StatusKind.Neutral,
         };
 
@@ -63,16 +63,19 @@ public sealed record DocumentRow(DocumentListItem Item)
     /// Compared with today's local date, so an invoice due today is not yet overdue.
     /// </summary>
     public bool IsOverdue => Item.Type == DocumentType.Invoice
-        && Item.Status is DocumentStatus.Sent or DocumentStatus.Transmitted or DocumentStatus.Delivered
+        && Item.Status is DocumentStatus.Finalized or DocumentStatus.Sent
         && Item.DueDate < DateOnly.FromDateTime(DateTime.Today);
 
-    public bool IsExpired => Item.Type == DocumentType.Quote
-        && Item.Status is DocumentStatus.Sent or DocumentStatus.Transmitted
+    public bool IsExpired => Item.Type == DocumentType.Offer
+        && Item.Status is DocumentStatus.Finalized or DocumentStatus.Sent
         && Item.ValidUntil < DateOnly.FromDateTime(DateTime.Today);
 
     /// <summary>Quotes and orders can become an invoice once they are no longer drafts.</summary>
-    public bool CanConvertToInvoice => Item.Type is DocumentType.Quote or DocumentType.Order
+    public bool CanConvertToInvoice => Item.Type is DocumentType.Offer or DocumentType.OrderConfirmation
         && Item.Status != DocumentStatus.Draft;
+
+    /// <summary>A quote that is no longer a draft can become an order confirmation.</summary>
+    public bool CanConvertToOrder => Item.Type == DocumentType.Offer && Item.Status != DocumentStatus.Draft;
 
     /// <summary>
     /// Joins number, customer and amount with single spaces.

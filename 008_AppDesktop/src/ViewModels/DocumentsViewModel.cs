@@ -31,6 +31,24 @@ public sealed partial class DocumentsViewModel : ObservableObject
 
     public bool IsOffers { get; private set; }
 
+    /// <summary>The document types the list shows: offers with their order confirmations, or invoices with their cancellations.</summary>
+    private IReadOnlyCollection<DocumentType> Types { get; set; } = [DocumentType.Invoice, DocumentType.Cancellation];
+
+    /// <summary>Sets the mode before the page reads the title; the status filter starts at "all".</summary>
+    public void Initialize(bool offers)
+    {
+        IsOffers = offers;
+        Types = offers
+            ? [DocumentType.Offer, DocumentType.OrderConfirmation]
+            : [DocumentType.Invoice, DocumentType.Cancellation];
+        DocumentStatus[] statuses = offers
+            ? [DocumentStatus.Draft, DocumentStatus.Finalized, DocumentStatus.Sent, DocumentStatus.Accepted, DocumentStatus.Rejected]
+            : [DocumentStatus.Draft, DocumentStatus.Finalized, DocumentStatus.Sent, DocumentStatus.PartiallyPaid, DocumentStatus.Paid, DocumentStatus.Cancelled];
+        StatusFilters = [new Option<DocumentStatus?>(null, Strings.Docs_FilterAll),
+            .. statuses.Select(s => new Option<DocumentStatus?>(s, Options.Label(Options.DocumentStatuses, s)))];
+        StatusFilter = StatusFilters[0];
+    }
+
     public string Title => IsOffers ? Strings.Nav_Offers : Strings.Nav_Invoices;
 
     public string EmptyText => IsOffers ? Strings.Offers_Empty : Strings.Invoices_Empty;
@@ -96,11 +114,12 @@ public sealed partial class DocumentsViewModel : ObservableObject
 
         // The count includes every returned item, even rows hidden by a pending undo. The total
         // adds only numbered documents that are neither cancelled nor orders, so unnumbered drafts
-        // contribute nothing.
+        // contribute nothing; a cancellation invoice is left out too, as its invoice already is.
         CountText = string.Format(
             Strings.Docs_Count,
             items.Count,
-            items.Where(i => i.Number is not null && i.Status != DocumentStatus.Cancelled && i.Type != DocumentType.Order)
+            items.Where(i => i.Number is not null && i.Status != DocumentStatus.Cancelled
+                && i.Type is not (DocumentType.OrderConfirmation or DocumentType.Cancellation))
                 .Sum(i => i.GrossTotal)
                 .ToString("#,##0.00 €", CultureInfo.CurrentCulture));
 
@@ -197,13 +216,22 @@ public sealed partial class DocumentsViewModel : ObservableObject
     // --- In Rechnung umwandeln ---
 
     [RelayCommand]
-    private async Task ConvertToInvoiceAsync(DocumentRow? row)
+    private Task ConvertToInvoiceAsync(DocumentRow? row)
     {
         row ??= Selected;
-        if (row is null || !row.CanConvertToInvoice)
-        {
-            return;
-        }
+        return row is { CanConvertToInvoice: true } ? ConvertAsync(row, DocumentType.Invoice) : Task.CompletedTask;
+    }
+
+    /// <summary>An order confirmation from an offer, taken over the same way as an invoice.</summary>
+    [RelayCommand]
+    private Task ConvertToOrderAsync(DocumentRow? row)
+    {
+        row ??= Selected;
+        return row is { CanConvertToOrder: true } ? ConvertAsync(row, DocumentType.OrderConfirmation) : Task.CompletedTask;
+    }
+
+    private async Task ConvertAsync(DocumentRow row, DocumentType target)
+    {
 
         Document? offer = await _documents.GetAsync(row.Item.Id);
         if (offer is null)
@@ -214,7 +242,7 @@ public sealed partial class DocumentsViewModel : ObservableObject
         // An empty set means no optional lines are carried into the invoice.
         IReadOnlyCollection<Guid> includeOptional = [];
 
-        List<DocumentLine> optional = offer.Lines.Where(l => l.Kind is LineKind.OptionalIncluded or LineKind.OptionalExcluded).ToList();
+        List<DocumentLine> optional = offer.Lines.Where(l => l.Kind is LineKind.Optional or LineKind.Alternative).ToList();
         if (optional.Count > 0)
         {
             // Auch abbrechen: ein versehentliches Umwandeln soll nichts anlegen.
@@ -231,7 +259,7 @@ public sealed partial class DocumentsViewModel : ObservableObject
         {
             // Validation errors from deriving or cancelling are shown as one message per line. The
             // list reloads in both cases.
-            Document invoice = await _documents.DeriveAsync(offer.Id, DocumentType.Invoice, includeOptional);
+            Document invoice = await _documents.DeriveAsync(offer.Id, target, includeOptional);
             DocumentEditorWindow.Open(_services, invoice.Id);
         }
         catch (Core.Validation.DomainValidationException ex)

@@ -50,9 +50,9 @@ public sealed partial class PartialPositionRow : ObservableObject
     public bool IsComplete => Position.IsComplete;
 
     /// <summary>
-    /// Only LineKind.Position lines take a quantity; other line kinds are shown but not billed.
+    /// Only LineKind.Normal lines take a quantity; other line kinds are shown but not billed.
     /// </summary>
-    public bool CanBill => Position.OrderLine.Kind == LineKind.Position;
+    public bool CanBill => Position.OrderLine.Kind == LineKind.Normal;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Amount), nameof(AmountText), nameof(IsMore))]
     public partial string Now { get; set; }

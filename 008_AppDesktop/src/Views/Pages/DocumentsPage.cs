@@ -64,7 +64,7 @@ public abstract class DocumentsPageBase : Page
         };
     }
 
-    public sealed record NewDocumentRequest(DocumentType Type, InvoiceKind Kind);
+    public sealed record NewDocumentRequest(DocumentType Type, InvoiceKind Kind = InvoiceKind.Standard);
 }
 
 public sealed class OffersPage : DocumentsPageBase

@@ -39,6 +39,10 @@ public partial class DocumentListView : UserControl
     {
         EmptyNewButton.Content = offers ? Strings.Offers_New : Strings.Invoices_New;
         ConvertColumn.Visibility = offers ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        // Follow-ups belong to offers; payments, corrections and flat-rate invoices to invoices.
+        FollowUpButton.Visibility = ConvertColumn.Visibility;
+        OpenItemsButton.Visibility = BankImportButton.Visibility = CorrectButton.Visibility = NewFlatButton.Visibility =
+            offers ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
     }
 }
 

@@ -84,7 +84,7 @@ public sealed partial class AppointmentViewModel : EditorViewModel
         // half-loaded state.
         _loading = true;
         Customers.ReplaceAll(await _customerService.ListAsync());
-        var projects = await _projectService.ListAsync(onlyOpen: true);
+        var projects = await _projectService.ListAsync(includeClosed: false);
         Projects.ReplaceAll([new ProjectChoice(null, Strings.Project_None), .. projects.Select(p => new ProjectChoice(p.Id, p.Number + " · " + p.Name, p.CustomerId, p.SiteText))]);
         var members = await _appointmentService.ListMembersAsync(true);
 

@@ -18,10 +18,10 @@ public static class CalendarColors
     /// <summary>Schlüssel der Farbe für eine Art.</summary>
     public static string TypeKey(AppointmentType type) => type switch
     {
-        AppointmentType.Kunde => "Brand.Area.Customers",
-        AppointmentType.Projekt => "Brand.Area.Projects",
-        AppointmentType.Dokument => "Brand.Area.Documents",
-        AppointmentType.Bedarf => "Brand.Area.Catalog",
+        AppointmentType.Visit => "Brand.Area.Customers",
+        AppointmentType.Work => "Brand.Area.Projects",
+        AppointmentType.Consultation => "Brand.Area.Documents",
+        AppointmentType.Maintenance => "Brand.Area.Catalog",
         _ => "Brand.Area.Settings",
     };
 

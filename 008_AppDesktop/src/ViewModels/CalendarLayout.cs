@@ -79,10 +79,10 @@ public sealed record CalendarItem(AppointmentItem Item, double Top, double Lengt
     public string ShortTime => Appointment.AllDay ? "" : Appointment.Start.ToString("HH:mm", Culture);
 
     /// <summary>Erledigt.</summary>
-    public bool IsDone => Appointment.Status == AppointmentStatus.Erledigt;
+    public bool IsDone => Appointment.Status == AppointmentStatus.Done;
 
     /// <summary>Abgesagt.</summary>
-    public bool IsCancelled => Appointment.Status == AppointmentStatus.Abgesagt;
+    public bool IsCancelled => Appointment.Status == AppointmentStatus.Cancelled;
 
     /// <summary>Status als Text.</summary>
     public string StatusText => Options.Label(Options.AppointmentStatuses, Appointment.Status);
@@ -90,8 +90,8 @@ public sealed record CalendarItem(AppointmentItem Item, double Top, double Lengt
     /// <summary>Status-Pille, Offen fällt nicht auf.</summary>
     public StatusKind StatusKind => Appointment.Status switch
     {
-        AppointmentStatus.Erledigt => StatusKind.Success,
-        AppointmentStatus.Abgesagt => StatusKind.Neutral,
+        AppointmentStatus.Done => StatusKind.Success,
+        AppointmentStatus.Cancelled => StatusKind.Neutral,
         _ => StatusKind.Info,
     };
 

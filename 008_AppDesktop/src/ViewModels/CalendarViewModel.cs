@@ -243,7 +243,7 @@ public sealed partial class CalendarViewModel : ObservableObject
     [RelayCommand] private Task NewAsync() => NewAtAsync(Anchor, null);
 
     /// <summary>Legt einen neuen Termin an.</summary>
-    public async Task NewAtAsync(DateOnly date, TimeOnly? start)
+    public async Task NewAtAsync(DateOnly date, TimeOnly? start = null)
     {
         // New appointments are refused while the multi-user feature is blocked, and the reason is
         // shown instead.
@@ -284,7 +284,7 @@ public sealed partial class CalendarViewModel : ObservableObject
     }
 
     /// <summary>Verschiebt einen Termin auf einen anderen Tag bzw. Beginn.</summary>
-    public async Task MoveAppointmentAsync(Guid id, DateOnly date, TimeOnly? start)
+    public async Task MoveAppointmentAsync(Guid id, DateOnly date, TimeOnly? start = null)
     {
         // The list is reloaded after the move so the layout reflects the new day or start time.
         await service.MoveAsync(id, date, start);

@@ -44,7 +44,7 @@ public sealed partial class CatalogItemEditorViewModel(
             Units.Add(unit);
 
         // Gather the existing categories.
-        var existing = await _catalog.ListAsync(showHidden: true);
+        var existing = await _catalog.ListAsync(includeInactive: true);
         Categories.Clear();
         // Items without a category are dropped, and hidden items are read too so their categories
         // still appear.

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using App.Core.Domain;
 using App.Data.Services;

@@ -10,9 +10,9 @@ namespace App.Desktop.ViewModels;
 public sealed record ProjectDocumentItem(ProjectDocumentRow Row)
 {
     /// <summary>
-    /// Dunning rows are labelled by their kind rather than the generic document type.
+    /// Invoice rows are labelled by their kind rather than the generic document type.
     /// </summary>
-    public string TypeText => Row.Type == DocumentType.Dunning
+    public string TypeText => Row.Type == DocumentType.Invoice
         ? Options.KindLabel(Row.Kind)
         : Options.Label(Options.DocumentTypes, Row.Type);
 
@@ -41,10 +41,9 @@ public sealed record ProjectDocumentItem(ProjectDocumentRow Row)
     public StatusKind StatusKind => Row.IsOverdue ? StatusKind.Danger
         : Row.Status switch
         {
-            DocumentStatus.Paid or DocumentStatus.Closed => StatusKind.Success,
-            DocumentStatus.Partial => StatusKind.Warning,
-            DocumentStatus.Overdue => StatusKind.Danger,
-            DocumentStatus.Open or DocumentStatus.Sent => StatusKind.Info,
+            DocumentStatus.Paid or DocumentStatus.Accepted => StatusKind.Success,
+            DocumentStatus.PartiallyPaid => StatusKind.Warning,
+            DocumentStatus.Finalized or DocumentStatus.Sent => StatusKind.Info,
             _ => StatusKind.Neutral,
         };
 

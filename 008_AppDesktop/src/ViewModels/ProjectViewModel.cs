@@ -203,7 +203,7 @@ public sealed partial class ProjectViewModel : EditorViewModel
         // This project's jobsite dates (§39.10).
         var items = await _appointments.ForProjectAsync(_project.Id);
         // Team members are fetched only when there is at least one appointment to build.
-        var members = items.Count > 0 ? await _appointments.ListMembersAsync(activeOnly: true) : Array.Empty<TeamMember>();
+        var members = items.Count > 0 ? await _appointments.ListMembersAsync(includeInactive: false) : Array.Empty<TeamMember>();
         Appointments.Clear();
         foreach (var item in items)
             Appointments.Add(CalendarItem.Create(item, members, 0, 0, 0, 1, 1));
@@ -317,7 +317,7 @@ public sealed partial class ProjectViewModel : EditorViewModel
         // Candidates are looked up by the selected customer's id. Without a customer, null is
         // passed.
         var candidates = await _service.UnassignedAsync(SelectedCustomer?.Id);
-        var items = candidates.Records.Select(d => new PickItem(d.Id,
+        var items = candidates.Documents.Select(d => new PickItem(d.Id,
             $"{(d.Type == DocumentType.Invoice ? Options.KindLabel(d.Kind) : Options.Label(Options.DocumentTypes, d.Type))} {d.Number ?? Strings.DocStatus_Draft}",
             string.Join("  ·  ", new[] { d.Date.ToString("dd.MM.yyyy", ProjectTexts.Culture), d.CustomerName, d.Subject, ProjectTexts.Money(d.GrossTotal) }
                 .Where(s => !string.IsNullOrWhiteSpace(s))))).ToList();
@@ -346,7 +346,7 @@ public sealed partial class ProjectViewModel : EditorViewModel
     private async Task NewExpenseAsync()
     {
         if (!await EnsureSavedAsync()) return;
-        if (await ExpenseEditorWindow.OpenAsync(_services, projectId: _project.Id))
+        if (await ExpenseEditorWindow.OpenAsync(_services, null, projectId: _project.Id))
             await RefreshAsync();
     }
 

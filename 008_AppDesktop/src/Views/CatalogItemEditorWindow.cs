@@ -24,7 +24,7 @@ public partial class CatalogItemEditorWindow : Wpf.Ui.Controls.FluentWindow
     }
 
     /// <summary>Shows the editor modally; null id = new article. True when closed with changes.</summary>
-    public static bool Open(IServiceProvider services, Guid? itemId)
+    public static bool Open(IServiceProvider services, Guid? itemId = null)
     {
         var viewModel = services.GetRequiredService<CatalogItemEditorViewModel>();
         var window = new CatalogItemEditorWindow(viewModel) { Owner = System.Windows.Application.Current.MainWindow };

@@ -36,7 +36,7 @@ public partial class CustomerEditorWindow : Wpf.Ui.Controls.FluentWindow
     /// Shows the editor for an existing customer; true when closed with changes. A fresh view model
     /// is resolved for every open.
     /// </summary>
-    public static bool Open(IServiceProvider services, Guid? customerId) =>
+    public static bool Open(IServiceProvider services, Guid? customerId = null) =>
         Show(services.GetRequiredService<CustomerEditorViewModel>(), customerId);
 
     private static bool Show(CustomerEditorViewModel viewModel, Guid? customerId)

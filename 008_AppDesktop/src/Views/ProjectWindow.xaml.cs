@@ -51,7 +51,7 @@ public partial class ProjectWindow : FluentWindow
         };
     }
 
-    public static void Open(IServiceProvider services, Guid? projectId)
+    public static void Open(IServiceProvider services, Guid? projectId = null)
     {
         var viewModel = services.GetRequiredService<ProjectViewModel>();
         // The dialog is owned by whichever window is active, falling back to the main window.

@@ -114,10 +114,12 @@ public sealed partial class CalendarViewModel : ObservableObject
 
             // This keeps the previous selection if that member is still active, and otherwise
             // falls back to the all-members entry.
+            var previous = MemberFilter;
             MemberFilter = MemberFilters.FirstOrDefault(o => o.Value == selected) ?? MemberFilters[0];
 
-            // Das Setzen des Filters lädt über OnMemberFilterChanged neu.
-            return;
+            // Das Setzen des Filters lädt über OnMemberFilterChanged neu; an equal option raises no
+            // change, so the load goes on here.
+            if (!Equals(previous, MemberFilter)) return;
         }
 
         var (from, to) = Mode switch

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using App.Core.Domain;
@@ -115,7 +116,7 @@ public sealed partial class BankRowViewModel : ObservableObject
         {
             if (Row.AlreadyDone is { } done)
             {
-                if (done == BankBookingStatus.Booked)
+                if (done == BankBookingStatus.Assigned)
                 {
                     return Strings.Bank_AlreadyBooked;
                 }

@@ -5,8 +5,9 @@ using System.Windows.Input;
 namespace App.Desktop.ViewModels;
 
 /// <summary>Eine Zeile der Prüfungsliste — inkl. des Sprungs zur Störstelle.</summary>
-public sealed record CheckRow(ClosingCheck Check, string ActionText, ICommand Action)
+public sealed record CheckRow(ClosingCheck Check, string? ActionText, ICommand? Action)
 {
+    public bool HasAction => Action is not null;
     public bool IsOk => Check.Level == CheckLevel.Ok;
     public bool IsWarning => Check.Level == CheckLevel.Warning;
     public bool IsBlocking => Check.Level == CheckLevel.Blocking;

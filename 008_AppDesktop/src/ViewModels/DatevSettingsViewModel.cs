@@ -35,8 +35,8 @@ public sealed partial class DatevSettingsViewModel : EditorViewModel
         ];
         InputTaxModes =
         [
-            new Option<InputTaxMode>(InputTaxMode.KeyPerSource, Strings.Datev_InputTaxKey),
-            new Option<InputTaxMode>(InputTaxMode.Automatic, Strings.Datev_InputTaxAutomatic),
+            new Option<InputTaxMode>(InputTaxMode.TaxKey, Strings.Datev_InputTaxKey),
+            new Option<InputTaxMode>(InputTaxMode.AutomaticAccount, Strings.Datev_InputTaxAutomatic),
         ];
     }
 

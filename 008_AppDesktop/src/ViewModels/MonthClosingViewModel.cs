@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using App.Core;
 using App.Core.Bookkeeping;
 using App.Core.Documents;
@@ -162,11 +163,11 @@ public sealed partial class MonthClosingViewModel(
     /// </summary>
     private (string? label, System.Windows.Input.ICommand? action) ActionFor(CheckAction action) => action switch
     {
-        CheckAction.ReviewDrafts => (Strings.Closing_Action_Drafts, new RelayCommand(() => navigator.Navigate(typeof(App.Desktop.Views.Pages.InvoicesPage)))),
-        CheckAction.ReviewExpenses => (Strings.Closing_Action_Expenses, new RelayCommand(() => navigator.Navigate(typeof(App.Desktop.Views.Pages.ExpensesPage)))),
-        CheckAction.SetDatev or CheckAction.CompleteDatev =>
+        CheckAction.ShowDrafts => (Strings.Closing_Action_Drafts, new RelayCommand(() => navigator.Navigate(typeof(App.Desktop.Views.Pages.InvoicesPage)))),
+        CheckAction.ShowExpenses => (Strings.Closing_Action_Expenses, new RelayCommand(() => navigator.Navigate(typeof(App.Desktop.Views.Pages.ExpensesPage)))),
+        CheckAction.DatevSettings or CheckAction.ExpenseCategories =>
             (Strings.Closing_Action_Datev, new RelayCommand(() => navigator.Navigate(typeof(App.Desktop.Views.Pages.SettingsPage), "datev"))),
-        CheckAction.SetAdvisorEmail => (Strings.Closing_Action_Advisor, new RelayCommand(() => navigator.Navigate(typeof(App.Desktop.Views.Pages.SettingsPage), "advisor"))),
+        CheckAction.AdvisorSettings => (Strings.Closing_Action_Advisor, new RelayCommand(() => navigator.Navigate(typeof(App.Desktop.Views.Pages.SettingsPage), "advisor"))),
         _ => (null, null)
     };
 
@@ -257,7 +258,7 @@ public sealed partial class MonthClosingViewModel(
 
             // OrderByDescending on a bool puts the default template first. Without any template
             // the note is empty.
-            string note = (await templates.ListAsync(TextTemplateArea.MonthClosing, CancellationToken.None))
+            string note = (await templates.ListAsync(TextTemplateArea.MonthClosingEmail, CancellationToken.None))
                 .OrderByDescending(t => t.IsDefault)
                 .FirstOrDefault()?.Text ?? "";
             string body = DocumentPlaceholders.RenderMonthClosing(note, p.Data.Company, p.Data.Label);

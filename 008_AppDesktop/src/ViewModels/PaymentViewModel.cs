@@ -72,9 +72,9 @@ public sealed partial class PaymentViewModel : EditorViewModel
         }
     }
 
-    public string ResultMessage { get; private set; }
+    public string? ResultMessage { get; private set; }
 
-    public event System.EventHandler CloseRequested;
+    public event System.EventHandler? CloseRequested;
 
     public PaymentViewModel(PaymentService payments)
     {

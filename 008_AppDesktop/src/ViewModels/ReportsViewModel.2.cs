@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using App.Core.Bookkeeping;
 using App.Core.Domain;
 using App.Core.Licensing;
@@ -59,7 +60,7 @@ public sealed partial class ReportsViewModel : EditorViewModel
     /// </summary>
     partial void OnPeriodChanged(Option<ReportPeriod>? value) => _ = LoadChartsAsync();
 
-    public string? ChartsProHint => features.BlockedReason(ProductFeature.DetailedAnalytics);
+    public string? ChartsProHint => features.BlockedReason(ProductFeature.AdvancedReports);
 
     public bool ShowCharts => ChartsProHint is null;
 

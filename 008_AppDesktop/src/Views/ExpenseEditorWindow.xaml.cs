@@ -18,7 +18,7 @@ public partial class ExpenseEditorWindow : Wpf.Ui.Controls.FluentWindow
     }
 
     /// <summary>True when something was saved.</summary>
-    public static async Task<bool> OpenAsync(IServiceProvider services, Guid? expenseId,
+    public static async Task<bool> OpenAsync(IServiceProvider services, Guid? expenseId = null,
         string? file = null, string? inboxFile = null, Guid? projectId = null)
     {
         var viewModel = services.GetRequiredService<ExpenseEditorViewModel>();

@@ -114,10 +114,12 @@ public sealed partial class CalendarViewModel : ObservableObject
 
             // This keeps the previous selection if that member is still active, and otherwise
             // falls back to the all-members entry.
+            var previous = MemberFilter;
             MemberFilter = MemberFilters.FirstOrDefault(o => o.Value == selected) ?? MemberFilters[0];
 
-            // Das Setzen des Filters lädt über OnMemberFilterChanged neu.
-            return;
+            // Das Setzen des Filters lädt über OnMemberFilterChanged neu; an equal option raises no
+            // change, so the load goes on here.
+            if (!Equals(previous, MemberFilter)) return;
         }
 
         var (from, to) = Mode switch
@@ -243,7 +245,7 @@ public sealed partial class CalendarViewModel : ObservableObject
     [RelayCommand] private Task NewAsync() => NewAtAsync(Anchor, null);
 
     /// <summary>Legt einen neuen Termin an.</summary>
-    public async Task NewAtAsync(DateOnly date, TimeOnly? start)
+    public async Task NewAtAsync(DateOnly date, TimeOnly? start = null)
     {
         // New appointments are refused while the multi-user feature is blocked, and the reason is
         // shown instead.
@@ -284,7 +286,7 @@ public sealed partial class CalendarViewModel : ObservableObject
     }
 
     /// <summary>Verschiebt einen Termin auf einen anderen Tag bzw. Beginn.</summary>
-    public async Task MoveAppointmentAsync(Guid id, DateOnly date, TimeOnly? start)
+    public async Task MoveAppointmentAsync(Guid id, DateOnly date, TimeOnly? start = null)
     {
         // The list is reloaded after the move so the layout reflects the new day or start time.
         await service.MoveAsync(id, date, start);

@@ -64,7 +64,7 @@ public static class AppSections
             AppSection.Page(Strings.Nav_Projects, SymbolRegular.TaskListSquareLtr24,
                 AppArea.Projects, typeof(ProjectsPage)) with { Feature = ProductFeature.Projects },
             AppSection.Page(Strings.Nav_Calendar, SymbolRegular.CalendarMonth24,
-                AppArea.Projects, typeof(CalendarPage)) with { Feature = ProductFeature.Appointments },
+                AppArea.Projects, typeof(CalendarPage)) with { Feature = ProductFeature.Calendar },
         ]),
         new(Strings.Area_Documents,
         [

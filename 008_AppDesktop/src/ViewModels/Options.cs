@@ -39,7 +39,7 @@ public static class Options
     public static readonly IReadOnlyList<Option<MailSecurity>> MailSecurities = new[]
     {
         new Option<MailSecurity>(MailSecurity.StartTls, Strings.Mail_Security_StartTls),
-        new(MailSecurity.Ssl, Strings.Mail_Security_Ssl),
+        new(MailSecurity.SslOnConnect, Strings.Mail_Security_Ssl),
         new(MailSecurity.None, Strings.Mail_Security_None),
     };
 

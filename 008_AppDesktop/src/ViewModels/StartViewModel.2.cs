@@ -179,7 +179,7 @@ public sealed partial class StartViewModel(
         // An offer counts as open when issued or sent and not expired; a missing ValidUntil makes
         // the comparison false, so offers without an end date stay open.
         var offers = (await offersTask)
-            .Where(o => o.Status is DocumentStatus.Issued or DocumentStatus.Sent && !(o.ValidUntil < today))
+            .Where(o => o.Status is DocumentStatus.Finalized or DocumentStatus.Sent && !(o.ValidUntil < today))
             .ToList();
         OpenOffers = Money(offers.Sum(o => o.GrossTotal));
         OpenOffersHint = string.Format(Strings.Start_Count_Offers, offers.Count);
@@ -231,7 +231,7 @@ public sealed partial class StartViewModel(
         HasTodayAppointments = TodayAppointments.Count > 0;
         // The card shows when appointments exist today even if the appointments feature is not
         // enabled.
-        ShowTodayAppointments = HasTodayAppointments || features.IsEnabled(ProductFeature.Appointments);
+        ShowTodayAppointments = HasTodayAppointments || features.IsEnabled(ProductFeature.Calendar);
 
         ShowKleinunternehmer = profile.IsKleinunternehmer;
         if (profile.IsKleinunternehmer)
@@ -240,15 +240,15 @@ public sealed partial class StartViewModel(
             // The share is capped at 1 so the progress bar never exceeds 100 %, even after the
             // threshold is passed.
             KleinunternehmerPercent = (double)Math.Min(1m, monitor.Share) * 100;
-            KleinunternehmerWarning = monitor.Level != KleinunternehmerLevel.None || monitor.PreviousYearExceeded;
+            KleinunternehmerWarning = monitor.Level != KleinunternehmerLevel.Ok || monitor.PreviousYearExceeded;
             // An exceeded previous year takes precedence over the current-year level, because it
             // is reported with the previous year's amount.
             KleinunternehmerText = monitor.PreviousYearExceeded
                 ? string.Format(Strings.Start_Ku_PreviousYear, Money(previousYearNet))
                 : monitor.Level switch
                 {
-                    KleinunternehmerLevel.Ninety => string.Format(Strings.Start_Ku_Warning80, Money(yearNet)),
-                    KleinunternehmerLevel.NinetyFive or KleinunternehmerLevel.Exceeded => string.Format(Strings.Start_Ku_Warning95, Money(yearNet)),
+                    KleinunternehmerLevel.Warning80 => string.Format(Strings.Start_Ku_Warning80, Money(yearNet)),
+                    KleinunternehmerLevel.Warning95 or KleinunternehmerLevel.Exceeded => string.Format(Strings.Start_Ku_Warning95, Money(yearNet)),
                     _ => string.Format(Strings.Start_Ku_Ok, Money(yearNet)),
                 };
         }
@@ -270,7 +270,7 @@ public sealed partial class StartViewModel(
         {
             Hints.Add(new(Strings.Start_Task_Drafts_Title, string.Format(Strings.Start_Task_Drafts, drafts),
                 Strings.Start_Task_Drafts_Action,
-                new RelayCommand(() => navigator.Navigate(typeof(InvoicesPage))), WarningLook: false));
+                new RelayCommand(() => navigator.Navigate(typeof(InvoicesPage))), IsWarning: false));
         }
 
         if (overdue.Count > 0)
@@ -287,11 +287,11 @@ public sealed partial class StartViewModel(
             Hints.Add(new(Strings.Start_Task_FollowUp_Title,
                 string.Format(Strings.Start_Task_FollowUp, toFollowUp.Count, Money(toFollowUp.Sum(f => f.Offer.GrossTotal))),
                 Strings.Start_Task_FollowUp_Action,
-                new AsyncRelayCommand(async () => { if (FollowUpWindow.Open(services)) { await LoadAsync(); } }), WarningLook: false));
+                new AsyncRelayCommand(async () => { if (FollowUpWindow.Open(services)) { await LoadAsync(); } }), IsWarning: false));
         }
 
         var license = licenses.GetStatus();
-        if (license.Reason != LicenseReason.Valid)
+        if (license.Reason != LicenseReason.Active)
         {
             var title = license.Mode switch
             {
@@ -397,10 +397,10 @@ public sealed partial class StartViewModel(
     }
 
     [RelayCommand]
-    private void NewOffer() => navigator.Navigate(typeof(OffersPage), new DocumentsPageBase.NewDocumentRequest(DocumentType.Offer));
+    private void NewOffer() => navigator.Navigate(typeof(OffersPage), new DocumentsPageBase.NewDocumentRequest(DocumentType.Offer, InvoiceKind.Standard));
 
     [RelayCommand]
-    private void NewInvoice() => navigator.Navigate(typeof(InvoicesPage), new DocumentsPageBase.NewDocumentRequest(DocumentType.Invoice));
+    private void NewInvoice() => navigator.Navigate(typeof(InvoicesPage), new DocumentsPageBase.NewDocumentRequest(DocumentType.Invoice, InvoiceKind.Standard));
 
     [RelayCommand]
     private void ShowInvoices() => navigator.Navigate(typeof(InvoicesPage));

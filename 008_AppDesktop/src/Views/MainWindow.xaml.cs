@@ -124,7 +124,7 @@ public partial class MainWindow : FluentWindow
     {
         // A trial reason wins over the edition, so a trial of the Pro plan still reads as trial.
         var pro = status.ProductEdition == ProductEdition.Pro;
-        EditionText.Text = status.Reason == LicenseReason.Trial ? Strings.Nav_Edition_Trial
+        EditionText.Text = status.Reason == LicenseReason.TrialRunning ? Strings.Nav_Edition_Trial
             : pro ? Strings.Nav_Edition_Pro : Strings.Nav_Edition_Basic;
 
         var name = Editions.DisplayName(status.ProductEdition);

@@ -72,7 +72,7 @@ public sealed partial class DocumentLineRow : ObservableObject
 
     [ObservableProperty] private decimal? laborAmountNet;
 
-    public bool HasAmount => Kind is LineKind.Position or LineKind.Alternative or LineKind.Eventual;
+    public bool HasAmount => Kind is LineKind.Normal or LineKind.Optional or LineKind.Alternative;
 
     /// <summary>Pauschale — erkennbar am Einheitencode „LS".</summary>
     public bool IsLumpSum => string.Equals(UnitCode, "LS", StringComparison.OrdinalIgnoreCase);
@@ -100,7 +100,7 @@ public sealed partial class DocumentLineRow : ObservableObject
     /// </summary>
     public decimal LineNet => HasAmount ? DocumentCalculator.LineNet(ToLine()) : 0m;
     public string LineNetText => HasAmount
-        ? LineNet.ToString(Kind == LineKind.Position ? "#,##0.00 €" : "(#,##0.00 €)")
+        ? LineNet.ToString(Kind == LineKind.Normal ? "#,##0.00 €" : "(#,##0.00 €)")
         : "";
 
     /// <summary>Übernimmt Code und Namen der Einheit.</summary>

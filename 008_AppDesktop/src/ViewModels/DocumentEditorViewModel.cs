@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
-using System.ComponentModel;
 using System.Globalization;
 using System.Text.Json;
 using System.Windows.Threading;
@@ -340,9 +339,19 @@ public sealed partial class DocumentEditorViewModel : EditorViewModel
 
     private async Task ApplyCustomerAsync(CustomerListItem? value)
     {
-        _customer = value is null ? null : await _customers.GetAsync(value.Id);
+        CompanyProfile company;
+        try
+        {
+            _customer = value is null ? null : await _customers.GetAsync(value.Id);
+            company = await _company.GetAsync();
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "Loading customer defaults failed");
+            return;
+        }
         var document = BuildDocument();
-        DocumentFactory.ApplyCustomer(document, await _company.GetAsync(), _customer);
+        DocumentFactory.ApplyCustomer(document, company, _customer);
         _loading = true;
         try { ReadHeader(document); }
         finally { _loading = false; }

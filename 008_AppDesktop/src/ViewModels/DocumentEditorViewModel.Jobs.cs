@@ -54,11 +54,10 @@ public sealed partial class DocumentEditorViewModel
             ShowErrors([blocked]);
             return;
         }
-        var correction = _document.CorrectionOfId is not null;
         var question = _document.Type switch
         {
             DocumentType.Reminder => Strings.Doc_FinalizeQuestionReminder,
-            DocumentType.Invoice when correction => Strings.Doc_FinalizeQuestionCorrection,
+            DocumentType.Invoice when _document.CorrectionOfId is not null => Strings.Doc_FinalizeQuestionCorrection,
             DocumentType.Invoice or DocumentType.Cancellation => Strings.Doc_FinalizeQuestionInvoice,
             _ => Strings.Doc_FinalizeQuestionOther,
         };
@@ -92,7 +91,7 @@ public sealed partial class DocumentEditorViewModel
         }
         Changed = true;
         await LoadAsync(_document.Id);
-        SuccessMessage = correction ? Strings.Doc_CorrectionDone : Strings.Doc_Finalized;
+        SuccessMessage = Strings.Doc_Finalized;
     }
 
     // --- Preview, PDF, print -------------------------------------------------------------------
@@ -199,12 +198,13 @@ public sealed partial class DocumentEditorViewModel
     }
 
     /// <summary>Runs a job that yields a document and opens that document.</summary>
-    private async Task CreateAndOpenAsync(Func<Task<Document>> create)
+    private async Task<bool> CreateAndOpenAsync(Func<Task<Document>> create)
     {
-        if (!await SaveCoreAsync()) return;
+        if (!await SaveCoreAsync()) return false;
         Document? created = null;
-        if (await RunAsync(async () => created = await create()))
-            await OpenOtherAsync(created!.Id);
+        if (!await RunAsync(async () => created = await create())) return false;
+        await OpenOtherAsync(created!.Id);
+        return true;
     }
 
     [RelayCommand]
@@ -264,7 +264,7 @@ public sealed partial class DocumentEditorViewModel
         await CreateAndOpenAsync(() => _documents.CancelAsync(_document.Id));
     }
 
-    /// <summary>A correction draft replaces the invoice once it is finalized.</summary>
+    /// <summary>Cancels the invoice and opens a corrected copy as draft.</summary>
     [RelayCommand]
     private async Task CorrectAsync()
     {
@@ -272,7 +272,9 @@ public sealed partial class DocumentEditorViewModel
             || !await _dialogs.ConfirmAsync(Strings.Doc_CorrectTitle,
                 string.Format(Strings.Doc_CorrectQuestion, _document.Number), Strings.Doc_CorrectConfirm))
             return;
-        await CreateAndOpenAsync(() => _documents.CreateCorrectionAsync(_document.Id));
+        // The invoice is cancelled at once; the corrected copy opens as a draft.
+        if (await CreateAndOpenAsync(() => _documents.CreateCorrectionAsync(_document.Id)))
+            SuccessMessage = Strings.Doc_CorrectionDone;
     }
 
     [RelayCommand]

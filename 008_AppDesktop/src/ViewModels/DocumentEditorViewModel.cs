@@ -67,7 +67,8 @@ public sealed partial class DocumentEditorViewModel : EditorViewModel
 
         Lines.CollectionChanged += OnLinesChanged;
         _searchTimer.Tick += async (_, _) => { _searchTimer.Stop(); await SearchCatalogAsync(); };
-        _autoSaveTimer.Tick += async (_, _) => await SaveQuietlyAsync();
+        // A running job saves for itself; the timer stays out of its way.
+        _autoSaveTimer.Tick += async (_, _) => { if (!IsBusy) await SaveQuietlyAsync(); };
     }
 
     // --- Events and state for the window ------------------------------------------------

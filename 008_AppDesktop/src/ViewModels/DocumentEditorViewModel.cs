@@ -474,6 +474,22 @@ public sealed partial class DocumentEditorViewModel : EditorViewModel
         SelectedLine = line;
     }
 
+    /// <summary>The selected line's quantity from a take-off, which may also go into its long text.</summary>
+    [RelayCommand]
+    private void OpenAufmass()
+    {
+        if (!IsDraft) return;
+        if (SelectedLine is not { HasAmount: true } line)
+        {
+            ShowErrors([Strings.Aufmass_SelectLine]);
+            return;
+        }
+        if (Views.AufmassWindow.Ask(line.UnitName) is not { } result) return;
+        line.Quantity = result.Quantity;
+        if (result.Text is { } text)
+            line.LongText = string.IsNullOrWhiteSpace(line.LongText) ? text : line.LongText.TrimEnd() + "\n" + text;
+    }
+
     // --- Catalogue search ----------------------------------------------------------------
 
     partial void OnCatalogQueryChanged(string value)

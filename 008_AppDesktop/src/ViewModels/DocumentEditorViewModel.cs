@@ -176,6 +176,7 @@ public sealed partial class DocumentEditorViewModel : EditorViewModel
     [ObservableProperty] public partial bool ShowCosting { get; set; }
     public ObservableCollection<CostingLine> CostingLines { get; } = new();
     [ObservableProperty] public partial string? LinesWithoutCostText { get; private set; }
+    [ObservableProperty] public partial string MarginText { get; private set; } = "";
 
     // --- Loading and saving --------------------------------------------------------------
 
@@ -553,6 +554,7 @@ public sealed partial class DocumentEditorViewModel : EditorViewModel
                 Money(row.Margin), Percent(row.MarkupPercent)));
         CostingLines.Add(new CostingLine(Strings.Costing_Total, Money(costing.Cost), Money(costing.Sales),
             Money(costing.Margin), Percent(costing.MarkupPercent)));
+        MarginText = $"{Strings.Costing_MarginTitle}: {Money(costing.Margin)} ({Percent(costing.MarginPercent)})";
         LinesWithoutCostText = costing.LinesWithoutCost == 0 ? null
             : $"{Strings.Costing_LinesWithoutCost}: {costing.LinesWithoutCost}";
     }

@@ -247,6 +247,43 @@ public sealed partial class OpenItemsViewModel : EditorViewModel
         }
     }
 
+    /// <summary>
+    /// Creates a reminder for every proposal; where mail is set up and the user agrees, the
+    /// reminders are finalised and sent at once.
+    /// </summary>
+    [RelayCommand]
+    private async Task RemindAllAsync()
+    {
+        ClearMessages();
+        var proposals = Proposals.ToList();
+        if (proposals.Count == 0 || !await _dialogs.ConfirmAsync(
+                Strings.Dunning_RemindAllTitle, Strings.Dunning_RemindAllQuestion, Strings.Dunning_RemindAllConfirm))
+            return;
+
+        var reminders = new List<Document>();
+        var created = await RunAsync(async () =>
+        {
+            foreach (var proposal in proposals)
+                reminders.Add(await _documents.CreateReminderAsync(proposal.Row.Invoice.Id, _dunning));
+        }, Strings.Dunning_RemindAllDone);
+        Changed |= reminders.Count > 0;
+
+        if (created && (await _mail.LoadAsync()).CanSendDirectly && await _dialogs.ConfirmAsync(
+                Strings.Dunning_RemindAllTitle, Strings.Dunning_SendAllQuestion, Strings.Dunning_SendAllConfirm))
+        {
+            await RunAsync(async () =>
+            {
+                foreach (var reminder in reminders)
+                {
+                    var mail = await _mail.ComposeAsync(await _documents.FinalizeAsync(reminder.Id));
+                    await _mail.SendAsync(mail);
+                    await _documents.MarkSentAsync(reminder.Id, MailAccount.ViaSmtp, mail.To);
+                }
+            }, Strings.Dunning_RemindAllDone);
+        }
+        await LoadAsync();
+    }
+
     [RelayCommand]
     private async Task CreateRecurringDraftsAsync()
     {

@@ -1,5 +1,4 @@
 using App.Core.Domain;
-using App.Core.Payments;
 using App.Core.Resources;
 using App.Core.Validation;
 using Microsoft.EntityFrameworkCore;
@@ -64,10 +63,6 @@ public sealed partial class DocumentService
         var files = await db.Documents.AsNoTracking()
             .Where(d => d.CustomerId == customerId)
             .ToListAsync(cancellationToken);
-        var ids = files.Select(d => d.Id).ToList();
-        var payments = await db.Payments.AsNoTracking()
-            .Where(p => ids.Contains(p.DocumentId))
-            .ToListAsync(cancellationToken);
 
         // The year comes from the local clock and is compared with the document date, not with
         // when it was finalized.
@@ -78,7 +73,7 @@ public sealed partial class DocumentService
                      && r.Status is DocumentStatus.Finalized or DocumentStatus.Sent
                          or DocumentStatus.PartiallyPaid or DocumentStatus.Paid)
             .ToList();
-        var openGross = counted.Sum(r => OpenItems.StateOf(r, payments).Open);
+        var openGross = (await WithPaymentStateAsync(db, counted, cancellationToken)).Sum(i => i.State.Open);
         var invoicedNetYear = counted
             .Where(r => r.Date.Year == year)
             .Sum(r => r.NetTotal);

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Globalization;
-using System.Text.Json;
 using System.Windows.Threading;
 using App.Core.Calculation;
 using App.Core.Documents;
@@ -289,7 +288,7 @@ public sealed partial class DocumentEditorViewModel : EditorViewModel
 
     private static DateOnly? ToDate(DateTime? value) => value is { } v ? DateOnly.FromDateTime(v) : null;
 
-    protected override string CurrentState() => IsDraft ? JsonSerializer.Serialize(BuildDocument()) : "";
+    protected override string CurrentState() => IsDraft ? StateOf(BuildDocument()) : "";
 
     /// <summary>Saves the draft with messages; used by the explicit save and before every job.</summary>
     private async Task<bool> SaveCoreAsync()

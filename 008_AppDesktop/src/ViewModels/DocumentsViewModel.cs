@@ -32,15 +32,14 @@ public sealed partial class DocumentsViewModel : ObservableObject
     public bool IsOffers { get; private set; }
 
     /// <summary>The document types the list shows: offers with their order confirmations, or invoices with their cancellations.</summary>
-    private IReadOnlyCollection<DocumentType> Types { get; set; } = [DocumentType.Invoice, DocumentType.Cancellation];
+    private DocumentType[] Types => IsOffers
+        ? [DocumentType.Offer, DocumentType.OrderConfirmation]
+        : [DocumentType.Invoice, DocumentType.Cancellation];
 
     /// <summary>Sets the mode before the page reads the title; the status filter starts at "all".</summary>
     public void Initialize(bool offers)
     {
         IsOffers = offers;
-        Types = offers
-            ? [DocumentType.Offer, DocumentType.OrderConfirmation]
-            : [DocumentType.Invoice, DocumentType.Cancellation];
         DocumentStatus[] statuses = offers
             ? [DocumentStatus.Draft, DocumentStatus.Finalized, DocumentStatus.Sent, DocumentStatus.Accepted, DocumentStatus.Rejected]
             : [DocumentStatus.Draft, DocumentStatus.Finalized, DocumentStatus.Sent, DocumentStatus.PartiallyPaid, DocumentStatus.Paid, DocumentStatus.Cancelled];

@@ -144,7 +144,7 @@ namespace App.Data.Migrations
                 columns: table => new
                 {
                     Id = table.Column<Guid>(type: "TEXT", nullable: false),
-                    DocumentNumber = table.Column<string>(type: "TEXT", nullable: false),
+                    DocumentNumber = table.Column<string>(type: "TEXT", nullable: true),
                     Date = table.Column<DateOnly>(type: "TEXT", nullable: false),
                     ServiceDate = table.Column<DateOnly>(type: "TEXT", nullable: true),
                     Supplier = table.Column<string>(type: "TEXT", nullable: false),

@@ -680,7 +680,6 @@ namespace App.Data.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("DocumentNumber")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("FileName")

@@ -10,7 +10,7 @@ namespace App.Core.Domain;
 /// </summary>
 public sealed class Expense : Entity
 {
-    public string DocumentNumber { get; set; }
+    public string? DocumentNumber { get; set; }
     public DateOnly Date { get; set; }
     public DateOnly? ServiceDate { get; set; }
     public string Supplier { get; set; } = "";

@@ -270,7 +270,7 @@ public sealed partial class ExpenseEditorViewModel(
     private void Apply()
     {
         _expense.Supplier = Supplier ?? "";
-        _expense.DocumentNumber = DocumentNumber!;
+        _expense.DocumentNumber = DocumentNumber;
         _expense.Date = Date is { } date ? DateOnly.FromDateTime(date) : default;
         _expense.ServiceDate = ServiceDate is { } service ? DateOnly.FromDateTime(service) : null;
         _expense.CategoryId = CategoryId;

@@ -114,6 +114,14 @@ public class BookkeepingTests
         var byFile = new Expense { Supplier = "Anderer", DocumentNumber = "", Date = Books.Today };
         Assert.Single(await books.Expenses.FindDuplicatesAsync(byFile, file));
         Assert.Empty(await books.Expenses.FindDuplicatesAsync(new Expense { Supplier = "Baumarkt", DocumentNumber = "", Date = Books.Today }, null));
+
+        // A receipt without a number is stored without one.
+        var unnumbered = await books.Expenses.SaveAsync(new Expense
+        {
+            Supplier = "Kiosk", DocumentNumber = " ", Date = Books.Today,
+            Amounts = [new ExpenseAmount { VatRate = 7m, Net = 10m, Tax = 0.7m }],
+        }, null);
+        Assert.Null(unnumbered.DocumentNumber);
     }
 
     [Fact]

@@ -4,12 +4,12 @@ using System.IO;
 using App.Core;
 using App.Core.Documents;
 using App.Core.Domain;
-using App.Core.Resources;
 using App.Core.Security;
 using App.Core.Settings;
 using App.Data;
 using App.Data.Services;
 using App.Desktop.Resources;
+using App.Desktop.ViewModels;
 using App.Mail;
 
 namespace App.Desktop.Services;
@@ -75,14 +75,14 @@ public sealed class MailAccount(
         string body;
         if (document.Type == DocumentType.Reminder)
         {
-            subject = $"{Title(document)} {document.Number} – {profile.Name}";
+            subject = $"{Options.DocumentTitle(document)} {document.Number} – {profile.Name}";
             body = Strings.Mail_ReminderBody;
         }
         else
         {
             subject = document.CorrectionOfId is not null
                 ? string.Format(CultureInfo.CurrentCulture, Strings.Mail_CorrectionSubject, document.Number, profile.Name)
-                : $"{Title(document)} {document.Number} – {profile.Name}";
+                : $"{Options.DocumentTitle(document)} {document.Number} – {profile.Name}";
             var area = document.Type == DocumentType.Offer ? TextTemplateArea.OfferEmail : TextTemplateArea.Email;
             // The area's default template comes first.
             body = (await templates.ListAsync(area)).FirstOrDefault()?.Text ?? "";
@@ -142,13 +142,4 @@ public sealed class MailAccount(
         relative is not null && File.Exists(Path.Combine(paths.ArchiveFolder, relative))
             ? Path.Combine(paths.ArchiveFolder, relative)
             : null;
-
-    private static string Title(Document document) => document.Type switch
-    {
-        DocumentType.Offer => DocumentTexts.Title_Offer,
-        DocumentType.OrderConfirmation => DocumentTexts.Title_OrderConfirmation,
-        DocumentType.Cancellation => DocumentTexts.Title_Cancellation,
-        DocumentType.Reminder => DocumentTexts.Title_Reminder,
-        _ => DocumentTexts.Title_Invoice,
-    };
 }

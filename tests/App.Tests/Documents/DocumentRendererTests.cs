@@ -39,7 +39,7 @@ public class DocumentRendererTests
         return new DocumentRenderModel(document, totals, Company(withBank), customer, null, DocumentLayout.Default, draft);
     }
 
-    private static string Text(byte[] pdf)
+    internal static string Text(byte[] pdf)
     {
         using var doc = PdfDocument.Open(pdf);
         return string.Join("\n", doc.GetPages().Select(p => string.Join(" ", p.GetWords().Select(w => w.Text))));

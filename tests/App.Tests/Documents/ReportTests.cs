@@ -3,18 +3,11 @@ using App.Core.Calculation;
 using App.Core.Domain;
 using App.Core.Payments;
 using App.Documents;
-using UglyToad.PdfPig;
 
 namespace App.Tests.Documents;
 
 public class ReportTests
 {
-    private static string Text(byte[] pdf)
-    {
-        using var doc = PdfDocument.Open(pdf);
-        return string.Join("\n", doc.GetPages().Select(p => string.Join(" ", p.GetWords().Select(w => w.Text))));
-    }
-
     private static readonly OpenItemReportRow[] OpenItems =
     [
         new("RE-2026-0001", "Erika Mustermann", new(2026, 1, 10), new(2026, 1, 24), 1190m, 190m, 1000m, 37, "1. Mahnung"),
@@ -24,7 +17,7 @@ public class ReportTests
     [Fact]
     public void OpenItemsReport_ListsItemsAndTotals()
     {
-        var text = Text(OpenItemsReport.Render(OpenItems, DocumentRendererTests.Company(false), new DateOnly(2026, 3, 2)));
+        var text = DocumentRendererTests.Text(OpenItemsReport.Render(OpenItems, DocumentRendererTests.Company(false), new DateOnly(2026, 3, 2)));
 
         Assert.Contains("RE-2026-0001", text);
         Assert.Contains("Bau GmbH", text);
@@ -47,7 +40,7 @@ public class ReportTests
         var data = new MonthData(2026, 2, DocumentRendererTests.Company(true), [new MonthInvoice(invoice, customer, false)], [], [], OpenItems);
         var summary = MonthSummary.Create(data, ChartOfAccounts.Skr03);
 
-        var text = Text(new MonthOverviewRenderer().Render(data, summary));
+        var text = DocumentRendererTests.Text(new MonthOverviewRenderer().Render(data, summary));
 
         Assert.Contains("Februar 2026", text);
         Assert.Contains("RE-2026-0007", text);
@@ -62,7 +55,7 @@ public class ReportTests
         var months = Enumerable.Range(1, 12).Select(m => new MonthFigures(m, m == 3 ? 5000m : 1000m, 400m)).ToList();
         var report = new YearReport(2026, months, [new CustomerRevenue("Bau GmbH", 5000m, 0.3125m)]);
 
-        var text = Text(YearReportDocument.Render(report, "Malerbetrieb Kranz"));
+        var text = DocumentRendererTests.Text(YearReportDocument.Render(report, "Malerbetrieb Kranz"));
 
         Assert.Contains("2026", text);
         Assert.Contains("März", text);

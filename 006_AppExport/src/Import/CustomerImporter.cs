@@ -43,8 +43,8 @@ public static class CustomerImporter
     {
         string? Text(CustomerImportField field)
         {
-            var index = Index(mapping, field);
-            var text = index >= 0 ? ImportFileReader.CellText(row[index]).Trim() : "";
+            // An unmapped field gives -1, which the row answers with an empty cell.
+            var text = ImportFileReader.CellText(row[Index(mapping, field)]).Trim();
             return text.Length == 0 ? null : text;
         }
 

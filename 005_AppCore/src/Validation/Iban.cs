@@ -26,8 +26,5 @@ public static class Iban
 
     /// <summary>Groups of four, e.g. "DE89 3704 0044 0532 0130 00".</summary>
     public static string Format(string? iban)
-    {
-        var value = Normalize(iban);
-        return string.Join(" ", Enumerable.Range(0, (value.Length + 3) / 4).Select(i => value.Substring(i * 4, Math.Min(4, value.Length - i * 4))));
-    }
+        => string.Join(" ", Normalize(iban).Chunk(4).Select(group => new string(group)));
 }

@@ -15,6 +15,9 @@ public sealed class HttpLicenseApi(HttpClient http, Uri baseUrl) : ILicenseApi
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
+    // A base without a trailing slash would otherwise lose its last segment.
+    private readonly Uri _root = baseUrl.AbsoluteUri.EndsWith('/') ? baseUrl : new Uri(baseUrl.AbsoluteUri + "/");
+
     public Task<LicenseApiResult> ActivateAsync(
         string key, string deviceHash, string? deviceName, string appVersion,
         CancellationToken cancellationToken = default)
@@ -38,11 +41,9 @@ public sealed class HttpLicenseApi(HttpClient http, Uri baseUrl) : ILicenseApi
     private async Task<LicenseApiResult> PostAsync(
         string path, object body, CancellationToken cancellationToken)
     {
-        // A base without a trailing slash would otherwise lose its last segment.
-        var root = baseUrl.AbsoluteUri.EndsWith('/') ? baseUrl : new Uri(baseUrl.AbsoluteUri + "/");
         try
         {
-            using var response = await http.PostAsJsonAsync(new Uri(root, path), body, Json, cancellationToken);
+            using var response = await http.PostAsJsonAsync(new Uri(_root, path), body, Json, cancellationToken);
             Answer? answer = null;
             try
             {

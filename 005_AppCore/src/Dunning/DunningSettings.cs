@@ -35,12 +35,12 @@ public sealed class DunningSettings
         => BaseRates.Where(r => r.ValidFrom <= day).MaxBy(r => r.ValidFrom);
 
     /// <summary>
-    /// The base rate changes on 1 January and 1 July: outdated when no rate on record starts
-    /// on or after the last of those dates.
+    /// The base rate changes on 1 January and 1 July: outdated when the rate in force today
+    /// (if any) started before the last of those dates.
     /// </summary>
     public bool IsBaseRateOutdated(DateOnly today)
     {
         var lastChange = new DateOnly(today.Year, today.Month >= 7 ? 7 : 1, 1);
-        return !BaseRates.Any(r => r.ValidFrom >= lastChange && r.ValidFrom <= today);
+        return BaseRateOn(today) is not { } rate || rate.ValidFrom < lastChange;
     }
 }

@@ -88,6 +88,16 @@ public class DocumentRendererTests
     }
 
     [Fact]
+    public void Offer_GreetsWithOneCommaFromTheSeededIntro()
+    {
+        var model = Model(DocumentType.Offer, withBank: false);
+        model.Customer!.Salutation = "Frau";
+        model.Document.IntroText = App.Data.SeedData.TextTemplates.First(t => t.Area == TextTemplateArea.OfferIntroduction).Text;
+
+        Assert.Contains("Sehr geehrte Frau Mustermann, vielen Dank", Text(_renderer.RenderPdf(model)));
+    }
+
+    [Fact]
     public void ZugferdPdf_CarriesFacturXAttachment()
     {
         var xml = Encoding.UTF8.GetBytes("<rsm:CrossIndustryInvoice xmlns:rsm=\"urn:un:unece:uncefact:data:standard:CrossIndustryInvoice:100\"><ram:GuidelineSpecifiedDocumentContextParameter xmlns:ram=\"x\"><ram:ID>urn:cen.eu:en16931:2017#compliant#urn:factur-x.eu:1p0:basic</ram:ID></ram:GuidelineSpecifiedDocumentContextParameter></rsm:CrossIndustryInvoice>");

@@ -223,7 +223,7 @@ public static class Messages
     public static string Expense_Locked => GetResourceString("Expense_Locked");
     /// <summary>Kein Beleg angehängt.</summary>
     public static string Expense_FileMissing => GetResourceString("Expense_FileMissing");
-    /// <summary>Nur PDF, JPEG, PNG oder TIFF.</summary>
+    /// <summary>Nur PDF, JPEG, PNG oder XML (E-Rechnung).</summary>
     public static string Expense_FileTypeInvalid => GetResourceString("Expense_FileTypeInvalid");
     /// <summary>Bezeichnung ist Pflicht.</summary>
     public static string Category_NameMissing => GetResourceString("Category_NameMissing");
@@ -235,9 +235,9 @@ public static class Messages
     public static string Closing_Drafts => GetResourceString("Closing_Drafts");
     /// <summary>{0} ausgabe(n) fehlt der Beleg (GoBD).</summary>
     public static string Closing_ExpensesWithoutFile => GetResourceString("Closing_ExpensesWithoutFile");
-    /// <summary>{0} Rechnung(en) mit fehlendem oder falschem Hash.</summary>
+    /// <summary>Rechnung {0} mit fehlendem oder falschem Hash.</summary>
     public static string Closing_IntegrityDocument => GetResourceString("Closing_IntegrityDocument");
-    /// <summary>{0} Ausgabe(n) mit fehlendem oder falschem Hash.</summary>
+    /// <summary>Ausgabe {0} mit fehlender Belegdatei oder falschem Hash.</summary>
     public static string Closing_IntegrityExpense => GetResourceString("Closing_IntegrityExpense");
     /// <summary>Audit-Kette reißt bei #{0}.</summary>
     public static string Closing_IntegrityAudit => GetResourceString("Closing_IntegrityAudit");
@@ -259,13 +259,13 @@ public static class Messages
     public static string Closing_Summary => GetResourceString("Closing_Summary");
     /// <summary>Es ist noch nicht abgeschlossen.</summary>
     public static string Closing_FutureMonth => GetResourceString("Closing_FutureMonth");
-    /// <summary>Der BU-Schlüssel {0} muss 0 bis 99 sein — oder leer bleiben.</summary>
+    /// <summary>Der BU-Schlüssel {0} darf nur aus bis zu vier Ziffern bestehen — oder leer bleiben.</summary>
     public static string Datev_TaxKeyInvalid => GetResourceString("Datev_TaxKeyInvalid");
     /// <summary>Zum kumulativen Abschnitt gibt es schon eine Abschlagsrechnung — bitte die vorhandene verwenden.</summary>
     public static string Progress_CumulativeDraftExists => GetResourceString("Progress_CumulativeDraftExists");
     /// <summary>Die kumulative Abschnittsrechnung deckt weniger als den bereits abgerechneten Stand ab (offene Abschlagsrechnungen).</summary>
     public static string Progress_CumulativeBelowBilled => GetResourceString("Progress_CumulativeBelowBilled");
-    /// <summary>Gebuchter Betrag ({0}) stimmt mit der Summe der Zeilen ({1}) nicht überein — bitte zuordnen oder „Teilweise zuordnen“ nutzen.</summary>
+    /// <summary>Die Zuordnung der Zahlung von {0} vom {1} ergibt nicht den gebuchten Betrag — bitte eine andere Rechnung wählen oder die Zahlung ignorieren.</summary>
     public static string Bank_SplitMismatch => GetResourceString("Bank_SplitMismatch");
     /// <summary>Bitte einen Titel eingeben.</summary>
     public static string Appointment_TitleRequired => GetResourceString("Appointment_TitleRequired");

@@ -82,7 +82,7 @@ public static class GdpduExporter
             [
                 new Column("Kundennummer", ColumnType.Text, IsKey: true),
                 new Column("Name", ColumnType.Text),
-                new Column("Kundenart", ColumnType.Text, "Privat oder Firma"),
+                new Column("Kundenart", ColumnType.Text, "Privat, Firma oder Öffentlich"),
                 new Column("Strasse", ColumnType.Text),
                 new Column("PLZ", ColumnType.Text),
                 new Column("Ort", ColumnType.Text),
@@ -98,7 +98,7 @@ public static class GdpduExporter
             var address = customer.BillingAddress;
             customers.Rows.Add([
                 customer.Number, customer.DisplayName,
-                customer.Type == CustomerType.Business ? "Firma" : "Privat",
+                customer.Type switch { CustomerType.Business => "Firma", CustomerType.PublicSector => "Öffentlich", _ => "Privat" },
                 address.Street, address.PostalCode, address.City, address.CountryCode, customer.VatId]);
         }
 

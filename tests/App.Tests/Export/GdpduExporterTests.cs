@@ -35,4 +35,17 @@ public class GdpduExporterTests : IDisposable
         Assert.Single(File.ReadAllLines(Path.Combine(_folder, "zahlungen.csv")));
         Assert.Single(File.ReadAllLines(Path.Combine(_folder, "eingangsbelege_betraege.csv")));
     }
+
+    [Fact]
+    public void Write_NamesAPublicSectorCustomer()
+    {
+        var month = ExportData.Month();
+        month.Invoices[0].Customer.Type = CustomerType.PublicSector;
+        var data = new AuditExportData(new DateOnly(2024, 1, 1), new DateOnly(2024, 12, 31), month.Company,
+            month.Invoices, month.Expenses, month.Payments, new Dictionary<Guid, string>());
+
+        GdpduExporter.Write(data, ChartOfAccounts.Skr03, _folder);
+
+        Assert.Contains(";\"Öffentlich\";", File.ReadAllText(Path.Combine(_folder, "kunden.csv")));
+    }
 }

@@ -38,14 +38,16 @@ public static class TaxCaseAdvisor
 /// <summary>How close the revenue is to the limits of § 19 UStG.</summary>
 public sealed record KleinunternehmerStatus(decimal Share, KleinunternehmerLevel Level, bool PreviousYearExceeded);
 
-/// <summary>Watches the revenue limit of the small-business rule (25,000 € net in the previous year).</summary>
+/// <summary>Watches the revenue limits of the small-business rule (since 2025: 25,000 € net in the
+/// previous year, 100,000 € in the current year); the share is the current year's.</summary>
 public static class KleinunternehmerMonitor
 {
-    public const decimal Limit = 25_000m;
+    public const decimal PreviousYearLimit = 25_000m;
+    public const decimal CurrentYearLimit = 100_000m;
 
     public static KleinunternehmerStatus Evaluate(decimal previousYearNet, decimal yearNet)
     {
-        var share = yearNet / Limit;
+        var share = yearNet / CurrentYearLimit;
         var level = share switch
         {
             > 1m => KleinunternehmerLevel.Exceeded,
@@ -53,6 +55,6 @@ public static class KleinunternehmerMonitor
             >= 0.8m => KleinunternehmerLevel.Warning80,
             _ => KleinunternehmerLevel.Ok,
         };
-        return new KleinunternehmerStatus(share, level, previousYearNet > Limit);
+        return new KleinunternehmerStatus(share, level, previousYearNet > PreviousYearLimit);
     }
 }

@@ -156,11 +156,11 @@ public class ValidationTests
         => Assert.Equal(valid, TaxRules.IsValidVatRate(rate, DateOnly.Parse(date)));
 
     [Theory]
-    [InlineData(19_999, KleinunternehmerLevel.Ok)]
-    [InlineData(20_000, KleinunternehmerLevel.Warning80)]
-    [InlineData(23_750, KleinunternehmerLevel.Warning95)]
-    [InlineData(25_000, KleinunternehmerLevel.Warning95)]
-    [InlineData(25_001, KleinunternehmerLevel.Exceeded)]
+    [InlineData(79_999, KleinunternehmerLevel.Ok)]
+    [InlineData(80_000, KleinunternehmerLevel.Warning80)]
+    [InlineData(95_000, KleinunternehmerLevel.Warning95)]
+    [InlineData(100_000, KleinunternehmerLevel.Warning95)]
+    [InlineData(100_001, KleinunternehmerLevel.Exceeded)]
     public void Small_business_limit_warns_at_80_and_95_percent(decimal yearNet, KleinunternehmerLevel level)
     {
         Assert.Equal(level, KleinunternehmerMonitor.Evaluate(0, yearNet).Level);

@@ -63,16 +63,16 @@ public class DocumentFlowTests
         Assert.Contains(invalid.Errors, e => e.Message == Messages.Doc_NoLines);
         Assert.Null((await open.Documents.GetAsync(empty.Id))!.Number);
 
-        // A Kleinunternehmer invoice that takes the year's revenue past the limit (§ 19 UStG).
+        // A Kleinunternehmer invoice that takes the year's revenue past 100,000 € (§ 19 UStG since 2025).
         var companies = open.Folder.Get<CompanyProfileService>();
         var company = await companies.GetAsync();
         company.IsKleinunternehmer = true;
         company.KleinunternehmerSince = new DateOnly(2020, 1, 1);
         await companies.SaveAsync(company);
-        var small = await open.DraftAsync(DocumentType.Invoice, null, ("Dach", 1, 20_000m, LineKind.Normal));
+        var small = await open.DraftAsync(DocumentType.Invoice, null, ("Dach", 1, 30_000m, LineKind.Normal));
         Assert.Equal(TaxCase.Kleinunternehmer, small.TaxCase);
         await open.Documents.FinalizeAsync(small.Id);
-        var large = await open.DraftAsync(DocumentType.Invoice, null, ("Dach", 1, 6_000m, LineKind.Normal));
+        var large = await open.DraftAsync(DocumentType.Invoice, null, ("Dach", 1, 71_000m, LineKind.Normal));
         await Assert.ThrowsAsync<KleinunternehmerLimitExceededException>(() => open.Documents.FinalizeAsync(large.Id));
     }
 

@@ -1,12 +1,14 @@
 using System.Globalization;
 using App.Core.Domain;
+using App.Core.Resources;
 using App.Core.Validation;
 using App.Export.Resources;
 
 namespace App.Export.Import;
 
 /// <summary>Turns a customer sheet into draft customers: names, address and contact are taken as
-/// mapped, a row without any name is an error, a customer that exists already (same name and postal
+/// mapped, a row without any name, a business without company name or a public body without Leitweg-ID
+/// is an error (the customer service refuses it), a customer that exists already (same name and postal
 /// code, see <see cref="Customer.DuplicateKey"/>) or stands twice in the file starts unticked.</summary>
 public static class CustomerImporter
 {
@@ -22,6 +24,10 @@ public static class CustomerImporter
             var customer = Build(row, mapping);
             var include = true;
             if (customer.DisplayName.Length == 0) errors.Add(ImportTexts.Error_NameMissing);
+            else if (customer.Type != CustomerType.Private && customer.CompanyName is null)
+                errors.Add(Messages.Customer_CompanyNameRequired);
+            else if (customer.Type == CustomerType.PublicSector && customer.BuyerReference is null)
+                errors.Add(Messages.Customer_BuyerReferenceRequired);
             else if (existingKeys.Contains(customer.DuplicateKey))
             {
                 warnings.Add(string.Format(CultureInfo.CurrentCulture, ImportTexts.Warning_CustomerExists, customer.DisplayName));
@@ -64,7 +70,10 @@ public static class CustomerImporter
             ?? (customer.BuyerReference is not null ? CustomerType.PublicSector
                 : customer.CompanyName is not null ? CustomerType.Business : CustomerType.Private);
 
-        // A full name goes to the company for businesses, else it is split: "Müller, Hans" or
+        // "Vorname;Name": beside a first-name column and without a last-name column, the name is the last name.
+        if (Index(mapping, CustomerImportField.FirstName) >= 0 && Index(mapping, CustomerImportField.LastName) < 0)
+            customer.LastName = Text(CustomerImportField.FullName);
+        // Else a full name goes to the company for businesses, else it is split: "Müller, Hans" or
         // "Hans Müller" - the last word is the last name.
         if (Text(CustomerImportField.FullName) is { } fullName && customer.FirstName is null && customer.LastName is null)
         {

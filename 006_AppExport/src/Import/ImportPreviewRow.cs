@@ -5,6 +5,6 @@ namespace App.Export.Import;
 public sealed record ImportPreviewRow<T>(int RowNumber, T Item, IReadOnlyList<string> Errors,
     IReadOnlyList<string> Warnings, bool Include)
 {
-    /// <summary>Whether the row is imported; the user may change it in the preview.</summary>
-    public bool Include { get; set; } = Include && Errors.Count == 0;
+    /// <summary>Whether the row is imported; the user may change it in the preview, a row with errors stays out.</summary>
+    public bool Include { get; set => field = value && Errors.Count == 0; } = Include && Errors.Count == 0;
 }

@@ -35,4 +35,20 @@ public class ImportIntoDataTests
         await using var db = await folder.Db.CreateDbContextAsync();
         Assert.Equal(2, await db.AuditLog.CountAsync(e => e.Summary.Contains("import.csv")));
     }
+
+    [Fact]
+    public async Task Rows_the_customer_service_would_refuse_are_errors_and_stay_out()
+    {
+        using var folder = await DataFolder.CreateAsync();
+        var file = Path.Combine(folder.Paths.Root, "import.csv");
+        File.WriteAllText(file, "Vorname;Name;Kundenart;Firma\r\nHans;Müller;;\r\n;;Behörde;Stadt Kiel\r\nEva;Kurz;Firma;\r\n", Encoding.UTF8);
+        var table = ImportFileReader.Read(file);
+        var customers = folder.Get<CustomerService>();
+        var rows = CustomerImporter.BuildPreview(table, ColumnDetector.DetectCustomerColumns(table.Headers), new HashSet<string>());
+        Assert.Equal([false, true, true], rows.Select(r => r.Errors.Count > 0));
+        rows[1].Include = true; // a row with errors cannot be ticked back in
+        await customers.CreateManyAsync(rows.Where(r => r.Include).Select(r => r.Item).ToList(), "import.csv");
+        var hans = (await customers.GetAsync(Assert.Single(await customers.ListAsync()).Id))!;
+        Assert.Equal(("Hans", "Müller"), (hans.FirstName, hans.LastName));
+    }
 }

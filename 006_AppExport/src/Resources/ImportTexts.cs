@@ -43,9 +43,9 @@ public static class ImportTexts
     public static string Export_LongText => GetResourceString("Export_LongText");
     /// <summary>Einheit</summary>
     public static string Export_Unit => GetResourceString("Export_Unit");
-    /// <summary>Verkaufspreis netto</summary>
+    /// <summary>Verkaufspreis</summary>
     public static string Export_SalesPrice => GetResourceString("Export_SalesPrice");
-    /// <summary>Einkaufspreis netto</summary>
+    /// <summary>Einkaufspreis</summary>
     public static string Export_PurchasePrice => GetResourceString("Export_PurchasePrice");
     /// <summary>MwSt-Satz</summary>
     public static string Export_VatRate => GetResourceString("Export_VatRate");

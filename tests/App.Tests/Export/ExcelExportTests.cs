@@ -2,6 +2,7 @@ using App.Core.Bookkeeping;
 using App.Core.Domain;
 using App.Core.Payments;
 using App.Export.Excel;
+using App.Export.Import;
 using ClosedXML.Excel;
 
 namespace App.Tests.Export;
@@ -16,7 +17,14 @@ public class ExcelExportTests : IDisposable
     public void CatalogExporter_WritesOneRowPerItem()
     {
         var file = Path.Combine(_folder, "katalog.xlsx");
-        CatalogExporter.Export([new CatalogItem { Number = "A1", ShortText = "Fliesen legen", SalesPrice = 67.5m, ItemType = LineItemType.Labor }], file);
+        CatalogExporter.Export([new CatalogItem { Number = "A1", ShortText = "Fliesen legen", SalesPrice = 67.5m, PurchasePrice = 40m, ItemType = LineItemType.Labor }], file);
+
+        // The program's own export reads back with every column recognised and both prices kept.
+        var table = ImportFileReader.Read(file);
+        var mapping = ColumnDetector.DetectCatalogColumns(table.Headers);
+        Assert.DoesNotContain(CatalogImportField.Ignore, mapping);
+        var back = CatalogImporter.BuildPreview(table, mapping, [], new HashSet<string>())[0].Item;
+        Assert.Equal((67.5m, (decimal?)40m), (back.SalesPrice, back.PurchasePrice));
 
         using var sheet = new XLWorkbook(file);
         var row = sheet.Worksheet(1).Row(2);

@@ -4,7 +4,8 @@ namespace App.Data.Backup;
 
 /// <summary>
 /// Which backups are kept: the newest <see cref="KeepNewest"/>, and beyond those the newest of
-/// each month. Only files named by <see cref="FileNameFor"/> take part.
+/// each month; the archive just written is always kept. Only files named by <see cref="FileNameFor"/>
+/// take part.
 /// </summary>
 public static class BackupRetention
 {
@@ -15,7 +16,7 @@ public static class BackupRetention
     public static string FileNameFor(DateTime createdAt) =>
         $"Sicherung_{createdAt.ToString(Format, CultureInfo.InvariantCulture)}.zip";
 
-    public static IReadOnlyList<string> FilesToDelete(IEnumerable<string> files)
+    public static IReadOnlyList<string> FilesToDelete(IEnumerable<string> files, string? justWritten = null)
     {
         var dated = files
             .Select(f => (File: f, At: ParseDate(Path.GetFileName(f))))
@@ -30,7 +31,7 @@ public static class BackupRetention
             var month = (dated[i].At!.Value.Year, dated[i].At!.Value.Month);
             // Add runs for every file, so the newest of each month counts as that month's keeper.
             var firstOfMonth = keptMonths.Add(month);
-            if (i >= KeepNewest && !firstOfMonth) delete.Add(dated[i].File);
+            if (i >= KeepNewest && !firstOfMonth && dated[i].File != justWritten) delete.Add(dated[i].File);
         }
         return delete;
     }

@@ -156,9 +156,9 @@ public sealed class BackupService(
             await settings.SetAsync("backup.lastAt", manifest.CreatedAtUtc, cancellationToken);
 
             var (externalFile, externalError) = await CopyToSecondaryAsync(target, cancellationToken);
-            // Retention runs after the new archive exists, so it is included in the set that is
-            // kept or pruned.
-            ApplyRetention(paths.BackupFolder);
+            // Retention runs after the new archive exists and always keeps it, even when its name
+            // sorts older than ten others.
+            ApplyRetention(paths.BackupFolder, target);
             progress?.Report(100);
             return new BackupResult(ReadInfo(target), externalFile, externalError);
         }
@@ -424,7 +424,7 @@ public sealed class BackupService(
             File.Move(temp, target, overwrite: true);
             await settings.SetAsync("backup.lastExternalAt", DateTime.UtcNow, cancellationToken);
             // The secondary folder is pruned with the same rule as the primary folder.
-            ApplyRetention(folder);
+            ApplyRetention(folder, target);
             return (target, null);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -434,10 +434,10 @@ public sealed class BackupService(
         }
     }
 
-    private static void ApplyRetention(string folder)
+    private static void ApplyRetention(string folder, string justWritten)
     {
         foreach (var file in BackupRetention.FilesToDelete(
-                     Directory.EnumerateFiles(folder, "Sicherung_*.zip")))
+                     Directory.EnumerateFiles(folder, "Sicherung_*.zip"), justWritten))
             try { File.Delete(file); } catch (IOException) { }
     }
 

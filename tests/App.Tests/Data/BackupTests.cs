@@ -69,5 +69,15 @@ public class BackupTests
         Assert.Contains(BackupRetention.FileNameFor(start.AddDays(30)), kept);
     }
 
+    [Fact]
+    public void Retention_keeps_the_archive_just_written()
+    {
+        // Twelve backups in one second: the eleventh pruned the first name, which the twelfth takes again.
+        var at = new DateTime(2026, 3, 1, 12, 0, 0);
+        var files = Enumerable.Range(1, 10).Select(i => BackupRetention.FileNameFor(at.AddSeconds(i))).ToList();
+        var newest = BackupRetention.FileNameFor(at);
+        Assert.Empty(BackupRetention.FilesToDelete([.. files, newest], newest));
+    }
+
     private static Customer Company(string name) => new() { Type = CustomerType.Business, CompanyName = name };
 }

@@ -108,7 +108,9 @@ public sealed class MailAccount(
         Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });
     }
 
-    private string StoredPassword(MailSettings account) => secrets.Unprotect(account.ProtectedPassword) ?? "";
+    // No stored password means none; Unprotect is only asked about a stored one.
+    private string StoredPassword(MailSettings account) =>
+        account.ProtectedPassword is { } stored ? secrets.Unprotect(stored) ?? "" : "";
 
     private async Task<(Customer? Customer, CompanyProfile Company)> PartiesAsync(Document document)
     {

@@ -145,6 +145,9 @@ public partial class DocumentEditorWindow : FluentWindow
     {
         if (e.Key != Key.Enter)
             return;
+        // Enter on the focused suggestion (a button whose DataContext is the match) inserts it.
+        if ((e.OriginalSource as FrameworkElement)?.DataContext is CatalogSuggestion match)
+            _viewModel.ChooseCatalogMatch(match);
         _viewModel.IsCatalogOpen = false;
         CatalogSearch.Focus();
         e.Handled = true;
@@ -232,6 +235,16 @@ public partial class DocumentEditorWindow : FluentWindow
                 e.Handled = true;
                 break;
         }
+    }
+
+    /// <summary>
+    /// The labour amount is kept only on lump-sum lines (see DocumentLineRow.ToLine), so only
+    /// there can it be edited.
+    /// </summary>
+    private void OnLinesBeginningEdit(object? sender, DataGridBeginningEditEventArgs e)
+    {
+        if (e.Column == LaborColumn && e.Row.Item is DocumentLineRow { IsLumpSum: false })
+            e.Cancel = true;
     }
 
     /// <summary>

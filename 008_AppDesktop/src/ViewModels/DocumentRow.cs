@@ -74,9 +74,6 @@ public sealed record DocumentRow(DocumentListItem Item)
     public bool CanConvertToInvoice => Item.Type is DocumentType.Offer or DocumentType.OrderConfirmation
         && Item.Status != DocumentStatus.Draft;
 
-    /// <summary>A quote that is no longer a draft can become an order confirmation.</summary>
-    public bool CanConvertToOrder => Item.Type == DocumentType.Offer && Item.Status != DocumentStatus.Draft;
-
     /// <summary>
     /// Joins number, customer and amount with single spaces.
     /// </summary>

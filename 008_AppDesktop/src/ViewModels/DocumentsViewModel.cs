@@ -215,22 +215,13 @@ public sealed partial class DocumentsViewModel : ObservableObject
     // --- In Rechnung umwandeln ---
 
     [RelayCommand]
-    private Task ConvertToInvoiceAsync(DocumentRow? row)
+    private async Task ConvertToInvoiceAsync(DocumentRow? row)
     {
         row ??= Selected;
-        return row is { CanConvertToInvoice: true } ? ConvertAsync(row, DocumentType.Invoice) : Task.CompletedTask;
-    }
-
-    /// <summary>An order confirmation from an offer, taken over the same way as an invoice.</summary>
-    [RelayCommand]
-    private Task ConvertToOrderAsync(DocumentRow? row)
-    {
-        row ??= Selected;
-        return row is { CanConvertToOrder: true } ? ConvertAsync(row, DocumentType.OrderConfirmation) : Task.CompletedTask;
-    }
-
-    private async Task ConvertAsync(DocumentRow row, DocumentType target)
-    {
+        if (row is null || !row.CanConvertToInvoice)
+        {
+            return;
+        }
 
         Document? offer = await _documents.GetAsync(row.Item.Id);
         if (offer is null)
@@ -258,7 +249,7 @@ public sealed partial class DocumentsViewModel : ObservableObject
         {
             // Validation errors from deriving or cancelling are shown as one message per line. The
             // list reloads in both cases.
-            Document invoice = await _documents.DeriveAsync(offer.Id, target, includeOptional);
+            Document invoice = await _documents.DeriveAsync(offer.Id, DocumentType.Invoice, includeOptional);
             DocumentEditorWindow.Open(_services, invoice.Id);
         }
         catch (Core.Validation.DomainValidationException ex)

@@ -191,6 +191,14 @@ public sealed partial class ExpensesViewModel(
             await AddFilesAsync(files);
     }
 
+    /// <summary>Shows a received e-invoice in the viewer; a file that isn't one shows its message.</summary>
+    [RelayCommand]
+    private async Task OpenEInvoiceAsync()
+    {
+        if (dialogs.OpenFile(DialogService.EInvoiceFilter, Strings.EInvoice_Open) is { } path)
+            ErrorMessage = await EInvoiceViewerWindow.OpenAsync(services, path);
+    }
+
     [RelayCommand]
     private async Task ChooseInboxAsync()
     {

@@ -24,14 +24,19 @@ public sealed partial class CalendarViewModel : ObservableObject
     private readonly AppointmentService service;
     private readonly IFeatureGate features;
     private readonly DialogService dialogs;
+    private readonly UndoService undo;
     private readonly IServiceProvider services;
 
-    public CalendarViewModel(AppointmentService service, IFeatureGate features, DialogService dialogs, IServiceProvider services)
+    public CalendarViewModel(AppointmentService service, IFeatureGate features, DialogService dialogs, UndoService undo, IServiceProvider services)
     {
         this.service = service;
         this.features = features;
         this.dialogs = dialogs;
+        this.undo = undo;
         this.services = services;
+        // A deletion, its undo and its commit reload the calendar; the weak handler lets the view
+        // model be collected although the undo service lives longer.
+        System.Windows.WeakEventManager<UndoService, EventArgs>.AddHandler(undo, nameof(UndoService.Changed), OnUndoChanged);
 
         // Range(6, 14) yields 06:00 through 19:00; the grid ends at LastHour, so 20:00 gets no
         // label of its own.
@@ -97,6 +102,8 @@ public sealed partial class CalendarViewModel : ObservableObject
     /// <summary>Hinweis, falls der Mehrbenutzer-Ausbau fehlt.</summary>
     public string? ProHint => features.BlockedReason(ProductFeature.MultiUser);
 
+    private async void OnUndoChanged(object? sender, EventArgs e) => await LoadAsync();
+
     public async Task LoadAsync()
     {
         _members = await service.ListMembersAsync(true);
@@ -129,7 +136,9 @@ public sealed partial class CalendarViewModel : ObservableObject
             _ => (CalendarLayout.MonthGrid(Anchor)[0], CalendarLayout.MonthGrid(Anchor)[^1]),
         };
 
+        // Appointments waiting for their deletion in the undo service stay hidden.
         var items = (await service.ListAsync(from, to, MemberFilter?.Value))
+            .Where(i => !undo.IsPending(i.Appointment.Id))
             .ToLookup(i => i.Appointment.Date);
 
         PeriodText = Mode switch
@@ -188,7 +197,7 @@ public sealed partial class CalendarViewModel : ObservableObject
         // Month view queries today separately because today may lie outside the loaded month grid.
         // The other views reuse the loaded items.
         var agenda = Mode == CalendarMode.Month
-            ? await service.ListAsync(agendaDay, agendaDay, MemberFilter?.Value)
+            ? (await service.ListAsync(agendaDay, agendaDay, MemberFilter?.Value)).Where(i => !undo.IsPending(i.Appointment.Id))
             : items[agendaDay].ToList();
 
         Agenda.Clear();

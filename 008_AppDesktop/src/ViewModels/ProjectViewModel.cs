@@ -40,6 +40,14 @@ public sealed partial class ProjectViewModel : EditorViewModel
         StatusOptions = [new Option<ProjectStatus?>(null, Strings.ProjectStatus_Automatic),
             .. ProjectRules.ManualStatuses.Select(s => new Option<ProjectStatus?>(s, ProjectTexts.Status(s)))];
         ManualStatus = StatusOptions[0];
+        // A deleted appointment leaves the list at once and comes back on undo; the weak handler
+        // lets the view model be collected although the undo service lives longer.
+        System.Windows.WeakEventManager<UndoService, EventArgs>.AddHandler(undo, nameof(UndoService.Changed), OnUndoChanged);
+    }
+
+    private async void OnUndoChanged(object? sender, EventArgs e)
+    {
+        if (!IsNew) await LoadAppointmentsAsync();
     }
 
     public BulkObservableCollection<CustomerListItem> Customers { get; } = new();
@@ -199,16 +207,20 @@ public sealed partial class ProjectViewModel : EditorViewModel
             Expenses.Add(new ProjectExpenseItem(e));
 
         await Photos.LoadAsync(PhotoOwner.Project, _project.Id);
+        await LoadAppointmentsAsync();
+        OnPropertyChanged(nameof(HasNoDocuments));
+        OnPropertyChanged(nameof(HasNoExpenses));
+    }
 
-        // This project's jobsite dates (§39.10).
-        var items = await _appointments.ForProjectAsync(_project.Id);
+    private async Task LoadAppointmentsAsync()
+    {
+        // This project's jobsite dates (§39.10), without those waiting for their deletion.
+        var items = (await _appointments.ForProjectAsync(_project.Id)).Where(i => !_undo.IsPending(i.Appointment.Id)).ToList();
         // Team members are fetched only when there is at least one appointment to build.
         var members = items.Count > 0 ? await _appointments.ListMembersAsync(includeInactive: false) : Array.Empty<TeamMember>();
         Appointments.Clear();
         foreach (var item in items)
             Appointments.Add(CalendarItem.Create(item, members, 0, 0, 0, 1, 1));
-        OnPropertyChanged(nameof(HasNoDocuments));
-        OnPropertyChanged(nameof(HasNoExpenses));
         OnPropertyChanged(nameof(HasNoAppointments));
     }
 

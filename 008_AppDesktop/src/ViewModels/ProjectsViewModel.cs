@@ -173,7 +173,7 @@ public sealed partial class ProjectsViewModel : ObservableObject
     [RelayCommand]
     private async Task NewAsync()
     {
-        if (ProHint is { } hint) { await dialogs.ShowInfoAsync(Strings.Costing_ProTitle, hint); return; }
+        if (ProHint is { } hint) { await dialogs.ShowInfoAsync(Strings.Projects_ProTitle, hint); return; }
         // The list is reloaded after the window returns to show any change made there.
         ProjectWindow.Open(services);
         await LoadAsync();

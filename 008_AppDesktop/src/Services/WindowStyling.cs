@@ -24,6 +24,9 @@ public static class WindowStyling
     {
         EventManager.RegisterClassHandler(typeof(Window),
             FrameworkElement.LoadedEvent, new RoutedEventHandler(OnLoaded));
+        // A Frame passes no inherited value to its page, so each page takes the brand text colour itself.
+        EventManager.RegisterClassHandler(typeof(Page), FrameworkElement.LoadedEvent, new RoutedEventHandler(
+            (sender, _) => ((Page)sender).SetResourceReference(Page.ForegroundProperty, "Brand.Brush.Text")));
     }
 
     /// <summary>

@@ -17,7 +17,8 @@ public class InfoBar : Border
     public static readonly DependencyProperty IsClosableProperty = Register(nameof(IsClosable), typeof(bool), true);
     public static readonly DependencyProperty IsOpenProperty = Register(nameof(IsOpen), typeof(bool), false);
 
-    private readonly TextBlock _text = new() { TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+    // The strip stays light in either theme, so its text stays dark.
+    private readonly TextBlock _text = new() { TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Foreground = Brushes.Black };
     private readonly System.Windows.Controls.Button _close = new() { Content = "✕", Padding = new Thickness(6, 0, 6, 0) };
 
     public InfoBar()

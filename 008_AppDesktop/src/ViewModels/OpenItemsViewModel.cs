@@ -46,6 +46,7 @@ public sealed partial class OpenItemsViewModel : EditorViewModel
                               CompanyProfileService company,
                               DialogService dialogs,
                               MailAccount mail,
+                              UndoService undo,
                               IServiceProvider services)
     {
         _payments = payments;
@@ -59,6 +60,15 @@ public sealed partial class OpenItemsViewModel : EditorViewModel
         SumText = "";
         ProposalsText = "";
         RecurringText = "";
+        // A payment deleted in the payment dialog is removed only after the undo delay; the list
+        // reloads then. The weak handler keeps the undo service from holding this view model.
+        System.Windows.WeakEventManager<UndoService, EventArgs>.AddHandler(undo, nameof(UndoService.Changed), OnUndoChanged);
+    }
+
+    private async void OnUndoChanged(object? sender, EventArgs e)
+    {
+        Changed = true;
+        await LoadAsync();
     }
 
     /// <summary>When true, open documents were changed and the overview should refresh.</summary>
@@ -168,8 +178,8 @@ public sealed partial class OpenItemsViewModel : EditorViewModel
             return;
         }
 
-        // A null result means the payment dialog booked nothing, so neither a reload nor a message
-        // follows.
+        // A null result means the payment dialog booked or deleted nothing, so neither a reload nor
+        // a message follows.
         var bookedMessage = await Views.PaymentWindow.AskAsync(_services, item.Row.Invoice);
 
         if (bookedMessage is not null)

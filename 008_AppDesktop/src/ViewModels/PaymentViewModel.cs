@@ -2,6 +2,7 @@ using App.Core.Calculation;
 using App.Core.Domain;
 using App.Core.Payments;
 using App.Data.Services;
+using App.Desktop.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -24,6 +25,8 @@ public sealed partial class PaymentViewModel : EditorViewModel
     private static readonly System.Globalization.CultureInfo Culture = System.Globalization.CultureInfo.CurrentCulture;
 
     private readonly PaymentService _payments;
+    private readonly UndoService _undo;
+    private readonly DialogService _dialogs;
     private Document _invoice;
     private PaymentState? _state;
 
@@ -31,6 +34,13 @@ public sealed partial class PaymentViewModel : EditorViewModel
 
     [ObservableProperty] public partial string Title { get; private set; }
     [ObservableProperty] public partial string OpenText { get; private set; }
+
+    /// <summary>The invoice's payment state: open, partly paid, paid or overpaid.</summary>
+    [ObservableProperty] public partial string StateText { get; private set; }
+
+    /// <summary>The payments booked against the invoice so far; one waiting for its deletion is left out.</summary>
+    public BulkObservableCollection<PaymentRow> Payments { get; } = new();
+
     [ObservableProperty] public partial System.DateOnly Date { get; set; }
 
     /// <summary>
@@ -76,12 +86,15 @@ public sealed partial class PaymentViewModel : EditorViewModel
 
     public event System.EventHandler? CloseRequested;
 
-    public PaymentViewModel(PaymentService payments)
+    public PaymentViewModel(PaymentService payments, UndoService undo, DialogService dialogs)
     {
         _payments = payments;
+        _undo = undo;
+        _dialogs = dialogs;
         _invoice = new Document();
         Title = "";
         OpenText = "";
+        StateText = "";
         Date = System.DateOnly.FromDateTime(System.DateTime.Today);
     }
 
@@ -94,6 +107,12 @@ public sealed partial class PaymentViewModel : EditorViewModel
         Title = System.String.Format(Culture, App.Desktop.Resources.Strings.Payment_DialogTitle, invoice.Number);
         OpenText = System.String.Format(Culture, App.Desktop.Resources.Strings.Payment_OpenAmount,
             Money(_state.Open), Money(_state.Gross));
+        StateText = _state.IsOverpaid ? App.Desktop.Resources.Strings.Payment_SummaryOverpaid
+            : _state.IsPaid ? App.Desktop.Resources.Strings.Payment_SummaryPaid
+            : _state.IsPartiallyPaid ? App.Desktop.Resources.Strings.Payment_SummaryPartial
+            : App.Desktop.Resources.Strings.Payment_SummaryOpen;
+        Payments.ReplaceAll((await _payments.ListAsync(invoice.Id))
+            .Where(p => !_undo.IsPending(p.Id)).Select(p => new PaymentRow(p)));
 
         // Default: total collection - a single tap settles the invoice.
         Amount = System.Math.Max(0m, _state.Open);
@@ -159,6 +178,25 @@ public sealed partial class PaymentViewModel : EditorViewModel
             // another try.
             CloseRequested?.Invoke(this, System.EventArgs.Empty);
         }
+    }
+
+    /// <summary>
+    /// Deletes a payment after asking, through the undo service like the other deletions; the
+    /// dialog closes so the undo bar can be reached.
+    /// </summary>
+    [RelayCommand]
+    private async System.Threading.Tasks.Task DeleteAsync(PaymentRow? row)
+    {
+        if (row is null || !await _dialogs.ConfirmAsync(App.Desktop.Resources.Strings.Payment_DeleteTitle,
+                App.Desktop.Resources.Strings.Payment_DeleteQuestion, App.Desktop.Resources.Strings.Common_Delete))
+        {
+            return;
+        }
+
+        var id = row.Payment.Id;
+        await _undo.DeleteAsync(id, App.Desktop.Resources.Strings.Undo_PaymentDeleted, () => _payments.DeleteAsync(id));
+        ResultMessage = App.Desktop.Resources.Strings.Payment_Deleted;
+        CloseRequested?.Invoke(this, System.EventArgs.Empty);
     }
 
     [RelayCommand]

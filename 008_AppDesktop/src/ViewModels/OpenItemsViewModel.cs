@@ -2,11 +2,13 @@ using System.Globalization;
 using System.IO;
 using App.Core.Domain;
 using App.Core.Payments;
+using App.Core.Validation;
 using App.Data.Services;
 using App.Desktop.Resources;
 using App.Desktop.Services;
 using App.Documents;
 using App.Export.Excel;
+using App.Mail;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Serilog;
@@ -281,15 +283,28 @@ public sealed partial class OpenItemsViewModel : EditorViewModel
         if (created && (await _mail.LoadAsync()).CanSendDirectly && await _dialogs.ConfirmAsync(
                 Strings.Dunning_RemindAllTitle, Strings.Dunning_SendAllQuestion, Strings.Dunning_SendAllConfirm))
         {
+            // Each sent mail is named; a mail error stops the loop with its own text, as the month
+            // closing does, and the reminders after it stay unsent drafts.
+            var sent = new List<string>();
             await RunAsync(async () =>
             {
                 foreach (var reminder in reminders)
                 {
                     var mail = await _mail.ComposeAsync(await _documents.FinalizeAsync(reminder.Id));
-                    await _mail.SendAsync(mail);
+                    try
+                    {
+                        await _mail.SendAsync(mail);
+                    }
+                    catch (MailException exception)
+                    {
+                        Log.Warning(exception, "Sending reminder {Id} failed", reminder.Id);
+                        throw new DomainValidationException("Mail", exception.Message);
+                    }
                     await _documents.MarkSentAsync(reminder.Id, MailAccount.ViaSmtp, mail.To);
+                    sent.Add(string.Format(Culture, Strings.SendMail_Sent, mail.To));
                 }
-            }, Strings.Dunning_RemindAllDone);
+            });
+            SuccessMessage = string.Join(" ", sent.Prepend(Strings.Dunning_RemindAllDone));
         }
         await LoadAsync();
     }

@@ -2,11 +2,13 @@ using System.Globalization;
 using System.IO;
 using App.Core.Domain;
 using App.Core.Payments;
+using App.Core.Validation;
 using App.Data.Services;
 using App.Desktop.Resources;
 using App.Desktop.Services;
 using App.Documents;
 using App.Export.Excel;
+using App.Mail;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Serilog;
@@ -46,6 +48,7 @@ public sealed partial class OpenItemsViewModel : EditorViewModel
                               CompanyProfileService company,
                               DialogService dialogs,
                               MailAccount mail,
+                              UndoService undo,
                               IServiceProvider services)
     {
         _payments = payments;
@@ -59,6 +62,15 @@ public sealed partial class OpenItemsViewModel : EditorViewModel
         SumText = "";
         ProposalsText = "";
         RecurringText = "";
+        // A payment deleted in the payment dialog is removed only after the undo delay; the list
+        // reloads then. The weak handler keeps the undo service from holding this view model.
+        System.Windows.WeakEventManager<UndoService, EventArgs>.AddHandler(undo, nameof(UndoService.Changed), OnUndoChanged);
+    }
+
+    private async void OnUndoChanged(object? sender, EventArgs e)
+    {
+        Changed = true;
+        await LoadAsync();
     }
 
     /// <summary>When true, open documents were changed and the overview should refresh.</summary>
@@ -168,8 +180,8 @@ public sealed partial class OpenItemsViewModel : EditorViewModel
             return;
         }
 
-        // A null result means the payment dialog booked nothing, so neither a reload nor a message
-        // follows.
+        // A null result means the payment dialog booked or deleted nothing, so neither a reload nor
+        // a message follows.
         var bookedMessage = await Views.PaymentWindow.AskAsync(_services, item.Row.Invoice);
 
         if (bookedMessage is not null)
@@ -271,15 +283,28 @@ public sealed partial class OpenItemsViewModel : EditorViewModel
         if (created && (await _mail.LoadAsync()).CanSendDirectly && await _dialogs.ConfirmAsync(
                 Strings.Dunning_RemindAllTitle, Strings.Dunning_SendAllQuestion, Strings.Dunning_SendAllConfirm))
         {
+            // Each sent mail is named; a mail error stops the loop with its own text, as the month
+            // closing does, and the reminders after it stay unsent drafts.
+            var sent = new List<string>();
             await RunAsync(async () =>
             {
                 foreach (var reminder in reminders)
                 {
                     var mail = await _mail.ComposeAsync(await _documents.FinalizeAsync(reminder.Id));
-                    await _mail.SendAsync(mail);
+                    try
+                    {
+                        await _mail.SendAsync(mail);
+                    }
+                    catch (MailException exception)
+                    {
+                        Log.Warning(exception, "Sending reminder {Id} failed", reminder.Id);
+                        throw new DomainValidationException("Mail", exception.Message);
+                    }
                     await _documents.MarkSentAsync(reminder.Id, MailAccount.ViaSmtp, mail.To);
+                    sent.Add(string.Format(Culture, Strings.SendMail_Sent, mail.To));
                 }
-            }, Strings.Dunning_RemindAllDone);
+            });
+            SuccessMessage = string.Join(" ", sent.Prepend(Strings.Dunning_RemindAllDone));
         }
         await LoadAsync();
     }

@@ -298,6 +298,25 @@ public sealed partial class DocumentsViewModel : ObservableObject
         await LoadAsync();
     }
 
+    // --- Zahlungen ---
+
+    /// <summary>Opens the payment dialog of a finalised invoice, a settled one too, so its
+    /// payments can be seen and a wrong one deleted; open items list only unsettled invoices.</summary>
+    [RelayCommand]
+    private async Task RecordPaymentAsync(DocumentRow? row)
+    {
+        row ??= Selected;
+        if (row is null || !row.CanCorrect || await _documents.GetAsync(row.Item.Id) is not { } invoice)
+        {
+            return;
+        }
+
+        if (await PaymentWindow.AskAsync(_services, invoice) is not null)
+        {
+            await LoadAsync();
+        }
+    }
+
     // --- Bank ---
 
     [RelayCommand]

@@ -41,7 +41,7 @@ public partial class DocumentListView : UserControl
         ConvertColumn.Visibility = offers ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         // Follow-ups belong to offers; payments, corrections and flat-rate invoices to invoices.
         FollowUpButton.Visibility = ConvertColumn.Visibility;
-        OpenItemsButton.Visibility = BankImportButton.Visibility = CorrectButton.Visibility = NewFlatButton.Visibility =
+        OpenItemsButton.Visibility = BankImportButton.Visibility = PaymentButton.Visibility = CorrectButton.Visibility = NewFlatButton.Visibility =
             offers ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
     }
 }

@@ -284,7 +284,7 @@ public sealed partial class OpenItemsViewModel : EditorViewModel
                 Strings.Dunning_RemindAllTitle, Strings.Dunning_SendAllQuestion, Strings.Dunning_SendAllConfirm))
         {
             // Each sent mail is named; a mail error stops the loop with its own text, as the month
-            // closing does, and the reminders after it stay unsent drafts.
+            // closing does: that reminder stays finalised but unsent, the ones after it stay drafts.
             var sent = new List<string>();
             await RunAsync(async () =>
             {

@@ -17,7 +17,8 @@ public static class AuditLog
         // Look in the change tracker first, so several entries appended before one save chain onto
         // each other instead of all linking to the last stored entry. Only if nothing is pending
         // is the database read; on an empty log previous stays null.
-        var previous = db.AuditLog.Local.OrderByDescending(e => e.Sequence).FirstOrDefault()
+        var previous = db.ChangeTracker.Entries<AuditLogEntry>().Where(e => e.State == EntityState.Added)
+                           .Select(e => e.Entity).OrderByDescending(e => e.Sequence).FirstOrDefault()
                        ?? await db.AuditLog.AsNoTracking()
                               .OrderByDescending(e => e.Sequence).FirstOrDefaultAsync(cancellationToken);
 

@@ -13,14 +13,53 @@ public sealed class NaturalStringComparer : IComparer<string>
 
     public int Compare(string? x, string? y)
     {
-        // Only when both sides parse as whole numbers are they compared by value; "9" against
-        // "10A" falls back to text order.
-        if (long.TryParse(x, out var a) && long.TryParse(y, out var b))
+        // The numbers are split into runs of digits and runs of other text. Digit runs are
+        // compared by value and sort before text, text runs case-insensitively, so "9" sorts
+        // before "10A" and "1.9" before "1.10".
+        if (x is null || y is null)
         {
-            return a.CompareTo(b);
+            return StringComparer.CurrentCultureIgnoreCase.Compare(x, y);
+        }
+
+        int i = 0, j = 0;
+        while (i < x.Length && j < y.Length)
+        {
+            var a = NextRun(x, ref i);
+            var b = NextRun(y, ref j);
+            var aIsNumber = char.IsAsciiDigit(a[0]);
+            var bIsNumber = char.IsAsciiDigit(b[0]);
+            var result = aIsNumber && bIsNumber ? CompareDigits(a, b)
+                : aIsNumber || bIsNumber ? (aIsNumber ? -1 : 1)
+                : StringComparer.CurrentCultureIgnoreCase.Compare(a, b);
+            if (result != 0)
+            {
+                return result;
+            }
+        }
+        if (i < x.Length || j < y.Length)
+        {
+            return i < x.Length ? 1 : -1;
         }
 
         return StringComparer.CurrentCultureIgnoreCase.Compare(x, y);
+    }
+
+    private static string NextRun(string s, ref int i)
+    {
+        var start = i;
+        var digits = char.IsAsciiDigit(s[i]);
+        while (i < s.Length && char.IsAsciiDigit(s[i]) == digits)
+        {
+            i++;
+        }
+        return s[start..i];
+    }
+
+    private static int CompareDigits(string a, string b)
+    {
+        a = a.TrimStart('0');
+        b = b.TrimStart('0');
+        return a.Length != b.Length ? a.Length.CompareTo(b.Length) : string.CompareOrdinal(a, b);
     }
 }
 

@@ -119,6 +119,11 @@ public class MasterDataTests
     }
 
     [Fact]
+    public void Catalogue_numbers_sort_by_their_digit_runs()
+        => Assert.Equal(["1.9", "1.10", "9", "10", "10A", "A2"],
+            new[] { "10A", "A2", "10", "1.10", "9", "1.9" }.Order(NaturalStringComparer.Instance));
+
+    [Fact]
     public async Task Units_add_and_delete_with_refusals()
     {
         using var folder = await DataFolder.CreateAsync();

@@ -144,7 +144,7 @@ public static partial class AddressParser
     private static string? NullIfEmpty(string value) => value.Length == 0 ? null : value;
 
     [GeneratedRegex(@"[\w.+\-]+@[\w\-]+(\.[\w\-]+)+", RegexOptions.CultureInvariant)] private static partial Regex EmailPattern();
-    [GeneratedRegex(@"^\s*(tel(efon)?|fon|mobil|handy|phone|mobile)\.?\s*[:.]?\s*", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"^\s*(tel(efon)?|fon|mobil|handy|phone|mobile)(?!\p{L})\.?\s*[:.]?\s*", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex PhoneLabel();
     /// <summary>
     /// This requires at least 7 characters of digits and separators, with an optional leading "+".

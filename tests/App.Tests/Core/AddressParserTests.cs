@@ -16,6 +16,15 @@ public class AddressParserTests
     }
 
     [Fact]
+    public void A_word_that_only_begins_like_a_phone_label_is_kept()
+    {
+        var parsed = AddressParser.Parse("Telemann Bau GmbH\nFontanestraße 4\n12345 Berlin\nTelefon: 030 123456");
+
+        Assert.Equal(("Telemann Bau GmbH", "Fontanestraße 4", "030 123456"),
+            (parsed.CompanyName, parsed.Street, parsed.Phone));
+    }
+
+    [Fact]
     public void One_line_with_commas_reads_last_name_first()
     {
         var parsed = AddressParser.Parse("Schulz, Anna, Ringweg 3, D-54321 Köln");

@@ -59,10 +59,13 @@ public static class BankMatching
         // Outgoing bookings never match an invoice.
         if (!tx.IsIncoming) return new BankMatch(tx, [], MatchConfidence.None);
         var purpose = Normalize(tx.Purpose);
+        // The same text with its separators kept as spaces, so numbers listed side by side stay apart.
+        var spacedPurpose = NormalizeSpaced(tx.Purpose);
 
         // The invoice number wins: it names itself, so it matches even across a different debtor.
         var byNumber = open
-            .Where(i => ContainsNumber(purpose, Normalize(i.Number)))
+            .Where(i => ContainsNumber(purpose, Normalize(i.Number))
+                        || ContainsNumber(spacedPurpose, Normalize(i.Number)))
             .OrderBy(i => i.Date).ThenBy(i => i.Number, StringComparer.Ordinal).ToList();
         if (byNumber.Count == 1)
         {
@@ -152,6 +155,12 @@ public static class BankMatching
             .Select(Normalize)
             .Where(w => w.Length >= 3 && w is not ("GMBH" or "HERR" or "FRAU" or "UND" or "FIRMA"))
             .Any(w => normalizedBooking.Contains(w, StringComparison.Ordinal));
+
+    /// <summary>Like <see cref="Normalize"/>, but each run of separators becomes one space.</summary>
+    private static string NormalizeSpaced(string? text) =>
+        string.Join(' ', new string((text ?? "").Select(c => char.IsLetterOrDigit(c) ? c : ' ').ToArray())
+            .Split(' ', StringSplitOptions.RemoveEmptyEntries)
+            .Select(Normalize));
 
     /// <summary>
     /// Uppercase, umlauts spelled out (MUELLER must find "Müller"), everything but letters and

@@ -92,6 +92,13 @@ public class PaymentsTests
         Assert.Equal([(older, 100m), (newer, 50m)], split.Parts.Select(p => (p.Invoice, p.Amount)));
         Assert.Equal(MatchConfidence.Likely, split.Confidence);
 
+        // Two numbers listed side by side are both named, although their digits meet once the
+        // separators are dropped.
+        var first = Open("1001", 100m);
+        var second = Open("1002", 50m);
+        var listed = BankMatching.Match(Tx(150m, "Rechnungen 1001, 1002"), [second, first]);
+        Assert.Equal([(first, 100m), (second, 50m)], listed.Parts.Select(p => (p.Invoice, p.Amount)));
+
         var invoice = Open("RE-10", 100m, gross: 100m);
         var all = BankMatching.MatchAll(
             [Tx(40m, "RE-10", day: March5.AddDays(1)), Tx(60m, "RE-10"), Tx(10m, "RE-10", day: March5.AddDays(2))],

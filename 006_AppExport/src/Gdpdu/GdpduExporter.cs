@@ -381,9 +381,9 @@ public static class GdpduExporter
                 break;
             default:
                 xml.WriteStartElement("Numeric");
-                // Number columns are declared with no decimals and amounts with two, although
-                // amounts can be written with up to four.
-                xml.WriteElementString("Accuracy", column.Type == ColumnType.Amount ? "2" : "0");
+                // Number columns are declared with no decimals and amounts with four, the most
+                // that amounts can be written with.
+                xml.WriteElementString("Accuracy", column.Type == ColumnType.Amount ? "4" : "0");
                 xml.WriteEndElement();
                 break;
         }

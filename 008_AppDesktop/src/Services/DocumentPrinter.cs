@@ -32,8 +32,16 @@ public static class DocumentPrinter
         var document = new FixedDocument();
         // Fixes the paginator to A4 regardless of the printer's reported paper size.
         document.DocumentPaginator.PageSize = A4;
+        int firstPage = 1, lastPage = pngPages.Count;
+        if (dialog.PageRangeSelection == PageRangeSelection.UserPages)
+        {
+            firstPage = dialog.PageRange.PageFrom;
+            lastPage = dialog.PageRange.PageTo;
+        }
+        var pageNumber = 0;
         foreach (var png in pngPages)
         {
+            if (++pageNumber < firstPage || pageNumber > lastPage) continue;
             var image = new BitmapImage();
             using (var stream = new MemoryStream(png))
             {

@@ -152,7 +152,7 @@ public sealed partial class ImportViewModel : EditorViewModel
 
     // ---- navigation ------------------------------------------------------
 
-    private bool CanGoBack() => Step > 0;
+    private bool CanGoBack() => Step > 0 && Step < 3;
 
     [RelayCommand(CanExecute = nameof(CanGoBack))]
     private void Back()

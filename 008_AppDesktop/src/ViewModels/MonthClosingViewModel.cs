@@ -104,11 +104,19 @@ public sealed partial class MonthClosingViewModel(
     {
         IsBusy = true;
         ClosingPreparation preparation;
+        DateOnly month = Month;
+        _preparation = null;
+        CanCreate = false;
         try
         {
-            // If PrepareAsync throws, _preparation keeps the previous month's result and the
-            // exception propagates after IsBusy is reset.
-            preparation = await this.closing.PrepareAsync(Month.Year, Month.Month);
+            // If PrepareAsync throws, _preparation stays empty and the exception propagates
+            // after IsBusy is reset.
+            preparation = await this.closing.PrepareAsync(month.Year, month.Month);
+            if (month != Month)
+            {
+                return;
+            }
+
             _preparation = preparation;
         }
         finally
@@ -387,7 +395,21 @@ public sealed partial class MonthClosingViewModel(
     private static string Money(decimal value) => value.ToString("#,##0.00 €", Culture);
 
     /// <summary>
-    /// Each month change re-runs the check; the task is not awaited.
+    /// Each month change re-runs the check; the task is not awaited, and only a failure for the
+    /// month still selected is shown.
     /// </summary>
-    partial void OnMonthChanged(DateOnly value) => _ = CheckAsync();
+    partial void OnMonthChanged(DateOnly value) => _ = CheckMonthAsync(value);
+
+    private async Task CheckMonthAsync(DateOnly value)
+    {
+        try
+        {
+            await CheckAsync();
+        }
+        catch (Exception exception) when (value == Month)
+        {
+            Serilog.Log.Warning(exception, "Preparing month closing failed");
+            ShowErrors([exception.Message]);
+        }
+    }
 }

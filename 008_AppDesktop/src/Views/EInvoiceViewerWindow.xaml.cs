@@ -67,7 +67,17 @@ public partial class EInvoiceViewerWindow : Wpf.Ui.Controls.FluentWindow
         // A null path means the save dialog was cancelled. The stored XML bytes are written
         // unchanged.
         if (path != null)
-            File.WriteAllBytes(path, _viewModel.Invoice.Xml);
+        {
+            try
+            {
+                File.WriteAllBytes(path, _viewModel.Invoice.Xml);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                Log.Warning(ex, "Could not write {File}", path);
+                MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+        }
     }
 
     private void OnClose(object sender, RoutedEventArgs e)

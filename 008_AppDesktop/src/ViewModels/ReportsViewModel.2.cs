@@ -203,9 +203,13 @@ public sealed partial class ReportsViewModel : EditorViewModel
     {
         // Charts load first, so a failure there means the year report is not fetched either.
         await LoadChartsAsync();
+        // When the year changes again meanwhile, that load takes over and this older result is
+        // dropped, so the exports never take a year other than the one selected.
+        var year = Year;
+        var r = await closing.YearReportAsync(year);
+        if (year != Year) return;
         // Kept in a field because both exports read it; they do nothing until a load has finished.
-        _report = await closing.YearReportAsync(Year);
-        var r = _report;
+        _report = r;
         // Same floor of 1 against division by zero in a year without revenue; only revenue sets
         // the scale here, so bars use ChartHeight rather than the overview height.
         var max = Math.Max(1, r.Months.Max(m => m.RevenueNet));

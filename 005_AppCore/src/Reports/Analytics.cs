@@ -1,85 +1,115 @@
+using App.Core.Domain;
+
 namespace App.Core.Reports;
 
-public sealed record PeriodRange(DateOnly From, DateOnly To)
+public static class Analytics
 {
-    public IReadOnlyList<DateOnly> Months
+    /// <summary>
+    /// Kalendermonate der Auswertung, bezogen auf den Stichtag "heute".
+    /// </summary>
+    public static PeriodRange Range(ReportPeriod period, DateOnly today)
     {
-        get
+        // The default is twelve full months ending with the current month; for today in May, that
+        // is June of last year through May.
+        var thisMonth = new DateOnly(today.Year, today.Month, 1);
+        return period switch
         {
-            var months = new List<DateOnly>();
-            // Counting starts at the first of From's month, so a partly covered month is included;
-            // every month whose first day is on or before To counts. From mid-January to early
-            // March gives January, February and March. The list is empty when To falls before the
-            // first of From's month.
-            for (var m = new DateOnly(From.Year, From.Month, 1); m <= To; m = m.AddMonths(1))
-            {
-                months.Add(m);
-            }
-
-            return months;
-        }
+            ReportPeriod.ThisYear          => new PeriodRange(new DateOnly(today.Year, 1, 1), new DateOnly(today.Year, 12, 31)),
+            ReportPeriod.LastYear          => new PeriodRange(new DateOnly(today.Year - 1, 1, 1), new DateOnly(today.Year - 1, 12, 31)),
+            ReportPeriod.ThisQuarter       => QuarterOf(today),
+            _                              => new PeriodRange(thisMonth.AddMonths(-11), thisMonth.AddMonths(1).AddDays(-1)),
+        };
     }
 
-    /// <summary>
-    /// Both ends are inclusive and use the exact days, not whole months.
-    /// </summary>
-    public bool Contains(DateOnly date) => date >= From && date <= To;
-
-    /// <summary>
-    /// The previous range has as many whole months and ends the day before From's month begins.
-    /// Three months starting in April gives January through March.
-    /// </summary>
-    public PeriodRange Previous()
+    private static PeriodRange QuarterOf(DateOnly day)
     {
-        var count = Months.Count;
-        var start = new DateOnly(From.Year, From.Month, 1).AddMonths(-count);
-        var end = start.AddMonths(count).AddDays(-1);
-        return new PeriodRange(start, end);
+        // This maps a month to the first month of its quarter; for example, month 8 gives
+        // (7/3*3)+1 = 7.
+        var start = new DateOnly(day.Year, ((day.Month - 1) / 3 * 3) + 1, 1);
+        return new PeriodRange(start, start.AddMonths(3).AddDays(-1));
     }
-}
 
-public sealed record MonthValue(DateOnly Month, decimal Revenue, decimal Expenses)
-{
-    public decimal Result => Revenue - Expenses;
-}
+    /// <summary>Umsatz und Aufwand je Monat, jeder enthaltene Monat steht auch bei null.</summary>
+    public static IReadOnlyList<MonthValue> ByMonth(
+        PeriodRange range,
+        IEnumerable<(DateOnly Date, decimal Amount)> revenue,
+        IEnumerable<(DateOnly Date, decimal Amount)> expenses)
+    {
+        // Ein Lookup statt einer Abfrage je Monat über alle Belege.
+        var incomes = revenue.Where(x => range.Contains(x.Date)).ToLookup(x => (x.Date.Year, x.Date.Month));
+        // A lookup returns an empty group for a missing month key, so no existence check is
+        // needed.
+        var costs = expenses.Where(x => range.Contains(x.Date)).ToLookup(x => (x.Date.Year, x.Date.Month));
 
-public sealed record OpenItemsSplit(decimal NotDue, decimal Overdue, decimal Dunning)
-{
-    public decimal Total => NotDue + Overdue + Dunning;
-}
+        // Every month of the range yields a row; a month with no entries sums to 0.
+        return range.Months
+            .Select(month => new MonthValue(month, incomes[(month.Year, month.Month)].Sum(x => x.Amount), costs[(month.Year, month.Month)].Sum(x => x.Amount)))
+            .ToList();
+    }
 
-public sealed record OfferSplit(
-    int Accepted,
-    int Rejected,
-    int Open,
-    decimal AcceptedNet,
-    decimal RejectedNet,
-    decimal OpenNet)
-{
-    public int Total => Accepted + Rejected + Open;
+    /// <summary>Summe der Umsätze oder Aufwände innerhalb einer Auswertungsperiode.</summary>
+    public static decimal Sum(PeriodRange range, IEnumerable<(DateOnly Date, decimal Amount)> values)
+    {
+        return values.Where(x => range.Contains(x.Date)).Sum(x => x.Amount);
+    }
 
-    /// <summary>Annahmequote in Prozent (angenommene von angenommenen plus abgelehnten Angeboten); <see langword="null"/>, solange noch keines entschieden ist.</summary>
-    public decimal? QuotePercent => Accepted + Rejected == 0
-        ? null
-        : Math.Round((decimal)Accepted * 100 / (Accepted + Rejected), 0, MidpointRounding.AwayFromZero);
-}
-
-public sealed record AnalyticsReport(
-    PeriodRange Range,
-    IReadOnlyList<MonthValue> Months,
-    decimal PreviousRevenue,
-    decimal PreviousExpenses,
-    OpenItemsSplit OpenItems,
-    OfferSplit Offers)
-{
-    public decimal Revenue => Months.Sum(m => m.Revenue);
-    public decimal Expenses => Months.Sum(m => m.Expenses);
-    public decimal Result => Revenue - Expenses;
-
-    public decimal? RevenueChange => Analytics.ChangePercent(Revenue, PreviousRevenue);
-    public decimal? ExpensesChange => Analytics.ChangePercent(Expenses, PreviousExpenses);
     /// <summary>
-    /// Compares against the previous period's result, derived the same way.
+    /// Die Angebote der Periode, nach ihrem Status gezählt und summiert.
     /// </summary>
-    public decimal? ResultChange => Analytics.ChangePercent(Result, PreviousRevenue - PreviousExpenses);
+    public static OfferSplit SplitOffers(IEnumerable<(DocumentStatus Status, decimal Net)> offers)
+    {
+        // The offers are materialized once because they are filtered three times below.
+        var all = offers.ToList();
+        var won = all.Where(o => o.Status == DocumentStatus.Accepted).ToList();
+        var lost = all.Where(o => o.Status is DocumentStatus.Rejected or DocumentStatus.Cancelled).ToList();
+        var open = all.Where(o => o.Status is not (DocumentStatus.Accepted or DocumentStatus.Rejected or DocumentStatus.Cancelled)).ToList();
+        return new OfferSplit(won.Count, lost.Count, open.Count, won.Sum(o => o.Net), lost.Sum(o => o.Net), open.Sum(o => o.Net));
+    }
+
+    /// <summary>Offene Posten, aufgeteilt in nicht fällig, überfällig und gemahnt.</summary>
+    /// <param name="items">
+    /// Offener Betrag, ob der Posten überfällig ist und ob er schon gemahnt wurde.
+    /// Gemahnte Posten zählen immer zur dritten Gruppe, auch wenn sie überfällig sind.
+    /// </param>
+    public static OpenItemsSplit SplitOpenItems(IEnumerable<(decimal Open, bool Overdue, bool Reminded)> items)
+    {
+        decimal due = 0;
+        decimal overdue = 0;
+        decimal dunning = 0;
+        // Items with zero or negative open amounts are skipped and add to no group.
+        foreach (var item in items.Where(i => i.Open > 0))
+        {
+            var amount = item.Open;
+            // Reminded is checked before overdue, so a reminded item that is also overdue lands
+            // only in the third total.
+            if (item.Reminded)
+            {
+                dunning += amount;
+            }
+            else if (item.Overdue)
+            {
+                overdue += amount;
+            }
+            else
+            {
+                due += amount;
+            }
+        }
+
+        return new OpenItemsSplit(due, overdue, dunning);
+    }
+
+    /// <summary>Vorzeichenbehaftete Veränderung in Prozent; ohne Bezugswert kein Wert.</summary>
+    public static decimal? ChangePercent(decimal current, decimal previous)
+    {
+        // A zero base gives no defined ratio, so callers get null instead of an exception.
+        if (previous == 0)
+        {
+            return null;
+        }
+        // Dividing by the absolute previous value keeps the sign meaningful when the base is
+        // negative; for example, current 50 and previous -100 give +150. The result is rounded to
+        // whole percent, with halves rounded away from zero.
+        return Math.Round((current - previous) / Math.Abs(previous) * 100m, 0, MidpointRounding.AwayFromZero);
+    }
 }

@@ -67,8 +67,8 @@ public sealed class MailProviderDetector(
         if (domain is null) return null; // invalid address, no network
 
         // The provider list is checked first because it needs no network access.
-        if (FromDomain(domain) is { } armed)
-            return new DetectedProvider(armed, DetectionSource.Domain);
+        if (FromDomain(domain) is { } preset)
+            return new DetectedProvider(preset, DetectionSource.Domain);
 
         try
         {

@@ -6,7 +6,7 @@ using UglyToad.PdfPig;
 
 namespace App.EInvoice;
 
-// Reads a received e-invoice with the ZUGFeRD .NET library (ADR 039): Factur-X/ZUGFeRD, XRechnung
+// Reads a received e-invoice with the ZUGFeRD .NET library: Factur-X/ZUGFeRD, XRechnung
 // and plain UBL XML all come back as an InvoiceDescriptor. A PDF is searched for its embedded
 // invoice XML first. Both map onto the same domain model.
 internal static class EInvoiceReader
@@ -196,7 +196,7 @@ internal static class EInvoiceReader
 
     private static bool IsName(string? value, string name) => string.Equals(value, name, StringComparison.OrdinalIgnoreCase);
 
-    // Def Reading XML (ADR 039): never resolve external entities.
+    // Def Reading XML: never resolve external entities.
     private static string? RootName(byte[] xml)
     {
         try

@@ -293,8 +293,8 @@ public sealed class ZugferdEInvoiceService : IEInvoiceService
                     descriptor.AddTradePaymentTerms(paymentTerms, ToDateTime(document.DueDate));
                     descriptor.AddTradePaymentTerms("Skonto", null, PaymentTermsType.Skonto, cashDays, cashPercent, totals.RemainingGross, null, null);
                     // This return ends Build early, and nothing is lost because payment terms are
-                    // the last step. It keeps the plain term at 278 from being added a second
-                    // time, since 266 already added it.
+                    // the last step. It keeps the plain term below from being added a second
+                    // time, since the first AddTradePaymentTerms call above already added it.
                     return descriptor;
                 }
 

@@ -54,7 +54,7 @@ public class BookkeepingTests
             (119m, 'S', "3400", "70000", "9", BookingSource.Expense),
             (10.70m, 'S', "3400", "70000", "8", BookingSource.Expense),
             (119m, 'S', "1200", "10023", null, BookingSource.Payment),
-            (50m, 'S', "1000", "10023", (string?)null, BookingSource.Payment),
+            (50m, 'S', "1000", "10023", null, BookingSource.Payment),
         ], result.Bookings.Select(b => (b.Amount, b.DebitCredit, b.Account, b.ContraAccount, (string?)b.TaxKey, b.Source)));
         Assert.Equal(("RE-1", "Eva Meier", 2m), (result.Bookings[0].DocumentField1, result.Bookings[0].Text, result.Bookings[6].CashDiscount));
         // Kleinunternehmer has no SKR03 default, 16 % no tax key, the second expense no category.
@@ -144,7 +144,7 @@ public class BookkeepingTests
         var expense = Expense(" Baumarkt ", (19, 50m, 9.50m), (7, 10m, 0.70m), (19, 50m, 9.50m), (0, 0m, 0m));
         expense.DocumentNumber = " ";
         ExpenseRules.Normalize(expense);
-        Assert.Equal(("Baumarkt", (string?)null, 129.70m), (expense.Supplier, (string?)expense.DocumentNumber, expense.Gross));
+        Assert.Equal(("Baumarkt", (string?)null, 129.70m), (expense.Supplier, expense.DocumentNumber, expense.Gross));
         Assert.Equal([(19m, 100m, 19m), (7m, 10m, 0.70m)], expense.Amounts.Select(a => (a.VatRate, a.Net, a.Tax)));
         Assert.Empty(ExpenseRules.Validate(expense, Day));
 

@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore.Storage;
 namespace App.Data.Services;
 
 /// <summary>
-/// Projekte, Mengengerüste, Fortschritt. Ein Projekt ist kein Beleg (KONZEPT §9.14) – also keine
+/// Projekte, Mengengerüste, Fortschritt. Ein Projekt ist kein Beleg – also keine
 /// Belegregeln, nur der eigene Vertrag und eine eigene Nummer.
 ///
 /// Was hier berechnet wird, ist Logik und lebt in App.Core: Kosten einer Zeile (Costing), Summen und
@@ -231,7 +231,7 @@ public sealed class ProjectService
     // --------------------------------------------------------------- Schreiben
 
     /// <summary>
-    /// Nummer innerhalb einer Transaktion ziehen (PLAN.md §10.4): bei einem Speicherfehler darf der
+    /// Nummer innerhalb einer Transaktion ziehen: bei einem Speicherfehler darf der
     /// Zähler nicht verbrannt sein. Existierendes Projekt wird geändert und behält seine Nummer.
     /// </summary>
     public async Task<Project> SaveAsync(Project project, CancellationToken cancellationToken = default)

@@ -1,4 +1,5 @@
 using App.Core;
+using App.Core.Audit;
 using App.Core.Domain;
 using App.Data.Backup;
 using App.Data.Services;
@@ -108,7 +109,7 @@ public sealed class DatabaseUpgrade(
         {
             // This needs the new schema, so it must stay after the migration. If it throws, the
             // migration is not rolled back.
-            await AuditLog.AppendAsync(db, "DatabaseUpdated", "Database", null,
+            await AuditLog.AppendAsync(db, AuditActions.DatabaseUpdated, "Database", null,
                 $"Datenbank auf Version {AppInfo.Version} umgestellt ({pending.Count} Änderung(en)),"
                 + " vorher gesichert", cancellationToken);
             await db.SaveChangesAsync(cancellationToken);

@@ -1,4 +1,5 @@
 using App.Core;
+using App.Core.Audit;
 using App.Core.Domain;
 using App.Core.Security;
 using App.Core.Settings;
@@ -212,7 +213,7 @@ public sealed class BackupService(
             await Database.MigrateAsync(contextFactory, cancellationToken);
             await using (var db = await contextFactory.CreateDbContextAsync(cancellationToken))
             {
-                await AuditLog.AppendAsync(db, "BackupRestored", "Backup", null,
+                await AuditLog.AppendAsync(db, AuditActions.BackupRestored, "Backup", null,
                     $"Datensicherung vom {info.Manifest.CreatedAtUtc.ToLocalTime():dd.MM.yyyy HH:mm} wiederhergestellt",
                     cancellationToken);
                 await db.SaveChangesAsync(cancellationToken);

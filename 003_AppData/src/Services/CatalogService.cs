@@ -1,3 +1,4 @@
+using App.Core.Audit;
 using App.Core.Domain;
 using App.Core.Resources;
 using App.Core.Validation;
@@ -102,7 +103,7 @@ public sealed class CatalogService(IDbContextFactory<AppDbContext> contextFactor
         }
 
         // There is one audit entry for the whole batch rather than one per item.
-        await AuditLog.AppendAsync(db, "DataImported", "CatalogItem", null,
+        await AuditLog.AppendAsync(db, AuditActions.DataImported, "CatalogItem", null,
             $"{items.Count} Leistungen importiert aus {sourceDescription}",
             cancellationToken);
         // Nothing is written until every item has passed validation, so the first invalid item

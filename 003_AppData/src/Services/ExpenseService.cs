@@ -1,3 +1,4 @@
+using App.Core.Audit;
 using App.Core.Bookkeeping;
 using App.Core.Documents;
 using App.Core.Domain;
@@ -246,7 +247,7 @@ public sealed class ExpenseService {
       // The audit entry is added to the same context before SaveChanges, so it is committed
       // together with the receipt or not at all. The checksum prefix uses 12 characters of the
       // file hash.
-      await AuditLog.AppendAsync(db, existing is null ? "ExpenseAdded" : "ExpenseChanged",
+      await AuditLog.AppendAsync(db, existing is null ? AuditActions.ExpenseAdded : AuditActions.ExpenseChanged,
         nameof(Expense), target.Id,
         $"Beleg {target.Date:dd.MM.yyyy} {target.Supplier} {target.DocumentNumber} " +
         $"{target.Gross.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)}" +
@@ -275,7 +276,7 @@ public sealed class ExpenseService {
       throw new DomainValidationException(nameof(Expense), Messages.Expense_Locked);
 
     db.Expenses.Remove(expense);
-    await AuditLog.AppendAsync(db, "ExpenseDeleted", nameof(Expense), id,
+    await AuditLog.AppendAsync(db, AuditActions.ExpenseDeleted, nameof(Expense), id,
       $"Beleg {expense.Date:dd.MM.yyyy} {expense.Supplier} {expense.DocumentNumber} gelöscht", cancellationToken);
     await db.SaveChangesAsync(cancellationToken);
 

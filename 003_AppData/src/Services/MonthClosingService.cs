@@ -1,3 +1,4 @@
+using App.Core.Audit;
 using App.Core.Bookkeeping;
 using App.Core.Documents;
 using App.Core.Domain;
@@ -94,7 +95,7 @@ public sealed class MonthClosingService
         if (old != value)
         {
             await using AppDbContext db = await _contextFactory.CreateDbContextAsync(cancellationToken);
-            await AuditLog.AppendAsync(db, "DatevSettingsChanged", "Settings", null,
+            await AuditLog.AppendAsync(db, AuditActions.DatevSettingsChanged, "Settings", null,
                 "DATEV-Einstellungen geändert: " + System.Text.Json.JsonSerializer.Serialize(value), cancellationToken);
             await db.SaveChangesAsync(cancellationToken);
         }
@@ -330,7 +331,7 @@ public sealed class MonthClosingService
             {
                 e.MonthClosingId = closing.Id;
             }
-            await AuditLog.AppendAsync(db, "MonthTransmitted", "MonthClosing", closing.Id,
+            await AuditLog.AppendAsync(db, AuditActions.MonthTransmitted, "MonthClosing", closing.Id,
                 $"Monat {data.Period} übermittelt an {recipient}: {closing.DocumentIds.Count} Rechnungen, {closing.ExpenseIds.Count} Belege, Paket {closing.PackageSha256[..12]}", cancellationToken);
             await db.SaveChangesAsync(cancellationToken);
             await tx.CommitAsync(cancellationToken);
@@ -373,7 +374,7 @@ public sealed class MonthClosingService
     public async Task LogAuditExportAsync(AuditExportData data, string folder, CancellationToken cancellationToken = default)
     {
         await using AppDbContext db = await _contextFactory.CreateDbContextAsync(cancellationToken);
-        await AuditLog.AppendAsync(db, "DataExported", "AuditExport", null,
+        await AuditLog.AppendAsync(db, AuditActions.DataExported, "AuditExport", null,
             string.Format(System.Globalization.CultureInfo.InvariantCulture,
                 "Datenexport für die Betriebsprüfung {0:dd.MM.yyyy}–{1:dd.MM.yyyy}: {2} Rechnungen, {3} Belege, {4} Zahlungen nach {5}",
                 data.From, data.To, data.Invoices.Count, data.Expenses.Count, data.Payments.Count, folder), cancellationToken);

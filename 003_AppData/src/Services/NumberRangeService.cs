@@ -1,3 +1,4 @@
+using App.Core.Audit;
 using App.Core.Domain;
 using App.Core.Validation;
 using Microsoft.EntityFrameworkCore;
@@ -50,7 +51,7 @@ public sealed class NumberRangeService
         if (range.Format != format || range.NextValue != nextValue || range.ResetYearly != resetYearly)
         {
             await AuditLog.AppendAsync(
-                db, "NumberRangeChanged", nameof(NumberRange), range.Id,
+                db, AuditActions.NumberRangeChanged, nameof(NumberRange), range.Id,
                 $"{type}: Format {range.Format} → {format}, nächste Nummer {range.NextValue} → {nextValue}, jährlich neu: {resetYearly}",
                 cancellationToken);
 

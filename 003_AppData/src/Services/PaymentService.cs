@@ -1,3 +1,4 @@
+using App.Core.Audit;
 using App.Core.Domain;
 using App.Core.Dunning;
 using App.Core.Payments;
@@ -79,7 +80,7 @@ public sealed class PaymentService(IDbContextFactory<AppDbContext> contextFactor
         // The audit text is built after the save so payment.Id is the stored key; amounts use the
         // invariant culture so the log reads the same on every machine.
         var state = await UpdateStatusAsync(db, invoice, cancellationToken);
-        await AuditLog.AppendAsync(db, "PaymentRecorded", nameof(Payment), payment.Id,
+        await AuditLog.AppendAsync(db, AuditActions.PaymentRecorded, nameof(Payment), payment.Id,
             $"Zahlung {payment.Amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)} zu {invoice.Number} " +
             $"vom {payment.Date:dd.MM.yyyy}" +
             (payment.CashDiscount > 0m ? $", Skonto {payment.CashDiscount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)}" : "") +
@@ -122,7 +123,7 @@ public sealed class PaymentService(IDbContextFactory<AppDbContext> contextFactor
         // Recomputed after the delete, so an invoice that drops back below fully paid gets its
         // status lowered again.
         var state = await UpdateStatusAsync(db, invoice, cancellationToken);
-        await AuditLog.AppendAsync(db, "PaymentRemoved", nameof(Payment), payment.Id,
+        await AuditLog.AppendAsync(db, AuditActions.PaymentRemoved, nameof(Payment), payment.Id,
             $"Zahlung {payment.Amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)} zu {invoice.Number} " +
             $"vom {payment.Date:dd.MM.yyyy} gelöscht", cancellationToken);
         await db.SaveChangesAsync(cancellationToken);

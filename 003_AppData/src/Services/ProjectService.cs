@@ -1,3 +1,4 @@
+using App.Core.Audit;
 using App.Core.Calculation;
 using App.Core.Domain;
 using App.Core.Licensing;
@@ -280,7 +281,7 @@ public sealed class ProjectService
         while (await db.Projects.AnyAsync(p => p.Number == project.Number, cancellationToken));
 
         db.Projects.Add(project);
-        await AuditLog.AppendAsync(db, "ProjectCreated", "Project", project.Id, $"Projekt {project.Number} angelegt", cancellationToken);
+        await AuditLog.AppendAsync(db, AuditActions.ProjectCreated, "Project", project.Id, $"Projekt {project.Number} angelegt", cancellationToken);
         await db.SaveChangesAsync(cancellationToken);
         await tx.CommitAsync(cancellationToken);
         return project;

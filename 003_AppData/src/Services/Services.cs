@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
+using App.Core.Audit;
 using App.Core.Domain;
 using App.Core.Validation;
 using Microsoft.EntityFrameworkCore;
@@ -129,7 +130,7 @@ public sealed class CompanyProfileService
             var taxChange = TaxSettingsChanged(existing, profile);
             if (taxChange is not null)
             {
-                await AuditLog.AppendAsync(db, "CompanyTaxSettingsChanged", "CompanyProfile", profile.Id, taxChange, cancellationToken);
+                await AuditLog.AppendAsync(db, AuditActions.CompanyTaxSettingsChanged, "CompanyProfile", profile.Id, taxChange, cancellationToken);
             }
 
             // SetValues copies only scalar properties, so the owned address and the bank account

@@ -40,7 +40,7 @@ public sealed class BackupService(
 
     public async Task<bool> IsAutomaticBackupDueAsync(CancellationToken cancellationToken = default)
     {
-        var last = await settings.GetAsync<DateTime?>("backup.lastAt", null, cancellationToken);
+        var last = await settings.GetAsync<DateTime?>(SettingKeys.BackupLastAt, null, cancellationToken);
         // No recorded time means a backup is due. Otherwise it is due once more than 24 hours have
         // passed.
         return last is null || DateTime.UtcNow - last.Value > AutomaticInterval;
@@ -48,7 +48,7 @@ public sealed class BackupService(
 
     public async Task<bool> IsExternalBackupOverdueAsync(CancellationToken cancellationToken = default)
     {
-        var last = await settings.GetAsync<DateTime?>("backup.lastExternalAt", null, cancellationToken);
+        var last = await settings.GetAsync<DateTime?>(SettingKeys.BackupLastExternalAt, null, cancellationToken);
         // No recorded external copy counts as overdue, just like one older than 7 days.
         return last is null || DateTime.UtcNow - last.Value > ExternalWarningAfter;
     }
@@ -57,19 +57,19 @@ public sealed class BackupService(
     {
         // A null or empty password clears the stored value, and later backups are then written
         // unencrypted.
-        await settings.SetAsync("backup.protectedPassword",
+        await settings.SetAsync(SettingKeys.BackupProtectedPassword,
             string.IsNullOrEmpty(password) ? null : secrets.Protect(password),
             cancellationToken);
     }
 
     public async Task<bool> HasPasswordAsync(CancellationToken cancellationToken = default)
-        => await settings.GetAsync<string?>("backup.protectedPassword", null, cancellationToken) is not null;
+        => await settings.GetAsync<string?>(SettingKeys.BackupProtectedPassword, null, cancellationToken) is not null;
 
     /// <summary>Alle Sicherungen aus Standard- und Zusatzordner, neueste zuerst.</summary>
     public async Task<IReadOnlyList<BackupInfo>> ListAsync(CancellationToken cancellationToken = default)
     {
         var folders = new List<string> { paths.BackupFolder };
-        var secondary = await settings.GetAsync<string?>("backup.secondaryFolder", null, cancellationToken);
+        var secondary = await settings.GetAsync<string?>(SettingKeys.BackupSecondaryFolder, null, cancellationToken);
         if (secondary is not null) folders.Add(secondary);
 
         var result = new List<BackupInfo>();
@@ -154,7 +154,7 @@ public sealed class BackupService(
             File.Move(temp, target);
             progress?.Report(80);
 
-            await settings.SetAsync("backup.lastAt", manifest.CreatedAtUtc, cancellationToken);
+            await settings.SetAsync(SettingKeys.BackupLastAt, manifest.CreatedAtUtc, cancellationToken);
 
             var (externalFile, externalError) = await CopyToSecondaryAsync(target, cancellationToken);
             // Retention runs after the new archive exists and always keeps it, even when its name
@@ -410,7 +410,7 @@ public sealed class BackupService(
     private async Task<(string? FilePath, string? Error)> CopyToSecondaryAsync(
         string backupFile, CancellationToken cancellationToken)
     {
-        var folder = await settings.GetAsync<string?>("backup.secondaryFolder", null, cancellationToken);
+        var folder = await settings.GetAsync<string?>(SettingKeys.BackupSecondaryFolder, null, cancellationToken);
         if (string.IsNullOrWhiteSpace(folder)) return (null, null);
         try
         {
@@ -423,7 +423,7 @@ public sealed class BackupService(
             // Overwrite is used because the secondary folder may already hold a file with this
             // name, for example one copied there by hand.
             File.Move(temp, target, overwrite: true);
-            await settings.SetAsync("backup.lastExternalAt", DateTime.UtcNow, cancellationToken);
+            await settings.SetAsync(SettingKeys.BackupLastExternalAt, DateTime.UtcNow, cancellationToken);
             // The secondary folder is pruned with the same rule as the primary folder.
             ApplyRetention(folder, target);
             return (target, null);
@@ -445,7 +445,7 @@ public sealed class BackupService(
     private async Task<string?> GetStoredPasswordAsync(CancellationToken cancellationToken)
     {
         var protectedPassword = await settings.GetAsync<string?>(
-            "backup.protectedPassword", null, cancellationToken);
+            SettingKeys.BackupProtectedPassword, null, cancellationToken);
         return protectedPassword is null ? null : secrets.Unprotect(protectedPassword);
     }
 

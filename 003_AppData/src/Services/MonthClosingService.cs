@@ -58,7 +58,7 @@ public sealed class MonthClosingService
     }
 
     public Task<DatevSettings> GetDatevSettingsAsync(CancellationToken cancellationToken = default)
-        => _settings.GetAsync("datev.settings", new DatevSettings(), cancellationToken);
+        => _settings.GetAsync(SettingKeys.Datev, new DatevSettings(), cancellationToken);
 
     /// <summary>Speichert die DATEV-Einstellungen nach Prüfung der Kontonummern und Steuerschlüssel; Änderungen werden protokolliert.</summary>
     public async Task SaveDatevSettingsAsync(DatevSettings value, CancellationToken cancellationToken = default)
@@ -89,7 +89,7 @@ public sealed class MonthClosingService
         // Nothing is stored if any error was collected.
         DomainValidationException.ThrowIfAny(errors);
         DatevSettings old = await GetDatevSettingsAsync(cancellationToken);
-        await _settings.SetAsync("datev.settings", value, cancellationToken);
+        await _settings.SetAsync(SettingKeys.Datev, value, cancellationToken);
         // The values are compared by value rather than by reference, assuming DatevSettings is a
         // record. An unchanged save writes no audit entry.
         if (old != value)
@@ -136,7 +136,7 @@ public sealed class MonthClosingService
         DateOnly first = new(year, month, 1);
         DateOnly last = first.AddMonths(1).AddDays(-1);
         DateOnly today = DateOnly.FromDateTime(DateTime.Today);
-        DatevSettings settings = await _settings.GetAsync("datev.settings", new DatevSettings(), cancellationToken);
+        DatevSettings settings = await _settings.GetAsync(SettingKeys.Datev, new DatevSettings(), cancellationToken);
         await using AppDbContext db = await _contextFactory.CreateDbContextAsync(cancellationToken);
         CompanyProfile company = await db.CompanyProfiles.AsNoTracking().FirstOrDefaultAsync(cancellationToken)
             ?? new CompanyProfile();

@@ -17,7 +17,7 @@ public sealed partial class DocumentService
             .Where(d => types.Contains(d.Type));
         if (status is not null)
         {
-            query = query.Where(d => (int)d.Status == (int)status);
+            query = query.Where(d => d.Status == status);
         }
 
         var rows = await query
@@ -68,7 +68,7 @@ public sealed partial class DocumentService
 
         // Number sorts as a string, so on the same date "9" comes before "10". Type sorts by its
         // numeric enum value.
-        return items.OrderBy(i => (int)i.Type)
+        return items.OrderBy(i => i.Type)
                     .ThenByDescending(i => i.Date)
                     .ThenByDescending(i => i.Number)
                     .ToList();

@@ -39,7 +39,7 @@ public sealed partial class DocumentService
             DocumentType.Reminder => NumberRangeType.Reminder,
             _ => NumberRangeType.Invoice,
         };
-        var range = await db.NumberRanges.FirstAsync(r => (int)r.Type == (int)rangeType, cancellationToken);
+        var range = await db.NumberRanges.FirstAsync(r => r.Type == rangeType, cancellationToken);
         while (true)
         {
             // The range entity is tracked, so what Allocate changes is saved with the caller's

@@ -26,7 +26,7 @@ public sealed class AnalyticsService(IDbContextFactory<AppDbContext> contextFact
 
         // Project through an anonymous type, not a value tuple - the provider does not translate those.
         // Only the describing fields arrive; Core works on the pairs.
-        var invoicesAsArray = await db.Documents.AsNoTracking()
+        var revenueRows = await db.Documents.AsNoTracking()
             .Where(d => (d.Type == Core.Domain.DocumentType.Invoice || d.Type == Core.Domain.DocumentType.Cancellation)
                         && d.FinalizedAt != null
                         && d.Date >= previous.From && d.Date <= range.To)
@@ -34,12 +34,12 @@ public sealed class AnalyticsService(IDbContextFactory<AppDbContext> contextFact
             .ToListAsync(cancellationToken);
         // The anonymous rows are turned into value tuples only after loading, in memory, where no
         // translation is needed.
-        var payments = invoicesAsArray.Select(d => (d.Date, d.NetTotal)).ToList();
+        var revenue = revenueRows.Select(d => (d.Date, d.NetTotal)).ToList();
 
-        var expensesAsArray = await db.Expenses.AsNoTracking()
+        var expenseRows = await db.Expenses.AsNoTracking()
             .Where(e => e.Date >= previous.From && e.Date <= range.To)
             .ToListAsync(cancellationToken);
-        var expenses = expensesAsArray.Select(e => (e.Date, e.NetTotal)).ToList();
+        var expenses = expenseRows.Select(e => (e.Date, e.NetTotal)).ToList();
 
         var invoices = await db.Documents.AsNoTracking()
             .Where(d => d.Type == Core.Domain.DocumentType.Invoice && d.FinalizedAt != null
@@ -47,10 +47,10 @@ public sealed class AnalyticsService(IDbContextFactory<AppDbContext> contextFact
             .ToListAsync(cancellationToken);
         // All payments are loaded, not only those of the selected invoices, because every
         // finalized, uncancelled invoice is checked for open amounts regardless of the period.
-        var incomes = await db.Payments.AsNoTracking().ToListAsync(cancellationToken);
+        var payments = await db.Payments.AsNoTracking().ToListAsync(cancellationToken);
         // A lookup returns an empty sequence for an invoice without payments, so StateOf always
         // receives a collection and never a missing key.
-        var paymentsById = incomes.ToLookup(p => p.DocumentId);
+        var paymentsById = payments.ToLookup(p => p.DocumentId);
 
         // Invoices for which a finalized follow-up document already exists count as reminded.
         var reminded = (await db.Documents.AsNoTracking()
@@ -68,7 +68,7 @@ public sealed class AnalyticsService(IDbContextFactory<AppDbContext> contextFact
         });
 
         // The revision chain is folded into one - only the latest revision of each offer counts.
-        var offersInt = await db.Documents.AsNoTracking()
+        var offerRows = await db.Documents.AsNoTracking()
             .Where(d => d.Type == Core.Domain.DocumentType.Offer && d.FinalizedAt != null
                         && d.Date >= range.From && d.Date <= range.To)
             .Select(d => new
@@ -82,15 +82,15 @@ public sealed class AnalyticsService(IDbContextFactory<AppDbContext> contextFact
         // RevisionOfId and the original has none. MaxBy then keeps the highest Revision per group,
         // so an offer revised twice counts once, at its last state. Only revisions dated inside
         // the range are loaded, so the latest revision seen here may not be the latest overall.
-        var offers = offersInt
+        var offers = offerRows
             .GroupBy(o => o.RevisionOfId ?? o.Id)
             .Select(g => g.MaxBy(o => o.Revision)!)
             .Select(o => (o.Status, o.NetTotal));
 
         return new AnalyticsReport(
             range,
-            Months: Analytics.ByMonth(range, payments, expenses),
-            PreviousRevenue: Analytics.Sum(previous, payments),
+            Months: Analytics.ByMonth(range, revenue, expenses),
+            PreviousRevenue: Analytics.Sum(previous, revenue),
             PreviousExpenses: Analytics.Sum(previous, expenses),
             OpenItems: Analytics.SplitOpenItems(items),
             Offers: Analytics.SplitOffers(offers));

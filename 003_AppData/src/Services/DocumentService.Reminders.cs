@@ -91,13 +91,13 @@ public sealed partial class DocumentService
                     // Counting starts at the earliest of these reminders or,
                     // if there's been none, at the due date plus the level's
                     // grace period.
-                    var paid = reminders
+                    var firstReminderDate = reminders
                         .Where(r => r.IsFinalized)
                         .OrderBy(d => d.Date)
                         .Select(d => (DateOnly?)d.Date)
                         .FirstOrDefault();
                     days = DunningRules.InterestDays(
-                        DunningRules.DefaultSince(invoice.DueDate, type, paid),
+                        DunningRules.DefaultSince(invoice.DueDate, type, firstReminderDate),
                         Today);
                     // Interest runs on what is still open after payments, not on the invoice
                     // total. For example, an invoice of 1,000 with 400 paid accrues interest on

@@ -146,7 +146,7 @@ public sealed class CatalogService(IDbContextFactory<AppDbContext> contextFactor
         item.ShortText = item.ShortText.Trim();
 
         // Leistungsnummer frei lassen, sonst eindeutig.
-        var shape = CatalogItemValidator.Validate(item).ToList();
+        var errors = CatalogItemValidator.Validate(item).ToList();
         // An empty number is allowed any number of times; only numbers that are filled in must be
         // unique.
         if (item.Number.Length > 0)
@@ -154,10 +154,10 @@ public sealed class CatalogService(IDbContextFactory<AppDbContext> contextFactor
             var taken = await db.CatalogItems.AnyAsync(
                             i => i.Number == item.Number && i.Id != item.Id, cancellationToken)
                         || db.CatalogItems.Local.Any(i => i.Number == item.Number && i.Id != item.Id);
-            if (taken) shape.Add(new("Number", string.Format(Messages.Catalog_NumberTaken, item.Number)));
+            if (taken) errors.Add(new("Number", string.Format(Messages.Catalog_NumberTaken, item.Number)));
         }
 
-        DomainValidationException.ThrowIfAny(shape);
+        DomainValidationException.ThrowIfAny(errors);
     }
 
     private static CatalogItem Detached(CatalogItem item) => new()

@@ -21,12 +21,12 @@ public sealed class PhotoService
             ".tif",
             ".tiff",
         };
-    private readonly IDbContextFactory<AppDbContext> _db;
+    private readonly IDbContextFactory<AppDbContext> _contextFactory;
     private readonly DataPaths _paths;
 
     public PhotoService(IDbContextFactory<AppDbContext> contextFactory, DataPaths paths)
     {
-        _db = contextFactory;
+        _contextFactory = contextFactory;
         _paths = paths;
     }
 
@@ -41,7 +41,7 @@ public sealed class PhotoService
         System.Threading.CancellationToken cancellationToken = default
     )
     {
-        await using var db = await _db.CreateDbContextAsync(cancellationToken);
+        await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
         return await db.Photos.AsNoTracking()
             .Where(p => p.OwnerType == ownerType && p.OwnerId == ownerId)
             .OrderBy(p => p.CreatedAt)
@@ -61,7 +61,7 @@ public sealed class PhotoService
     )
     {
         System.IO.Directory.CreateDirectory(_paths.PhotosFolder);
-        await using var db = await _db.CreateDbContextAsync(cancellationToken);
+        await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
 
         var copied = new System.Collections.Generic.List<string>();
         try
@@ -107,7 +107,7 @@ public sealed class PhotoService
         System.Threading.CancellationToken cancellationToken = default
     )
     {
-        await using var db = await _db.CreateDbContextAsync(cancellationToken);
+        await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
         var photo = await db.Photos.FirstOrDefaultAsync(p => p.Id == photoId, cancellationToken);
         // An unknown id is not an error; the call does nothing.
         if (photo == null)

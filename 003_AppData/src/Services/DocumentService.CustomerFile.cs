@@ -60,7 +60,7 @@ public sealed partial class DocumentService
 
         // One query loads the documents, and all the figures below come from this list. A
         // customer with no documents gets zero for every count and sum.
-        var files = await db.Documents.AsNoTracking()
+        var documents = await db.Documents.AsNoTracking()
             .Where(d => d.CustomerId == customerId)
             .ToListAsync(cancellationToken);
 
@@ -68,7 +68,7 @@ public sealed partial class DocumentService
         // when it was finalized.
         var year = DateTime.Today.Year;
         // Drafts and cancelled invoices are left out. Only issued, sent and (partly) paid invoices count.
-        var counted = files
+        var counted = documents
             .Where(r => r.Type == DocumentType.Invoice && r.CancelledById == null
                      && r.Status is DocumentStatus.Finalized or DocumentStatus.Sent
                          or DocumentStatus.PartiallyPaid or DocumentStatus.Paid)
@@ -80,9 +80,9 @@ public sealed partial class DocumentService
 
         // The documents count covers every type and status.
         return new CustomerFileSummary(
-            Documents:          files.Count,
-            Offers:             files.Count(r => r.Type == DocumentType.Offer),
-            Invoices:           files.Count(r => r.Type == DocumentType.Invoice),
+            Documents:          documents.Count,
+            Offers:             documents.Count(r => r.Type == DocumentType.Offer),
+            Invoices:           documents.Count(r => r.Type == DocumentType.Invoice),
             OpenGross:          openGross,
             NetRevenueThisYear: invoicedNetYear);
     }

@@ -157,11 +157,10 @@ public sealed class ExpenseService {
       (!string.IsNullOrWhiteSpace(expense.DocumentNumber) &&
        Expense.DuplicateKey(e.Supplier, e.DocumentNumber) == key));
 
-    var result = matches.Select(e => new ExpenseListItem(
+    return matches.Select(e => new ExpenseListItem(
       e.Id, e.Date, e.Supplier, e.DocumentNumber, "",
       e.NetTotal, e.TaxTotal, e.Gross, e.PaidOn,
       e.FileName is not null, e.FromEInvoice, e.MonthClosingId != null)).ToList();
-    return result;
   }
 
   /// <summary>

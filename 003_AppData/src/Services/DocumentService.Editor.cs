@@ -22,9 +22,9 @@ public sealed partial class DocumentService
         await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
         var offer = await WithChildren(db.Documents.AsNoTracking()).FirstAsync(d => d.Id == offerId, cancellationToken);
         var first = offer.RevisionOfId ?? offer.Id;
-        var last = await db.Documents.Where(d => d.Id == first || d.RevisionOfId == first)
+        var revisions = await db.Documents.Where(d => d.Id == first || d.RevisionOfId == first)
             .Select(d => d.Revision).ToListAsync(cancellationToken);
-        var revision = DocumentFactory.CreateRevision(offer, last.Max() + 1, Today);
+        var revision = DocumentFactory.CreateRevision(offer, revisions.Max() + 1, Today);
         db.Documents.Add(revision);
         await db.SaveChangesAsync(cancellationToken);
         return revision;

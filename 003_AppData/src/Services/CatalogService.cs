@@ -1,3 +1,4 @@
+using App.Core.Audit;
 using App.Core.Domain;
 using App.Core.Resources;
 using App.Core.Validation;
@@ -102,7 +103,7 @@ public sealed class CatalogService(IDbContextFactory<AppDbContext> contextFactor
         }
 
         // There is one audit entry for the whole batch rather than one per item.
-        await AuditLog.AppendAsync(db, "DataImported", "CatalogItem", null,
+        await AuditLog.AppendAsync(db, AuditActions.DataImported, "CatalogItem", null,
             $"{items.Count} Leistungen importiert aus {sourceDescription}",
             cancellationToken);
         // Nothing is written until every item has passed validation, so the first invalid item
@@ -145,7 +146,7 @@ public sealed class CatalogService(IDbContextFactory<AppDbContext> contextFactor
         item.ShortText = item.ShortText.Trim();
 
         // Leistungsnummer frei lassen, sonst eindeutig.
-        var shape = CatalogItemValidator.Validate(item).ToList();
+        var errors = CatalogItemValidator.Validate(item).ToList();
         // An empty number is allowed any number of times; only numbers that are filled in must be
         // unique.
         if (item.Number.Length > 0)
@@ -153,10 +154,10 @@ public sealed class CatalogService(IDbContextFactory<AppDbContext> contextFactor
             var taken = await db.CatalogItems.AnyAsync(
                             i => i.Number == item.Number && i.Id != item.Id, cancellationToken)
                         || db.CatalogItems.Local.Any(i => i.Number == item.Number && i.Id != item.Id);
-            if (taken) shape.Add(new("Number", string.Format(Messages.Catalog_NumberTaken, item.Number)));
+            if (taken) errors.Add(new("Number", string.Format(Messages.Catalog_NumberTaken, item.Number)));
         }
 
-        DomainValidationException.ThrowIfAny(shape);
+        DomainValidationException.ThrowIfAny(errors);
     }
 
     private static CatalogItem Detached(CatalogItem item) => new()

@@ -1,3 +1,4 @@
+using App.Core.Audit;
 using App.Core.Bookkeeping;
 using App.Core.Documents;
 using App.Core.Domain;
@@ -57,7 +58,7 @@ public sealed class MonthClosingService
     }
 
     public Task<DatevSettings> GetDatevSettingsAsync(CancellationToken cancellationToken = default)
-        => _settings.GetAsync("datev.settings", new DatevSettings(), cancellationToken);
+        => _settings.GetAsync(SettingKeys.Datev, new DatevSettings(), cancellationToken);
 
     /// <summary>Speichert die DATEV-Einstellungen nach Prüfung der Kontonummern und Steuerschlüssel; Änderungen werden protokolliert.</summary>
     public async Task SaveDatevSettingsAsync(DatevSettings value, CancellationToken cancellationToken = default)
@@ -88,13 +89,13 @@ public sealed class MonthClosingService
         // Nothing is stored if any error was collected.
         DomainValidationException.ThrowIfAny(errors);
         DatevSettings old = await GetDatevSettingsAsync(cancellationToken);
-        await _settings.SetAsync("datev.settings", value, cancellationToken);
+        await _settings.SetAsync(SettingKeys.Datev, value, cancellationToken);
         // The values are compared by value rather than by reference, assuming DatevSettings is a
         // record. An unchanged save writes no audit entry.
         if (old != value)
         {
             await using AppDbContext db = await _contextFactory.CreateDbContextAsync(cancellationToken);
-            await AuditLog.AppendAsync(db, "DatevSettingsChanged", "Settings", null,
+            await AuditLog.AppendAsync(db, AuditActions.DatevSettingsChanged, "Settings", null,
                 "DATEV-Einstellungen geändert: " + System.Text.Json.JsonSerializer.Serialize(value), cancellationToken);
             await db.SaveChangesAsync(cancellationToken);
         }
@@ -135,7 +136,7 @@ public sealed class MonthClosingService
         DateOnly first = new(year, month, 1);
         DateOnly last = first.AddMonths(1).AddDays(-1);
         DateOnly today = DateOnly.FromDateTime(DateTime.Today);
-        DatevSettings settings = await _settings.GetAsync("datev.settings", new DatevSettings(), cancellationToken);
+        DatevSettings settings = await _settings.GetAsync(SettingKeys.Datev, new DatevSettings(), cancellationToken);
         await using AppDbContext db = await _contextFactory.CreateDbContextAsync(cancellationToken);
         CompanyProfile company = await db.CompanyProfiles.AsNoTracking().FirstOrDefaultAsync(cancellationToken)
             ?? new CompanyProfile();
@@ -330,7 +331,7 @@ public sealed class MonthClosingService
             {
                 e.MonthClosingId = closing.Id;
             }
-            await AuditLog.AppendAsync(db, "MonthTransmitted", "MonthClosing", closing.Id,
+            await AuditLog.AppendAsync(db, AuditActions.MonthTransmitted, "MonthClosing", closing.Id,
                 $"Monat {data.Period} übermittelt an {recipient}: {closing.DocumentIds.Count} Rechnungen, {closing.ExpenseIds.Count} Belege, Paket {closing.PackageSha256[..12]}", cancellationToken);
             await db.SaveChangesAsync(cancellationToken);
             await tx.CommitAsync(cancellationToken);
@@ -373,7 +374,7 @@ public sealed class MonthClosingService
     public async Task LogAuditExportAsync(AuditExportData data, string folder, CancellationToken cancellationToken = default)
     {
         await using AppDbContext db = await _contextFactory.CreateDbContextAsync(cancellationToken);
-        await AuditLog.AppendAsync(db, "DataExported", "AuditExport", null,
+        await AuditLog.AppendAsync(db, AuditActions.DataExported, "AuditExport", null,
             string.Format(System.Globalization.CultureInfo.InvariantCulture,
                 "Datenexport für die Betriebsprüfung {0:dd.MM.yyyy}–{1:dd.MM.yyyy}: {2} Rechnungen, {3} Belege, {4} Zahlungen nach {5}",
                 data.From, data.To, data.Invoices.Count, data.Expenses.Count, data.Payments.Count, folder), cancellationToken);

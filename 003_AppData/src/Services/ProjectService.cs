@@ -1,3 +1,4 @@
+using App.Core.Audit;
 using App.Core.Calculation;
 using App.Core.Domain;
 using App.Core.Licensing;
@@ -11,7 +12,7 @@ using Microsoft.EntityFrameworkCore.Storage;
 namespace App.Data.Services;
 
 /// <summary>
-/// Projekte, Mengengerüste, Fortschritt. Ein Projekt ist kein Beleg (KONZEPT §9.14) – also keine
+/// Projekte, Mengengerüste, Fortschritt. Ein Projekt ist kein Beleg – also keine
 /// Belegregeln, nur der eigene Vertrag und eine eigene Nummer.
 ///
 /// Was hier berechnet wird, ist Logik und lebt in App.Core: Kosten einer Zeile (Costing), Summen und
@@ -231,7 +232,7 @@ public sealed class ProjectService
     // --------------------------------------------------------------- Schreiben
 
     /// <summary>
-    /// Nummer innerhalb einer Transaktion ziehen (PLAN.md §10.4): bei einem Speicherfehler darf der
+    /// Nummer innerhalb einer Transaktion ziehen: bei einem Speicherfehler darf der
     /// Zähler nicht verbrannt sein. Existierendes Projekt wird geändert und behält seine Nummer.
     /// </summary>
     public async Task<Project> SaveAsync(Project project, CancellationToken cancellationToken = default)
@@ -280,7 +281,7 @@ public sealed class ProjectService
         while (await db.Projects.AnyAsync(p => p.Number == project.Number, cancellationToken));
 
         db.Projects.Add(project);
-        await AuditLog.AppendAsync(db, "ProjectCreated", "Project", project.Id, $"Projekt {project.Number} angelegt", cancellationToken);
+        await AuditLog.AppendAsync(db, AuditActions.ProjectCreated, "Project", project.Id, $"Projekt {project.Number} angelegt", cancellationToken);
         await db.SaveChangesAsync(cancellationToken);
         await tx.CommitAsync(cancellationToken);
         return project;

@@ -63,10 +63,8 @@ public static class OpenItems
     {
         // ToList avoids enumerating the payments source once for each Sum and Max below.
         var mine = payments.Where(p => p.DocumentId == invoice.Id).ToList();
-        // Despite its name, this variable holds the invoice's gross total, not what was paid.
-        var paid = invoice.GrossTotal;
         return new PaymentState(
-            Gross: paid,
+            Gross: invoice.GrossTotal,
             Paid: mine.Sum(p => p.Amount),
             CashDiscount: mine.Sum(p => p.CashDiscount),
             RetainedConstructionTax: mine.Sum(p => p.RetainedConstructionTax),

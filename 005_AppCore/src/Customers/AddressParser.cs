@@ -97,8 +97,7 @@ public static partial class AddressParser
             // are ignored.
             if (last is null)
             {
-                var parts = SplitName(line);
-                (salutation, first, last) = parts;
+                (salutation, first, last) = SplitName(line);
             }
         }
 

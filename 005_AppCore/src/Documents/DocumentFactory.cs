@@ -283,7 +283,7 @@ public static class DocumentFactory
         // The last rate group takes amount minus the sum of the earlier rounded shares, so the
         // lines always add up to the requested amount exactly; e.g. 1,000.00 over groups of 2/3
         // and 1/3 gives 666.67 and then 333.33 instead of two independently rounded values.
-        var remaining = 0m;
+        var allocated = 0m;
         for (var i = 0; i < basis.Count; i++)
         {
             var group = basis[i];
@@ -291,9 +291,9 @@ public static class DocumentFactory
             // always lands on the lowest rate; a zero total net gives zero for every group but the
             // last, which then carries the whole amount.
             var lineNet = i == basis.Count - 1
-                ? amount - remaining
+                ? amount - allocated
                 : totalNet == 0 ? 0 : DocumentCalculator.Round(amount * group.Net / totalNet);
-            remaining += lineNet;
+            allocated += lineNet;
             var shortText = basis.Count == 1
                 ? string.Format(culture, DocumentTexts.Progress_LineText, sequence, reference)
                 : string.Format(culture, DocumentTexts.Progress_LineTextRate, sequence, reference, group.Rate.ToString("0.##", culture));

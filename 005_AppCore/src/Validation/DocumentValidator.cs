@@ -6,7 +6,7 @@ using App.Core.Tax;
 namespace App.Core.Validation;
 
 /// Pflichtdaten-Prüfung inkl. § 14 UStG. Basis-Eingaben: Exception;
-/// Pflichtdaten: Validierungsergebnis, keine Exception (Abschnitt 11.8).
+/// Pflichtdaten: Validierungsergebnis, keine Exception.
 public static class DocumentValidator
 {
     /// <summary>

@@ -1,6 +1,6 @@
 namespace App.Core.Validation;
 
-/// Fachliche Eingabe unzulässig (BusinessException, § 11.8.2).
+/// Fachliche Eingabe unzulässig (BusinessException).
 public sealed partial class DomainValidationException : Exception
 {
     public IReadOnlyList<ValidationError> Errors { get; }

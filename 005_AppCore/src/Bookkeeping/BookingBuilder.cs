@@ -115,7 +115,7 @@ public sealed class BookingBuilder
     foreach (ExpenseAmount part in expense.Amounts.Where(a => a.Gross != 0))
     {
       string? taxKey = null;
-      // A tax key is looked up only in WithKey mode and only for parts that carry tax; other parts
+      // A tax key is looked up only in TaxKey mode and only for parts that carry tax; other parts
       // are booked with a null key.
       if (_settings.InputTaxMode == InputTaxMode.TaxKey && part.Tax != 0)
       {

@@ -156,7 +156,7 @@ public static class DocumentCalculator
     }
 
     /// <summary>
-    /// Any tax case other than Regular maps every line to rate 0, so all billable lines fall into a
+    /// Any tax case other than Standard maps every line to rate 0, so all billable lines fall into a
     /// single bucket.
     /// </summary>
     public static decimal EffectiveRate(TaxCase taxCase, decimal lineRate) =>

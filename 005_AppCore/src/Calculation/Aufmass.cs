@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using App.Core.Documents;
 using App.Core.Resources;
 
 namespace App.Core.Calculation;
@@ -19,7 +20,7 @@ public static class Aufmass
     /// <summary>The take-off as it goes into a document.</summary>
     public static string Text(IEnumerable<AufmassRow> rows, string unit)
     {
-        var culture = CultureInfo.GetCultureInfo("de-DE");
+        var culture = DocumentPlaceholders.DocumentCulture;
         var sources = rows.Where(r => !r.IsEmpty).ToList();
         var sb = new StringBuilder(DocumentTexts.Aufmass_Title);
         foreach (var r in sources)

@@ -1,3 +1,4 @@
+using App.Core.Documents;
 using App.Core.Domain;
 using App.Core.Resources;
 
@@ -91,7 +92,7 @@ public static class AppointmentBilling
     {
         // A fixed German culture keeps the date and detail text independent of the server's
         // culture.
-        var culture = System.Globalization.CultureInfo.GetCultureInfo("de-DE");
+        var culture = DocumentPlaceholders.DocumentCulture;
         var lines = new List<DocumentLine>();
 
         if (!string.IsNullOrWhiteSpace(appointment.Report))

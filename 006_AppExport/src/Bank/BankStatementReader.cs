@@ -8,8 +8,8 @@ namespace App.Export.Bank;
 
 /// Reads a bank statement — CAMT.053 (XML, also delivered as ZIP) or a CSV export from the bank's web
 /// portal — into the application's neutral <see cref="BankTransaction"/>s. The only format difference
-/// between banks is in the XML, so this is the single place an unusual bank would need to be added
-/// (M9-04, ADR-016). Each bank's export columns are identified by header and normalised, so a bank that
+/// between banks is in the XML, so this is the single place an unusual bank would need to be added.
+/// Each bank's export columns are identified by header and normalised, so a bank that
 /// lists debits and credits in separate columns, or separates thousands with a point and decimals with
 /// a comma, needs no special handling. Only the standalone app does this: the portal has no file access.
 public static class BankStatementReader
@@ -72,7 +72,7 @@ public static class BankStatementReader
     }
 
     /// <summary>The booked transactions of a CAMT.053 document (one per entry, which a statement may split
-    /// among several remittance references — M9-03); pending entries are skipped.</summary>
+    /// among several remittance references); pending entries are skipped.</summary>
     public static IReadOnlyList<BankTransaction> ReadCamt(byte[] bytes)
     {
         // A DOCTYPE raises an XmlException, which Read reports as an unreadable file.

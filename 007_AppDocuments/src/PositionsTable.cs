@@ -69,14 +69,14 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
 
         var body = new List<IDynamicElement>();
         var carried = state.Carried;
-        var i2 = first;
+        var nextRow = first;
         foreach (var element in elements)
         {
-            var row = _rows[i2];
+            var row = _rows[nextRow];
             // When the rest does not fit, room is reserved for the carry-over row that would
             // follow this row, measured with the total it would show, since a wider amount could
             // change its height.
-            var withMoreThisCarry = fitsCompletely
+            var carryOverHeight = fitsCompletely
                 ? 0f
                 : context.CreateElement(container => CarryRow(
                     container,
@@ -85,7 +85,7 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
 
             // The first row of a page is always taken even if it overflows, otherwise a row taller
             // than the page would never be placed and paging would not advance.
-            if (body.Count > 0 && used + element.Size.Height + withMoreThisCarry > available + 1f)
+            if (body.Count > 0 && used + element.Size.Height + carryOverHeight > available + 1f)
             {
                 break;
             }
@@ -95,10 +95,10 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
             // Only regular lines add to the running total; optional, alternative, title, text and
             // subtotal rows contribute zero.
             carried += row.Contribution;
-            i2++;
+            nextRow++;
         }
 
-        var hasMore = i2 < rowCount;
+        var hasMore = nextRow < rowCount;
         IDynamicElement? carryOut = hasMore
             ? context.CreateElement(container => CarryRow(
                 container,
@@ -127,7 +127,7 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
 
         // StartPage is set once, on the first page the table is composed on, and kept on later
         // pages; NextRow and Carried resume where this page stopped.
-        State = new TableState(i2, carried, state.StartPage == 0 ? context.PageNumber : state.StartPage);
+        State = new TableState(nextRow, carried, state.StartPage == 0 ? context.PageNumber : state.StartPage);
         return new DynamicComponentComposeResult { Content = result, HasMoreContent = hasMore };
     }
 

@@ -78,7 +78,7 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
             // paper edge. The headers add their own top padding.
             page.MarginTop(0);
             page.MarginBottom(12, Unit.Millimetre);
-            page.DefaultTextStyle(t => t.FontFamily("Lato").FontSize(_style.FontSize).FontColor("#202020"));
+            page.DefaultTextStyle(t => t.FontFamily(TemplateStyle.Font).FontSize(_style.FontSize).FontColor(TemplateStyle.TextColor));
             page.Background().Element(PageBackground);
 
             // Entwürfe tragen ein Wasserzeichen über dem Inhalt.
@@ -185,7 +185,7 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
                     _company.Phone,
                     _company.Email
                 }.Where(s => !string.IsNullOrWhiteSpace(s)));
-            column.Item().Text(address).FontSize(_style.SmallFontSize + 0.5f).FontColor("#666666");
+            column.Item().Text(address).FontSize(_style.SmallFontSize + 0.5f).FontColor(TemplateStyle.MutedColor);
         });
     }
 
@@ -205,7 +205,7 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
             // at a fixed height in the address field. Any address field below this height is cut
             // off by the 45 mm row.
             column.Item().Height(17.7f, Unit.Millimetre).AlignBottom().PaddingBottom(2)
-                .Text(senderLine).FontSize(6.5f).Underline().FontColor("#666666");
+                .Text(senderLine).FontSize(6.5f).Underline().FontColor(TemplateStyle.MutedColor);
 
             foreach (var line in RecipientLines())
             {
@@ -256,7 +256,7 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
             {
                 column.Item().Row(row =>
                 {
-                    row.ConstantItem(30, Unit.Millimetre).Text(label).FontColor("#666666");
+                    row.ConstantItem(30, Unit.Millimetre).Text(label).FontColor(TemplateStyle.MutedColor);
                     row.RelativeItem().Text(value);
                 });
             }
@@ -296,7 +296,7 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
     private void FollowingPageHeader(IContainer container)
     {
         container.PaddingTop(12, Unit.Millimetre).PaddingBottom(6, Unit.Millimetre)
-            .BorderBottom(0.5f).BorderColor("#C8C8C8")
+            .BorderBottom(0.5f).BorderColor(TemplateStyle.LineColor)
             .Row(row =>
             {
                 row.RelativeItem().Text(_company.Name).Bold().FontColor(_style.Accent);
@@ -340,7 +340,7 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
             {
                 column.Item().Text(t =>
                 {
-                    t.Span(DocumentTexts.Label_Site + ": ").FontColor("#666666");
+                    t.Span(DocumentTexts.Label_Site + ": ").FontColor(TemplateStyle.MutedColor);
                     t.Span(_doc.SiteText);
                 });
             }
@@ -437,7 +437,7 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
             {
                 column.Item().PaddingTop(4)
                     .Text(Fmt.Format(DocumentTexts.Total_Optional, Fmt.Money(_totals.OptionalNet)))
-                    .FontSize(_style.SmallFontSize + 0.5f).Italic().FontColor("#666666");
+                    .FontSize(_style.SmallFontSize + 0.5f).Italic().FontColor(TemplateStyle.MutedColor);
             }
         });
     }
@@ -491,13 +491,13 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
                     table.Cell().PaddingVertical(1).AlignRight().Text(Fmt.Money(-d.Gross));
                 }
                 table.Cell().ColumnSpan(2)
-                    .BorderTop(0.5f).BorderColor("#C8C8C8").PaddingTop(1).Text(DocumentTexts.Final_DeductionsSum);
+                    .BorderTop(0.5f).BorderColor(TemplateStyle.LineColor).PaddingTop(1).Text(DocumentTexts.Final_DeductionsSum);
                 table.Cell()
-                    .BorderTop(0.5f).BorderColor("#C8C8C8").PaddingTop(1).AlignRight().Text(Fmt.Money(-_totals.DeductedNet));
+                    .BorderTop(0.5f).BorderColor(TemplateStyle.LineColor).PaddingTop(1).AlignRight().Text(Fmt.Money(-_totals.DeductedNet));
                 table.Cell()
-                    .BorderTop(0.5f).BorderColor("#C8C8C8").PaddingTop(1).AlignRight().Text(Fmt.Money(-_totals.DeductedTax));
+                    .BorderTop(0.5f).BorderColor(TemplateStyle.LineColor).PaddingTop(1).AlignRight().Text(Fmt.Money(-_totals.DeductedTax));
                 table.Cell()
-                    .BorderTop(0.5f).BorderColor("#C8C8C8").PaddingTop(1).AlignRight().Text(Fmt.Money(-_totals.DeductedGross));
+                    .BorderTop(0.5f).BorderColor(TemplateStyle.LineColor).PaddingTop(1).AlignRight().Text(Fmt.Money(-_totals.DeductedGross));
             });
             column.Item().AlignRight().Width(95, Unit.Millimetre).PaddingTop(6).Column(sum =>
             {
@@ -609,7 +609,7 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
                 }
                 if (qrCode is not null)
                 {
-                    column.Item().PaddingTop(4).Text(DocumentTexts.Notice_GiroCode).FontSize(_style.SmallFontSize).FontColor("#666666");
+                    column.Item().PaddingTop(4).Text(DocumentTexts.Notice_GiroCode).FontSize(_style.SmallFontSize).FontColor(TemplateStyle.MutedColor);
                 }
             });
             if (qrCode is not null)
@@ -657,7 +657,7 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
         {
             column.Item().AlignRight().PaddingBottom(4).Text(text =>
             {
-                text.DefaultTextStyle(t => t.FontSize(_style.SmallFontSize).FontColor("#666666"));
+                text.DefaultTextStyle(t => t.FontSize(_style.SmallFontSize).FontColor(TemplateStyle.MutedColor));
                 // Seitenangabe aus dem Textbaustein; {0} und {1} stehen für aktuelle und gesamte Seitenzahl.
                 var page = DocumentTexts.Label_Page.Split(new[] { "{0}", "{1}" }, StringSplitOptions.None);
                 text.Span(page[0]);
@@ -667,8 +667,8 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
                 if (page.Length > 2) text.Span(page[2]);
             });
             // Vier Spalten: Anschrift, Kontakt, Bankverbindung, Steuer- und Registerdaten.
-            column.Item().BorderTop(0.5f).BorderColor("#C8C8C8")
-                .PaddingTop(4).DefaultTextStyle(t => t.FontSize(_style.SmallFontSize).FontColor("#666666"))
+            column.Item().BorderTop(0.5f).BorderColor(TemplateStyle.LineColor)
+                .PaddingTop(4).DefaultTextStyle(t => t.FontSize(_style.SmallFontSize).FontColor(TemplateStyle.MutedColor))
                 .Row(row =>
                 {
                     row.RelativeItem(0.9f).Column(c =>

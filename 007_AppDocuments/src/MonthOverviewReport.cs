@@ -25,7 +25,7 @@ internal sealed class MonthOverviewReport(MonthData data, MonthSummary summary) 
         {
             page.Size(PageSizes.A4.Landscape());
             page.Margin(15, Unit.Millimetre);
-            page.DefaultTextStyle(t => t.FontFamily("Lato").FontSize(8.5f).FontColor("#202020"));
+            page.DefaultTextStyle(t => t.FontFamily(TemplateStyle.Font).FontSize(8.5f).FontColor(TemplateStyle.TextColor));
 
             page.Header().PaddingBottom(8).Row(row =>
             {
@@ -37,7 +37,7 @@ internal sealed class MonthOverviewReport(MonthData data, MonthSummary summary) 
                 // The disclaimer is repeated in the header and the footer, so it is visible on
                 // every page.
                 row.ConstantItem(80, Unit.Millimetre).AlignRight().Text(DocumentTexts.Month_Disclaimer)
-                    .FontSize(8).Italic().FontColor("#666666");
+                    .FontSize(8).Italic().FontColor(TemplateStyle.MutedColor);
             });
 
             page.Content().Column(col =>
@@ -88,7 +88,7 @@ internal sealed class MonthOverviewReport(MonthData data, MonthSummary summary) 
 
             page.Footer().Row(row =>
             {
-                row.RelativeItem().Text(DocumentTexts.Month_Disclaimer).FontSize(7).FontColor("#666666");
+                row.RelativeItem().Text(DocumentTexts.Month_Disclaimer).FontSize(7).FontColor(TemplateStyle.MutedColor);
                 row.ConstantItem(30, Unit.Millimetre).AlignRight().Text(t =>
                 {
                     // The page number and page total are resolved by QuestPDF at layout time,
@@ -139,7 +139,7 @@ internal sealed class MonthOverviewReport(MonthData data, MonthSummary summary) 
         // nothing booked still show their title through the caller.
         if (rowList.Count == 0)
         {
-            container.Text(DocumentTexts.Month_None).FontColor("#666666");
+            container.Text(DocumentTexts.Month_None).FontColor(TemplateStyle.MutedColor);
             return;
         }
 
@@ -173,7 +173,7 @@ internal sealed class MonthOverviewReport(MonthData data, MonthSummary summary) 
                 // column.
                 for (var c = 0; c < data.Length; c++)
                 {
-                    var cell = table.Cell().BorderBottom(0.3f).BorderColor("#C8C8C8").PaddingVertical(1.5f);
+                    var cell = table.Cell().BorderBottom(0.3f).BorderColor(TemplateStyle.LineColor).PaddingVertical(1.5f);
                     (right[c] ? cell.AlignRight() : cell).Text(data[c]);
                 }
             }

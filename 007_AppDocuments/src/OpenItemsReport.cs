@@ -29,7 +29,7 @@ public sealed class OpenItemsReport(IReadOnlyList<OpenItemReportRow> rows, Compa
             // the two relative ones.
             page.Size(PageSizes.A4.Landscape());
             page.Margin(15, Unit.Millimetre);
-            page.DefaultTextStyle(t => t.FontFamily("Lato").FontSize(9f));
+            page.DefaultTextStyle(t => t.FontFamily(TemplateStyle.Font).FontSize(9f));
 
             page.Header().PaddingBottom(6).Row(row =>
             {
@@ -83,13 +83,13 @@ public sealed class OpenItemsReport(IReadOnlyList<OpenItemReportRow> rows, Compa
                 {
                     // Only overdue items are coloured; a zero or negative value keeps the default
                     // dark grey and leaves the overdue cell empty.
-                    string color = row.DaysOverdue > 0 ? Colors.Red.Darken3 : "#202020";
+                    string color = row.DaysOverdue > 0 ? Colors.Red.Darken3 : TemplateStyle.TextColor;
 
                     // Defined inside the loop so every cell of this row picks up the row's colour;
                     // calls must stay in column order because cells fill left to right.
                     void Cell(string text, bool right = false)
                     {
-                        var cell = table.Cell().BorderBottom(0.3f).BorderColor("#C8C8C8").PaddingVertical(2);
+                        var cell = table.Cell().BorderBottom(0.3f).BorderColor(TemplateStyle.LineColor).PaddingVertical(2);
                         (right ? cell.AlignRight() : cell).Text(text).FontColor(color);
                     }
 

@@ -171,8 +171,8 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
     {
         // Zebra shading uses the row's index in the whole table, so shading does not restart on
         // each page.
-        var zebra = _style.ZebraRows && index % 2 == 1 ? "#F5F5F5" : "#FFFFFF";
-        container.Background(zebra).BorderBottom(0.5f).BorderColor("#C8C8C8").Table(table =>
+        var zebra = _style.ZebraRows && index % 2 == 1 ? TemplateStyle.ZebraColor : "#FFFFFF";
+        container.Background(zebra).BorderBottom(0.5f).BorderColor(TemplateStyle.LineColor).Table(table =>
         {
             table.ColumnsDefinition(Columns);
             // Span count equals the number of columns after the first, so it must stay in step
@@ -197,7 +197,7 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
                         if (!string.IsNullOrWhiteSpace(row.Line.LongText))
                         {
                             column.Item().Text(row.Line.LongText)
-                                .FontSize(_style.SmallFontSize + 1f).FontColor("#666666");
+                                .FontSize(_style.SmallFontSize + 1f).FontColor(TemplateStyle.MutedColor);
                         }
                     });
                     break;
@@ -222,13 +222,13 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
                                 text.Span("  (" + (line.Kind == LineKind.Alternative
                                     ? DocumentTexts.Line_Alternative
                                     : DocumentTexts.Line_Optional) + ")")
-                                    .FontColor("#666666").Italic();
+                                    .FontColor(TemplateStyle.MutedColor).Italic();
                             }
                         });
                         if (!string.IsNullOrWhiteSpace(line.LongText))
                         {
                             column.Item().Text(line.LongText)
-                                .FontSize(_style.SmallFontSize + 1f).FontColor("#666666");
+                                .FontSize(_style.SmallFontSize + 1f).FontColor(TemplateStyle.MutedColor);
                         }
 
                         if (line.DiscountPercent != 0)
@@ -237,7 +237,7 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
                                     Fmt.Format(DocumentTexts.Line_Discount,
                                         line.DiscountPercent.ToString("0.##",
                                             DocumentPlaceholders.DocumentCulture)))
-                                .FontSize(_style.SmallFontSize + 1f).FontColor("#666666");
+                                .FontSize(_style.SmallFontSize + 1f).FontColor(TemplateStyle.MutedColor);
                         }
 
                         // The labour note appears only for lump-sum lines with a non-zero labour
@@ -245,7 +245,7 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
                         if (_showLabor && line.IsLumpSum && line.LaborAmountNet is { } labor && labor != 0m)
                         {
                             column.Item().Text(Fmt.Format(DocumentTexts.Line_LumpSumLabor, Fmt.Money(labor)))
-                                .FontSize(_style.SmallFontSize + 1f).FontColor("#666666");
+                                .FontSize(_style.SmallFontSize + 1f).FontColor(TemplateStyle.MutedColor);
                         }
                     });
                     table.Cell().Element(Padded).AlignRight()
@@ -264,7 +264,7 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
                         .Text(optional ? $"({Fmt.Money(row.Amount)})" : Fmt.Money(row.Amount));
                     if (optional)
                     {
-                        total.FontColor("#666666").Italic();
+                        total.FontColor(TemplateStyle.MutedColor).Italic();
                     }
 
                     break;

@@ -61,12 +61,12 @@ public sealed class YearReportDocument(YearReport report, string companyName) : 
                 // rows.
                 Row(table, true, DocumentTexts.Month_Total, Fmt.Money(report.RevenueNet), Fmt.Money(report.ExpenseNet), Fmt.Money(report.Difference));
             });
-            col.Item().Text(DocumentTexts.Report_IncomeExpensesNote).Italic().FontColor("#666666");
+            col.Item().Text(DocumentTexts.Report_IncomeExpensesNote).Italic().FontColor(TemplateStyle.MutedColor);
 
             col.Item().Text(DocumentTexts.Report_TopCustomers).FontSize(11).Bold();
             if (report.TopCustomers.Count == 0)
             {
-                col.Item().Text(DocumentTexts.Month_None).FontColor("#666666");
+                col.Item().Text(DocumentTexts.Month_None).FontColor(TemplateStyle.MutedColor);
             }
             else
             {
@@ -138,7 +138,7 @@ public sealed class YearReportDocument(YearReport report, string companyName) : 
     {
         for (var i = 0; i < texts.Length; i++)
         {
-            var cell = table.Cell().BorderBottom(bold ? 0 : 0.3f).BorderColor("#C8C8C8").PaddingVertical(1.5f);
+            var cell = table.Cell().BorderBottom(bold ? 0 : 0.3f).BorderColor(TemplateStyle.LineColor).PaddingVertical(1.5f);
             var text = (i == 0 ? cell : cell.AlignRight()).Text(texts[i]);
             if (bold) text.Bold();
         }

@@ -52,16 +52,16 @@ internal sealed record TemplateStyle(
         return layout.Template switch
         {
             // A bold banner across the header, a filled table header, roomy spacing.
-            "modern" => new TemplateStyle("modern", 9.5f, 7.5f, 18, 4f, true, true, true) { Accent = accent, LogoPosition = layout.LogoPosition },
+            DocumentLayout.Modern => new TemplateStyle(DocumentLayout.Modern, 9.5f, 7.5f, 18, 4f, true, true, true) { Accent = accent, LogoPosition = layout.LogoPosition },
             // Sparse, narrow, compressed.
-            "compact" => new TemplateStyle("compact", 8.5f, 7f, 14, 2f, false, false, false) { Accent = accent, LogoPosition = layout.LogoPosition },
+            DocumentLayout.Compact => new TemplateStyle(DocumentLayout.Compact, 8.5f, 7f, 14, 2f, false, false, false) { Accent = accent, LogoPosition = layout.LogoPosition },
             // Sparse, with roomy spacing; rules and headings in black, titles spaced out in capitals.
-            "elegant" => new TemplateStyle("elegant", 10f, 7.5f, 17, 5f, false, false, false) { Accent = accent, LogoPosition = layout.LogoPosition, MonochromeLines = true, UppercaseTitle = true },
+            DocumentLayout.Elegant => new TemplateStyle(DocumentLayout.Elegant, 10f, 7.5f, 17, 5f, false, false, false) { Accent = accent, LogoPosition = layout.LogoPosition, MonochromeLines = true, UppercaseTitle = true },
             // A heavy accent band behind the header and a filled table header.
-            "bold" => new TemplateStyle("bold", 10.5f, 8f, 22, 4.5f, true, true, false) { Accent = accent, LogoPosition = layout.LogoPosition },
+            DocumentLayout.Bold => new TemplateStyle(DocumentLayout.Bold, 10.5f, 8f, 22, 4.5f, true, true, false) { Accent = accent, LogoPosition = layout.LogoPosition },
             // Graphite palette instead of the accent: text-dark rules, zebra rows.
-            "minimal" => new TemplateStyle("minimal", 9.5f, 7.5f, 16, 3.5f, false, false, true) { Accent = TextColor, LogoPosition = layout.LogoPosition, MonochromeLines = true },
-            _ => new TemplateStyle("classic", 10f, 7.5f, 16, 3.5f, false, false, false) { Accent = accent, LogoPosition = layout.LogoPosition },
+            DocumentLayout.Minimal => new TemplateStyle(DocumentLayout.Minimal, 9.5f, 7.5f, 16, 3.5f, false, false, true) { Accent = TextColor, LogoPosition = layout.LogoPosition, MonochromeLines = true },
+            _ => new TemplateStyle(DocumentLayout.Classic, 10f, 7.5f, 16, 3.5f, false, false, false) { Accent = accent, LogoPosition = layout.LogoPosition },
         };
     }
 

@@ -69,14 +69,14 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
 
         var body = new List<IDynamicElement>();
         var carried = state.Carried;
-        var i2 = first;
+        var nextRow = first;
         foreach (var element in elements)
         {
-            var row = _rows[i2];
+            var row = _rows[nextRow];
             // When the rest does not fit, room is reserved for the carry-over row that would
             // follow this row, measured with the total it would show, since a wider amount could
             // change its height.
-            var withMoreThisCarry = fitsCompletely
+            var carryOverHeight = fitsCompletely
                 ? 0f
                 : context.CreateElement(container => CarryRow(
                     container,
@@ -85,7 +85,7 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
 
             // The first row of a page is always taken even if it overflows, otherwise a row taller
             // than the page would never be placed and paging would not advance.
-            if (body.Count > 0 && used + element.Size.Height + withMoreThisCarry > available + 1f)
+            if (body.Count > 0 && used + element.Size.Height + carryOverHeight > available + 1f)
             {
                 break;
             }
@@ -95,10 +95,10 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
             // Only regular lines add to the running total; optional, alternative, title, text and
             // subtotal rows contribute zero.
             carried += row.Contribution;
-            i2++;
+            nextRow++;
         }
 
-        var hasMore = i2 < rowCount;
+        var hasMore = nextRow < rowCount;
         IDynamicElement? carryOut = hasMore
             ? context.CreateElement(container => CarryRow(
                 container,
@@ -127,7 +127,7 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
 
         // StartPage is set once, on the first page the table is composed on, and kept on later
         // pages; NextRow and Carried resume where this page stopped.
-        State = new TableState(i2, carried, state.StartPage == 0 ? context.PageNumber : state.StartPage);
+        State = new TableState(nextRow, carried, state.StartPage == 0 ? context.PageNumber : state.StartPage);
         return new DynamicComponentComposeResult { Content = result, HasMoreContent = hasMore };
     }
 
@@ -171,8 +171,8 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
     {
         // Zebra shading uses the row's index in the whole table, so shading does not restart on
         // each page.
-        var zebra = _style.ZebraRows && index % 2 == 1 ? "#F5F5F5" : "#FFFFFF";
-        container.Background(zebra).BorderBottom(0.5f).BorderColor("#C8C8C8").Table(table =>
+        var zebra = _style.ZebraRows && index % 2 == 1 ? TemplateStyle.ZebraColor : "#FFFFFF";
+        container.Background(zebra).BorderBottom(0.5f).BorderColor(TemplateStyle.LineColor).Table(table =>
         {
             table.ColumnsDefinition(Columns);
             // Span count equals the number of columns after the first, so it must stay in step
@@ -197,7 +197,7 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
                         if (!string.IsNullOrWhiteSpace(row.Line.LongText))
                         {
                             column.Item().Text(row.Line.LongText)
-                                .FontSize(_style.SmallFontSize + 1f).FontColor("#666666");
+                                .FontSize(_style.SmallFontSize + 1f).FontColor(TemplateStyle.MutedColor);
                         }
                     });
                     break;
@@ -222,13 +222,13 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
                                 text.Span("  (" + (line.Kind == LineKind.Alternative
                                     ? DocumentTexts.Line_Alternative
                                     : DocumentTexts.Line_Optional) + ")")
-                                    .FontColor("#666666").Italic();
+                                    .FontColor(TemplateStyle.MutedColor).Italic();
                             }
                         });
                         if (!string.IsNullOrWhiteSpace(line.LongText))
                         {
                             column.Item().Text(line.LongText)
-                                .FontSize(_style.SmallFontSize + 1f).FontColor("#666666");
+                                .FontSize(_style.SmallFontSize + 1f).FontColor(TemplateStyle.MutedColor);
                         }
 
                         if (line.DiscountPercent != 0)
@@ -237,7 +237,7 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
                                     Fmt.Format(DocumentTexts.Line_Discount,
                                         line.DiscountPercent.ToString("0.##",
                                             DocumentPlaceholders.DocumentCulture)))
-                                .FontSize(_style.SmallFontSize + 1f).FontColor("#666666");
+                                .FontSize(_style.SmallFontSize + 1f).FontColor(TemplateStyle.MutedColor);
                         }
 
                         // The labour note appears only for lump-sum lines with a non-zero labour
@@ -245,7 +245,7 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
                         if (_showLabor && line.IsLumpSum && line.LaborAmountNet is { } labor && labor != 0m)
                         {
                             column.Item().Text(Fmt.Format(DocumentTexts.Line_LumpSumLabor, Fmt.Money(labor)))
-                                .FontSize(_style.SmallFontSize + 1f).FontColor("#666666");
+                                .FontSize(_style.SmallFontSize + 1f).FontColor(TemplateStyle.MutedColor);
                         }
                     });
                     table.Cell().Element(Padded).AlignRight()
@@ -264,7 +264,7 @@ internal sealed class PositionsTable(Document document, DocumentTotals totals, T
                         .Text(optional ? $"({Fmt.Money(row.Amount)})" : Fmt.Money(row.Amount));
                     if (optional)
                     {
-                        total.FontColor("#666666").Italic();
+                        total.FontColor(TemplateStyle.MutedColor).Italic();
                     }
 
                     break;

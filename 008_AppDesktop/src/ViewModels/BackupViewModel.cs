@@ -184,7 +184,7 @@ public sealed partial class BackupViewModel : EditorViewModel
     {
         // Only the file is parsed here; any read or format error becomes the invalid-file message,
         // while cancellation still propagates.
-        var file = _dialogs.OpenFile("Datensicherung (*.zip)|*.zip", Strings.Backup_RestoreFromFile);
+        var file = _dialogs.OpenFile(DialogService.BackupFilter, Strings.Backup_RestoreFromFile);
         if (file is null)
         {
             return;

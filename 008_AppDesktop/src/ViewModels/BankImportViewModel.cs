@@ -239,7 +239,7 @@ public sealed partial class BankImportViewModel : EditorViewModel
     [RelayCommand]
     private async Task ChooseFileAsync()
     {
-        var path = _dialogs.OpenFile("Kontoauszug (*.xml;*.csv;*.zip)|*.xml;*.csv;*.zip;*.camt;*.sta;*.txt",
+        var path = _dialogs.OpenFile(DialogService.BankStatementFilter,
             Strings.Bank_ChooseFile);
         if (path is not null)
         {

@@ -104,7 +104,7 @@ public sealed partial class CatalogViewModel : ObservableObject
     [RelayCommand]
     private async Task ExportAsync()
     {
-        var path = _dialogs.SaveFile("Excel-Datei (*.xlsx)|*.xlsx", Strings.Catalog_ExportFileName);
+        var path = _dialogs.SaveFile(DialogService.ExcelSaveFilter, Strings.Catalog_ExportFileName);
         // A null path means the save dialog was cancelled.
         if (path is null) return;
 

@@ -116,7 +116,7 @@ public sealed partial class CompanyProfileEditorViewModel : EditorViewModel
     [RelayCommand]
     private async Task ChooseLogoAsync()
     {
-        var file = _dialogs.OpenFile("Bilder (*.png;*.jpg)|*.png;*.jpg;*.jpeg", Strings.Company_ChooseLogo);
+        var file = _dialogs.OpenFile(DialogService.ImageFilter, Strings.Company_ChooseLogo);
         if (file is null) return;
 
         await RunAsync(async () =>

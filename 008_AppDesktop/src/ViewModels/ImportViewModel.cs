@@ -76,7 +76,7 @@ public sealed partial class ImportViewModel : EditorViewModel
     [RelayCommand]
     private async Task ChooseFileAsync()
     {
-        var file = _dialogs.OpenFile("Excel- oder CSV-Datei (*.xlsx;*.csv)|*.xlsx;*.xlsm;*.csv;*.txt",
+        var file = _dialogs.OpenFile(DialogService.ExcelFilter,
             Strings.Import_ChooseFile);
         if (file is null)
         {

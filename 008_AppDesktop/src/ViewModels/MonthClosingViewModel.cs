@@ -336,7 +336,7 @@ public sealed partial class MonthClosingViewModel(
                 (MonthPackage package, string file) = await BuildPackageAsync(p);
                 // The zip is built before the save dialog, so cancelling leaves it in the
                 // month-closing folder.
-                target = dialogs.SaveFile("ZIP-Datei (*.zip)|*.zip", package.FileName);
+                target = dialogs.SaveFile(DialogService.ZipFilter, package.FileName);
                 if (target is not null)
                 {
                     // An existing file at the chosen target is replaced.

@@ -196,7 +196,7 @@ public sealed partial class OpenItemsViewModel : EditorViewModel
     [RelayCommand]
     private async Task ExportExcelAsync()
     {
-        var target = _dialogs.SaveFile("Excel-Datei (*.xlsx)|*.xlsx", string.Format(Culture, Strings.OpenItems_FileName, DateTime.Today) + ".xlsx");
+        var target = _dialogs.SaveFile(DialogService.ExcelSaveFilter, string.Format(Culture, Strings.OpenItems_FileName, DateTime.Today) + ".xlsx");
         if (target is null)
         {
             return;
@@ -211,7 +211,7 @@ public sealed partial class OpenItemsViewModel : EditorViewModel
     [RelayCommand]
     private async Task ExportPdfAsync()
     {
-        var target = _dialogs.SaveFile("PDF-Datei (*.pdf)|*.pdf", string.Format(Culture, Strings.OpenItems_FileName, DateTime.Today) + ".pdf");
+        var target = _dialogs.SaveFile(DialogService.PdfFilter, string.Format(Culture, Strings.OpenItems_FileName, DateTime.Today) + ".pdf");
         if (target is null)
         {
             return;

@@ -64,7 +64,7 @@ public sealed partial class PhotosViewModel : ObservableObject
     [RelayCommand]
     private Task AddAsync()
     {
-        var files = _dialogs.OpenFiles("Fotos (*.jpg;*.png;*.bmp;*.gif;*.tif)|*.jpg;*.jpeg;*.png;*.bmp;*.gif;*.tif;*.tiff",
+        var files = _dialogs.OpenFiles(Desktop.Services.DialogService.PhotoFilter,
             Resources.Strings.Photos_Add);
         return AddFilesAsync(files);
     }

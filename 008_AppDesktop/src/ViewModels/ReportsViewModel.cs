@@ -238,7 +238,7 @@ public sealed partial class ReportsViewModel : EditorViewModel
     [RelayCommand]
     private async Task ExportExcelAsync()
     {
-        if (_report is null || dialogs.SaveFile("Excel-Datei (*.xlsx)|*.xlsx",
+        if (_report is null || dialogs.SaveFile(DialogService.ExcelSaveFilter,
             string.Format(Culture, Strings.Reports_FileName, Year) + ".xlsx") is not { } file) return;
         var name = (await company.GetAsync()).Name;
         // The workbook is written on a thread-pool thread so the UI stays responsive; the success
@@ -250,7 +250,7 @@ public sealed partial class ReportsViewModel : EditorViewModel
     [RelayCommand]
     private async Task ExportPdfAsync()
     {
-        if (_report is null || dialogs.SaveFile("PDF-Datei (*.pdf)|*.pdf",
+        if (_report is null || dialogs.SaveFile(DialogService.PdfFilter,
             string.Format(Culture, Strings.Reports_FileName, Year) + ".pdf") is not { } file) return;
         var name = (await company.GetAsync()).Name;
         await RunAsync(async () =>

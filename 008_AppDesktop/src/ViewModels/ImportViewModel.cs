@@ -27,7 +27,7 @@ public sealed partial class ImportViewModel : EditorViewModel
     private ImportTable? _table;
     private IReadOnlyList<ImportPreviewRow<Customer>> _customerRows = Array.Empty<ImportPreviewRow<Customer>>();
     private IReadOnlyList<ImportPreviewRow<CatalogItem>> _catalogRows = Array.Empty<ImportPreviewRow<CatalogItem>>();
-    private IReadOnlyList<Unit> _units_list = Array.Empty<Unit>();
+    private IReadOnlyList<Unit> _unitList = Array.Empty<Unit>();
 
     public ImportViewModel(CustomerService customers, CatalogService catalog, UnitService units, DialogService dialogs)
     {
@@ -221,14 +221,14 @@ public sealed partial class ImportViewModel : EditorViewModel
         }
         else
         {
-            _units_list = await _units.ListAsync();
+            _unitList = await _units.ListAsync();
             // Existing numbers are compared case-insensitively and blank numbers are skipped so
             // they never count as duplicates.
             var existing = (await _catalog.ListAsync(null, true))
                 .Select(i => i.Number).Where(n => n.Length > 0)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             _catalogRows = CatalogImporter.BuildPreview(
-                _table, mapping.Select(f => (CatalogImportField)f).ToList(), _units_list, existing);
+                _table, mapping.Select(f => (CatalogImportField)f).ToList(), _unitList, existing);
             foreach (var row in _catalogRows)
             {
                 var item = row.Item;

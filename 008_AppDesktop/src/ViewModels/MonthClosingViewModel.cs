@@ -245,7 +245,7 @@ public sealed partial class MonthClosingViewModel(
             List<string> files = [file];
             // The limit is 20 MiB (20,971,520 bytes), and the same value caps each part. A
             // 31,457,280-byte package is shown as "30.0".
-            if (package.TotalSize > 20L * 1024 * 1024)
+            if (package.TotalSize > MonthPackage.MailLimitBytes)
             {
                 string size = (package.TotalSize / 1024.0 / 1024.0).ToString("0.0", Culture);
                 if (!await dialogs.ConfirmAsync(
@@ -260,7 +260,7 @@ public sealed partial class MonthClosingViewModel(
                 }
 
                 IReadOnlyList<string> parts = await Task.Run(
-                    () => package.WriteParts(Path.Combine(Path.GetDirectoryName(file)!, "Teile"), 20L * 1024 * 1024));
+                    () => package.WriteParts(Path.Combine(Path.GetDirectoryName(file)!, "Teile"), MonthPackage.MailLimitBytes));
                 files = [.. parts];
             }
 

@@ -14,7 +14,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace App.Desktop.ViewModels;
 
 /// <summary>Project editor: core data plus its linked offers/invoices and
-/// receipts, and the cost-versus-revenue outcome (PRODUCT.md §16.6).</summary>
+/// receipts, and the cost-versus-revenue outcome.</summary>
 public sealed partial class ProjectViewModel : EditorViewModel
 {
     private readonly ProjectService _service;
@@ -104,7 +104,7 @@ public sealed partial class ProjectViewModel : EditorViewModel
     public bool HasNoDocuments => Documents.Count == 0;
     public bool HasNoExpenses => Expenses.Count == 0;
 
-    /// <summary>Jobsite photos, filed against the project (§39.7).</summary>
+    /// <summary>Jobsite photos, filed against the project.</summary>
     public PhotosViewModel Photos { get; }
 
     public ObservableCollection<CalendarItem> Appointments { get; } = new();
@@ -214,7 +214,7 @@ public sealed partial class ProjectViewModel : EditorViewModel
 
     private async Task LoadAppointmentsAsync()
     {
-        // This project's jobsite dates (§39.10), without those waiting for their deletion.
+        // This project's jobsite dates, without those waiting for their deletion.
         var items = (await _appointments.ForProjectAsync(_project.Id)).Where(i => !_undo.IsPending(i.Appointment.Id)).ToList();
         // Team members are fetched only when there is at least one appointment to build.
         var members = items.Count > 0 ? await _appointments.ListMembersAsync(includeInactive: false) : Array.Empty<TeamMember>();
@@ -362,7 +362,7 @@ public sealed partial class ProjectViewModel : EditorViewModel
             await RefreshAsync();
     }
 
-    /// <summary>§39.11 — a scheduled jobsite date, inside this project only.</summary>
+    /// <summary>A scheduled jobsite date, inside this project only.</summary>
     [RelayCommand]
     private async Task NewAppointmentAsync()
     {
@@ -421,7 +421,7 @@ public sealed partial class ProjectViewModel : EditorViewModel
             return;
         }
         // Linked records decide, not the user — a project with offers behind it
-        // must not just lose the numbering (PRODUCT.md §16.6).
+        // must not just lose the numbering.
         if (Documents.Count > 0 || Expenses.Count > 0)
         {
             ShowErrors(new[] { Messages.Project_DeleteNotAllowed });

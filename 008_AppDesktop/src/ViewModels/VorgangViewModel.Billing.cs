@@ -12,7 +12,7 @@ using Wpf.Ui.Appearance;
 
 namespace App.Desktop.ViewModels;
 
-// ── Partial rows (requirement C2.2) ─────────────────────────────────
+// ── Partial rows ────────────────────────────────────────────────────
 
 /// <summary>One order position with the amount to invoice now.</summary>
 public sealed partial class PartialPositionRow : ObservableObject

@@ -29,7 +29,7 @@ public sealed partial class DocumentLineRow : ObservableObject
     [ObservableProperty, NotifyPropertyChangedFor(nameof(LineNet), nameof(LineNetText), nameof(MarkupPercent), nameof(MarginText))]
     private decimal unitPrice;
 
-    /// <summary>Selbstkosten der Zeile (T-0102) — netto je Einheit, als Eingabefeld im Editor.</summary>
+    /// <summary>Selbstkosten der Zeile — netto je Einheit, als Eingabefeld im Editor.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(MarkupPercent), nameof(MarginText))]
     private decimal? purchasePrice;
 

@@ -59,12 +59,12 @@ public sealed partial class BackupViewModel : EditorViewModel
     public async Task LoadAsync()
     {
         // An unset value yields null and shows the "never" text instead of a date.
-        var lastAt = await _settings.GetAsync<DateTime?>("backup.lastAt", null);
+        var lastAt = await _settings.GetAsync<DateTime?>(SettingKeys.BackupLastAt, null);
         LastBackupText = lastAt is { } at
             ? string.Format(Strings.Backup_LastAt, at.ToLocalTime().ToString("dd.MM.yyyy HH:mm", CultureInfo.GetCultureInfo("de-DE")))
             : Strings.Backup_Never;
 
-        SecondaryFolder = await _settings.GetAsync<string?>("backup.secondaryFolder", null);
+        SecondaryFolder = await _settings.GetAsync<string?>(SettingKeys.BackupSecondaryFolder, null);
         HasPassword = await _backups.HasPasswordAsync();
         ExternalOverdue = await _backups.IsExternalBackupOverdueAsync();
 
@@ -123,7 +123,7 @@ public sealed partial class BackupViewModel : EditorViewModel
             return;
         }
 
-        await _settings.SetAsync("backup.secondaryFolder", folder);
+        await _settings.SetAsync(SettingKeys.BackupSecondaryFolder, folder);
         SecondaryFolder = folder;
         // Die Kopie muss zum neuen Ziel — sie wird sofort angelegt.
         await BackupNowAsync();
@@ -132,7 +132,7 @@ public sealed partial class BackupViewModel : EditorViewModel
     [RelayCommand]
     private async Task ClearSecondaryFolderAsync()
     {
-        await _settings.SetAsync<string?>("backup.secondaryFolder", null);
+        await _settings.SetAsync<string?>(SettingKeys.BackupSecondaryFolder, null);
         await LoadAsync();
     }
 

@@ -87,7 +87,7 @@ public sealed partial class OpenItemsViewModel : EditorViewModel
         // keep their new contents, and the ones after it keep the old.
         try
         {
-            _dunning = await _settings.GetAsync("dunning.settings", new Core.Dunning.DunningSettings());
+            _dunning = await _settings.GetAsync(Core.Settings.SettingKeys.Dunning, new Core.Dunning.DunningSettings());
 
             var rows = await _payments.OpenItemsAsync();
             // Rows are rebuilt with the dunning settings loaded just above, so the settings must

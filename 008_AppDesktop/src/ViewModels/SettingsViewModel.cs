@@ -118,7 +118,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         if (_loading || value is null) return;
         // The theme is applied before saving, so it changes even if saving fails.
         _themeService.Apply(value.Value);
-        _ = SaveAsync("ui.theme", value.Value);
+        _ = SaveAsync(SettingKeys.Theme, value.Value);
     }
 }
 

@@ -235,7 +235,7 @@ public sealed partial class SetupWizardViewModel : ObservableObject
     {
         try
         {
-            await this.settings.SetAsync("setup.completed", true);
+            await this.settings.SetAsync(SettingKeys.SetupCompleted, true);
         }
         catch (Exception ex)
         {

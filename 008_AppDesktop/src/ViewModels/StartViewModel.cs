@@ -141,7 +141,7 @@ public sealed partial class StartViewModel(
         // liegt die im Dashboard vorgenommene Reihenfolge in der Oberfläche vor.
         if (Layout.Count == 0)
         {
-            var stored = await settings.GetAsync<List<DashboardEntry>>("ui.dashboard", null);
+            var stored = await settings.GetAsync<List<DashboardEntry>>(SettingKeys.DashboardLayout, null);
             SetLayout(DashboardLayout.Normalize(stored));
         }
 
@@ -322,7 +322,7 @@ public sealed partial class StartViewModel(
                 new RelayCommand(() => navigator.Navigate(typeof(SettingsPage), "company"))));
         }
 
-        var dunning = await settings.GetAsync("dunning.settings", new DunningSettings());
+        var dunning = await settings.GetAsync(SettingKeys.Dunning, new DunningSettings());
         var toDun = await payments.DunningProposalsAsync(dunning, today);
         if (toDun.Count > 0)
         {
@@ -472,7 +472,7 @@ public sealed partial class StartViewModel(
     private async void LayoutChanged()
     {
         BuildRows();
-        await settings.SetAsync("ui.dashboard", Layout.Select(i => new DashboardEntry(i.Widget, i.IsVisible)).ToList());
+        await settings.SetAsync(SettingKeys.DashboardLayout, Layout.Select(i => new DashboardEntry(i.Widget, i.IsVisible)).ToList());
     }
 
     [RelayCommand]

@@ -37,7 +37,7 @@ public sealed partial class UpdatesViewModel : EditorViewModel
         {
             // The write is started without being awaited, so the toggle does not wait for the
             // store.
-            _ = _settings.SetAsync("updates.automatic", value);
+            _ = _settings.SetAsync(SettingKeys.UpdatesAutomatic, value);
         }
     }
 
@@ -47,7 +47,7 @@ public sealed partial class UpdatesViewModel : EditorViewModel
         {
             // The channel is stored as the text "beta" or "stable". When loading, any value other
             // than "beta" counts as stable.
-            _ = _settings.SetAsync("updates.channel", value ? "beta" : "stable");
+            _ = _settings.SetAsync(SettingKeys.UpdatesChannel, value ? "beta" : "stable");
         }
     }
 
@@ -56,8 +56,8 @@ public sealed partial class UpdatesViewModel : EditorViewModel
         // While the flag is set, assigning the properties below does not write them back to the
         // settings store.
         _loading = true;
-        Automatic = await _settings.GetAsync("updates.automatic", true);
-        var channel = await _settings.GetAsync("updates.channel", "stable");
+        Automatic = await _settings.GetAsync(SettingKeys.UpdatesAutomatic, true);
+        var channel = await _settings.GetAsync(SettingKeys.UpdatesChannel, "stable");
         UseBeta = channel == "beta";
         _loading = false;
     }

@@ -56,7 +56,7 @@ public sealed partial class CalendarViewModel : ObservableObject
     public IReadOnlyList<string> Hours { get; }
 
     /// <summary>Rasterhöhe in Pixeln.</summary>
-    public double GridHeight { get; } = (LastHour - FirstHour) * ((double)60 * PixelsPerMinute);
+    public double GridHeight { get; } = (LastHour - FirstHour) * (60 * PixelsPerMinute);
 
     /// <summary>Spalten der Tages-/Wochenansicht mit Kachel-Layout.</summary>
     public ObservableCollection<CalendarDay> Days { get; }

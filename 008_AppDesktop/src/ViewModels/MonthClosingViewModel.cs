@@ -87,9 +87,9 @@ public sealed partial class MonthClosingViewModel(
     public async Task LoadAsync()
     {
         History.Clear();
-        foreach (MonthClosing closing in await closing.ListAsync())
+        foreach (MonthClosing monthClosing in await closing.ListAsync())
         {
-            History.Add(new ClosingHistoryRow(closing));
+            History.Add(new ClosingHistoryRow(monthClosing));
         }
 
         await CheckAsync();

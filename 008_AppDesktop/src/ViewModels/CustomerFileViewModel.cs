@@ -89,8 +89,7 @@ public sealed partial class CustomerFileViewModel : ObservableObject
         var today = DateOnly.FromDateTime(DateTime.Today);
         var all = await analytics.CustomerDocumentsAsync(customerId, today);
         var figures = CustomerFigures.Of(all, today);
-        var since = figures.CustomerSince;
-        Since = since is { } s ? string.Format(Culture, Strings.CustomerFile_Since, s.ToString("MM/yyyy", Culture)) : Strings.CustomerFile_New;
+        Since = figures.CustomerSince is { } s ? string.Format(Culture, Strings.CustomerFile_Since, s.ToString("MM/yyyy", Culture)) : Strings.CustomerFile_New;
 
         RevenueYear = Money(figures.RevenueThisYear);
         RevenueTotal = string.Format(Culture, Strings.CustomerFile_RevenueTotal, Money(figures.RevenueTotal));

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using App.Core.Documents;
 using App.Data.Services;
 using App.Desktop.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -12,7 +13,7 @@ namespace App.Desktop.ViewModels;
 public sealed partial class FollowUpViewModel(DocumentService documents, IServiceProvider services) : EditorViewModel
 {
     /// <summary>Days since the last contact after which an offer is listed, as on the start page.</summary>
-    private const int Days = 14;
+    private const int Days = OfferFollowUp.DefaultDays;
 
     public ObservableCollection<FollowUpRow> Items { get; } = [];
 

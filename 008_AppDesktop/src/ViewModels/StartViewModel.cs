@@ -281,7 +281,7 @@ public sealed partial class StartViewModel(
                 new RelayCommand(() => ShowOpenItemsSection(OpenItemsWindow.Section.Dunning))));
         }
 
-        var toFollowUp = await documents.ListOfferFollowUpsAsync(14);
+        var toFollowUp = await documents.ListOfferFollowUpsAsync(OfferFollowUp.DefaultDays);
         if (toFollowUp.Count > 0)
         {
             Hints.Add(new(Strings.Start_Task_FollowUp_Title,

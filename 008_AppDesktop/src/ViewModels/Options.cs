@@ -191,9 +191,9 @@ public static class Options
     /// </summary>
     public static readonly IReadOnlyList<Option<string>> LayoutTemplates = new[]
     {
-        new Option<string>("classic", Strings.Layout_Classic), new("modern", Strings.Layout_Modern),
-        new("compact", Strings.Layout_Compact), new("elegant", Strings.Layout_Elegant),
-        new("bold", Strings.Layout_Bold), new("minimal", Strings.Layout_Minimal),
+        new Option<string>(DocumentLayout.Classic, Strings.Layout_Classic), new(DocumentLayout.Modern, Strings.Layout_Modern),
+        new(DocumentLayout.Compact, Strings.Layout_Compact), new(DocumentLayout.Elegant, Strings.Layout_Elegant),
+        new(DocumentLayout.Bold, Strings.Layout_Bold), new(DocumentLayout.Minimal, Strings.Layout_Minimal),
     };
 
     /// <summary>

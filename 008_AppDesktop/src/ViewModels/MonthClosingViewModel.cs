@@ -87,9 +87,9 @@ public sealed partial class MonthClosingViewModel(
     public async Task LoadAsync()
     {
         History.Clear();
-        foreach (MonthClosing closing in await closing.ListAsync())
+        foreach (MonthClosing monthClosing in await closing.ListAsync())
         {
-            History.Add(new ClosingHistoryRow(closing));
+            History.Add(new ClosingHistoryRow(monthClosing));
         }
 
         await CheckAsync();
@@ -245,7 +245,7 @@ public sealed partial class MonthClosingViewModel(
             List<string> files = [file];
             // The limit is 20 MiB (20,971,520 bytes), and the same value caps each part. A
             // 31,457,280-byte package is shown as "30.0".
-            if (package.TotalSize > 20L * 1024 * 1024)
+            if (package.TotalSize > MonthPackage.MailLimitBytes)
             {
                 string size = (package.TotalSize / 1024.0 / 1024.0).ToString("0.0", Culture);
                 if (!await dialogs.ConfirmAsync(
@@ -260,7 +260,7 @@ public sealed partial class MonthClosingViewModel(
                 }
 
                 IReadOnlyList<string> parts = await Task.Run(
-                    () => package.WriteParts(Path.Combine(Path.GetDirectoryName(file)!, "Teile"), 20L * 1024 * 1024));
+                    () => package.WriteParts(Path.Combine(Path.GetDirectoryName(file)!, "Teile"), MonthPackage.MailLimitBytes));
                 files = [.. parts];
             }
 
@@ -336,7 +336,7 @@ public sealed partial class MonthClosingViewModel(
                 (MonthPackage package, string file) = await BuildPackageAsync(p);
                 // The zip is built before the save dialog, so cancelling leaves it in the
                 // month-closing folder.
-                target = dialogs.SaveFile("ZIP-Datei (*.zip)|*.zip", package.FileName);
+                target = dialogs.SaveFile(DialogService.ZipFilter, package.FileName);
                 if (target is not null)
                 {
                     // An existing file at the chosen target is replaced.

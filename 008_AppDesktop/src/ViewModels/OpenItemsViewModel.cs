@@ -87,7 +87,7 @@ public sealed partial class OpenItemsViewModel : EditorViewModel
         // keep their new contents, and the ones after it keep the old.
         try
         {
-            _dunning = await _settings.GetAsync("dunning.settings", new Core.Dunning.DunningSettings());
+            _dunning = await _settings.GetAsync(Core.Settings.SettingKeys.Dunning, new Core.Dunning.DunningSettings());
 
             var rows = await _payments.OpenItemsAsync();
             // Rows are rebuilt with the dunning settings loaded just above, so the settings must
@@ -196,7 +196,7 @@ public sealed partial class OpenItemsViewModel : EditorViewModel
     [RelayCommand]
     private async Task ExportExcelAsync()
     {
-        var target = _dialogs.SaveFile("Excel-Datei (*.xlsx)|*.xlsx", string.Format(Culture, Strings.OpenItems_FileName, DateTime.Today) + ".xlsx");
+        var target = _dialogs.SaveFile(DialogService.ExcelSaveFilter, string.Format(Culture, Strings.OpenItems_FileName, DateTime.Today) + ".xlsx");
         if (target is null)
         {
             return;
@@ -211,7 +211,7 @@ public sealed partial class OpenItemsViewModel : EditorViewModel
     [RelayCommand]
     private async Task ExportPdfAsync()
     {
-        var target = _dialogs.SaveFile("PDF-Datei (*.pdf)|*.pdf", string.Format(Culture, Strings.OpenItems_FileName, DateTime.Today) + ".pdf");
+        var target = _dialogs.SaveFile(DialogService.PdfFilter, string.Format(Culture, Strings.OpenItems_FileName, DateTime.Today) + ".pdf");
         if (target is null)
         {
             return;

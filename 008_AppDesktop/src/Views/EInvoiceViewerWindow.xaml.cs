@@ -62,7 +62,7 @@ public partial class EInvoiceViewerWindow : Wpf.Ui.Controls.FluentWindow
 
     private void OnSaveXml(object sender, RoutedEventArgs e)
     {
-        var path = _dialogs.SaveFile("XRechnung (*.xml)|*.xml",
+        var path = _dialogs.SaveFile(DialogService.XmlFilter,
             Path.ChangeExtension(_viewModel.FileName, ".xml"));
         // A null path means the save dialog was cancelled. The stored XML bytes are written
         // unchanged.

@@ -106,10 +106,10 @@ public partial class DesktopApplication : Application
         var settings = _services.GetRequiredService<ISettingsStore>();
         var theme = _services.GetRequiredService<ThemeService>();
         // The theme is applied before the first window so the wizard already uses it.
-        theme.Apply(await settings.GetAsync("ui.theme", ThemePreference.Light));
+        theme.Apply(await settings.GetAsync(SettingKeys.Theme, ThemePreference.Light));
 
         // A database without this setting counts as not set up and shows the wizard.
-        if (!await settings.GetAsync("setup.completed", false))
+        if (!await settings.GetAsync(SettingKeys.SetupCompleted, false))
         {
             _services.GetRequiredService<SetupWizardWindow>().ShowDialog();
         }
@@ -332,7 +332,7 @@ public partial class DesktopApplication : Application
             // Wait and are logged below.
             Task.Run(async () =>
             {
-                var lastAt = await settings.GetAsync<DateTime?>("backup.lastAt", null);
+                var lastAt = await settings.GetAsync<DateTime?>(SettingKeys.BackupLastAt, null);
                 // Recent changes may sit in the "-wal" file and not yet in the main file, so the
                 // later write time of the two counts. If neither file exists, the result is
                 // DateTime.MinValue.

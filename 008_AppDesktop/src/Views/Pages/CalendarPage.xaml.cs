@@ -52,8 +52,8 @@ public partial class CalendarPage : Page
         // Rounds down to the ruler step and clamps so the start stays inside 06:00–20:00 with room
         // for one step, e.g. y=125, roundTo=30 gives 120, which is 08:00; y=900 clamps to 810,
         // which is 19:30.
-        minutes = Math.Clamp(minutes / roundTo * roundTo, 0, (20 - 6) * 60 - roundTo);
-        return new TimeOnly(6, 0).AddMinutes(minutes);
+        minutes = Math.Clamp(minutes / roundTo * roundTo, 0, (CalendarViewModel.LastHour - CalendarViewModel.FirstHour) * 60 - roundTo);
+        return new TimeOnly(CalendarViewModel.FirstHour, 0).AddMinutes(minutes);
     }
 
     private async void OnDayMouseDown(object sender, MouseButtonEventArgs e)

@@ -3,9 +3,9 @@ using App.Core.Domain;
 namespace App.Data.Services;
 
 /// <summary>
-/// 支出草稿
+/// A receipt read from a file, not yet saved.
 /// </summary>
-/// <param name="Expense">支出记录</param>
-/// <param name="FilePath">发票文件路径</param>
-/// <param name="EInvoiceError">电子发票识别错误信息</param>
+/// <param name="Expense">The expense record.</param>
+/// <param name="FilePath">Path of the receipt file.</param>
+/// <param name="EInvoiceError">Why the file could not be read as an e-invoice.</param>
 public sealed record ExpenseDraft(Expense Expense, string? FilePath, string? EInvoiceError);

@@ -2,11 +2,11 @@ using System;
 
 namespace App.Core.Domain;
 
-/// <summary>Foto am Projekt oder am Kunden.</summary>
+/// <summary>Foto am Projekt oder am Termin.</summary>
 public sealed class Photo : Entity
 {
     /// <summary>
-    /// Tells whether OwnerId refers to a project or a customer.
+    /// Tells whether OwnerId refers to a project or an appointment.
     /// </summary>
     public PhotoOwner OwnerType { get; set; }
     public Guid OwnerId { get; set; }

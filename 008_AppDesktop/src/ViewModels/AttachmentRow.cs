@@ -12,7 +12,8 @@ public sealed record AttachmentRow(MailAttachment Attachment)
     /// Integer division floors, then Math.Max lifts to 1: 500 bytes shows "1 KB", 2047 bytes "1
     /// KB", 2048 bytes "2 KB". N0 groups thousands by current culture.
     /// </summary>
-    public string Text => $"{Attachment.FileName} ({Math.Max(1, Attachment.Content.Length / 1024):N0} KB)"; /**<summary>GUI'de eklenti satırı olarak görünen dosya adı ve KB bazlı boyutu birlikte döndürür.</summary><returns>Dosya adı ile KB boyut bilgisini içeren kullanıcı dostu eklenti açıklaması.</returns>*/
+    public string Text => $"{Attachment.FileName} ({Math.Max(1, Attachment.Content.Length / 1024):N0} KB)";
 
-    public override string ToString() => Text; /**<summary>Eklenti satırının ListBox veya açıklama alanlarında okunabilir metni olarak boyut bilgisiyle görünmesini sağlar. Odak: UI gösterimi.</summary><returns>Eklenti dosya adı ve boyut bilgisiyle birleştirilerek hazırlanan metin.</returns>*/
+    /// <summary>List boxes show the row as its file name and size.</summary>
+    public override string ToString() => Text;
 }

@@ -10,15 +10,15 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace App.Desktop.ViewModels;
 
-/// <summary>Una foto del editor, con su ruta ya resuelta en el disco local.</summary>
+/// <summary>A photo in the editor, with its path resolved on the local disk.</summary>
 public sealed record PhotoItem(Core.Domain.Photo Photo, string Path)
 {
     public string Name => Photo.OriginalName;
     public override string ToString() => Name;
 }
 
-/// <summary>Galería de fotos de un elemento (activo o presupuesto): abrir una foto, añadir varias a la vez
-/// y quitar la que no toque.</summary>
+/// <summary>Photo gallery of a project or an appointment: open a photo, add several at once
+/// and remove one.</summary>
 public sealed partial class PhotosViewModel : ObservableObject
 {
     private readonly Data.Services.PhotoService _photos;
@@ -69,8 +69,8 @@ public sealed partial class PhotosViewModel : ObservableObject
         return AddFilesAsync(files);
     }
 
-    /// <summary>Copia las fotos elegidas (o soltadas) a la carpeta local y refresca la galería. Las que no
-    /// se puedan añadir se omiten y se indica cuántas.</summary>
+    /// <summary>Copies the chosen (or dropped) photos into the local folder and refreshes the gallery.
+    /// Those that cannot be added are skipped, and how many is shown.</summary>
     public async Task AddFilesAsync(IReadOnlyList<string> files)
     {
         // A cancelled dialog or an empty drop yields no files, so nothing is copied and the

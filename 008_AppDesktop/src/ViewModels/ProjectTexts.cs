@@ -2,15 +2,15 @@ using System.Globalization;
 
 namespace App.Desktop.ViewModels;
 
-/// <summary>Formato de los proyectos: montos y estado.</summary>
+/// <summary>Formatting for projects: amounts and status.</summary>
 internal static class ProjectTexts
 {
-    /// <summary>Cultura de los importes: la del usuario.</summary>
+    /// <summary>Culture of the amounts: the user's.</summary>
     public static readonly CultureInfo Culture = CultureInfo.CurrentCulture;
 
     /// <summary>
     /// The euro sign is literal in the format, so it appears whatever the culture; only separators
-    /// follow Culture, e.g. 1234.5 gives "1.234,50 €" in Spanish.
+    /// follow Culture, e.g. 1234.5 gives "1.234,50 €" in German.
     /// </summary>
     public static string Money(decimal value) => value.ToString("#,##0.00 €", Culture);
     /// <summary>

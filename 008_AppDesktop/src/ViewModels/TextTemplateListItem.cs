@@ -3,8 +3,8 @@ using App.Core.Domain;
 namespace App.Desktop.ViewModels;
 
 /// <summary>
-/// 一覧表示用のアイテム。
-/// <see cref="Display"/> はデフォルト登録されている場合に末尾に ★ を付与する。
+/// Item for the template list.
+/// <see cref="Display"/> appends ★ when the template is the default.
 /// </summary>
 public sealed record TextTemplateListItem(TextTemplate Template, string AreaLabel)
 {

@@ -366,7 +366,7 @@ public sealed partial class ProjectViewModel : EditorViewModel
     [RelayCommand]
     private async Task NewAppointmentAsync()
     {
-        if (await EnsureSavedAsync() && AppointmentWindow.OpenNew(_services, DateOnly.FromDateTime(DateTime.Today), ownerId: _project.Id))
+        if (await EnsureSavedAsync() && AppointmentWindow.OpenNew(_services, DateOnly.FromDateTime(DateTime.Today), projectId: _project.Id))
             await RefreshAsync();
     }
 

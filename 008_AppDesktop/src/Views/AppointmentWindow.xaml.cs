@@ -32,12 +32,12 @@ public partial class AppointmentWindow : FluentWindow
 
     /// <summary>
     /// Shows a new appointment on <paramref name="date"/>, from <paramref name="start"/> when given,
-    /// assigned to <paramref name="member"/> and filed under the project <paramref name="ownerId"/>
+    /// assigned to <paramref name="member"/> and filed under the project <paramref name="projectId"/>
     /// when given; true when it was saved.
     /// </summary>
     public static bool OpenNew(IServiceProvider services, DateOnly date, TimeOnly? start = null,
-        Guid? member = null, Guid? ownerId = null) =>
-        Show(services, vm => vm.LoadAsync(null, date, start, member, ownerId));
+        Guid? member = null, Guid? projectId = null) =>
+        Show(services, vm => vm.LoadAsync(null, date, start, member, projectId));
 
     private static bool Show(IServiceProvider services, Func<AppointmentViewModel, Task> load)
     {

@@ -2,7 +2,7 @@ using App.Core;
 
 namespace App.Licensing;
 
-/// Aus dem Token-Wert wird die Edition (ROADMAP §3.8): "pro" ist Pro, alles andere
+/// Aus dem Token-Wert wird die Edition: "pro" ist Pro, alles andere
 /// und nicht abgestempelte Lizenzen bleiben Basic.
 public static class Editions
 {

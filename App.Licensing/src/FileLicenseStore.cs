@@ -4,7 +4,7 @@ using App.Core.Security;
 
 namespace App.Licensing;
 
-/// Der aktuelle Lizenzzustand in einer Datei (ROADMAP §3.8, §2.1.6) — verschlüsselt
+/// Der aktuelle Lizenzzustand in einer Datei — verschlüsselt
 /// über den `ISecretProtector`; der Testbeginn wird zusätzlich im Testmarker festgehalten.
 public sealed class FileLicenseStore : ILicenseStore
 {

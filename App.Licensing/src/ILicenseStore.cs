@@ -1,6 +1,6 @@
 namespace App.Licensing;
 
-/// Wo der Lizenzzustand bleibt — Datei im echten Betrieb (ROADMAP §3.8).
+/// Wo der Lizenzzustand bleibt — Datei im echten Betrieb.
 /// <summary>Persists the last verified license state.</summary>
 public interface ILicenseStore
 {

@@ -4,10 +4,10 @@ using static App.Licensing.Resources.LicenseTexts;
 namespace App.Licensing;
 
 /// Die reine Bewertung: Token + Uhr + Historie → Status. Keine Datei, kein Netz —
-/// deshalb im Test deterministisch (die Uhr kommt als Parameter, ROADMAP §3.8).
+/// deshalb im Test deterministisch (die Uhr kommt als Parameter).
 public static class LicenseEvaluator
 {
-    /// Eine Testphase läuft ohne Konto dreißig Tage (ROADMAP §3.8).
+    /// Eine Testphase läuft ohne Konto dreißig Tage.
     public const int TrialDays = 30;
     /// Von hier an warnt die Oberfläche, dass die Lizenz ausläuft.
     public const int ExpiryWarningDays = 30;
@@ -16,7 +16,7 @@ public static class LicenseEvaluator
     public const int OfflineGraceDays = 14;
 
     /// `revoked` kommt aus der Historie: der Server ist die einzige Stelle, die den
-    /// Widerruf kennt — ohne Gespräch ist er nicht zu erfahren (ROADMAP §3.8, §2.1.1).
+    /// Widerruf kennt — ohne Gespräch ist er nicht zu erfahren.
     public static LicenseStatus Evaluate(
         LicenseToken? token, DateOnly trialStart, DateOnly today, bool revoked = false)
     {
@@ -46,7 +46,7 @@ public static class LicenseEvaluator
                     trialStart.AddDays(TrialDays - 1), null, "trial",
                     string.Format(Culture, Status_Trial, left))
                 {
-                    // Im Testbetrieb steht die volle Leistung zur Wahl (ROADMAP §3.8) —
+                    // Im Testbetrieb steht die volle Leistung zur Wahl —
                     // die Testphase soll zeigen, was Pro kann; die Einschränkungen
                     // greifen erst mit einer gültigen Basic-Lizenz.
                     ProductEdition = ProductEdition.Pro
@@ -85,7 +85,7 @@ public static class LicenseEvaluator
     }
 
     /// Rückwärts laufende Uhr (mehr als einen Tag vor dem zuletzt gesehenen
-    /// Zeitpunkt): für den Nutzer steht die Zeit still (ROADMAP §3.8).
+    /// Zeitpunkt): für den Nutzer steht die Zeit still.
     public static DateTimeOffset EffectiveNow(DateTimeOffset systemNow, DateTimeOffset? lastSeen) =>
         lastSeen is { } seen && systemNow < seen.AddDays(-1) ? seen : systemNow;
 

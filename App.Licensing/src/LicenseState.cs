@@ -1,6 +1,6 @@
 namespace App.Licensing;
 
-/// Was das Produkt sich von der Lizenz merken muss (ROADMAP §3.8): das Token, der
+/// Was das Produkt sich von der Lizenz merken muss: das Token, der
 /// Testbeginn, und der Schutz gegen eine zurücklaufende Systemuhr.
 public sealed record LicenseState
 {

@@ -5,7 +5,7 @@ using static App.Licensing.Resources.LicenseTexts;
 namespace App.Licensing;
 
 /// Das Urteil über den Lizenzzustand — ob der Jahresabschluss abgeschlossen werden
-/// darf, und der Text der Rückmeldung (ROADMAP §3.8).
+/// darf, und der Text der Rückmeldung.
 public sealed record LicenseStatus(
     LicenseMode Mode,
     LicenseReason Reason,
@@ -30,7 +30,7 @@ public sealed record LicenseStatus(
     /// </summary>
     public bool IsLicensed => Reason is not (LicenseReason.TrialRunning or LicenseReason.TrialOver);
 
-    /// Die Edition der Lizenz (ROADMAP §3.8); ohne Angabe der Standardwert der Edition.
+    /// Die Edition der Lizenz; ohne Angabe der Standardwert der Edition.
     public ProductEdition ProductEdition { get; init; }
 
     /// Die vom Angebot abgeleiteten Funktionsschlüssel — standardmäßig keine.

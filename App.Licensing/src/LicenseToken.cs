@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace App.Licensing;
 
-/// Das Token, das der Server ausstellt (ROADMAP §2.1.1) — die Datenfelder der Lizenz.
+/// Das Token, das der Server ausstellt — die Datenfelder der Lizenz.
 public sealed record LicenseToken
 {
     [JsonPropertyName("licenseId")] public required string LicenseId { get; init; }
@@ -18,7 +18,7 @@ public sealed record LicenseToken
     /// </summary>
     [JsonPropertyName("validUntil")] public required DateOnly ValidUntil { get; init; }
 
-    /// Bis wann das Produkt offline laufen darf (ROADMAP §2.1.1).
+    /// Bis wann das Produkt offline laufen darf.
     [JsonPropertyName("checkBy")] public required DateOnly CheckBy { get; init; }
 
     /// <summary>

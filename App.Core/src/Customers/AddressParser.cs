@@ -10,12 +10,13 @@ public static partial class AddressParser
 {
     // Wörter, die eine Firmenzeile von einer Postzeile unterscheiden.
     private static readonly string[] CompanyMarkers =
-        ["gmbh", "mbh", " ug", " ag", " kg", " ohg", " gbr", " e.k.", " e. k.", " e.v.", " ltd", " inc", " & ",
+        ["gmbh", "mbh", " ug ", " ag ", " kg ", " ohg", " gbr", " e.k.", " e. k.", " e.v.", " ltd", " inc", " & ",
             "+ co", "hausverwaltung", "immobilien", "firma ", "bau ", "bauunternehmen", "verwaltung", "gesellschaft", "werkstatt"];
 
-    // Wörter, die eine Zeile zum Land/Kontakt statt Anschrift machen.
-    private static readonly string[] SkipWords =
-        ["deutschland", "germany", "fax", "www.", "http", "ust-id", "steuernummer", "amtsgericht", "hrb", "iban", "bic"];
+    // Wörter, die eine Zeile zum Land/Kontakt statt Anschrift machen — nur als ganzes Wort,
+    // das Land nur als ganze Zeile.
+    [GeneratedRegex(@"^(deutschland|germany)$|\b(fax|www\.|https?|ust-id(nr)?|steuernummer|amtsgericht|hrb|iban|bic)\b", RegexOptions.CultureInvariant)]
+    private static partial Regex SkipWords();
 
     public static ParsedAddress Parse(string? text)
     {
@@ -74,7 +75,7 @@ public static partial class AddressParser
             }
             // Country, web and register lines are dropped only after the email, phone and postal
             // checks have had their chance.
-            if (SkipWords.Any(lower.Contains)) continue;
+            if (SkipWords().IsMatch(lower)) continue;
 
             names.Add(line);
         }
@@ -89,8 +90,8 @@ public static partial class AddressParser
         // Firma und Name stehen oben — nur die ersten drei Zeilen.
         foreach (var line in names.Take(3))
         {
-            // The padding spaces let markers with a leading space, such as " ag", match at the
-            // start of a line. They also let "bau " match at the end of a line.
+            // The padding spaces let markers with a leading space, such as " ag ", match at the
+            // start of a line. They also let " ag " and "bau " match at the end of a line.
             var low = " " + line.ToLowerInvariant() + " ";
             if (company is null && CompanyMarkers.Any(low.Contains)) { company = line; continue; }
             // Only the first non-company line among the top three lines sets the name. Later lines

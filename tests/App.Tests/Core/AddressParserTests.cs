@@ -35,6 +35,18 @@ public class AddressParserTests
     }
 
     [Theory]
+    [InlineData("Frau Agnes Müller\nHauptstr. 1\n12345 Berlin", null, "Agnes", "Müller", "Hauptstr. 1")]
+    [InlineData("Herrn Ugur Yilmaz\nHauptstr. 1\n12345 Berlin", null, "Ugur", "Yilmaz", "Hauptstr. 1")]
+    [InlineData("Hilti Deutschland AG\nHauptstr. 1\n12345 Berlin", "Hilti Deutschland AG", null, null, "Hauptstr. 1")]
+    [InlineData("Thomas Bickel\nBickendorfer Str. 5\n50825 Köln\nBIC COBADEFFXXX", null, "Thomas", "Bickel", "Bickendorfer Str. 5")]
+    public void Markers_and_skip_words_count_only_as_whole_words(string text, string? company, string? first, string? last, string street)
+    {
+        var parsed = AddressParser.Parse(text);
+
+        Assert.Equal((company, first, last, street), (parsed.CompanyName, parsed.FirstName, parsed.LastName, parsed.Street));
+    }
+
+    [Theory]
     [InlineData(null)]
     [InlineData("  \n ")]
     [InlineData("Deutschland\nwww.example.de")]

@@ -27,9 +27,11 @@ public static class TaxCaseAdvisor
     public static TaxCase Suggest(CompanyProfile company, Customer? customer)
     {
         if (company.IsKleinunternehmer) return TaxCase.Kleinunternehmer;
-        // A business customer abroad with a VAT id owes the tax itself (reverse charge).
-        return customer is { Type: not CustomerType.Private } && !string.IsNullOrWhiteSpace(customer.VatId)
-               && !string.Equals(customer.BillingAddress.CountryCode, "DE", StringComparison.OrdinalIgnoreCase)
+        // A business customer abroad with a VAT id, or a construction contractor (§ 13b UStG), owes
+        // the tax itself (reverse charge).
+        return customer is { Type: not CustomerType.Private }
+               && (customer.IsConstructionContractor || !string.IsNullOrWhiteSpace(customer.VatId)
+               && !string.Equals(customer.BillingAddress.CountryCode, "DE", StringComparison.OrdinalIgnoreCase))
             ? TaxCase.ReverseCharge
             : TaxCase.Standard;
     }

@@ -15,7 +15,9 @@ public class DocumentFactoryTests
     [InlineData(false, CustomerType.Business, "AT", TaxCase.ReverseCharge)]
     [InlineData(false, CustomerType.Business, "DE", TaxCase.Standard)]
     [InlineData(true, CustomerType.Business, "AT", TaxCase.Kleinunternehmer)]
-    public void New_draft_takes_defaults_from_company_and_customer(bool smallBusiness, CustomerType type, string country, TaxCase expected)
+    [InlineData(false, CustomerType.Business, "DE", TaxCase.ReverseCharge, true)]
+    [InlineData(false, CustomerType.Private, "DE", TaxCase.Standard, true)]
+    public void New_draft_takes_defaults_from_company_and_customer(bool smallBusiness, CustomerType type, string country, TaxCase expected, bool contractor = false)
     {
         var company = Company();
         company.IsKleinunternehmer = smallBusiness;
@@ -23,6 +25,7 @@ public class DocumentFactoryTests
         customer.VatId = "ATU12345678";
         customer.BillingAddress.CountryCode = country;
         customer.PaymentTermDays = 30;
+        customer.IsConstructionContractor = contractor;
 
         var offer = DocumentFactory.NewDraft(DocumentType.Offer, company, customer, Today);
 

@@ -48,9 +48,9 @@ public static partial class NumberFormat
         foreach (Match match in AnyToken().Matches(format))
         {
             var value = match.Value;
-            // Counter tokens of any '#' count also pass this check; their count was already
-            // enforced above.
-            if (value is not ("{YYYY}" or "{YY}" or "{MM}") && !CounterToken().IsMatch(value))
+            // Counter tokens of any '#' count also pass this check, as long as the counter is the
+            // whole span; their count was already enforced above.
+            if (value is not ("{YYYY}" or "{YY}" or "{MM}") && CounterToken().Match(value).Value != value)
             {
                 unknown = string.Format(Resources.Messages.NumberFormat_UnknownPlaceholder, value);
                 break;

@@ -21,6 +21,7 @@ public class NumberingTests
         Assert.Equal(Messages.NumberFormat_NeedsOneCounter, NumberFormat.Validate("{#}-{##}"));
         Assert.Equal(Messages.NumberFormat_NeedsOneCounter, NumberFormat.Validate("RE-{YYYY}"));
         Assert.Equal(string.Format(Messages.NumberFormat_UnknownPlaceholder, "{YYY}"), NumberFormat.Validate("{YYY}-{#}"));
+        Assert.Equal(string.Format(Messages.NumberFormat_UnknownPlaceholder, "{YYYY-{####}"), NumberFormat.Validate("AN-{YYYY-{####}"));
         Assert.Equal(Messages.NumberFormat_InvalidCharacters, NumberFormat.Validate("RE/{#}"));
         Assert.NotNull(NumberFormat.Validate(new string('A', 40) + "{#}"));
         Assert.Throws<ArgumentException>(() => NumberFormat.Format("{YYY}", 1, default));

@@ -20,10 +20,10 @@ public static class AppointmentBilling
     {
         // An appointment with no assignees is still billed for one person.
         var persons = Math.Max(1, appointment.AssigneeIds.Count);
-        var hours = appointment.AllDay ? AllDayHours : appointment.DurationMinutes / 60m;
-        // Rounding is up to the next quarter hour. For example, 50 minutes with 2 persons gives
-        // 100/60 × 4 ≈ 6.67, which rounds up to 7 and yields 1.75 hours.
-        return Math.Ceiling(hours * persons * 4) / 4;
+        var minutes = appointment.AllDay ? AllDayHours * 60 : appointment.DurationMinutes;
+        // Rounding is up to the next quarter hour, counted in whole minutes. For example, 50 minutes
+        // with 2 persons gives 100/15 ≈ 6.67 quarters, which rounds up to 7 and yields 1.75 hours.
+        return Math.Ceiling(minutes * persons / 15) / 4;
     }
 
     /// <summary>

@@ -70,9 +70,9 @@ public static class CalendarLayout
             var lanes = Math.Max(1, laneEnds.Count);
             foreach (var (a, lane) in group)
             {
-                var visibleStart = a.Start < dayStart ? dayStart : a.Start;
+                var visibleStart = a.Start < dayStart ? dayStart : Min(a.Start, dayEnd.AddMinutes(-MinimumMinutes));
                 // Clipped to the visible window, then padded; an appointment ending before
-                // dayStart is still drawn 30 minutes tall at the top.
+                // dayStart is still drawn 30 minutes tall at the top, one starting late at the bottom.
                 var visibleEnd = Max(a.End > dayEnd ? dayEnd : a.End, visibleStart.AddMinutes(MinimumMinutes));
                 var aEnd = Max(a.End, a.Start.AddMinutes(MinimumMinutes));
                 var span = 1;
@@ -136,4 +136,5 @@ public static class CalendarLayout
         a.AllDay || b.AllDay || (a.Start < b.End && b.Start < a.End);
 
     private static TimeOnly Max(TimeOnly a, TimeOnly b) => a > b ? a : b;
+    private static TimeOnly Min(TimeOnly a, TimeOnly b) => a < b ? a : b;
 }

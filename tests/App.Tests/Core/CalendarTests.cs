@@ -66,11 +66,23 @@ public class CalendarTests
     }
 
     [Fact]
+    public void Appointments_after_the_visible_window_are_drawn_at_its_bottom_edge()
+    {
+        var placed = CalendarLayout.LayoutDay([At(19, 45, 21, 0), At(20, 30, 21, 30)], new TimeOnly(6, 0), new TimeOnly(20, 0));
+
+        Assert.Equal([(810d, 30d), (810d, 30d)], placed.Select(p => (p.TopMinutes, p.HeightMinutes)));
+    }
+
+    [Fact]
     public void Billed_hours_are_hours_times_people_rounded_up_to_quarters()
     {
         Assert.Equal(1.75m, AppointmentBilling.LaborHours(At(8, 0, 8, 50, Guid.NewGuid(), Guid.NewGuid())));
+        Assert.Equal((0.5m, 1.25m, 4m), (Hours(10, 3), Hours(25, 3), Hours(40, 6)));
         var allDay = At(0, 0, 0, 0);
         allDay.AllDay = true;
         Assert.Equal(8m, AppointmentBilling.LaborHours(allDay));
+
+        static decimal Hours(int minutes, int people) =>
+            AppointmentBilling.LaborHours(At(8, 0, 8, minutes, [.. Enumerable.Range(0, people).Select(_ => Guid.NewGuid())]));
     }
 }

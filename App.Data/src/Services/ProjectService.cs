@@ -72,7 +72,7 @@ public sealed class ProjectService
         // Status is derived in memory, so closed projects can only be filtered after loading, not
         // in the query.
         if (!includeClosed)
-            items = items.Where(i => i.Status is not (ProjectStatus.Paid or ProjectStatus.Completed));
+            items = items.Where(i => i.Status is not (ProjectStatus.Completed or ProjectStatus.Cancelled));
 
         if (!string.IsNullOrWhiteSpace(search))
         {

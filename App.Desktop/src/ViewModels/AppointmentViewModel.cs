@@ -83,12 +83,16 @@ public sealed partial class AppointmentViewModel : EditorViewModel
         // location auto-fill. Otherwise, filling the fields one by one would fire them against a
         // half-loaded state.
         _loading = true;
-        Customers.ReplaceAll(await _customerService.ListAsync());
-        var projects = await _projectService.ListAsync(includeClosed: false);
+        Appointment? stored = id is { } existing ? await _appointmentService.GetAsync(existing) : null;
+        // The appointment's own project and customer stay listed even when closed or locked, so
+        // saving keeps them; a new appointment's own are the given project and its customer.
+        var ownProjectId = stored is not null ? stored.ProjectId : projectId;
+        var projects = (await _projectService.ListAsync()).Where(p => p.Status is not (ProjectStatus.Completed or ProjectStatus.Cancelled) || p.Id == ownProjectId).ToList();
+        var ownCustomerId = stored is not null ? stored.CustomerId : projects.FirstOrDefault(p => p.Id == projectId)?.CustomerId;
+        Customers.ReplaceAll((await _customerService.ListAsync(includeLocked: true)).Where(c => !c.IsLocked || c.Id == ownCustomerId));
         Projects.ReplaceAll([new ProjectChoice(null, Strings.Project_None), .. projects.Select(p => new ProjectChoice(p.Id, p.Number + " · " + p.Name, p.CustomerId, p.SiteText))]);
         var members = await _appointmentService.ListMembersAsync(true);
 
-        Appointment? stored = id is { } existing ? await _appointmentService.GetAsync(existing) : null;
         if (stored is not null)
         {
             _appointment = stored;
@@ -112,8 +116,8 @@ public sealed partial class AppointmentViewModel : EditorViewModel
         EndText = a.End.ToString("HH:mm", Culture);
         AllDay = a.AllDay;
         SelectedCustomer = Customers.FirstOrDefault(c => a.CustomerId is { } customerId && c.Id == customerId);
-        // Projects[0] is always the "none" entry added above, so a missing or closed project falls
-        // back to no project.
+        // Projects[0] is always the "none" entry added above, so a missing project falls back to
+        // no project.
         SelectedProject = Projects.FirstOrDefault(p => p.Id == a.ProjectId) ?? Projects[0];
         Location = a.Location;
         Notes = a.Notes;

@@ -116,7 +116,6 @@ public sealed partial class ProjectViewModel : EditorViewModel
 
     public async Task LoadAsync(Guid? id)
     {
-        Customers.ReplaceAll(await _customers.ListAsync());
         Project? project = null;
         if (id is { } existing)
             project = await _service.GetAsync(existing);
@@ -133,7 +132,9 @@ public sealed partial class ProjectViewModel : EditorViewModel
             Number = await _service.PeekNumberAsync();
         }
         Name = _project.Name;
-        // A customer missing from the list, or no customer at all, leaves the selection empty.
+        // The project's own customer stays listed even when locked. A missing customer, or no
+        // customer at all, leaves the selection empty.
+        Customers.ReplaceAll((await _customers.ListAsync(includeLocked: true)).Where(c => !c.IsLocked || c.Id == _project.CustomerId));
         SelectedCustomer = Customers.FirstOrDefault(c => c.Id == _project.CustomerId);
         SiteText = _project.SiteText;
         StartDate = _project.StartDate;

@@ -119,7 +119,7 @@ public sealed partial class ProjectsViewModel : ObservableObject
             .Where(p => !undo.IsPending(p.Id))
             .ToList();
         // „Aktive Aufträge" und der Auftragswert zählen nur laufende Projekte.
-        var active = all.Where(p => p.Status is not (ProjectStatus.Completed or ProjectStatus.Paid)).ToList();
+        var active = all.Where(p => p.Status is not (ProjectStatus.Completed or ProjectStatus.Cancelled)).ToList();
         ActiveCount = active.Count.ToString(ProjectTexts.Culture);
         // Only the part of the order not yet invoked as revenue counts, clamped at zero: order
         // 10,000 with revenue 12,000 adds 0, not −2,000.
@@ -138,7 +138,7 @@ public sealed partial class ProjectsViewModel : ObservableObject
 
         var term = Search.Trim();
         var shown = all
-            .Where(p => ShowClosed || p.Status is not (ProjectStatus.Completed or ProjectStatus.Paid))
+            .Where(p => ShowClosed || p.Status is not (ProjectStatus.Completed or ProjectStatus.Cancelled))
             .Where(p => term.Length == 0
                 || p.Number.Contains(term, StringComparison.CurrentCultureIgnoreCase)
                 || p.Name.Contains(term, StringComparison.CurrentCultureIgnoreCase)

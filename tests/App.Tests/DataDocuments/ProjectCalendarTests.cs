@@ -40,6 +40,20 @@ public class ProjectCalendarTests
     }
 
     [Fact]
+    public async Task Open_project_list_keeps_a_paid_project_and_leaves_out_a_cancelled_one()
+    {
+        using var books = await Books.CreateAsync();
+        var paid = await books.Projects.SaveAsync(new Project { Name = "Dach", CustomerId = books.Customer.Id, StartDate = Books.Today });
+        await books.Projects.SaveAsync(new Project { Name = "Carport", StartDate = Books.Today, ManualStatus = ProjectStatus.Cancelled });
+        var invoice = await books.InvoiceAsync(1000m);
+        await books.Payments.AddAsync(new Payment { DocumentId = invoice.Id, Date = Books.Today, Amount = 1190m });
+        await books.Projects.AssignDocumentAsync(invoice.Id, paid.Id);
+
+        var open = Assert.Single(await books.Projects.ListAsync(includeClosed: false));
+        Assert.Equal((paid.Id, ProjectStatus.Paid), (open.Id, open.Status));
+    }
+
+    [Fact]
     public async Task Appointment_conflict_for_the_same_member_and_move()
     {
         using var books = await Books.CreateAsync();

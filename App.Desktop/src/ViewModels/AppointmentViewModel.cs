@@ -185,7 +185,7 @@ public sealed partial class AppointmentViewModel : EditorViewModel
     /// <summary>
     /// Dots are accepted as separators, so "8.30" parses as 08:30 and "8" as 08:00.
     /// </summary>
-    private static bool TryTime(string? text, out TimeOnly time) => TimeOnly.TryParseExact((text ?? "").Trim().Replace('.', ':'), ["H:mm", "HH:mm", "H"], Culture, DateTimeStyles.None, out time);
+    private static bool TryTime(string? text, out TimeOnly time) => TimeOnly.TryParseExact((text ?? "").Trim().Replace('.', ':'), ["H:mm", "HH:mm", "%H"], Culture, DateTimeStyles.None, out time);
 
     private Appointment? Build()
     {

@@ -15,7 +15,7 @@ namespace App.Desktop.ViewModels;
 /// complete payment can be recorded. The user can, alternatively:
 ///  - type a different amount (partial payment, more payments stay possible),
 ///  - take the rest of the open amount as a cash discount,
-///  - withhold construction tax (15% of the gross amount).
+///  - withhold construction tax (15% of the amount still open).
 /// </summary>
 public sealed partial class PaymentViewModel : EditorViewModel
 {
@@ -141,9 +141,9 @@ public sealed partial class PaymentViewModel : EditorViewModel
             return;
         }
 
-        // The tax is taken from the gross, not from what is still open, and rounded. The amount
-        // then shrinks by it, never below zero.
-        RetainedConstructionTax = DocumentCalculator.Round(_state.Gross * 15m / 100m); // 15% of the gross
+        // The tax is taken from what is still open, not from the gross, and rounded: open 5,950.00
+        // withholds 892.50. The amount then shrinks by it, never below zero.
+        RetainedConstructionTax = DocumentCalculator.Round(_state.Open * 15m / 100m); // 15% of the open amount
         Amount = System.Math.Max(0m, _state.Open - RetainedConstructionTax - CashDiscount);
     }
 

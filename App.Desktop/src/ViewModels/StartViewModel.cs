@@ -156,7 +156,7 @@ public sealed partial class StartViewModel(
         var yearNetTask = Task.Run(() => documents.NetRevenueAsync(new DateOnly(today.Year, 1, 1), new DateOnly(today.Year, 12, 31)));
         var previousYearNetTask = Task.Run(() => documents.NetRevenueAsync(new DateOnly(today.Year - 1, 1, 1), new DateOnly(today.Year - 1, 12, 31)));
         var openTask = Task.Run(() => payments.OpenItemsAsync(false));
-        var offersTask = Task.Run(() => documents.ListAsync([DocumentType.Offer], null));
+        var offersTask = Task.Run(() => documents.ListOfferFollowUpsAsync(0));
         var expensesTask = Task.Run(() => expenses.ListAsync(monthStart, monthEnd));
 
         var reportTask = Task.Run(() => closing.YearReportAsync(today.Year));
@@ -176,10 +176,12 @@ public sealed partial class StartViewModel(
         OverdueInvoices = Money(overdue.Sum(i => i.State.Open));
         OverdueHint = string.Format(Strings.Start_Count_Invoices, overdue.Count);
 
-        // An offer counts as open when issued or sent and not expired; a missing ValidUntil makes
-        // the comparison false, so offers without an end date stay open.
+        // An offer counts as open when issued or sent, not replaced by a later document (the
+        // follow-up list with no waiting time) and not expired; a missing ValidUntil makes the
+        // comparison false, so offers without an end date stay open.
         var offers = (await offersTask)
-            .Where(o => o.Status is DocumentStatus.Finalized or DocumentStatus.Sent && !(o.ValidUntil < today))
+            .Select(f => f.Offer)
+            .Where(o => !(o.ValidUntil < today))
             .ToList();
         OpenOffers = Money(offers.Sum(o => o.GrossTotal));
         OpenOffersHint = string.Format(Strings.Start_Count_Offers, offers.Count);

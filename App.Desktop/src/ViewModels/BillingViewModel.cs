@@ -216,7 +216,7 @@ public sealed partial class BillingViewModel : EditorViewModel
             Invoices.Add(new BilledInvoiceRow(
                 $"{Options.KindLabel(invoice.Kind)} {invoice.Number ?? Strings.DocStatus_Draft}",
                 invoice.Date.ToString("dd.MM.yyyy", Culture)
-                    + (invoice.Deductions.Count > 0 && invoice.Kind == InvoiceKind.Final
+                    + (invoice.Deductions.Count > 0 && invoice.Kind == InvoiceKind.Progress
                         ? " · " + Strings.Billing_Cumulative : ""),
                 Money(invoice.NetTotal),
                 status, kind));

@@ -87,6 +87,14 @@ public partial class CalendarPage : Page
         }
     }
 
+    // Every press clears the pressed appointment before it reaches an item, so a press outside an
+    // appointment drags none; OnItemDown sets it again for a press on one.
+    protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
+    {
+        _pressed = null;
+        base.OnPreviewMouseLeftButtonDown(e);
+    }
+
     // Drag & drop — DoDragDrop starts only once the mouse has actually moved past the WPF drag threshold.
     private void OnItemDown(object sender, MouseButtonEventArgs e)
     {

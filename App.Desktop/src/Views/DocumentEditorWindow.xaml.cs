@@ -198,8 +198,10 @@ public partial class DocumentEditorWindow : FluentWindow
 
         switch (key)
         {
-            // Enter on the last row adds the next line.
-            case Key.Enter when !ctrl && LinesGrid.SelectedIndex == _viewModel.Lines.Count - 1:
+            // Enter on the last row adds the next line; in the long text (AcceptsReturn) it stays a
+            // line break, as on every other row.
+            case Key.Enter when !ctrl && LinesGrid.SelectedIndex == _viewModel.Lines.Count - 1
+                                && e.OriginalSource is not System.Windows.Controls.TextBox { AcceptsReturn: true }:
                 // Safe even when nothing is being edited.
                 LinesGrid.CommitEdit(DataGridEditingUnit.Cell, true);
                 _viewModel.AddLineCommand.Execute(null);

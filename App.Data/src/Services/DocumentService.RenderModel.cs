@@ -73,9 +73,11 @@ public sealed partial class DocumentService(
             var referenced = document.Deductions.Select(d => d.ReferencedDocumentId).Distinct().ToList();
             // Deductions pointing at the same document are collapsed by Distinct above, so each
             // referenced document's amount is counted once; ids with no matching row simply
-            // contribute nothing.
+            // contribute nothing. A document another referenced one deducts is left out: a
+            // cumulative progress invoice already holds the labor of the invoices it deducts.
             var laborAmounts = await db.Documents.AsNoTracking()
-                .Where(d => referenced.Contains(d.Id))
+                .Where(d => referenced.Contains(d.Id) && !db.DocumentDeductions
+                    .Any(x => x.ReferencedDocumentId == d.Id && referenced.Contains(x.DocumentId)))
                 .Select(d => d.LaborCosts35aGross)
                 .ToListAsync(cancellationToken);
             // A referenced document without a labor-cost amount counts as zero, e.g. amounts 120,

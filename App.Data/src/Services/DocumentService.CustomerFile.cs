@@ -29,12 +29,14 @@ public sealed partial class DocumentService
                 nameof(Document), Messages.Doc_AlreadyCancelled);
 
         // An invoice a live correction already deducts is corrected through
-        // that correction, never a second time.
+        // that correction, never a second time. A cancellation copies the deductions of the
+        // invoice it cancels but corrects nothing.
         var correction = await db.DocumentDeductions.AsNoTracking()
             .Where(x => x.ReferencedDocumentId == invoice.Id)
             .Join(db.Documents.AsNoTracking(),
                   x => x.DocumentId, d => d.Id, (x, d) => d)
-            .FirstOrDefaultAsync(d => d.FinalizedAt != null
+            .FirstOrDefaultAsync(d => d.Type != DocumentType.Cancellation
+                                   && d.FinalizedAt != null
                                    && d.CancelledById == null
                                    && d.Status != DocumentStatus.Cancelled,
                                  cancellationToken);

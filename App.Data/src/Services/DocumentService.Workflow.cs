@@ -367,7 +367,7 @@ public sealed partial class DocumentService
             document.Status = DocumentStatus.Finalized;
             document.FinalizedAt = now;
             document.CompanySnapshotJson = JsonSerializer.Serialize(company, SnapshotJson);
-            // A cancellation keeps the customer data of the invoice it cancels.
+            // A cancellation keeps the customer data of the invoice it cancels, in PDF and e-invoice alike.
             document.CustomerSnapshotJson ??= customer is null ? null : JsonSerializer.Serialize(customer, SnapshotJson);
             document.DataSha256 = DocumentHash.Compute(document);
 
@@ -375,7 +375,7 @@ public sealed partial class DocumentService
             byte[]? xml = null;
             if (document.IsInvoiceLike && document.InvoiceFormat != InvoiceFormat.Pdf && customer is not null)
             {
-                var eInvoice = new EInvoiceModel(document, model.Totals, model.Company, customer,
+                var eInvoice = new EInvoiceModel(document, model.Totals, model.Company, model.Customer!,
                     model.PredecessorNumber, model.PredecessorDate, model.ReplacesNumber, model.ReplacesDate);
                 var syntax = document.InvoiceFormat == InvoiceFormat.XRechnung ? EInvoiceSyntax.XRechnung : EInvoiceSyntax.Zugferd;
                 DomainValidationException.ThrowIfAny(eInvoices.Check(eInvoice, syntax));

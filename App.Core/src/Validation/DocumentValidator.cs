@@ -41,7 +41,9 @@ public static class DocumentValidator
         if (document.Type == DocumentType.Invoice && gross < 0m) errors.Add(new("Total", Messages.Doc_TotalNegative));
         if (document.Type == DocumentType.Cancellation && gross > 0m) errors.Add(new("Total", Messages.Doc_CancellationPositive));
         foreach (var line in document.Lines) ValidateLine(errors, document, customer!, line);
-        ValidateTaxCase(errors, document, company, customer);
+        // A reminder bills no tax, and a cancellation keeps the tax case of the invoice it cancels.
+        if (document.Type is not (DocumentType.Reminder or DocumentType.Cancellation))
+            ValidateTaxCase(errors, document, company, customer);
         return errors;
     }
 

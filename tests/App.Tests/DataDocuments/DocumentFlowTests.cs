@@ -1,6 +1,7 @@
 using System.Globalization;
 using App.Core.Audit;
 using App.Core.Domain;
+using App.Core.Dunning;
 using App.Core.Resources;
 using App.Core.Validation;
 using App.Data.Services;
@@ -103,6 +104,9 @@ public class DocumentFlowTests
         var zugferd = await books.DraftAsync(DocumentType.Invoice, null, ("Arbeit", 1, 100m, LineKind.Normal));
         zugferd.InvoiceFormat = InvoiceFormat.Zugferd;
         var invoice = await books.Documents.FinalizeAsync((await books.Documents.SaveDraftAsync(zugferd)).Id);
+        // The customer moves after the invoice; the cancellation's XML keeps the invoice's address, as its PDF does.
+        books.Customer.BillingAddress.Street = "Neue Allee 99";
+        await books.Folder.Get<CustomerService>().UpdateAsync(books.Customer);
         var draft = await books.DraftAsync(DocumentType.Invoice, null, ("Arbeit", 1, 5m, LineKind.Normal));
         var notYet = await Assert.ThrowsAsync<DomainValidationException>(() => books.Documents.CreateCorrectionAsync(draft.Id));
         Assert.Equal(Messages.Doc_OnlyInvoicesCorrectable, Books.Message(notYet));
@@ -114,6 +118,9 @@ public class DocumentFlowTests
         var cancellation = (await books.Documents.GetAsync(original.CancelledById!.Value))!;
         Assert.Equal((DocumentType.Cancellation, -119m), (cancellation.Type, cancellation.GrossTotal));
         Assert.NotNull(cancellation.Number);
+        var xml = await File.ReadAllTextAsync(books.Documents.XmlPath(cancellation)!);
+        Assert.Contains("Weg 1", xml);
+        Assert.DoesNotContain("Neue Allee 99", xml);
 
         correction.Lines[0].UnitPrice = 90m;
         await books.Documents.SaveDraftAsync(correction);
@@ -122,6 +129,47 @@ public class DocumentFlowTests
         Assert.Equal(90m, await books.Documents.NetRevenueAsync(Books.Today, Books.Today));
         var again = await Assert.ThrowsAsync<DomainValidationException>(() => books.Documents.CreateCorrectionAsync(invoice.Id));
         Assert.Equal(Messages.Doc_AlreadyCancelled, Books.Message(again));
+    }
+
+    [Fact]
+    public async Task Kleinunternehmer_reminder_and_cancellation_after_unticking_are_finalised()
+    {
+        using var books = await Books.CreateAsync();
+        var companies = books.Folder.Get<CompanyProfileService>();
+        var company = await companies.GetAsync();
+        (company.IsKleinunternehmer, company.KleinunternehmerSince) = (true, new DateOnly(2020, 1, 1));
+        await companies.SaveAsync(company);
+        var invoice = await books.InvoiceAsync(100m);
+        Assert.Equal(TaxCase.Kleinunternehmer, invoice.TaxCase);
+        var reminder = await books.Documents.CreateReminderAsync(invoice.Id, new DunningSettings());
+        Assert.NotNull((await books.Documents.FinalizeAsync(reminder.Id)).Number);
+
+        // The limit passed: § 19 unticked; the § 19 invoice is still cancelled under § 19.
+        company.IsKleinunternehmer = false;
+        await companies.SaveAsync(company);
+        await books.Documents.CreateCorrectionAsync(invoice.Id);
+        var cancellation = (await books.Documents.GetAsync((await books.Documents.GetAsync(invoice.Id))!.CancelledById!.Value))!;
+        Assert.Equal(TaxCase.Kleinunternehmer, cancellation.TaxCase);
+    }
+
+    [Fact]
+    public async Task Final_invoice_after_a_cumulative_progress_invoice_counts_labour_once_and_its_cancellation_is_no_correction()
+    {
+        using var books = await Books.CreateAsync();
+        var order = await books.DraftAsync(DocumentType.OrderConfirmation, null, ("Dach", 1, 1000m, LineKind.Normal));
+        order.ShowLaborCosts35a = true;
+        order.Lines[0].UnitCode = "LS";
+        order.Lines[0].LaborAmountNet = 1000m;
+        order = await books.Documents.FinalizeAsync((await books.Documents.SaveDraftAsync(order)).Id);
+        await books.Documents.FinalizeAsync((await books.Documents.CreateProgressInvoiceAsync(order.Id, 30m, null)).Id);
+        var cumulative = await books.Documents.FinalizeAsync((await books.Documents.CreateProgressInvoiceAsync(order.Id, 60m, null, cumulative: true)).Id);
+        var final = await books.Documents.FinalizeAsync((await books.Documents.CreateFinalInvoiceAsync(order.Id)).Id);
+        var text = App.Tests.Documents.DocumentRendererTests.Text(await File.ReadAllBytesAsync(books.Documents.PdfPath(final)!));
+        Assert.Contains("Davon wurden 714,00 € bereits mit Abschlagsrechnungen berechnet; auf diese Rechnung entfallen 476,00 €", text);
+
+        // The cancelled final invoice's cancellation copies its deductions but corrects nothing.
+        await books.Documents.CancelAsync(final.Id);
+        Assert.Equal(cumulative.Id, (await books.Documents.CreateCorrectionAsync(cumulative.Id)).CorrectionOfId);
     }
 
     [Fact]

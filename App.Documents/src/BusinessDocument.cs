@@ -368,9 +368,9 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
         });
     }
 
-    /// <summary>Platzhalter mit dem Gesamtbetrag des Belegs, damit Entwurf und PDF denselben Satz zeigen.</summary>
+    /// <summary>Platzhalter mit dem noch offenen Betrag des Belegs (nach Abzügen), damit Entwurf, PDF und Mail denselben Satz zeigen.</summary>
     private string Placeholders(string text) =>
-        DocumentPlaceholders.Render(text, _doc, _company, _customer, _totals.Gross);
+        DocumentPlaceholders.Render(text, _doc, _company, _customer, _totals.RemainingGross);
 
     /// <summary>
     /// Summenblock rechtsbündig unter der Positionstabelle: Netto, Rabatt, Umsatzsteuer je Satz und Endbetrag.

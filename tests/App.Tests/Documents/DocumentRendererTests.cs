@@ -98,6 +98,17 @@ public class DocumentRendererTests
     }
 
     [Fact]
+    public void AmountPlaceholder_IsTheAmountStillOwed()
+    {
+        var model = Model(DocumentType.Invoice, withBank: true);
+        model.Document.Kind = InvoiceKind.Final;
+        model.Document.ClosingText = "Bitte überweisen Sie {Betrag}.";
+        model.Document.Deductions = [new() { Number = "RE-1", VatRate = 19m, Net = 100m, Tax = 19m }, new() { Number = "RE-2", VatRate = 19m, Net = 200m, Tax = 38m }];
+
+        Assert.Contains("Bitte überweisen Sie 833,00", Text(_renderer.RenderPdf(model with { Totals = DocumentCalculator.Apply(model.Document) })));
+    }
+
+    [Fact]
     public void ZugferdPdf_CarriesFacturXAttachment()
     {
         var xml = Encoding.UTF8.GetBytes("<rsm:CrossIndustryInvoice xmlns:rsm=\"urn:un:unece:uncefact:data:standard:CrossIndustryInvoice:100\"><ram:GuidelineSpecifiedDocumentContextParameter xmlns:ram=\"x\"><ram:ID>urn:cen.eu:en16931:2017#compliant#urn:factur-x.eu:1p0:basic</ram:ID></ram:GuidelineSpecifiedDocumentContextParameter></rsm:CrossIndustryInvoice>");

@@ -55,6 +55,7 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
             InvoiceKind.Progress => Fmt.Format(DocumentTexts.Title_ProgressInvoice, _doc.Sequence ?? 1),
             InvoiceKind.Partial => DocumentTexts.Title_PartialInvoice,
             InvoiceKind.Final => DocumentTexts.Title_FinalInvoice,
+            InvoiceKind.Flat => DocumentTexts.Title_FlatInvoice,
             _ => DocumentTexts.Title_Invoice
         }
     };

@@ -96,12 +96,12 @@ public sealed class ZugferdEInvoiceService : IEInvoiceService
         var number = document.Number ?? throw new InvalidOperationException("Only finalized documents have an e-invoice.");
 
         var descriptor = InvoiceDescriptor.CreateInvoice(number, ToDateTime(document.Date), CurrencyCodes.EUR);
-        // A credit memo always becomes a credit note. Only the Invoice and FinalInvoice kinds
-        // become a plain invoice, and every other kind is sent as a partial invoice.
+        // A credit memo always becomes a credit note. The Standard, Flat and Final kinds bill the
+        // whole order and become a plain invoice; every other kind is sent as a partial invoice.
         descriptor.Type = document.Type switch
         {
             DocumentType.Cancellation => InvoiceType.CreditNote,
-            _ => document.Kind is InvoiceKind.Final or InvoiceKind.Standard ? InvoiceType.Invoice : InvoiceType.PartialInvoice,
+            _ => document.Kind is InvoiceKind.Final or InvoiceKind.Standard or InvoiceKind.Flat ? InvoiceType.Invoice : InvoiceType.PartialInvoice,
         };
 
         // BT-23 is only written for XRechnung, while the Basic profile leaves it out.

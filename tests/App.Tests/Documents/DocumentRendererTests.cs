@@ -109,6 +109,15 @@ public class DocumentRendererTests
     }
 
     [Fact]
+    public void FlatInvoice_IsTitledPauschalrechnung()
+    {
+        var model = Model(DocumentType.Invoice, withBank: true);
+        model.Document.Kind = InvoiceKind.Flat;
+
+        Assert.Contains("Pauschalrechnung", Text(_renderer.RenderPdf(model)));
+    }
+
+    [Fact]
     public void ZugferdPdf_CarriesFacturXAttachment()
     {
         var xml = Encoding.UTF8.GetBytes("<rsm:CrossIndustryInvoice xmlns:rsm=\"urn:un:unece:uncefact:data:standard:CrossIndustryInvoice:100\"><ram:GuidelineSpecifiedDocumentContextParameter xmlns:ram=\"x\"><ram:ID>urn:cen.eu:en16931:2017#compliant#urn:factur-x.eu:1p0:basic</ram:ID></ram:GuidelineSpecifiedDocumentContextParameter></rsm:CrossIndustryInvoice>");

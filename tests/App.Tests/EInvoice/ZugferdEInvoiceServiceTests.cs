@@ -107,6 +107,15 @@ public class ZugferdEInvoiceServiceTests
     }
 
     [Fact]
+    public void Flat_invoice_is_typed_as_a_standard_invoice()
+    {
+        var model = Model();
+        model.Document.Kind = InvoiceKind.Flat;
+
+        Assert.Equal("Rechnung", _service.Read(_service.CreateXml(model, EInvoiceSyntax.Zugferd), "x.xml").TypeName);
+    }
+
+    [Fact]
     public void Check_reports_the_missing_fields()
     {
         var model = Model(TaxCase.ReverseCharge);

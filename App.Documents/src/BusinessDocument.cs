@@ -128,8 +128,8 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
     private void FirstPageHeader(IContainer container)
     {
         // The first-page header has a fixed height of 100 mm: a 45 mm letterhead and a 45 mm
-        // address row, with 10 mm left over. Content that is taller must be shortened, or it
-        // pushes the body down.
+        // address row, with 10 mm left over. The address and company blocks are scaled down to fit
+        // their rows, so taller content never pushes the body down.
         container.Height(100, Unit.Millimetre).Column(column =>
         {
             column.Item().Height(45, Unit.Millimetre).Element(Letterhead);
@@ -137,7 +137,7 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
             column.Item().Height(45, Unit.Millimetre).Row(row =>
             {
                 row.ConstantItem(85, Unit.Millimetre).PaddingLeft(5, Unit.Millimetre).PaddingRight(2, Unit.Millimetre)
-                    .Element(AddressField);
+                    .ScaleToFit().Element(AddressField);
                 row.ConstantItem(20, Unit.Millimetre);
                 row.RelativeItem().PaddingTop(5, Unit.Millimetre).Element(InfoBlock);
             });
@@ -155,7 +155,7 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
                 // away from the logo.
                 if (logoLeft) LogoBlock(row);
                 var company = row.RelativeItem();
-                (logoLeft ? company.AlignRight() : company.AlignLeft()).AlignMiddle().Element(CompanyBlock);
+                (logoLeft ? company.AlignRight() : company.AlignLeft()).AlignMiddle().ScaleToFit().Element(CompanyBlock);
                 if (!logoLeft) LogoBlock(row);
             });
         });
@@ -203,8 +203,8 @@ internal sealed class BusinessDocument(DocumentRenderModel model, bool pdfA3 = f
                 (_company.Address.PostalCode + " " + _company.Address.City).Trim()
             }.Where(s => !string.IsNullOrWhiteSpace(s)));
             // The sender line sits at the bottom of a 17.7 mm strip, so the recipient lines start
-            // at a fixed height in the address field. Any address field below this height is cut
-            // off by the 45 mm row.
+            // at a fixed height in the address field. A longer address is scaled down as a whole
+            // to fit the 45 mm row.
             column.Item().Height(17.7f, Unit.Millimetre).AlignBottom().PaddingBottom(2)
                 .Text(senderLine).FontSize(6.5f).Underline().FontColor(TemplateStyle.MutedColor);
 

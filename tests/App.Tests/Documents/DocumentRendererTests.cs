@@ -117,6 +117,32 @@ public class DocumentRendererTests
         Assert.Contains("Pauschalrechnung", Text(_renderer.RenderPdf(model)));
     }
 
+    [Theory]
+    [InlineData(DocumentLayout.Classic, false)]
+    [InlineData(DocumentLayout.Modern, false)]
+    [InlineData(DocumentLayout.Elegant, false)]
+    [InlineData(DocumentLayout.Bold, false)]
+    [InlineData(DocumentLayout.Minimal, false)]
+    [InlineData(DocumentLayout.Bold, true)]
+    public void LongAddressOrCompanyName_IsFittedIntoItsRow(string template, bool logoAndLongName)
+    {
+        var model = Model(DocumentType.Invoice, withBank: true) with { Layout = new DocumentLayout { Template = template } };
+        if (logoAndLongName)
+        {
+            model = model with { Logo = GiroCode.Png("Logo") };
+            model.Company.Name = "Malerbetrieb und Fassadengestaltung Kranz & Söhne GmbH & Co. KG Süd";
+        }
+        else
+        {
+            model.Customer!.Type = CustomerType.Business;
+            model.Customer.CompanyName = "Wohnungseigentümergemeinschaft Lindenallee 12–14, vertreten durch Hausverwaltung Schmidt GmbH";
+            (model.Customer.Salutation, model.Customer.FirstName, model.Customer.LastName) = ("Herr", "Max", "Müller");
+            model.Customer.BillingAddress = new Address { Addition = "Gebäude C, 3. OG", Street = "Lindenallee 12", PostalCode = "1010", City = "Wien", CountryCode = "AT" };
+        }
+
+        Assert.Contains("RE-2026-0042", Text(_renderer.RenderPdf(model)));
+    }
+
     [Fact]
     public void ZugferdPdf_CarriesFacturXAttachment()
     {

@@ -98,6 +98,52 @@ public class DocumentRendererTests
     }
 
     [Fact]
+    public void AmountPlaceholder_IsTheAmountStillOwed()
+    {
+        var model = Model(DocumentType.Invoice, withBank: true);
+        model.Document.Kind = InvoiceKind.Final;
+        model.Document.ClosingText = "Bitte überweisen Sie {Betrag}.";
+        model.Document.Deductions = [new() { Number = "RE-1", VatRate = 19m, Net = 100m, Tax = 19m }, new() { Number = "RE-2", VatRate = 19m, Net = 200m, Tax = 38m }];
+
+        Assert.Contains("Bitte überweisen Sie 833,00", Text(_renderer.RenderPdf(model with { Totals = DocumentCalculator.Apply(model.Document) })));
+    }
+
+    [Fact]
+    public void FlatInvoice_IsTitledPauschalrechnung()
+    {
+        var model = Model(DocumentType.Invoice, withBank: true);
+        model.Document.Kind = InvoiceKind.Flat;
+
+        Assert.Contains("Pauschalrechnung", Text(_renderer.RenderPdf(model)));
+    }
+
+    [Theory]
+    [InlineData(DocumentLayout.Classic, false)]
+    [InlineData(DocumentLayout.Modern, false)]
+    [InlineData(DocumentLayout.Elegant, false)]
+    [InlineData(DocumentLayout.Bold, false)]
+    [InlineData(DocumentLayout.Minimal, false)]
+    [InlineData(DocumentLayout.Bold, true)]
+    public void LongAddressOrCompanyName_IsFittedIntoItsRow(string template, bool logoAndLongName)
+    {
+        var model = Model(DocumentType.Invoice, withBank: true) with { Layout = new DocumentLayout { Template = template } };
+        if (logoAndLongName)
+        {
+            model = model with { Logo = GiroCode.Png("Logo") };
+            model.Company.Name = "Malerbetrieb und Fassadengestaltung Kranz & Söhne GmbH & Co. KG Süd";
+        }
+        else
+        {
+            model.Customer!.Type = CustomerType.Business;
+            model.Customer.CompanyName = "Wohnungseigentümergemeinschaft Lindenallee 12–14, vertreten durch Hausverwaltung Schmidt GmbH";
+            (model.Customer.Salutation, model.Customer.FirstName, model.Customer.LastName) = ("Herr", "Max", "Müller");
+            model.Customer.BillingAddress = new Address { Addition = "Gebäude C, 3. OG", Street = "Lindenallee 12", PostalCode = "1010", City = "Wien", CountryCode = "AT" };
+        }
+
+        Assert.Contains("RE-2026-0042", Text(_renderer.RenderPdf(model)));
+    }
+
+    [Fact]
     public void ZugferdPdf_CarriesFacturXAttachment()
     {
         var xml = Encoding.UTF8.GetBytes("<rsm:CrossIndustryInvoice xmlns:rsm=\"urn:un:unece:uncefact:data:standard:CrossIndustryInvoice:100\"><ram:GuidelineSpecifiedDocumentContextParameter xmlns:ram=\"x\"><ram:ID>urn:cen.eu:en16931:2017#compliant#urn:factur-x.eu:1p0:basic</ram:ID></ram:GuidelineSpecifiedDocumentContextParameter></rsm:CrossIndustryInvoice>");

@@ -182,6 +182,7 @@ public static class GdpduExporter
         var payments = new Table("zahlungen.csv", "Zahlungseingaenge",
             "Zahlungen auf Ausgangsrechnungen mit Zahlungsdatum im Zeitraum",
             [
+                new Column("Zahlung_ID", ColumnType.Text, "Interne, dauerhafte Kennung der Zahlung", true),
                 new Column("Rechnungsnummer", ColumnType.Text),
                 new Column("Zahlungsdatum", ColumnType.Date),
                 new Column("Betrag", ColumnType.Amount),
@@ -191,7 +192,7 @@ public static class GdpduExporter
             ], [("Rechnungsnummer", "Rechnungen")]);
         foreach (var entry in data.Payments.OrderBy(p => p.Payment.Date).ThenBy(p => p.Invoice.Number,
             StringComparer.Ordinal))
-            payments.Rows.Add([entry.Invoice.Number, entry.Payment.Date, entry.Payment.Amount,
+            payments.Rows.Add([entry.Payment.Id.ToString("D"), entry.Invoice.Number, entry.Payment.Date, entry.Payment.Amount,
                 entry.Payment.CashDiscount, entry.Payment.RetainedConstructionTax,
                 PaymentMethodName(entry.Payment.Method)]);
 

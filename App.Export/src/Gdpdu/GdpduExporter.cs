@@ -192,8 +192,8 @@ public static class GdpduExporter
             ], [("Rechnungsnummer", "Rechnungen")]);
         foreach (var entry in data.Payments.OrderBy(p => p.Payment.Date).ThenBy(p => p.Invoice.Number,
             StringComparer.Ordinal))
-            payments.Rows.Add([entry.Payment.Id.ToString("D"), entry.Invoice.Number, entry.Payment.Date, entry.Payment.Amount,
-                entry.Payment.CashDiscount, entry.Payment.RetainedConstructionTax,
+            payments.Rows.Add([entry.Payment.Id.ToString("D"), entry.Invoice.Number, entry.Payment.Date,
+                entry.Payment.Amount, entry.Payment.CashDiscount, entry.Payment.RetainedConstructionTax,
                 PaymentMethodName(entry.Payment.Method)]);
 
         var expenses = new Table("eingangsbelege.csv", "Eingangsbelege",
